@@ -83,7 +83,7 @@ namespace QuavoVex
         string segurancaEmail = string.Empty;
         string senhaEmail = string.Empty;
         string infPercurso_Grupo_Opc = "";
-        readonly Boolean GerarPDF = false;
+        Boolean GerarPDF = false;
         int _empresa;
         int _filial;
         private static FormEnvioNF defaultInstance;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using ClasseBelvebex;
-using C1.Win.C1BarCode;
 using NFe_Util_2G;
 
 namespace QuavoVex

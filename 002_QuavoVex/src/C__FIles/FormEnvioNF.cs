@@ -7,7 +7,6 @@ namespace QuavoVex
     using Newtonsoft.Json.Linq;
     using NFe_Util_2G;
     using NFSe_Util;
-    using NFSe_Util.Provedor.Focus;
     using System;
     using System.Linq;
     using System.Data;
@@ -19,7 +18,6 @@ namespace QuavoVex
     using System.Net.Http;
     using System.Windows;
     using C1.Win.C1FlexGrid;
-    using C1.Win.C1FlexGrid.Util;
     using C1.Win.C1Command;
     using C1.Win.C1Input;
     using C1.Win.C1Ribbon;

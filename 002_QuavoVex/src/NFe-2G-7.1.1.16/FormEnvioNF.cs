@@ -11,7 +11,6 @@ namespace QuavoVex
     public partial class FormEnvioNF: Form
     {
         #region Variáveis Globais
-        private C1FlexGrid _gridResumo;
         #endregion
 
         #region Método e Eventos

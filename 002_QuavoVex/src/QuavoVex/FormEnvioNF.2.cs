@@ -16,7 +16,6 @@ using NFSe_Util;
 using ICSharpCode.SharpZipLib.Zip;
 using C1.Win.C1Command;
 using ClasseBelvebex;
-using NFe.ConvertTxt;
 
 namespace QuavoVex
 {

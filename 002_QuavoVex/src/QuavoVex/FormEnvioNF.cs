@@ -15,7 +15,6 @@ using Newtonsoft;
 using Newtonsoft.Json;
 using RestSharp;
 using System.Linq;
-using C1.Win.C1BarCode;
 using C1.Win.C1Command;
 using C1.Win.C1FlexGrid;
 using C1.Win.C1Input;

@@ -12,7 +12,6 @@ using System.Data.OracleClient;
 using System.Security.Cryptography.X509Certificates;
 using C1.Win.C1FlexGrid;
 
-using QuavoVex.ClassesV20;
 using ICSharpCode.SharpZipLib.Zip;
 
 
