@@ -281,6 +281,7 @@ namespace QuavoVex
             // painelMenuNFeLote
             // 
             this.painelMenuNFeLote.BackColor = Color.White;
+            this.painelMenuNFeLote.Controls.Add(this.btEncerrarcte);
             this.painelMenuNFeLote.Controls.Add(this.groupBox8);
             this.painelMenuNFeLote.Controls.Add(this.btNovoLote);
             this.painelMenuNFeLote.Controls.Add(this.ImgBarra);
@@ -305,7 +306,6 @@ namespace QuavoVex
             this.groupBox8.Controls.Add(this.btGerarXMLCancelamento);
             this.groupBox8.Controls.Add(this.btBuscarNFautorizadas);
             this.groupBox8.Controls.Add(this.btCancelarNFe);
-            this.groupBox8.Controls.Add(this.btEncerrarcte);
             this.groupBox8.Location = new System.Drawing.Point(650, 6);
             this.groupBox8.Name = "groupBox8";
             this.groupBox8.Size = new System.Drawing.Size(160, 196);
@@ -410,9 +410,8 @@ namespace QuavoVex
             // 
             // btEncerrarcte
             // 
-            this.btEncerrarcte.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
             this.btEncerrarcte.ImageAlign = ContentAlignment.MiddleLeft;
-            this.btEncerrarcte.Location = new System.Drawing.Point(7, 164);
+            this.btEncerrarcte.Location = new System.Drawing.Point(816, 26);
             this.btEncerrarcte.Name = "btEncerrarcte";
             this.btEncerrarcte.Size = new System.Drawing.Size(147, 22);
             this.btEncerrarcte.TabIndex = 81;
@@ -610,8 +609,10 @@ namespace QuavoVex
             // 
             // FormEnvioNF
             // 
+            this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.AutoValidate = AutoValidate.Disable;
+            this.ClientSize = new System.Drawing.Size(1322, 535);
             this.Controls.Add(this.GuiaNFe);
             this.Icon = ((Icon)(resources.GetObject("$this.Icon")));
             this.KeyPreview = true;
