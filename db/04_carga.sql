@@ -47,6 +47,9 @@ VALUES (
     '2', 2, '4.00', NULL, NULL,
     '12345678', '123456789012', NULL);
 
+-- cliente da empresa na Onvio (credenciais Basic do token OAuth; o substituto aceita onvio-teste:segredo-teste)
+UPDATE sist_empresa SET id_onvio = 'onvio-teste', senha_onvio = 'segredo-teste' WHERE empresa = 1 AND filial = 1;
+
 -- usuário 25 ("teste") com acesso à empresa 1/1
 INSERT INTO sist_usuario (codigo, login, nome, email) VALUES
     (25, 'teste', 'USUARIO TESTE', 'teste@empresa.example');

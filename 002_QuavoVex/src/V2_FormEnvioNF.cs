@@ -212,7 +212,7 @@ namespace QuavoVex
                     return;
                 }
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                url_envio = "https://auth.thomsonreuters.com/oauth/token";
+                url_envio = System.Configuration.ConfigurationManager.AppSettings["OnvioTokenUrl"];
                 using (var Client = new HttpClient())
                 {
                     #region Montagem do token
@@ -258,7 +258,7 @@ namespace QuavoVex
             else
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                url_envio = "https://auth.thomsonreuters.com/oauth/token";
+                url_envio = System.Configuration.ConfigurationManager.AppSettings["OnvioTokenUrl"];
                 using (var Client = new HttpClient())
                 {
                     #region Montagem do token
@@ -402,7 +402,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                         arquivoStreamWriter.Close();
                         arquivoFisico.Close();
                         #endregion
-                        var client = new RestClient("https://api.onvio.com.br/dominio/invoice/v2/batches");
+                        var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["OnvioBatchUrl"]);
                         client.Timeout = -1;
                         var request = new RestRequest(Method.POST);
                         request.AddHeader("Content-Type", "multipart/form-data");
