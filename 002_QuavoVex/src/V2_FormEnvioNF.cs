@@ -146,6 +146,7 @@ namespace QuavoVex
         private void btOnvio_Click(object sender, EventArgs e)
         {
             #region Declare variables and so on
+            if (CbEmpresa.SelectedValue.ToString() == "TODAS") { MessageBox.Show("Selecione uma empresa para enviar os XML.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             int empresa = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(0, 3));
             int filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
             string id_onvio = "";

@@ -594,6 +594,7 @@ namespace QuavoVex
 
             RichTextBox richTextBox1 = new RichTextBox();
 
+            if (CbEmpresa.SelectedValue.ToString() == "TODAS") { MessageBox.Show("Selecione uma empresa para gerar os PDF.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             codigoRetorno = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(0, 3));
             filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
 
