@@ -146,6 +146,7 @@ namespace QuavoVex
         private void btOnvio_Click(object sender, EventArgs e)
         {
             #region Declare variables and so on
+            if (CbEmpresa.SelectedValue.ToString() == "TODAS") { MessageBox.Show("Selecione uma empresa para enviar os XML.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             int empresa = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(0, 3));
             int filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
             string id_onvio = "";
@@ -212,7 +213,7 @@ namespace QuavoVex
                     return;
                 }
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                url_envio = "https://auth.thomsonreuters.com/oauth/token";
+                url_envio = System.Configuration.ConfigurationManager.AppSettings["OnvioTokenUrl"];
                 using (var Client = new HttpClient())
                 {
                     #region Montagem do token
@@ -258,7 +259,7 @@ namespace QuavoVex
             else
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                url_envio = "https://auth.thomsonreuters.com/oauth/token";
+                url_envio = System.Configuration.ConfigurationManager.AppSettings["OnvioTokenUrl"];
                 using (var Client = new HttpClient())
                 {
                     #region Montagem do token
@@ -402,7 +403,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                         arquivoStreamWriter.Close();
                         arquivoFisico.Close();
                         #endregion
-                        var client = new RestClient("https://api.onvio.com.br/dominio/invoice/v2/batches");
+                        var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["OnvioBatchUrl"]);
                         client.Timeout = -1;
                         var request = new RestRequest(Method.POST);
                         request.AddHeader("Content-Type", "multipart/form-data");
