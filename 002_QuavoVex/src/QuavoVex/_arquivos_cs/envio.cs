@@ -256,7 +256,7 @@ namespace QuavoVex
             }
             else
             {
-                codRet = 1;
+                codRet = ide_verProc == "4.00" ? 68 : ide_verProc == "3.10" ? 52 : 1;
             }
 
             //2b. verifica schema do xml_nfe
