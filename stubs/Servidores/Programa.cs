@@ -175,6 +175,13 @@ namespace Servidores
             if (c == "controle/estado" && req.Metodo == "GET")
                 return Resposta.Json(Newtonsoft.Json.JsonConvert.SerializeObject(Estado, Newtonsoft.Json.Formatting.Indented));
             if (c == "controle/ping") return Resposta.Texto("ok");
+            if (c == "controle/atraso" && req.Metodo == "POST")
+            {   // muda, sem reiniciar, o tempo em que os lotes ficam "em processamento" (?sefaz=s&nfse=s)
+                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                if (req.Query["sefaz"] != null) AtrasoSefaz = double.Parse(req.Query["sefaz"], inv);
+                if (req.Query["nfse"] != null) AtrasoNfse = double.Parse(req.Query["nfse"], inv);
+                return Resposta.Texto("ok");
+            }
             if (c == "" && req.Metodo == "GET") return Resposta.Texto(Indice);
             return Resposta.Texto("Não encontrado: /" + c, 404);
         }
@@ -186,7 +193,7 @@ namespace Servidores
   GET nfse/xml/<cnpj>/<numero>  (XML de uma NFS-e emitida)
 Focus NFe (Basic token): POST focus/v2/nfse?ref=<ref>, GET|DELETE focus/v2/nfse/<ref>, GET arquivos/... (XML)
 Onvio: GET onvio/oauth/authorize?client_id=&redirect_uri=, POST onvio/oauth/token, POST onvio/dominio/invoice/v2/batches
-Controle: GET controle/estado (estado em JSON), GET controle/ping
+Controle: GET controle/estado (estado em JSON), GET controle/ping, POST controle/atraso?sefaz=s&nfse=s
 SMTP: 127.0.0.1 (porta --porta-smtp), mensagens em <pasta>/emails/*.eml
 ";
 

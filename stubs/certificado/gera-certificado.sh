@@ -3,13 +3,14 @@
 # certificado ICP-Brasil da empresa, e o importa, com a chave privada, no repositório
 # CurrentUser "My" do mono (o que X509Store(StoreName.My, StoreLocation.CurrentUser) lê).
 #   Assunto: CN=EMPRESA TESTE LTDA:11222333000181, O=ICP-Brasil, C=BR  (RSA 2048, SHA-256, 1 ano)
+#   (CERT_CN e CERT_DIAS mudam o CN e a validade: os testes fazem assim um certificado a vencer)
 # Uso: gera-certificado.sh [pasta-de-saida]   (padrão: /tmp/belvebex-certificado; senha do .pfx
 #      em CERT_SENHA, padrão "belvebex")
 # Idempotente: se a loja "My" já tem um certificado com esse assunto e o par de chaves dele está
 # em ~/.config/.mono/keypairs, não faz nada.
 set -euo pipefail
 
-ASSUNTO_CN="EMPRESA TESTE LTDA:11222333000181"
+ASSUNTO_CN="${CERT_CN:-EMPRESA TESTE LTDA:11222333000181}"
 ASSUNTO="/C=BR/O=ICP-Brasil/CN=${ASSUNTO_CN}"
 SENHA="${CERT_SENHA:-belvebex}"
 PASTA="${1:-/tmp/belvebex-certificado}"
@@ -70,7 +71,7 @@ done < <(certificados_do_assunto)
 
 mkdir -p "$PASTA"
 cd "$PASTA"
-openssl req -x509 -newkey rsa:2048 -sha256 -days 365 -nodes \
+openssl req -x509 -newkey rsa:2048 -sha256 -days "${CERT_DIAS:-365}" -nodes \
     -subj "$ASSUNTO" -keyout chave.pem -out certificado.pem 2>/dev/null
 # PKCS#12 com algoritmos que o mono 6.8 lê (3DES/SHA1; o padrão AES do OpenSSL 3 ele não lê).
 openssl pkcs12 -export -in certificado.pem -inkey chave.pem -out certificado.pfx \
