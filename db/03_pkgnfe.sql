@@ -640,7 +640,10 @@ RETURNS TABLE (nota_fiscal numeric, serie text, cliente text, emissao text, chav
                impressa text, titulo_padrao text, email text)
 LANGUAGE sql STABLE AS $$
     SELECT n.nota_fiscal, n.serie, c.nome, pg_catalog.to_char(n.emissao, 'DD/MM/YYYY'), n.chave_nfe,
-           'Lote Nº: ' || coalesce(n.lote_numero, 0)::text || '.   '
+           -- 21 posições de e-mail no início: o envio troca-as por "E-mail:   <data>." (Substring(21))
+           CASE WHEN n.envio_email IS NULL THEN 'E-mail: Não enviado. '
+                ELSE 'E-mail:   ' || pg_catalog.to_char(n.envio_email, 'DD/MM/YYYY') || '.' END
+             || '   Lote Nº: ' || coalesce(n.lote_numero, 0)::text || '.   '
              || CASE WHEN coalesce(n.situacao, 0) = 1 THEN 'Cancelada' ELSE 'Autorizada' END || '.   '
              || CASE WHEN n.impressa = 'S' THEN 'Impressa: Sim.' ELSE 'Impressa: Não.' END,
            coalesce(n.impressa, 'N'), n.titulo_padrao,

@@ -10,6 +10,10 @@ PORTA="${BELVEBEX_PORTA:-18080}"
 PORTA_SMTP="${BELVEBEX_PORTA_SMTP:-2525}"
 SAIDA=bin/Debug/net48
 mkdir -p "$DADOS/NFe" "$DADOS/servidores" "$DADOS/spool"
+# O código monta caminhos do Windows ("\" separador, pastas com "\" a mais, "C:\Belvebex\..."): o mono os
+# trata como o Windows; "C:\Belvebex" fica na pasta de trabalho (a dos programas é $DADOS).
+export MONO_IOMAP=all
+mkdir -p "$DADOS/C:/Belvebex"
 
 compilar() {
   dotnet build "$RAIZ/QuavoVex.sln" -v q -nologo || exit 1
