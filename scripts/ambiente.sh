@@ -64,10 +64,8 @@ FIM
   done
 }
 
-# Roda um comando com tela (a do usuário, ou um Xvfb quando não há DISPLAY), a cultura pt-BR e os
-# caminhos do Windows que o código monta (C:\Belvebex\..., pasta\sub\arquivo) mapeados pelo mono.
+# Roda um comando com tela (a do usuário, ou um Xvfb quando não há DISPLAY) e a cultura pt-BR.
 comTela() {
-  export MONO_IOMAP=all
   if [ -n "${DISPLAY:-}" ]; then LANG=pt_BR.UTF-8 "$@"
   else LANG=pt_BR.UTF-8 xvfb-run -a -s "-screen 0 1600x900x24" "$@"; fi
 }
