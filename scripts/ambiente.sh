@@ -10,6 +10,11 @@ PORTA="${BELVEBEX_PORTA:-18080}"
 PORTA_SMTP="${BELVEBEX_PORTA_SMTP:-2525}"
 SAIDA=bin/Debug/net48
 mkdir -p "$DADOS/NFe" "$DADOS/servidores" "$DADOS/spool"
+# O código monta caminhos do Windows ("\" separador, "\" repetidas, "C:\Belvebex\..."): com MONO_IOMAP o mono
+# os trata como o Windows. "C:\Belvebex" (a pasta da instalação) fica na pasta de trabalho, em qualquer caixa.
+export MONO_IOMAP=all
+pastaBelvebex() { mkdir -p "$1/C:/Belvebex" && ln -sfn Belvebex "$1/C:/belvebex" && ln -sfn C: "$1/c:"; }
+pastaBelvebex "$DADOS"
 
 compilar() {
   dotnet build "$RAIZ/QuavoVex.sln" -v q -nologo || exit 1

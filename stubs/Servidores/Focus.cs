@@ -4,7 +4,7 @@
 // verificação, data, url e caminho_xml_nota_fiscal) ou 404 nao_encontrado; DELETE v2/nfse/<ref> cancela.
 // O XML da nota é servido em GET <caminho_xml_nota_fiscal> (= /arquivos/...), na raiz do servidor e
 // também em /focus/arquivos/.... Autenticação Basic: aceita o token como vier (o programa manda
-// base64(token) sem ":"), e cada ref só é vista com o token que a enviou.
+// base64(token) sem ":"; vazio quando a empresa não tem licença), e cada ref só é vista com o token que a enviou.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,12 +27,12 @@ namespace Servidores
         static string Token(Requisicao req)
         {
             var h = req.Cabecalho("Authorization") ?? "";
-            if (!h.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return null;
+            if (!h.StartsWith("Basic", StringComparison.OrdinalIgnoreCase)) return null;
             try
             {
-                var t = Encoding.UTF8.GetString(Convert.FromBase64String(h.Substring(6).Trim()));
+                var t = Encoding.UTF8.GetString(Convert.FromBase64String(h.Substring(5).Trim()));
                 if (t.EndsWith(":")) t = t.Substring(0, t.Length - 1);   // forma usual "token:" (senha vazia)
-                return t.Length == 0 ? null : t;
+                return t;   // também vazio: o token é a licença da empresa, que a carga deixa em branco
             }
             catch { return null; }
         }

@@ -2,6 +2,7 @@
 // into what PostgreSQL accepts. Only what the schema in db/ cannot hold is translated here:
 //  - the keyword sysdate (whole word, any case, outside literals)   -> localtimestamp(0)
 //  - the bind placeholders :name                                     -> @name for Npgsql
+//  - the table alias on SET columns (update t a set a.col = ...)     -> set col = ...
 // String literals '...', quoted names "...", comments and '::' casts are copied unchanged.
 using System.Collections.Generic;
 using System.Text;
@@ -89,7 +90,23 @@ namespace System.Data.OracleClient
                     i++;
                 }
             }
-            return saida.ToString();
+            return SemAliasNoSet(saida.ToString());
+        }
+
+        private static readonly Regex UpdateComAlias = new Regex(@"^\s*update\s+[\w.$#]+\s+(?!set\b)(\w+)\s+set\s",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        /// <summary>"update t a set a.col = ..." : o Oracle aceita o alias na coluna do SET, o PostgreSQL não.</summary>
+        private static string SemAliasNoSet(string sql)
+        {
+            var m = UpdateComAlias.Match(sql);
+            if (!m.Success) return sql;
+            int inicio = m.Index + m.Length;
+            var where = Regex.Match(sql.Substring(inicio), @"\bwhere\b", RegexOptions.IgnoreCase);
+            int fim = where.Success ? inicio + where.Index : sql.Length;
+            string set = Regex.Replace(sql.Substring(inicio, fim - inicio), @"(^|,)(\s*)" + m.Groups[1].Value + @"\.(\w+\s*=)", "$1$2$3",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            return sql.Substring(0, inicio) + set + sql.Substring(fim);
         }
 
         private static bool EhLetraDeNome(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '$' || c == '#';
