@@ -85,7 +85,7 @@ namespace QuavoVex
                             data_emissao = _retorno.data_emissao;
                             url = _retorno.url;
                             caminho_xml_nota_fiscal = _retorno.caminho_xml_nota_fiscal;
-                            url_xml = "https://api.focusnfe.com.br" + caminho_xml_nota_fiscal;
+                            url_xml = System.Configuration.ConfigurationManager.AppSettings["FocusUrl"].TrimEnd('/') + caminho_xml_nota_fiscal;
                         }
                         catch
                         {

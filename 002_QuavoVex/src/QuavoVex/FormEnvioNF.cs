@@ -451,16 +451,16 @@ namespace QuavoVex
 
                         if (_tipoAmbienteServicos == 1)
                         {
-                            url_envio = "https://api.focusnfe.com.br/v2/nfse?ref=";
-                            url_retorno = "https://api.focusnfe.com.br/v2/nfse/";
-                            url_cancelamento = "https://api.focusnfe.com.br/v2/nfse/";
+                            url_envio = System.Configuration.ConfigurationManager.AppSettings["FocusUrl"] + "v2/nfse?ref=";
+                            url_retorno = System.Configuration.ConfigurationManager.AppSettings["FocusUrl"] + "v2/nfse/";
+                            url_cancelamento = System.Configuration.ConfigurationManager.AppSettings["FocusUrl"] + "v2/nfse/";
                         }
 
                         if (_tipoAmbienteServicos == 2)
                         {
-                            url_envio = "https://homologacao.focusnfe.com.br/v2/nfse?ref=";
-                            url_retorno = "https://homologacao.focusnfe.com.br/v2/nfse/";
-                            url_cancelamento = "https://homologacao.focusnfe.com.br/v2/nfse/";
+                            url_envio = System.Configuration.ConfigurationManager.AppSettings["FocusHomologacaoUrl"] + "v2/nfse?ref=";
+                            url_retorno = System.Configuration.ConfigurationManager.AppSettings["FocusHomologacaoUrl"] + "v2/nfse/";
+                            url_cancelamento = System.Configuration.ConfigurationManager.AppSettings["FocusHomologacaoUrl"] + "v2/nfse/";
                         }
 
                         token = _licenca_bibl_servico;
