@@ -10,10 +10,11 @@ PORTA="${BELVEBEX_PORTA:-18080}"
 PORTA_SMTP="${BELVEBEX_PORTA_SMTP:-2525}"
 SAIDA=bin/Debug/net48
 mkdir -p "$DADOS/NFe" "$DADOS/servidores" "$DADOS/spool"
-# O código monta caminhos do Windows ("\" separador, pastas com "\" a mais, "C:\Belvebex\..."): o mono os
-# trata como o Windows; "C:\Belvebex" fica na pasta de trabalho (a dos programas é $DADOS).
+# O código monta caminhos do Windows ("\" separador, "\" repetidas, "C:\Belvebex\..."): com MONO_IOMAP o mono
+# os trata como o Windows. "C:\Belvebex" (a pasta da instalação) fica na pasta de trabalho, em qualquer caixa.
 export MONO_IOMAP=all
-mkdir -p "$DADOS/C:/Belvebex"
+pastaBelvebex() { mkdir -p "$1/C:/Belvebex" && ln -sfn Belvebex "$1/C:/belvebex" && ln -sfn C: "$1/c:"; }
+pastaBelvebex "$DADOS"
 
 compilar() {
   dotnet build "$RAIZ/QuavoVex.sln" -v q -nologo || exit 1
@@ -67,5 +68,5 @@ FIM
 # Roda um comando com tela (a do usuário, ou um Xvfb quando não há DISPLAY) e a cultura pt-BR.
 comTela() {
   if [ -n "${DISPLAY:-}" ]; then LANG=pt_BR.UTF-8 "$@"
-  else LANG=pt_BR.UTF-8 xvfb-run -a -s "-screen 0 1600x900x24" "$@"; fi
+  else LANG=pt_BR.UTF-8 xvfb-run -a -s "-screen 0 1366x768x24" "$@"; fi
 }
