@@ -68,5 +68,5 @@ FIM
 # Roda um comando com tela (a do usuário, ou um Xvfb quando não há DISPLAY) e a cultura pt-BR.
 comTela() {
   if [ -n "${DISPLAY:-}" ]; then LANG=pt_BR.UTF-8 "$@"
-  else LANG=pt_BR.UTF-8 xvfb-run -a -s "-screen 0 1366x768x24" "$@"; fi
+  else LANG=pt_BR.UTF-8 xvfb-run -a -s "-screen 0 1600x900x24" "$@"; fi
 }
