@@ -43,7 +43,7 @@ namespace QuavoVex
                         {
                             cKeyCte = cKeyCte + ",";
                         }
-                        cKeyCte = _gridResumo.GetData(i, 0).ToString();
+                        cKeyCte = cKeyCte + _gridResumo.GetData(i, 0).ToString();
 
                         if (tipo_nf == "N")
                         {
@@ -51,7 +51,7 @@ namespace QuavoVex
                             {
                                 impressas = impressas + ",";
                             }
-                            impressas = _gridResumo.GetData(i, 0).ToString();
+                            impressas = impressas + _gridResumo.GetData(i, 0).ToString();
                         }
                     }
                     if (danfe == "Checked")
@@ -60,7 +60,7 @@ namespace QuavoVex
                         gerarBoleto = true;
                         tem_titulo = _gridResumo.GetData(i, 7).ToString();
                         GerarPDF = true;
-                        ImprimirBoleto(tem_titulo, cKeyCte, _numeroSerie);
+                        ImprimirBoleto(tem_titulo, _gridResumo.GetData(i, 0).ToString(), _numeroSerie);
                         _selecionarconta = "N";
                     }
                     if (gerarBoleto == true)
@@ -79,6 +79,7 @@ namespace QuavoVex
                             MessageBox.Show("Você deve gerar o PDF do boleto antes de selecionar o boleto para impressão.", "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
+                }
                     if (cKeyCte == "")
                     {
                         MessageBox.Show("Selecione pelo menos uma nota para a Impressão.", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -121,7 +122,6 @@ namespace QuavoVex
 
                     Process.Start(exec_reporte, param_reporte2);
                     System.Threading.Thread.Sleep(8000);
-                }
 
                 #endregion Imprimir Nota
             } 
@@ -184,6 +184,23 @@ namespace QuavoVex
                 FormGrade._empresa = _empresa;
                 FormGrade._filial = _filial;
                 FormGrade.ShowDialog();
+
+                if (FormGrade._codigoSelecionado.Length == 0)
+                {
+                    MessageBox.Show("Nenhuma conta selecionada");
+                    return;
+                }
+
+                FormBoleto._contaCorrente = Convert.ToInt32(FormGrade._codigoSelecionado);
+                FormBoleto._filialConta = FormGrade._filialSelecionada;
+                FormBoleto._empresa = _empresa;
+                FormBoleto._filial = _filial;
+                FormBoleto.Sessao = Classe.Sessao;
+                FormBoleto._notaFiscal = nota_fiscal;
+                FormBoleto._serienotaFiscal = serie;
+                FormBoleto.gerarPDF = GerarPDF;
+                FormBoleto.localPDF = Convert.ToChar(34) + _pastaNFE + nota_fiscal + @"_" + serie + @"_BoletoNF .pdf" + Convert.ToChar(34);
+                FormBoleto.ImprimeBackground();
             }
         }
         #endregion Impressão de Boleto

@@ -91,14 +91,20 @@ namespace Belvebex
             DataTable empresa = Consulta("select razao_social, cnpj from sist_empresa where empresa = " + _empresa + " and filial = " + _filial);
             if (empresa.Rows.Count == 0)
                 throw new Exception("empresa " + _empresa + "/" + _filial + " não encontrada.");
-            DataTable dadosNota = Consulta("select c.nome, c.cpf_cnpj, to_char(n.emissao,'DD/MM/YYYY') emissao from coml_nota n, sist_correntista c" +
-                                           " where c.codigo = n.cliente and n.empresa = " + _empresa + " and n.filial = " + _filial +
-                                           " and n.nota_fiscal = " + nota + " and n.serie = '" + serie + "'");
+            // No zenthicte (CT-e OS, que compila esta classe junto) o documento é o conhecimento: pagador = tomador.
+            bool cte = typeof(FormBoleto).Assembly.GetName().Name == "zenthicte";
+            DataTable dadosNota = Consulta(cte
+                ? "select c.nome, c.cpf_cnpj, to_char(n.data_emissao,'DD/MM/YYYY') emissao from coml_cteos n, sist_correntista c" +
+                  " where c.codigo = n.tomador and n.empresa = " + _empresa + " and n.filial = " + _filial +
+                  " and n.conhecimento = " + nota + " and n.serie = '" + serie + "'"
+                : "select c.nome, c.cpf_cnpj, to_char(n.emissao,'DD/MM/YYYY') emissao from coml_nota n, sist_correntista c" +
+                  " where c.codigo = n.cliente and n.empresa = " + _empresa + " and n.filial = " + _filial +
+                  " and n.nota_fiscal = " + nota + " and n.serie = '" + serie + "'");
             if (dadosNota.Rows.Count == 0)
                 throw new Exception("nota fiscal ou cliente não encontrado.");
-            DataTable titulos = Consulta("select parcela, to_char(vencimento,'DD/MM/YYYY') vencimento, valor from coml_titulo" +
+            DataTable titulos = Consulta("select parcela, to_char(vencimento,'DD/MM/YYYY') vencimento, valor from " + (cte ? "coml_cteos_titulo" : "coml_titulo") +
                                          " where empresa = " + _empresa + " and filial = " + _filial +
-                                         " and nota_fiscal = " + nota + " and serie = '" + serie + "' order by parcela");
+                                         " and " + (cte ? "conhecimento" : "nota_fiscal") + " = " + nota + " and serie = '" + serie + "' order by parcela");
 
             DataRow c = conta.Rows[0], e = empresa.Rows[0], n = dadosNota.Rows[0];
             string banco = CodigoBoleto.Digitos(Texto(c, "cnb")).PadLeft(3, '0');

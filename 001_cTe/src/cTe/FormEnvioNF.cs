@@ -169,7 +169,7 @@ namespace QuavoVex
 			{
 				d = DialogResult.No;
 
-				int i = util2G.PegaDadosCertificado(ref pNome, ref msgErr, ref titular, ref validade, ref cpfcnpj, ref nomeca, ref numerocertificado, ref dados);
+				int i = util2G.PegaDadosCertificado(ref pNome, ref msgErr, ref titular, ref cpfcnpj, ref validade, ref nomeca, ref numerocertificado, ref dados);
 
 				if (i >= 6004)
 				{

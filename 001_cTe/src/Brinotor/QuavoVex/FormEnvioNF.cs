@@ -498,7 +498,7 @@ namespace QuavoVex
 
             if (_tipoLayout == 1)
             {
-                nomeRelatorio = "rel_danfe_cteos.ep";
+                nomeRelatorio = "rel_danfe_cteos.rep";
             }
             else
             {

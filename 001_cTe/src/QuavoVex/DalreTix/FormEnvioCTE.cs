@@ -54,7 +54,8 @@ namespace QuavoVex
                 }
             }
 
-            montaGradeResumo();
+            Resumo();
+            painelResumoNFeLote.Controls.Add(_gridResumo);
 
             _nomeCertificadoEmpresa = nomeCertificado(_nomeCertificadoEmpresa, emi_CNPJ);
 
@@ -125,8 +126,9 @@ namespace QuavoVex
                         recibo = idLote;
 
                         // grid resumo
-                        _gridResumo.AddItem(cteX + "\t" + cteSerie + "\t" + dr_retorno["emissao"] + "\t" + _chaveNFE + "\t\tN");
-                        _gridResumo.SetCellCheck(_gridResumo.Rows.Count - 1, 4, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
+                        _gridResumo.AddItem(cteX + "\t" + dr_retorno["emissao"] + "\t" + chave_cte + "\t\t\tN");
+                        _gridResumo.SetCellCheck(_gridResumo.Rows.Count - 1, 3, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
+                        _gridResumo.SetCellCheck(_gridResumo.Rows.Count - 1, 6, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                         // grid resumo
 
                         if (flagSucesso == true)

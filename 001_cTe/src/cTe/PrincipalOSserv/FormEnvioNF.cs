@@ -342,9 +342,9 @@ namespace QuavoVex
 			{
 				cmd.CommandType   = CommandType.Text;
 				cmd.CommandText =
-				"SELECT xml_cancelamento FROM coml_nota "
-				+ "WHERE empresa = :p_empresa AND filial = :p_filial AND nfe_autorizada = 'S' AND situacao = 1 "
-				+ "AND nota_fiscal = :p_nota_fiscal AND serie = :p_serie";
+				"SELECT xml_canccte FROM coml_cteos "
+				+ "WHERE empresa = :p_empresa AND filial = :p_filial AND cte_autorizada = 'S' AND situacao = 1 "
+				+ "AND conhecimento = :p_nota_fiscal AND serie = :p_serie";
 
 				cmd.Parameters.AddWithValue(":p_empresa",        _empresa);
 				cmd.Parameters.AddWithValue(":p_filial",         _filial);
