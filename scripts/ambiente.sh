@@ -10,6 +10,8 @@ PORTA="${BELVEBEX_PORTA:-18080}"
 PORTA_SMTP="${BELVEBEX_PORTA_SMTP:-2525}"
 SAIDA=bin/Debug/net48
 mkdir -p "$DADOS/NFe" "$DADOS/servidores" "$DADOS/spool"
+# O código monta caminhos do Windows (pasta + "\\" + arquivo, C:\Belvebex\...): o mono trata '\' como separador.
+export MONO_IOMAP=all
 
 compilar() {
   dotnet build "$RAIZ/QuavoVex.sln" -v q -nologo || exit 1
@@ -40,12 +42,19 @@ servidores() {
   fi
   export PATH="$RAIZ/stubs/rwrun60/lancador:$PATH"
   export RWRUN60_SPOOL="$DADOS/spool"
+  pastaFixa "$DADOS"
+}
+
+# Pasta fixa C:\Belvebex\ do código, relativa à pasta corrente (a de trabalho nos scripts, a do executor nos testes).
+pastaFixa() {
+  mkdir -p "$1/C:/Belvebex" "$1/C:/belvebex"
 }
 
 # local.config ao lado de cada executável: os serviços externos passam a ser os substitutos locais.
 configurar() {
   local url="http://127.0.0.1:$PORTA"
   for pasta in "$@"; do
+    pastaFixa "$pasta"
     cat > "$pasta/local.config" <<FIM
 <appSettings>
   <add key="DBBanco" value="$BANCO" />

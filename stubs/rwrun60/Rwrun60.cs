@@ -32,7 +32,13 @@ namespace Rwrun60
             try
             {
                 Directory.CreateDirectory(spool);
-                File.AppendAllText(Path.Combine(spool, "rwrun60.log"), agora + " " + string.Join(" | ", linhas) + "\n", new UTF8Encoding(false));
+                // duas chamadas seguidas (imprimir e gerar o PDF) anotam ao mesmo tempo: uma trava (criação exclusiva) dá a vez
+                FileStream trava = null;
+                for (int tentativa = 0; trava == null && tentativa < 100; tentativa++)
+                    try { trava = new FileStream(Path.Combine(spool, "rwrun60.trava"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose); }
+                    catch (IOException) { System.Threading.Thread.Sleep(20); }
+                using (trava)
+                    File.AppendAllText(Path.Combine(spool, "rwrun60.log"), agora + " " + string.Join(" | ", linhas) + "\n", new UTF8Encoding(false));
             }
             catch (Exception e) { Console.Error.WriteLine("rwrun60: não foi possível anotar em " + spool + ": " + e.Message); }
 
