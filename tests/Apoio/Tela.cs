@@ -52,6 +52,7 @@ namespace QuavoVex.Testes
                 if (DateTime.Now > limite) throw new TimeoutException("a ação não terminou; caixas: " + string.Join(" | ", textos));
                 Em(() =>
                 {
+                    vistos.RemoveWhere(f => !f.Visible);   // um diálogo fechado pode ser mostrado de novo (o mesmo FormErroNF)
                     var caixa = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !vistos.Contains(f));
                     if (caixa == null) return;
                     vistos.Add(caixa);
