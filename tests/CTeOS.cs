@@ -378,14 +378,14 @@ namespace QuavoVex.Testes
         public void Encerrar_cte_nao_chama_servico_algum_e_avisa_que_nao_encerrou()
         {
             var form = Autorizados(940);
-            int pedidos = Directory.GetFiles(Path.Combine(Pasta, "servidores", "recebidos"), "*.req").Length;
+            int pedidos = Pedidos("");
 
             var caixas = Clicar(form, "btEncerrarcte", "940", "", "0", "");
 
             Assert.Contains(caixas, c => c.StartsWith("Não foi possível encerrar o Lote de Conhecimentos."));
             Assert.Contains(erros, e => e.StartsWith("940 | 0 |"));
             Assert.Equal("0", Valor(940, "situacao"));
-            Assert.Equal(pedidos, Directory.GetFiles(Path.Combine(Pasta, "servidores", "recebidos"), "*.req").Length);
+            Assert.Equal(pedidos, Pedidos(""));   // nenhum pedido ao SEFAZ
         }
 
         [Fact]
