@@ -83,7 +83,7 @@ namespace QuavoVex
                     }
 
                     string exe = @"rwrun60.exe";
-                    string argumentos = @" module='" + Classe.PathBelvebex() + reportePath + @"' USERID='" + _StringConexao + @"'  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente + " p_nota_fiscal='" + nota + "' P_carta_correcao='" + numero_correcao + "' p_serie='" + _numeroSerie + "'";
+                    string argumentos = @" module='" + Classe.PathBelvebex() + reportePath + @"' USERID='" + _StringConexao + @"'  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente + " p_nota_fiscal='" + nota + "' P_carta_correcao='" + numero_correcao + "' p_serie='" + serie + "'";
                     argumentos = argumentos + " PARAMFORM='NO' ";
                     System.Diagnostics.Process.Start(exe, argumentos);
                 }

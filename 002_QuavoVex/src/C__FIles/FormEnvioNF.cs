@@ -491,9 +491,9 @@ namespace QuavoVex
                     string command = " module=" + '\'' + Classe.PathBelvebex() + strFileName + '\'' + " USERID=" + '\'' + _StringConexao + '\'' +
                         "  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente +
                         " p_nota_fiscal=" + '\'' + numeroArquivo + '\'' + " P_carta_correcao=" + '\'' + numeroCorrecao + '\'' +
-                        " p_serie=" + '\'' + _numeroSerie + '\'' + " DESTYPE=FILE " +
+                        " p_serie=" + '\'' + serie + '\'' + " DESTYPE=FILE " +
                         " DESFORMAT=PDF MODE=DEFAULT " +
-                        " PRINTJOB=NO DESNAME=" + Aspa + _pastaNFE + numeroArquivo + "_" + _numeroSerie + "_cce.pdf" + Aspa;
+                        " PRINTJOB=NO DESNAME=" + Aspa + _pastaNFE + numeroArquivo + "_" + serie + "_cce.pdf" + Aspa;
 
                         command += " PARAMFORM=" + '\'' + "NO" + '\'' + " ";
                     
