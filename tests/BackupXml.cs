@@ -136,13 +136,7 @@ namespace QuavoVex.Testes
             Abrir();
             Tela.Em(() => { Tela.Campo<TextBox>(form, "txtNotaInicial").Text = "801"; Tela.Campo<TextBox>(form, "txtNotaFinal").Text = "804"; });
             var dialogo = Tela.Em(() => Tela.Campo<SaveFileDialog>(form, "DialogoBox"));
-            var caixas = Tela.Rodar(() => Tela.Clicar(form, "btGerarLoteBackup"), (f, texto) =>
-            {
-                if (f != Tela.Campo<Form>(dialogo, "form")) return DialogResult.OK;
-                Tela.Campo<ComboBox>(dialogo, "fileNameComboBox").Text = lote;   // o usuário digita o nome e clica Salvar
-                Tela.Campo<Button>(dialogo, "openSaveButton").PerformClick();
-                return DialogResult.OK;
-            });
+            var caixas = Tela.Rodar(() => Tela.Clicar(form, "btGerarLoteBackup"), (f, texto) => Tela.Salvar(dialogo, f, lote));
             Assert.Equal("Arquivo XML da NFe gerado com sucesso na pasta " + pasta, caixas.Last());
             var raiz = XDocument.Load(lote).Root;
             Assert.Equal(XName.Get("enviNFe", Ns), raiz.Name);

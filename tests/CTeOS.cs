@@ -298,11 +298,12 @@ namespace QuavoVex.Testes
             Assert.Contains("925_0.pdf", eml);
 
             // barra do resumo: salvar a grade e fechar o painel
-            File.Delete("ResumoEmail.xls");
+            string planilha = Path.Combine(Pasta, "ResumoEmail-925.xls");
+            var dialogo = Tela.Em(() => Tela.Campo<SaveFileDialog>(form, "DialogoBox"));
             var caixas = Tela.Rodar(() => Tela.Campo<ToolStripButton>(form, "btSalvarResumoEmail").PerformClick(),
-                                    (f, t) => { if (f is FileDialog || t == "Save As") f.AcceptButton.PerformClick(); return DialogResult.OK; });   // grava na pasta corrente
+                                    (f, t) => Tela.Salvar(dialogo, f, planilha));
             Assert.Contains("Conteúdo da Grade de Resumo Salvo com Sucesso!", caixas);
-            Assert.Contains("E-mail enviado com Sucesso!", File.ReadAllText("ResumoEmail.xls"));
+            Assert.Contains("E-mail enviado com Sucesso!", File.ReadAllText(planilha));
             Tela.Rodar(() => Tela.Campo<ToolStripButton>(form, "btFecharResumoEmail").PerformClick());
             Assert.False(Tela.Em(() => Tela.Campo<Panel>(form, "panelResumoEmail").Visible));
             Assert.True(Tela.Em(() => Tela.Campo<Panel>(form, "painelMenuNFeLote").Enabled));

@@ -239,17 +239,9 @@ namespace QuavoVex.Testes
             string planilha = Path.Combine(dados, "ResumoEmail-500.xls");
             File.Delete(planilha);
 
-            var caixas = Tela.Rodar(() => Tela.Campo<ToolStripButton>(form, "btSalvarResumoEmail").PerformClick(), (f, texto) =>
-            {
-                if (!(f is Form janela) || texto.StartsWith("Conteúdo")) return DialogResult.OK;
-                // o diálogo de salvar do mono: nome do arquivo e botão Save
-                var controles = new List<Control>();
-                for (var fila = new Queue<Control>(new[] { janela }); fila.Count > 0;)
-                    foreach (Control c in fila.Dequeue().Controls) { controles.Add(c); fila.Enqueue(c); }
-                controles.OfType<ComboBox>().First(c => c.Text == "ResumoEmail.xls").Text = planilha;
-                controles.OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
-                return janela.DialogResult;
-            });
+            var dialogo = Tela.Em(() => Tela.Campo<SaveFileDialog>(form, "DialogoBox"));
+            var caixas = Tela.Rodar(() => Tela.Campo<ToolStripButton>(form, "btSalvarResumoEmail").PerformClick(),
+                                    (f, texto) => Tela.Salvar(dialogo, f, planilha));
             Tela.Rodar(() => Tela.Campo<ToolStripButton>(form, "btFecharResumoEmail").PerformClick());
 
             Assert.Equal("Conteúdo da Grade de Resumo Salvo com Sucesso!", caixas.Last());

@@ -79,6 +79,16 @@ namespace QuavoVex.Testes
             throw new MissingFieldException(objeto.GetType().Name, nome);
         }
 
+        /// <summary>Responde ao diálogo de salvar do mono como o usuário: digita o caminho e clica Salvar
+        /// (as outras caixas recebem OK).</summary>
+        public static DialogResult Salvar(FileDialog dialogo, Form caixa, string caminho)
+        {
+            if (caixa != Campo<Form>(dialogo, "form")) return DialogResult.OK;
+            Campo<ComboBox>(dialogo, "fileNameComboBox").Text = caminho;
+            Campo<Button>(dialogo, "openSaveButton").PerformClick();
+            return caixa.DialogResult;
+        }
+
         public static void Clicar(Form form, string botao) => Campo<Button>(form, botao).PerformClick();
     }
 }
