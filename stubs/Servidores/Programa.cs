@@ -169,12 +169,10 @@ namespace Servidores
             if (c.StartsWith("sefaz/")) return Sefaz.Atender(req, c.Substring(6));
             if (c.StartsWith("nfse/")) return NfseMunicipal.Atender(req, c.Substring(5));
             if (c.StartsWith("focus/arquivos/")) return Focus.Arquivo(req, c.Substring(6));
-            if (c.StartsWith("arquivos/")) return Focus.Arquivo(req, c);
             if (c.StartsWith("focus/")) return Focus.Atender(req, c.Substring(6));
             if (c.StartsWith("onvio/")) return Onvio.Atender(req, c.Substring(6));
             if (c == "controle/estado" && req.Metodo == "GET")
                 return Resposta.Json(Newtonsoft.Json.JsonConvert.SerializeObject(Estado, Newtonsoft.Json.Formatting.Indented));
-            if (c == "controle/ping") return Resposta.Texto("ok");
             if (c == "controle/atraso" && req.Metodo == "POST")
             {   // muda, sem reiniciar, o tempo em que os lotes ficam "em processamento" (?sefaz=s&nfse=s)
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -182,20 +180,8 @@ namespace Servidores
                 if (req.Query["nfse"] != null) AtrasoNfse = double.Parse(req.Query["nfse"], inv);
                 return Resposta.Texto("ok");
             }
-            if (c == "" && req.Metodo == "GET") return Resposta.Texto(Indice);
             return Resposta.Texto("Não encontrado: /" + c, 404);
         }
-
-        const string Indice = @"Servidores stand-in (127.0.0.1) — POST com a mensagem XML real, sem envelope SOAP:
-  sefaz/nfe/status | nfe/autorizacao | nfe/retautorizacao | nfe/consulta | nfe/evento | nfe/inutilizacao
-  sefaz/cte/os | cte/consulta | cte/evento
-  nfse/RecepcionarLoteRps | ConsultarSituacaoLoteRps | ConsultarLoteRps | ConsultarNfsePorRps | CancelarNfse
-  GET nfse/xml/<cnpj>/<numero>  (XML de uma NFS-e emitida)
-Focus NFe (Basic token): POST focus/v2/nfse?ref=<ref>, GET|DELETE focus/v2/nfse/<ref>, GET arquivos/... (XML)
-Onvio: GET onvio/oauth/authorize?client_id=&redirect_uri=, POST onvio/oauth/token, POST onvio/dominio/invoice/v2/batches
-Controle: GET controle/estado (estado em JSON), GET controle/ping, POST controle/atraso?sefaz=s&nfse=s
-SMTP: 127.0.0.1 (porta --porta-smtp), mensagens em <pasta>/emails/*.eml
-";
 
         /// <summary>Guarda cada requisição e sua resposta em &lt;pasta&gt;/recebidos (o que os testes conferem).</summary>
         static void Registrar(Requisicao req, Resposta resp)

@@ -76,7 +76,6 @@ namespace System.Data.OracleClient
             if (CommandType == CommandType.Text && TradutorSql.EhBlocoLobTemporario(texto))
             {
                 ConexaoAberta();
-                Log(texto + "  -- not sent: temporary LOB(s) made in memory");
                 foreach (var p in Parameters.Itens)
                     if (p.Direction != ParameterDirection.Input &&
                         (p.OracleType == OracleType.Clob || p.OracleType == OracleType.NClob || p.OracleType == OracleType.Blob))
@@ -171,8 +170,6 @@ namespace System.Data.OracleClient
                         return Vincular(Parameters[i]);
                     });
                 }
-                Log(comando.CommandText + string.Concat(Parameters.Itens.Select(p => "\n    :" + p.NomeNormalizado + " = " + p.ParaLog())));
-
                 var transacao = conexao.TransacaoAtiva?.Npgsql;
                 try
                 {
@@ -183,21 +180,11 @@ namespace System.Data.OracleClient
                 }
                 catch (NpgsqlException erro)
                 {
-                    Log("  -> " + erro.Message);
                     if (transacao != null && erro is PostgresException)
                         try { transacao.Rollback("oracle_stmt"); } catch (Exception) { }
                     throw OracleException.De(erro);
                 }
             }
-        }
-
-        /// <summary>With the variable BELVEBEX_SQL_LOG naming a file, each statement sent is added to it.</summary>
-        private static void Log(string linha)
-        {
-            string arquivo = Environment.GetEnvironmentVariable("BELVEBEX_SQL_LOG");
-            if (string.IsNullOrEmpty(arquivo)) return;
-            try { File.AppendAllText(arquivo, DateTime.Now.ToString("HH:mm:ss.fff ") + linha + Environment.NewLine, Encoding.UTF8); }
-            catch (IOException) { }
         }
     }
 }

@@ -234,16 +234,5 @@ namespace System.Data.OracleClient
                     break;
             }
         }
-
-        /// <summary>Text of the value for the SQL log (BELVEBEX_SQL_LOG).</summary>
-        internal string ParaLog()
-        {
-            if (valor == null) return "null";
-            if (valor is DBNull) return "DBNull";
-            if (valor is OracleLob lob) return "<" + lob.LobType + " " + lob.Length + " bytes>";
-            if (valor is byte[] b) return "<" + b.Length + " bytes>";
-            string s = Convert.ToString(valor, CultureInfo.InvariantCulture);
-            return "'" + (s.Length > 80 ? s.Substring(0, 80) + "..." : s) + "'";
-        }
     }
 }
