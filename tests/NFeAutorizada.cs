@@ -152,7 +152,7 @@ namespace QuavoVex.Testes
             Assert.Equal("S|S|N", string.Join("|", Enumerable.Range(500, 3).Select(n => Banco.Valor($"select coalesce(impressa, 'N') || '' from coml_nota where nota_fiscal = {n}"))));
             Assert.Equal("55 25", Banco.Valor("select modelo || ' ' || login from coml_nota where nota_fiscal = 500"));
             Assert.Equal("S", Tela.Em(() => Grade.GetData(1, 7)).ToString());
-            Assert.Matches(@"^\d{15}$", Tela.Em(() => Tela.Campo<nfe::Belvebex.FormBoleto>(form, "FormBoleto")._loteBoleto));
+            Assert.Matches(@"^\d{15}$", Tela.Em(() => Tela.Campo<Belvebex.FormBoleto>(form, "FormBoleto")._loteBoleto));
             string trabalho = null;
             for (int i = 0; i < 100 && trabalho == null; i++, Thread.Sleep(200))
                 trabalho = Directory.GetFiles(Path.Combine(dados, "spool"), "*rel_danfe_lote.job")

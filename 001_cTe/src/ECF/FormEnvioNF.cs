@@ -17,7 +17,7 @@ namespace QuavoVex
     {
         readonly ClasseBelvebex.ClasseBelvebex Classe            = new ClasseBelvebex.ClasseBelvebex();
         readonly Belvebex.FormGrade          FormGrade         = new Belvebex.FormGrade();
-        readonly Belvebex.FormBoleto         FormBoleto        = new Belvebex.FormBoleto();
+        readonly Belvebex.FormBoleto         FormBoleto        = new Belvebex.FormBoleto { conhecimento = true };
          
         readonly NFSe_Util.Util NFServicoUtil        = new NFSe_Util.Util();
         readonly CTe_Util.Util         CTeUtil         = new CTe_Util.Util();

@@ -15,6 +15,8 @@ namespace Belvebex
 {
     public class FormBoleto : Form
     {
+        /// <summary>No emissor de CT-e OS o documento é o conhecimento (coml_cteos): pagador = tomador.</summary>
+        public bool conhecimento;
         public int _contaCorrente;
         public int _filialConta;
         public int _empresa;
@@ -91,8 +93,7 @@ namespace Belvebex
             DataTable empresa = Consulta("select razao_social, cnpj from sist_empresa where empresa = " + _empresa + " and filial = " + _filial);
             if (empresa.Rows.Count == 0)
                 throw new Exception("empresa " + _empresa + "/" + _filial + " não encontrada.");
-            // No zenthicte (CT-e OS, que compila esta classe junto) o documento é o conhecimento: pagador = tomador.
-            bool cte = typeof(FormBoleto).Assembly.GetName().Name == "zenthicte";
+            bool cte = conhecimento;
             DataTable dadosNota = Consulta(cte
                 ? "select c.nome, c.cpf_cnpj, to_char(n.data_emissao,'DD/MM/YYYY') emissao from coml_cteos n, sist_correntista c" +
                   " where c.codigo = n.tomador and n.empresa = " + _empresa + " and n.filial = " + _filial +
