@@ -111,6 +111,26 @@ namespace ClasseBelvebex
             return ExecutaDML(ConexaoBanco(), sql);
         }
 
+        /// <summary>As linhas de uma consulta (usada pela grade de contas e pelo boleto); erros chegam ao chamador.</summary>
+        internal DataTable Consulta(string sql)
+        {
+            var tabela = new DataTable();
+            OracleConnection conexao = ConexaoBanco();
+            try
+            {
+                conexao.Open();
+                OracleCommand cmd = ConexaoComando(sql);
+                cmd.Connection = conexao;
+                cmd.CommandType = CommandType.Text;
+                DBDataAdapter(cmd).Fill(tabela);
+            }
+            finally
+            {
+                conexao.Close();
+            }
+            return tabela;
+        }
+
         /// <summary>Primeira coluna da primeira linha como número; 0 sem linha, com nulo ou com erro.</summary>
         public decimal RetornaNumero(string sql)
         {

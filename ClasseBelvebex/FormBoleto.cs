@@ -232,22 +232,8 @@ namespace Belvebex
 
         private DataTable Consulta(string sql)
         {
-            var tabela = new DataTable();
             Classe.Sessao = Sessao;
-            OracleConnection conexao = Classe.ConexaoBanco();
-            try
-            {
-                conexao.Open();
-                OracleCommand cmd = Classe.ConexaoComando(sql);
-                cmd.Connection = conexao;
-                cmd.CommandType = CommandType.Text;
-                Classe.DBDataAdapter(cmd).Fill(tabela);
-            }
-            finally
-            {
-                conexao.Close();
-            }
-            return tabela;
+            return Classe.Consulta(sql);
         }
 
         private static string Texto(DataRow linha, string coluna) => Convert.ToString(linha[coluna]).Trim();

@@ -78,22 +78,13 @@ namespace Belvebex
         {
             DataTable tabela = new DataTable();
             Classe.Sessao = Sessao;
-            OracleConnection conexao = Classe.ConexaoBanco();
             try
             {
-                conexao.Open();
-                OracleCommand cmd = Classe.ConexaoComando(sql);
-                cmd.Connection = conexao;
-                cmd.CommandType = CommandType.Text;
-                Classe.DBDataAdapter(cmd).Fill(tabela);
+                tabela = Classe.Consulta(sql);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Não foi possível consultar os dados: " + ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-            finally
-            {
-                conexao.Close();
             }
 
             grdDados.Rows.Clear();
