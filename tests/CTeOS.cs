@@ -174,7 +174,8 @@ namespace QuavoVex.Testes
         public void Conhecimento_rejeitado_vai_ao_FormErroNF_e_fica_com_recibo_lote_e_xml_assinado()
         {
             var form = Autorizados(910);
-            // reenviado como se não tivesse sido autorizado: o SEFAZ recusa a duplicidade
+            // 910 reenviado como se não tivesse sido autorizado, no intervalo 909–910: o 909 é autorizado, o 910 recusado por duplicidade
+            Conhecimentos(909);
             Banco.Executar("update coml_cteos set cte_autorizada = null where conhecimento = 910");
             Clicar(form, "btNovoLote");
             string lote = Tela.Em(() => Tela.Campo<GroupBox>(form, "gbNFeLote").Text).Trim().Replace("Lote ", "");
@@ -184,6 +185,7 @@ namespace QuavoVex.Testes
             Assert.Contains("Erro ao validar Conhecimento.", caixas);
             Assert.Contains(erros, e => e.StartsWith("910 | 0 |") && e.Contains("Rejeição: Duplicidade de CT-e"));
             Assert.Equal("N", Valor(910, "cte_autorizada"));
+            Assert.Equal("S", Valor(909, "cte_autorizada"));
             Assert.Equal(lote, Valor(910, "lote_numero"));
             Assert.NotEqual("", Valor(910, "data_recibo"));
             Assert.Equal("", Valor(910, "recibo"));   // o CT-e OS é síncrono: a rejeição não traz protocolo
@@ -376,17 +378,41 @@ namespace QuavoVex.Testes
         }
 
         [Fact]
-        public void Encerrar_cte_nao_chama_servico_algum_e_avisa_que_nao_encerrou()
+        public void Encerrar_registra_o_evento_no_SEFAZ_e_grava_o_encerramento_e_um_segundo_e_recusado()
         {
             var form = Autorizados(940);
-            int pedidos = Pedidos("");
 
             var caixas = Clicar(form, "btEncerrarcte", "940", "", "0", "");
 
+            Assert.Contains("Concluido o encerramento do Conhecimento 940", caixas);
+            string evento = Recebido("cte/evento");
+            Assert.Contains("<tpEvento>110112</tpEvento>", evento);
+            Assert.Contains("<nProt>" + Valor(940, "numero_protocolo") + "</nProt>", evento);
+            Assert.Contains("<cUF>42</cUF><cMun>4205407</cMun>", evento);   // descarrega em Florianópolis/SC
+            Assert.Equal("2", Valor(940, "situacao"));
+            Assert.Equal(Regex.Matches(evento, "<nProt>([0-9]+)</nProt>").Cast<Match>().Last().Groups[1].Value, Valor(940, "protocolo_encerramento"));
+            Assert.NotEqual("", Valor(940, "data_encerramento"));
+            Assert.NotEqual("", Valor(940, "data_protocolo_encerra"));
+            Assert.StartsWith("<procEventoCTe", Valor(940, "xml_encerramento"));
+
+            int eventos = Pedidos("cte/evento");
+            caixas = Clicar(form, "btEncerrarcte", "940", "", "0", "");
+            Assert.Contains("Conhecimento já encerrado ou cancelado no sistema: 940", caixas);
+            Assert.Equal(eventos, Pedidos("cte/evento"));
+        }
+
+        [Fact]
+        public void Encerramento_recusado_pelo_SEFAZ_mostra_o_FormErroNF_e_nao_encerra()
+        {
+            var form = Autorizados(942);
+            Banco.Executar("update coml_cteos set numero_protocolo = '143000000000999' where conhecimento = 942");
+
+            var caixas = Clicar(form, "btEncerrarcte", "942", "", "0", "");
+
             Assert.Contains(caixas, c => c.StartsWith("Não foi possível encerrar o Lote de Conhecimentos."));
-            Assert.Contains(erros, e => e.StartsWith("940 | 0 |"));
-            Assert.Equal("0", Valor(940, "situacao"));
-            Assert.Equal(pedidos, Pedidos(""));   // nenhum pedido ao SEFAZ
+            Assert.Contains(erros, e => e.StartsWith("942 | 0 |"));
+            Assert.Contains("cStat>222<", Recebido("cte/evento"));
+            Assert.Equal("0", Valor(942, "situacao"));
         }
 
         [Fact]

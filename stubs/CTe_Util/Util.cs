@@ -346,18 +346,39 @@ namespace CTe_Util
             out string xmlRetorno, out int cStat, out string erro, string chave, string nProt, string xJust, string cnpjAutor,
             out string nProtEvento, out string dhRegEvento, string proxy, string usuario, string senha, string licenca)
         {
-            xmlEvento = xmlRetorno = erro = nProtEvento = dhRegEvento = "";
+            xmlEvento = xmlRetorno = "";
+            return Evento("110111", "Cancelamento", "evCancCTe", T("nProt", nProt) + T("xJust", xJust), tpAmb, nomeCertificado, versao,
+                chave, cnpjAutor, ref xmlEvento, ref xmlRetorno, out cStat, out erro, out nProtEvento, out dhRegEvento, proxy, usuario, senha);
+        }
+
+        /// <summary>Evento de encerramento (110112) do CT-e autorizado: protocolo, data (AAAA-MM-DD) e UF/município (IBGE)
+        /// do descarregamento. Como o cancelamento: out cStat 135 = registrado e devolve o procEventoCTe.</summary>
+        public string EncerraCTEvento(string siglaWS, int tpAmb, string nomeCertificado, string versao, string chave, string nProt,
+            string dtEnc, string cUF, string cMun, out int cStat, out string nProtEvento, out string dhRegEvento,
+            string proxy, string usuario, string senha, string licenca)
+        {
+            string xmlEvento = "", xmlRetorno = "";
+            return Evento("110112", "Encerramento", "evEncCTe", T("nProt", nProt) + T("dtEnc", dtEnc) + T("cUF", cUF) + T("cMun", cMun),
+                tpAmb, nomeCertificado, versao, chave, "", ref xmlEvento, ref xmlRetorno, out cStat, out _, out nProtEvento, out dhRegEvento,
+                proxy, usuario, senha);
+        }
+
+        static string Evento(string tpEvento, string descEvento, string grupo, string campos, int tpAmb, string nomeCertificado,
+            string versao, string chave, string cnpjAutor, ref string xmlEvento, ref string xmlRetorno, out int cStat, out string erro,
+            out string nProtEvento, out string dhRegEvento, string proxy, string usuario, string senha)
+        {
+            erro = nProtEvento = dhRegEvento = "";
             cStat = 0;
             try
             {
                 chave = Digitos(chave);
                 if (chave.Length != 44) throw new Exception("Chave do CT-e inválida: " + chave);
                 string cnpj = Digitos(cnpjAutor).Length > 0 ? Digitos(cnpjAutor) : chave.Substring(6, 14);
-                string evento = "<eventoCTe xmlns=\"" + NsCTe + "\" versao=\"" + versao + "\"><infEvento Id=\"ID110111" + chave + "001\">"
+                string evento = "<eventoCTe xmlns=\"" + NsCTe + "\" versao=\"" + versao + "\"><infEvento Id=\"ID" + tpEvento + chave + "001\">"
                     + T("cOrgao", chave.Substring(0, 2)) + T("tpAmb", tpAmb.ToString()) + T("CNPJ", cnpj) + T("chCTe", chave)
-                    + T("dhEvento", Agora()) + T("tpEvento", "110111") + T("nSeqEvento", "1")
-                    + "<detEvento versaoEvento=\"" + versao + "\"><evCancCTe>" + T("descEvento", "Cancelamento") + T("nProt", nProt)
-                    + T("xJust", xJust) + "</evCancCTe></detEvento></infEvento></eventoCTe>";
+                    + T("dhEvento", Agora()) + T("tpEvento", tpEvento) + T("nSeqEvento", "1")
+                    + "<detEvento versaoEvento=\"" + versao + "\"><" + grupo + ">" + T("descEvento", descEvento) + campos
+                    + "</" + grupo + "></detEvento></infEvento></eventoCTe>";
                 var doc = Assinatura.Ler(evento);
                 var cert = Assinatura.Certificado(nomeCertificado);
                 if (cert == null) throw new Exception("Certificado digital não encontrado: " + nomeCertificado);
@@ -373,7 +394,7 @@ namespace CTe_Util
             }
             catch (Exception e)
             {
-                erro = "Falha no cancelamento do CT-e: " + e.Message;
+                erro = "Falha no " + descEvento.ToLower() + " do CT-e: " + e.Message;
                 return "";
             }
         }

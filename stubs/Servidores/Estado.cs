@@ -64,7 +64,7 @@ namespace Servidores
     public class DocumentoFiscal
     {
         public string Chave, Modelo, Cnpj, Serie, Numero;
-        /// <summary>"autorizado" ou "cancelado".</summary>
+        /// <summary>"autorizado", "cancelado" ou (CT-e) "encerrado".</summary>
         public string Situacao;
         public string NProt, DhRecbto, DigVal, NRec;
         public string XmlDocumento;   // o documento assinado recebido

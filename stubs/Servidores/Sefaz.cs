@@ -464,8 +464,9 @@ namespace Servidores
             string cnpj = (TC(inf, "CNPJ") ?? TC(inf, "CPF") ?? "").PadLeft(14, '0');
             var det = Util.Filho(inf, "detEvento", NsCTe);
             var ass = Assinatura.Conferir(r, id);
-            string xEvento = tp == "110111" ? "Cancelamento registrado" : tp == "610110" ? "Prestação do Serviço em Desacordo registrada" : null;
+            string xEvento = tp == "110111" ? "Cancelamento registrado" : tp == "110112" ? "Encerramento registrado" : tp == "610110" ? "Prestação do Serviço em Desacordo registrada" : null;
             DocumentoFiscal d = null;
+            bool doEmissor = tp == "110111" || tp == "110112";   // cancelamento e encerramento: só do emitente de um CT-e autorizado aqui
             E.EventosCTeExternos.TryGetValue(chave, out var externos);
             bool duplicado(string i) => (E.CTe.TryGetValue(chave, out var x) && x.Eventos.Any(v => v.Id == i)) || (externos?.Any(v => v.Id == i) ?? false);
             string cStat, xMotivo;
@@ -483,10 +484,11 @@ namespace Servidores
             else if (Util.CnpjDoCertificado(ass.Certificado) is string cc && cc.Substring(0, 8) != cnpj.Substring(0, 8))
                 (cStat, xMotivo) = ("213", "Rejeição: CNPJ-Base do autor difere do CNPJ-Base do Certificado Digital");
             else if (duplicado(id)) (cStat, xMotivo) = ("631", "Rejeição: Duplicidade de evento");
-            else if (tp == "110111" && !E.CTe.TryGetValue(chave, out d)) (cStat, xMotivo) = ("217", "Rejeição: CT-e não consta na base de dados da SEFAZ");
-            else if (tp == "110111" && cnpj != chave.Substring(6, 14)) (cStat, xMotivo) = ("574", "Rejeição: O autor do evento diverge do emissor do CT-e");
-            else if (tp == "110111" && d.Situacao == "cancelado") (cStat, xMotivo) = ("218", "Rejeição: CT-e já está cancelado na base de dados da SEFAZ");
-            else if (tp == "110111" && Util.Texto(Util.Descendente(det, "evCancCTe", NsCTe), NsCTe, "nProt") != d.NProt)
+            else if (doEmissor && !E.CTe.TryGetValue(chave, out d)) (cStat, xMotivo) = ("217", "Rejeição: CT-e não consta na base de dados da SEFAZ");
+            else if (doEmissor && cnpj != chave.Substring(6, 14)) (cStat, xMotivo) = ("574", "Rejeição: O autor do evento diverge do emissor do CT-e");
+            else if (doEmissor && d.Situacao == "cancelado") (cStat, xMotivo) = ("218", "Rejeição: CT-e já está cancelado na base de dados da SEFAZ");
+            else if (doEmissor && d.Situacao == "encerrado") (cStat, xMotivo) = ("219", "Rejeição: CT-e já está encerrado na base de dados da SEFAZ");
+            else if (doEmissor && Util.Texto(Util.Descendente(det, tp == "110111" ? "evCancCTe" : "evEncCTe", NsCTe), NsCTe, "nProt") != d.NProt)
                 (cStat, xMotivo) = ("222", "Rejeição: Protocolo de Autorização de Uso difere do cadastrado");
             else (cStat, xMotivo) = ("135", "Evento registrado e vinculado a CT-e");
 
@@ -507,7 +509,7 @@ namespace Servidores
                 if (E.CTe.TryGetValue(chave, out d))
                 {
                     d.Eventos.Add(evento);
-                    if (tp == "110111") d.Situacao = "cancelado";
+                    if (doEmissor) d.Situacao = tp == "110111" ? "cancelado" : "encerrado";
                 }
                 else
                 {

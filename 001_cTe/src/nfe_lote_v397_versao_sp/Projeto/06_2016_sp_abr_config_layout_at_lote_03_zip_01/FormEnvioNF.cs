@@ -86,6 +86,8 @@ namespace QuavoVex {
                     sProtCanc = reader["numero_protocolo"].ToString();
                     sUfDescarrega = reader["uf_descarrega"].ToString();
                     sCidadeDescarrega = reader["cidade_descarrega"].ToString();
+                    sXmlEncerramento = CTeUtil.EncerraCTEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.00", sChaveNFe, sProtCanc, sDataProtocolo, sUfDescarrega, sCidadeDescarrega,
+                        out iCodigoUf, out sProtocoloEncerramento, out sDataProtocoloEncerramento, _proxy, _usuario, _senha, _licenca_bibl_cte);
 
                     if(iCodigoUf == 135) {
 
