@@ -120,6 +120,7 @@ namespace QuavoVex.Testes
                 Assert.Equal("ffd8", Valor(n, "encode(substring(codigo_barras_cte from 1 for 2), 'hex')"));
                 Assert.Equal("ffd8", Valor(n, "encode(substring(qrcode_img from 1 for 2), 'hex')"));
             }
+            Assert.Contains("Id=\"CTe" + Valor(901, "chave_cte"), File.ReadAllText("C:\\belvebex\\cte.xml"));   // o último enviado, onde o código o grava
             Assert.Contains("Não existem Conhecimentos a serem enviados para a Receita Federal.", caixas);
             // a grade do lote tem a chave do CT-e e as colunas de marcação da impressão (3 e 6)
             var grade = Tela.Em(() => Tela.Campo<C1FlexGrid>(form, "_gridResumo"));
@@ -148,6 +149,19 @@ namespace QuavoVex.Testes
             Assert.True(Recusa('a'));
             Assert.False(Recusa('7'));
             Assert.False(Recusa('\b'));
+        }
+
+        [Fact]
+        public void Enter_passa_ao_proximo_controle()
+        {
+            Conhecimentos(918);   // com um conhecimento a enviar, "Gerar NFe Lote" fica habilitado
+            var form = Abrir();
+            Tela.Em(() =>
+            {
+                form.ActiveControl = Tela.Campo<TextBox>(form, "txtNFfinal");
+                EmissaoNFe.Mensagem(form.ActiveControl, 0x100, (int)Keys.Return, 1);   // WM_KEYDOWN
+                Assert.Same(Tela.Campo<Button>(form, "btGerarNFeLote"), form.ActiveControl);
+            });
         }
 
         [Fact]

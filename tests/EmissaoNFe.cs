@@ -262,7 +262,7 @@ namespace QuavoVex.Testes
         }
 
         // Mensagem do Windows entregue ao controle como o laço de mensagens a entregaria.
-        static void Mensagem(Control controle, int msg, int wParam, int lParam)
+        internal static void Mensagem(Control controle, int msg, int wParam, int lParam)
         {
             var m = Message.Create(controle.Handle, msg, (IntPtr)wParam, (IntPtr)lParam);
             typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controle, new object[] { m });
