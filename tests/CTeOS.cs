@@ -435,10 +435,11 @@ namespace QuavoVex.Testes
             var form = Abrir();
             var caixas = Tela.Rodar(() => Tela.Campo<C1.Win.C1Ribbon.RibbonButton>(form, "btVersaoBib").PerformClick());
             Assert.Contains("http://www.famfamfam.com/lab/icons/silk/", caixas.Single());
-            // Conexão é um esboço no código: sem web service, o XML vazio não indenta e o status sai vazio
+            // Conexão pergunta o status ao SEFAZ substituto e mostra o retConsStatServ indentado
             caixas = Tela.Rodar(() => Tela.Campo<C1.Win.C1Ribbon.RibbonButton>(form, "btVerificarCon").PerformClick());
-            Assert.Equal(2, caixas.Count);
-            Assert.StartsWith("Status do Serviço de Recepção de NF-e:", caixas[1]);
+            Assert.StartsWith("Status do Serviço de Recepção de NF-e:\n107 - Serviço em Operação", caixas.Single());
+            Assert.Matches("XML de resposta do Web Service:\n\n(<\\?xml[^>]*>\\s*)?<retConsStatServ [^>]*>\r?\n  <tpAmb>2</tpAmb>", caixas[0]);
+            Assert.Contains("<xServ>STATUS</xServ>", Recebido("nfe/status"));
         }
     }
 }

@@ -347,7 +347,9 @@ namespace QuavoVex
         {
             string rt = "";
             var vsStr = "";
+            var cStat = "";
 
+            util2G.ConsultaStatus2G(_siglaWS, _siglaUF, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref cStat, ref rt, ref vsStr, _proxy, _usuario, _senha);
             rt = IndentarXML(rt);
 
             MessageBox.Show("Status do Serviço de Recepção de NF-e:" + "\n" + vsStr + "\n\n" + "XML de resposta do Web Service:" + "\n\n" + rt,
