@@ -71,8 +71,18 @@ done < <(certificados_do_assunto)
 
 mkdir -p "$PASTA"
 cd "$PASTA"
-openssl req -x509 -newkey rsa:2048 -sha256 -days "${CERT_DIAS:-365}" -nodes \
-    -subj "$ASSUNTO" -keyout chave.pem -out certificado.pem 2>/dev/null
+# O mono não liga ao certificado a chave em que o expoente privado ou um dos números do CRT tem menos bytes
+# que o tamanho cheio (cerca de uma chave em oito do OpenSSL 3): gera outra até que todos o tenham.
+bytes() {   # bytes do número $1 do texto da chave, sem o zero de sinal
+    openssl rsa -in chave.pem -noout -text | sed -n "/^$1:/,/^[a-z]/{/^ /p}" | tr -d ' :\n' | sed 's/^00//' \
+        | awk '{ print length($0) / 2 }'
+}
+while :; do
+    openssl req -x509 -newkey rsa:2048 -sha256 -days "${CERT_DIAS:-365}" -nodes \
+        -subj "$ASSUNTO" -keyout chave.pem -out certificado.pem 2>/dev/null
+    n="$(bytes modulus)"; m=$((n / 2))
+    [ "$(bytes privateExponent) $(bytes exponent1) $(bytes exponent2) $(bytes coefficient)" = "$n $m $m $m" ] && break
+done
 # PKCS#12 com algoritmos que o mono 6.8 lê (3DES/SHA1; o padrão AES do OpenSSL 3 ele não lê).
 openssl pkcs12 -export -in certificado.pem -inkey chave.pem -out certificado.pfx \
     -passout "pass:${SENHA}" -name "$ASSUNTO_CN" \
