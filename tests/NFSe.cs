@@ -407,5 +407,60 @@ namespace QuavoVex.Testes
                 Assert.Contains($"<Numero>{Coluna("nfse_numero", rps)}</Numero><CodigoVerificacao>{Coluna("nfse_verificacao", rps)}</CodigoVerificacao>", File.ReadAllText(arquivo));
             }
         }
+
+        /// <summary>O lote que a prefeitura leva a processar: a situação é consultada com pausa e um número de vezes, e o
+        /// RPS fica para o "Consultar Retorno", como a mensagem E92 pede.</summary>
+        [Fact]
+        public void Lote_que_a_prefeitura_demora_a_processar_fica_para_o_Consultar_Retorno()
+        {
+            Rps(785);
+            Abrir("1");
+            string atraso = ConfigurationManager.AppSettings["NFSeUrl"].Replace("/nfse/", "/controle/atraso?nfse=");
+            string recebidos = Path.Combine(Pasta, "servidores", "recebidos");
+            int consultas = Directory.GetFiles(recebidos, "*-POST-nfse_ConsultarSituacaoLoteRps.req").Length;
+            List<string> caixas;
+            try
+            {
+                new WebClient().UploadString(atraso + "60", "");
+                caixas = Emitir();
+            }
+            finally
+            {
+                new WebClient().UploadString(atraso + "0", "");
+            }
+            Assert.InRange(Directory.GetFiles(recebidos, "*-POST-nfse_ConsultarSituacaoLoteRps.req").Length - consultas, 2, 10);
+            Assert.Contains(caixas, c => c.StartsWith("Esse RPS foi enviado para a base de dados, mas ainda não foi processado."));
+            Assert.Equal("N", Coluna("nota_validada", 785));
+
+            Clicar("btConsultaNfse");
+            Assert.Equal((string)Emitida(785)["Numero"], Coluna("nfse_numero", 785));
+            Assert.Equal("S", Coluna("nota_validada", 785));
+        }
+
+        /// <summary>Uma resposta da Focus que não é o JSON da nota (uma página de erro) é mostrada, e a consulta segue
+        /// para os outros RPS.</summary>
+        [Fact]
+        public void Consultar_retorno_pela_Focus_com_resposta_que_nao_e_JSON_avisa_e_segue_para_os_outros_RPS()
+        {
+            Rps(781, 782);
+            Abrir("2");
+            Tela.Em(() => form.GetType().GetField("url_retorno", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(form, ConfigurationManager.AppSettings["FocusUrl"] + "notas/"));   // responde com texto, não com JSON
+            var caixas = Clicar("btConsultaNfse");
+            Assert.Contains("RPS: 781\nNFS-e não encontrada", caixas);
+            Assert.Contains("RPS: 782\nNFS-e não encontrada", caixas);
+        }
+
+        [Fact]
+        public void Cancelar_pela_Focus_manda_a_justificativa()
+        {
+            Rps(746);
+            Abrir("2");
+            Emitir();
+            Banco.Executar("update coml_nota set situacao = 1 where nota_fiscal = 746 and serie = '2'");
+            Clicar("btCancelarNFSe", 746);
+            Assert.Equal("S", Coluna("cancelada", 746));
+            Assert.Contains("<MotivoCancelamento>Cancelado devido ao preenchimento incorreto.</MotivoCancelamento>", (string)Emitida(746)["XmlCancelamento"]);
+        }
     }
 }

@@ -84,7 +84,7 @@ namespace QuavoVex
                             _CNPJEmpresaPrestadora, _inscricaoMunicipal, dataRecebimento,
                             ref protocolo, ref situacao, ref mensagemConsulta, _proxy, _usuario, _senha, _licenca_bibl_servico);
                         contador++;
-                        if (situacao == "3" || situacao == "4")
+                        if (situacao == "3" || situacao == "4" || contador > 10)
                         {
                             consultaConcluida = true;
                         }
@@ -95,6 +95,8 @@ namespace QuavoVex
                             formMensagem.Visible = false;
                             break;
                         }
+                        if (!consultaConcluida)
+                            System.Threading.Thread.Sleep(3000);
                     }
                     formMensagem.Visible = false;
                     formMensagem.Dispose();
@@ -298,8 +300,9 @@ namespace QuavoVex
                     retornoFuncao = true;
                 }
             }
-            catch
+            catch (Exception erro)
             {
+                MessageBox.Show("Não foi possível obter o intervalo das notas de serviço.\n\n" + erro.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -542,6 +545,10 @@ namespace QuavoVex
                         _formErroNF.dadosGradeResumo(_notaFiscal, serie, "Carta Correção NFe: Não foi possível efetuar a atualização da nota fiscal na base de dados.", exc.Message, string.Empty);
                         _formErroNF.ShowDialog();
                     }
+                    finally
+                    {
+                        cnn.Dispose();
+                    }
                 }
                 catch (Exception exc)
                 {
@@ -675,6 +682,10 @@ namespace QuavoVex
                 resumoEmail = ex.Message;
                 MessageBox.Show(ex.Message);
                 return false;
+            }
+            finally
+            {
+                email.Dispose();
             }
         }
         #endregion

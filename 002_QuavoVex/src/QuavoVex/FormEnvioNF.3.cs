@@ -89,7 +89,7 @@ namespace QuavoVex
                         }
                         catch
                         {
-                            
+                            status = "";
                         }
 
                         if (status != "autorizado")
@@ -107,7 +107,7 @@ namespace QuavoVex
                             }
 
                             catch {
-                                return;
+                                MessageBox.Show("RPS: " + rps + "\n" + resultJSONURLRetorno);
                             }
                         }
                     }

@@ -237,7 +237,7 @@ namespace QuavoVex
                         _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                         _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(plainTextBytes));
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                        Task<HttpResponseMessage> responseTask = _client.DeleteAsync(url_cancelamento + tipo5);
+                        Task<HttpResponseMessage> responseTask = _client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url_cancelamento + tipo5) { Content = c2 });
 
                         string retorno2 = responseTask.Result.Content.ReadAsStringAsync().Result;
 
@@ -400,6 +400,7 @@ namespace QuavoVex
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show("Erro ao gravar numero da NFSE gerado!");
+                                    continue;
                                 }
                                 finally
                                 {
@@ -435,7 +436,10 @@ namespace QuavoVex
 
 
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Erro na consulta da RPS: " + protocolo_Envio + "\n" + ex.Message);
+                    }
 
                     numero_4 = "0";
                     verificacao_4 = "0";
@@ -544,7 +548,10 @@ namespace QuavoVex
 
 
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Erro: " + ex.Message);
+                    }
 
 
 
