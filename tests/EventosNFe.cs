@@ -413,5 +413,35 @@ namespace QuavoVex.Testes
             Assert.Equal("Erro ao efetuar a recusa de CTe: 631 - Rejeição: Duplicidade de evento", Clicar("btEfetivarDesacordo").Single());
             Assert.Single(Estado()["EventosCTeExternos"][chave]);
         }
+
+        [Fact]
+        public void Inutilizar_por_faixa_sem_numero_inicial_pede_o_numero_inicial()
+        {
+            Abrir(utilidades: true);
+            int pedidos = Recebidos("nfe_inutilizacao").Length;
+            Tela.Em(() =>
+            {
+                Tela.Campo<Control>(form, "tbInativaIni").Text = "";
+                Tela.Campo<Control>(form, "tbInativaFin").Text = "645";
+            });
+
+            Assert.Equal("Informe um numero inicial para inutilização!", Clicar("btInativar").Single());
+            Assert.Equal(pedidos, Recebidos("nfe_inutilizacao").Length);
+        }
+
+        [Fact]
+        public void Inutilizar_por_faixa_sem_numero_final_pede_o_numero_final()
+        {
+            Abrir(utilidades: true);
+            int pedidos = Recebidos("nfe_inutilizacao").Length;
+            Tela.Em(() =>
+            {
+                Tela.Campo<Control>(form, "tbInativaIni").Text = "640";
+                Tela.Campo<Control>(form, "tbInativaFin").Text = "";
+            });
+
+            Assert.Equal("Informe um numero final para inutilização!", Clicar("btInativar").Single());
+            Assert.Equal(pedidos, Recebidos("nfe_inutilizacao").Length);
+        }
     }
 }

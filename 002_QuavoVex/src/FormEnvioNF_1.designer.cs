@@ -390,7 +390,8 @@ namespace QuavoVex
             string modelo_nfe = string.Empty;
             string nota_inicial = ((System.Windows.Forms.Control)this.tbInativaIni).Text;
             string nota_final = string.Empty;
-            int nota_nova = System.Convert.ToInt32(nota_inicial) - 1;
+            int numero_inicial, numero_final;
+            int nota_nova = (int.TryParse(nota_inicial, out numero_inicial) ? numero_inicial : 0) - 1;
             string versao = string.Empty;
             string Operacao = string.Empty;
 
@@ -449,13 +450,13 @@ namespace QuavoVex
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
             }
 
-            if (System.Convert.ToInt32(nota_inicial) <= 0)
+            if (!int.TryParse(nota_inicial, out numero_inicial) || numero_inicial <= 0)
             {
                 System.Windows.Forms.MessageBox.Show("Informe um numero inicial para inutilização!", "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 return;
             }
 
-            if (System.Convert.ToInt32(nota_inicial) > System.Convert.ToInt32(nota_final))
+            if (!int.TryParse(nota_final, out numero_final) || numero_inicial > numero_final)
             {
                  System.Windows.Forms.MessageBox.Show("Informe um numero final para inutilização!", "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 return;
@@ -600,6 +601,7 @@ namespace QuavoVex
                                 catch (System.Exception)
                                 {
                                     System.Windows.Forms.MessageBox.Show("Erro ao gravar numero da NFSE gerado!");
+                                    continue;
                                 }
                                 finally
                                 {

@@ -524,8 +524,6 @@ namespace QuavoVex
                 {
                     Directory.CreateDirectory(path);
                 }
-                FileStream stream = new FileStream(path + nomeArquivo, FileMode.Append);
-                var writer = new StreamWriter(stream);
                 try
                 {
                     File.Delete(path + nomeArquivo);
@@ -533,6 +531,8 @@ namespace QuavoVex
                 catch
                 {
                 }
+                FileStream stream = new FileStream(path + nomeArquivo, FileMode.Append);
+                var writer = new StreamWriter(stream);
                 writer.Write(registro + "\n");
                 writer.Flush();
                 writer.Close();
