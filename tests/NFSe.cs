@@ -403,9 +403,56 @@ namespace QuavoVex.Testes
             foreach (int rps in new[] { 775, 776 })
             {
                 string arquivo = Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "1_1", $"NFSe_{rps}.xml");
-                for (int i = 0; i < 50 && !(File.Exists(arquivo) && new FileInfo(arquivo).Length > 0); i++) Thread.Sleep(100);   // download assíncrono
                 Assert.Contains($"<Numero>{Coluna("nfse_numero", rps)}</Numero><CodigoVerificacao>{Coluna("nfse_verificacao", rps)}</CodigoVerificacao>", File.ReadAllText(arquivo));
             }
+        }
+
+        /// <summary>"TODAS" no combo: o backup das NFS-e é por empresa; avisa e não exporta.</summary>
+        [Fact]
+        public void Processar_NFSe_com_todas_as_empresas_pede_uma_empresa_e_nao_exporta()
+        {
+            Rps(796);
+            Abrir("2");
+            Emitir();
+            Tela.Em(() =>
+            {
+                Tela.Campo<TabControl>(form, "GuiaNFe").SelectedTab = Tela.Campo<TabPage>(form, "GuiaXml");
+                Tela.Campo<ComboBox>(form, "CbEmpresa").SelectedValue = "TODAS";
+            });
+            Assert.Equal(new[] { "Selecione uma empresa para exportar os XML." }, Clicar("btExportaNFSe"));
+            Assert.False(Directory.Exists(Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "-1_0")));
+        }
+
+        /// <summary>Um XML que o provedor não entrega (404) é avisado; os outros já estão na pasta quando o sucesso aparece.</summary>
+        [Fact]
+        public void Processar_NFSe_avisa_o_XML_que_nao_baixou()
+        {
+            Rps(797, 798);
+            Abrir("2");
+            Emitir();
+            Banco.Executar("update coml_nota_servico set url_xml = url_xml || '.inexistente' where nota_servico = 798 and serie = '2'");
+            string url = Coluna("url_xml", 798), pasta = Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "1_1");
+            Tela.Em(() => Tela.Campo<TabControl>(form, "GuiaNFe").SelectedTab = Tela.Campo<TabPage>(form, "GuiaXml"));
+            var caixas = Clicar("btExportaNFSe");
+            Assert.Contains("Erro ao buscar xml " + url, caixas);
+            Assert.StartsWith("XML das RPS gerado com sucesso! Consultar pasta ", caixas.Last());
+            Assert.Contains($"<Numero>{Coluna("nfse_numero", 797)}</Numero>", File.ReadAllText(Path.Combine(pasta, "NFSe_797.xml")));
+        }
+
+        /// <summary>Um RPS do período ainda sem NFS-e (url_xml vazia) é avisado e o formulário segue aberto com as outras notas.</summary>
+        [Fact]
+        public void Processar_NFSe_com_RPS_sem_endereco_do_XML_avisa_e_segue()
+        {
+            Rps(799);
+            Abrir("2");
+            Emitir();
+            Rps(795);   // ainda não enviado
+            Tela.Em(() => Tela.Campo<TabControl>(form, "GuiaNFe").SelectedTab = Tela.Campo<TabPage>(form, "GuiaXml"));
+            var caixas = Clicar("btExportaNFSe");
+            Assert.False(Tela.Em(() => form.IsDisposed));
+            Assert.Contains("Erro ao buscar xml ", caixas);
+            Assert.StartsWith("XML das RPS gerado com sucesso! Consultar pasta ", caixas.Last());
+            Assert.Contains($"<Numero>{Coluna("nfse_numero", 799)}</Numero>", File.ReadAllText(Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "1_1", "NFSe_799.xml")));
         }
     }
 }

@@ -592,7 +592,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                 filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
                 pSqlNfse += " and a.empresa = " + empresa + " and a.filial = " + filial;
             }
-            else { MessageBox.Show("Selecione uma empresa para exportar os XML.", "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            else { MessageBox.Show("Selecione uma empresa para exportar os XML.", "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             if (iCliente != -1) { pSqlNfse += " and a.cliente = " + iCliente; }
             string diretorio = _pastaNFE + @"\NFSE_bkp_xml\" + empresa + @"_" + filial + @"\";
 
@@ -625,9 +625,9 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                     try
                     {
                         System.Net.WebClient myWebClient = new System.Net.WebClient();
-                        myWebClient.DownloadFileAsync(new Uri(enderecoBaixar), diretorioXML);
+                        myWebClient.DownloadFile(new Uri(enderecoBaixar), diretorioXML);
                     }
-                    catch { MessageBox.Show("Erro ao buscar xml " + url_xml, "XML"); this.Dispose(); this.Close(); }
+                    catch { MessageBox.Show("Erro ao buscar xml " + url_xml, "XML"); }
                 }
                 MessageBox.Show("XML das RPS gerado com sucesso! Consultar pasta " + diretorio, "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
