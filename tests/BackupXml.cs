@@ -7,6 +7,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -204,6 +205,34 @@ namespace QuavoVex.Testes
             var caixas = Tela.Rodar(() => { Tela.Clicar(form, "btPDFbackup"); Tela.Clicar(form, "btOnvio"); });
             Assert.Equal(new[] { "Selecione uma empresa para gerar os PDF.", "Selecione uma empresa para enviar os XML." }, caixas);
             Assert.Empty(Directory.GetFileSystemEntries(pastaEmpresa, "*Emp*_Backup*"));
+        }
+
+        /// <summary>Servidor de token da Onvio fora do ar (nada escuta no endereço): com o code digitado e com o
+        /// refresh token guardado, o envio avisa e para, sem exceção fora do clique. O endereço vem da
+        /// configuração já carregada pelo mono, trocada só durante o teste.</summary>
+        [Fact]
+        public void Onvio_com_servidor_de_token_fora_do_ar_avisa()
+        {
+            const BindingFlags interno = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            object sistema = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", interno).GetValue(null);
+            var token = ((Configuration)sistema.GetType().GetProperty("Configuration", interno).GetValue(sistema)).AppSettings.Settings["OnvioTokenUrl"];
+            string url = token.Value;
+            token.Value = "http://127.0.0.1:1/onvio/oauth/token";
+            try
+            {
+                Assert.Equal(token.Value, ConfigurationManager.AppSettings["OnvioTokenUrl"]);
+                Abrir();
+                Tela.Em(() => Tela.Campo<TextBox>(form, "tbCodeOnvio").Text = "code-digitado");
+                Assert.Equal(new[] { "Não foi possível buscar o refresh token. Possivel Code errado" }, Tela.Rodar(() => Tela.Clicar(form, "btOnvio")));
+                Banco.Executar("update sist_empresa set refresh_token = 'renovacao', access_token = 'acesso', data_token = localtimestamp where empresa = 1 and filial = 1");
+                Tela.Em(() => Tela.Campo<TextBox>(form, "tbCodeOnvio").Text = "");
+                Assert.Equal(new[] { "Não foi possível buscar o token. Possivel Code errado" }, Tela.Rodar(() => Tela.Clicar(form, "btOnvio")));
+                Assert.Equal("", Em("rtbOnvio", c => c.Text));
+            }
+            finally
+            {
+                token.Value = url;
+            }
         }
     }
 }

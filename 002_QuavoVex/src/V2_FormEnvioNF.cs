@@ -229,13 +229,13 @@ namespace QuavoVex
                     #endregion
                     
                     var content = new FormUrlEncodedContent(lista);
+                    try {
                     var response = Client.PostAsync(url_envio, content);
                     string responseString = "";
                     responseString = response.Result.Content.ReadAsStringAsync().Result;
 
                     #region Recebido o Token
                     var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject>(responseString);
-                    try {
                         if (retorno.refresh_token.Length > 0)
                         {
                             refresh_token = retorno.refresh_token;
@@ -273,12 +273,12 @@ namespace QuavoVex
                     };
                     #endregion
                     var content = new FormUrlEncodedContent(lista);
+                    try
+                    {
                     var response = Client.PostAsync(url_envio, content);
                     string responseString = "";
                     responseString = response.Result.Content.ReadAsStringAsync().Result;
                     var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject>(responseString);
-                    try
-                    {
                         if (retorno.refresh_token.Length > 0)
                         {
                             access_token = retorno.access_token;
