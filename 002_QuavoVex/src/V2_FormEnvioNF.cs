@@ -70,6 +70,7 @@ namespace QuavoVex
                 cmd.Dispose();
                 conn.Dispose();
                 conn.Close();
+                return;
             }
 
             string arquivo_xml = xml;
@@ -389,7 +390,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                                 else { System.IO.Directory.Delete(caminhoNome, true); System.IO.Directory.CreateDirectory(caminhoNome); }
 
                             }
-                            catch { MessageBox.Show("Não foi possível criar a pasta: " + caminhoNome + ". Favor comunicar pessoal de informática"); return; }
+                            catch { MessageBox.Show("Não foi possível criar a pasta: " + caminhoNome + ". Favor comunicar pessoal de informática"); dr.Close(); cmd_arq.Dispose(); conn_arq.Close(); return; }
                         }
                         #region Salvar arquivo XML
                         try { rtb.SaveFile(caminhoNome + "notas.txt", RichTextBoxStreamType.PlainText); System.IO.File.Delete(caminhoNome + "notas.txt"); } catch { }
@@ -412,10 +413,10 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                         request.AddParameter("query", "{\"boxe/File\": true}", "application/json", ParameterType.RequestBody);
                         IRestResponse responseRes = client.Execute(request);
                         var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject_retorno>(responseRes.Content);
-                        string tipo = retorno.status.code;
+                        string tipo = retorno?.status?.code;
                         if (tipo != "S1")
                         {
-                            MessageBox.Show(retorno.status.code + " " + retorno.status.message);
+                            MessageBox.Show(retorno?.status == null ? responseRes.Content : retorno.status.code + " " + retorno.status.message);
                         }
                         if (tipo == "S1")
                         {
@@ -624,8 +625,8 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     try
                     {
-                        System.Net.WebClient myWebClient = new System.Net.WebClient();
-                        myWebClient.DownloadFile(new Uri(enderecoBaixar), diretorioXML);
+                        using (System.Net.WebClient myWebClient = new System.Net.WebClient())
+                            myWebClient.DownloadFile(new Uri(enderecoBaixar), diretorioXML);
                     }
                     catch { MessageBox.Show("Erro ao buscar xml " + url_xml, "XML"); }
                 }
