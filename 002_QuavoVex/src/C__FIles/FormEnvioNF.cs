@@ -308,6 +308,8 @@ namespace QuavoVex
                     connection.Close();
                     connection.Dispose();
                     MessageBox.Show("Não foi possível obter os arquivos de Contratos.\n\n" + exception2.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    resumoEmail = exception2.Message;
+                    return false;
                 }
                 finally
                 {
