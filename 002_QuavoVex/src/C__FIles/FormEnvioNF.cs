@@ -243,6 +243,8 @@ namespace QuavoVex
                 connection.Close();
                 connection.Dispose();
                 MessageBox.Show("Não foi possível obter os dados de Notas Fiscais.\n\n" + exception.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                resumoEmail = exception.Message;
+                return false;
             }
             finally
             {
@@ -256,8 +258,10 @@ namespace QuavoVex
                 email.Subject = "NFSe RPS " + nota + "_" + serie + " - " + nomeRazaoRemetente;
                 email.IsBodyHtml = true;
                 email.Body = "<font face='calibri'>Prezado (a)<br><br>Em Anexo segue Nota Fiscal de Serviço Eletrônica (NFSe) da Empresa:<br><b>" + nomeRazaoRemetente + "<br>CNPJ: " + cnpjEmpresaRemetente + "</b><br><br>Para a Empresa:<br><b>" + nomeDestinatario + "<br>CNPJ: " + cnpjDestinatario + "</b><br><br>Número da NFSe: " + str + "<br><br>Número da RPS: " + str2 + "<br>Série: " + serie + "<br><br>Valor Faturado: R$ " + valorFaturado.ToString("##,###,###,##0.00") + "<br> <b></b><br><br><p align='justify'>Caso não consiga abrir o arquivo pdf, favor descompactar o arquivo " + nota + "_" + serie + "nfse.zip. Caso seja necessário a mudança do e-mail para enviar a NFSe, favor responder este e-mail, informando o novo e-mail para mudança.</p><p align='justify'>Para verificar a validade da assinatura e autenticidade do arquivo PDF o destinatário tem à disposição o website https://e-gov.betha.com.br/e-nota/verificar_autenticidade_rps.faces </p><p>Nota eletrônica gerada por Belvebex® Tecnologia - <a href='www.belvebex.example'>www.belvebex.example</a>.</p><br>Atenciosamente<br><br>___________________________________________<br><b>" + nomeFantasiaRemetente + "</b><br>" + nomeRazaoRemetente + "<br>" + cnpjEmpresaRemetente + "<br>" + foneEmpresaRemetente + "<br><br>EVITE FRAUDE!<br><br>Antes de  efetuar o pagamento certifique-se de que o beneficiario do boleto é " + nomeRazaoRemetente + " portador do CNPJ " + cnpjEmpresaRemetente + ".<br>Havendo divergência, não efetue o pagamento, e acione a nossa empresa de sua localidade para a devida análise..</font>";
+                foreach (Attachment anexo in email.Attachments) anexo.Dispose();
                 email.Attachments.Clear();
                 Attachment attachment = new Attachment(_pastaNFE + @"\ArquivosZip\" + nota + "_" + serie + "nfse.zip");
+                email.Attachments.Add(attachment);
                 attachment = new Attachment(_pastaNFE + @"\" + nota + "_" + serie + "_nfse.pdf");
                 email.Attachments.Add(attachment);
                 if (EnviaBoleto == "Checked")
