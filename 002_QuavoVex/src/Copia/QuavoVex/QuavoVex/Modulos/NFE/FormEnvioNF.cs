@@ -142,6 +142,7 @@ namespace QuavoVex
                         catch
                         {
                             MessageBox.Show("Não foi possível criar a pasta: " + caminho + ". Favor comunicar pessoal de informática");
+                            rd.Close(); cmd.Dispose(); conn.Close();
                             return;
                         }
                     }
@@ -229,6 +230,7 @@ namespace QuavoVex
                         BarraProgresso.Value = BarraProgresso.Value + 1;
                     this.Update();
                 }
+                rd.Close();
                 MessageBox.Show(TotalNotas.ToString() + " notas do período exportada com sucesso na pasta " + caminho);
             }
             catch (Exception ex)
@@ -388,6 +390,7 @@ namespace QuavoVex
                     "Havendo divergência, não efetue o pagamento, e acione a nossa empresa de sua localidade para a devida análise.." + "</font>";
                 }
 
+                foreach (Attachment anexo in email.Attachments) anexo.Dispose();
                 email.Attachments.Clear();
 
                 Attachment arq = new Attachment(_pastaNFE + @"\" + nota + "_" + serie + ".xml");
@@ -401,6 +404,7 @@ namespace QuavoVex
                 }
 
                 arq = new Attachment(_pastaNFE + @"\ArquivosZip\" + nota + "_" + serie + ".zip");
+                email.Attachments.Add(arq);
 
                 string sql1 = @" select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1084, 'S') from dual";
                 string comprovante = Classe.DBRetornaValor(sql1);
