@@ -111,9 +111,9 @@ namespace Belvebex
                 return;
             }
             _codigoSelecionado = Convert.ToString(linha.Cells[0].Value).Trim();
-            int filial = _filial;
-            if (linha.Cells.Count > 2)
-                int.TryParse(Convert.ToString(linha.Cells[2].Value), out filial);
+            int filial;
+            if (linha.Cells.Count < 3 || !int.TryParse(Convert.ToString(linha.Cells[2].Value), out filial))
+                filial = _filial;
             _filialSelecionada = filial;
             DialogResult = DialogResult.OK;
         }
