@@ -403,7 +403,6 @@ namespace QuavoVex.Testes
             foreach (int rps in new[] { 775, 776 })
             {
                 string arquivo = Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "1_1", $"NFSe_{rps}.xml");
-                for (int i = 0; i < 50 && !(File.Exists(arquivo) && new FileInfo(arquivo).Length > 0); i++) Thread.Sleep(100);   // download assíncrono
                 Assert.Contains($"<Numero>{Coluna("nfse_numero", rps)}</Numero><CodigoVerificacao>{Coluna("nfse_verificacao", rps)}</CodigoVerificacao>", File.ReadAllText(arquivo));
             }
         }
@@ -461,6 +460,38 @@ namespace QuavoVex.Testes
             Clicar("btCancelarNFSe", 746);
             Assert.Equal("S", Coluna("cancelada", 746));
             Assert.Contains("<MotivoCancelamento>Cancelado devido ao preenchimento incorreto.</MotivoCancelamento>", (string)Emitida(746)["XmlCancelamento"]);
+        }
+
+        /// <summary>"TODAS" no combo: o backup das NFS-e é por empresa; avisa e não exporta.</summary>
+        [Fact]
+        public void Processar_NFSe_com_todas_as_empresas_pede_uma_empresa_e_nao_exporta()
+        {
+            Rps(796);
+            Abrir("2");
+            Emitir();
+            Tela.Em(() =>
+            {
+                Tela.Campo<TabControl>(form, "GuiaNFe").SelectedTab = Tela.Campo<TabPage>(form, "GuiaXml");
+                Tela.Campo<ComboBox>(form, "CbEmpresa").SelectedValue = "TODAS";
+            });
+            Assert.Equal(new[] { "Selecione uma empresa para exportar os XML." }, Clicar("btExportaNFSe"));
+            Assert.False(Directory.Exists(Path.Combine(Pasta, "NFe", "NFSE_bkp_xml", "-1_0")));
+        }
+
+        /// <summary>Um XML que o provedor não entrega (404) é avisado e o formulário fecha sem seguir com as outras
+        /// notas nem anunciar sucesso.</summary>
+        [Fact]
+        public void Processar_NFSe_avisa_o_XML_que_nao_baixou_e_fecha()
+        {
+            Rps(797, 798);
+            Abrir("2");
+            Emitir();
+            Banco.Executar("update coml_nota_servico set url_xml = url_xml || '.inexistente' where nota_servico in (797, 798) and serie = '2'");
+            Tela.Em(() => Tela.Campo<TabControl>(form, "GuiaNFe").SelectedTab = Tela.Campo<TabPage>(form, "GuiaXml"));
+            string caixa = Assert.Single(Clicar("btExportaNFSe"));
+            Assert.StartsWith("Erro ao buscar xml http", caixa);
+            Assert.EndsWith(".inexistente", caixa);
+            Assert.True(Tela.Em(() => form.IsDisposed));
         }
     }
 }

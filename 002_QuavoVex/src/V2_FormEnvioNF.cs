@@ -70,6 +70,7 @@ namespace QuavoVex
                 cmd.Dispose();
                 conn.Dispose();
                 conn.Close();
+                return;
             }
 
             string arquivo_xml = xml;
@@ -229,13 +230,13 @@ namespace QuavoVex
                     #endregion
                     
                     var content = new FormUrlEncodedContent(lista);
+                    try {
                     var response = Client.PostAsync(url_envio, content);
                     string responseString = "";
                     responseString = response.Result.Content.ReadAsStringAsync().Result;
 
                     #region Recebido o Token
                     var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject>(responseString);
-                    try {
                         if (retorno.refresh_token.Length > 0)
                         {
                             refresh_token = retorno.refresh_token;
@@ -273,12 +274,12 @@ namespace QuavoVex
                     };
                     #endregion
                     var content = new FormUrlEncodedContent(lista);
+                    try
+                    {
                     var response = Client.PostAsync(url_envio, content);
                     string responseString = "";
                     responseString = response.Result.Content.ReadAsStringAsync().Result;
                     var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject>(responseString);
-                    try
-                    {
                         if (retorno.refresh_token.Length > 0)
                         {
                             access_token = retorno.access_token;
@@ -389,7 +390,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                                 else { System.IO.Directory.Delete(caminhoNome, true); System.IO.Directory.CreateDirectory(caminhoNome); }
 
                             }
-                            catch { MessageBox.Show("Não foi possível criar a pasta: " + caminhoNome + ". Favor comunicar pessoal de informática"); return; }
+                            catch { MessageBox.Show("Não foi possível criar a pasta: " + caminhoNome + ". Favor comunicar pessoal de informática"); dr.Close(); cmd_arq.Dispose(); conn_arq.Close(); return; }
                         }
                         #region Salvar arquivo XML
                         try { rtb.SaveFile(caminhoNome + "notas.txt", RichTextBoxStreamType.PlainText); System.IO.File.Delete(caminhoNome + "notas.txt"); } catch { }
@@ -412,10 +413,10 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                         request.AddParameter("query", "{\"boxe/File\": true}", "application/json", ParameterType.RequestBody);
                         IRestResponse responseRes = client.Execute(request);
                         var retorno = Newtonsoft.Json.JsonConvert.DeserializeObject<onvio_token.Rootobject_retorno>(responseRes.Content);
-                        string tipo = retorno.status.code;
+                        string tipo = retorno?.status?.code;
                         if (tipo != "S1")
                         {
-                            MessageBox.Show(retorno.status.code + " " + retorno.status.message);
+                            MessageBox.Show(retorno?.status == null ? responseRes.Content : retorno.status.code + " " + retorno.status.message);
                         }
                         if (tipo == "S1")
                         {
@@ -592,7 +593,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                 filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
                 pSqlNfse += " and a.empresa = " + empresa + " and a.filial = " + filial;
             }
-            else { MessageBox.Show("Selecione uma empresa para exportar os XML.", "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            else { MessageBox.Show("Selecione uma empresa para exportar os XML.", "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             if (iCliente != -1) { pSqlNfse += " and a.cliente = " + iCliente; }
             string diretorio = _pastaNFE + @"\NFSE_bkp_xml\" + empresa + @"_" + filial + @"\";
 
@@ -624,10 +625,10 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     try
                     {
-                        System.Net.WebClient myWebClient = new System.Net.WebClient();
-                        myWebClient.DownloadFileAsync(new Uri(enderecoBaixar), diretorioXML);
+                        using (System.Net.WebClient myWebClient = new System.Net.WebClient())
+                            myWebClient.DownloadFile(new Uri(enderecoBaixar), diretorioXML);
                     }
-                    catch { MessageBox.Show("Erro ao buscar xml " + url_xml, "XML"); this.Dispose(); this.Close(); }
+                    catch { MessageBox.Show("Erro ao buscar xml " + url_xml, "XML"); this.Dispose(); this.Close(); return; }
                 }
                 MessageBox.Show("XML das RPS gerado com sucesso! Consultar pasta " + diretorio, "Exporta XML de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
