@@ -523,5 +523,81 @@ namespace QuavoVex.Testes
                 Limpar(490);
             }
         }
+
+        string GerarXML(Form form, int nota)
+        {
+            Utilidades(form, nota);
+            return Clicar(form, "btMontarXML").Single(c => c.Contains("<enviNFe"));
+        }
+
+        /// <summary>Devolução (finalidade 4) sem a chave da nota devolvida, leiaute 4.00: a referência leva o número e a
+        /// série da nota devolvida, não os da própria nota.</summary>
+        [Fact]
+        public void Devolucao_sem_chave_referencia_o_numero_da_nota_devolvida()
+        {
+            Dados.NotaNFe(432);
+            Banco.Executar("update coml_nota set finalidade_nfe = 4, complemento_ref_nf = 77, complemento_ref_serie = '1' where nota_fiscal = 432",
+                           "insert into coml_nota_referencia (empresa, filial, nota_fiscal, serie, sequencia, emissao, cpf_cnpj, modelo) values (1, 1, 432, '1', 1, localtimestamp(0), '33000167000101', '55')");
+            var form = Abrir();
+            try
+            {
+                string xml = GerarXML(form, 432);
+                Assert.Empty(erros);
+                Assert.Contains("<serie>1</serie><nNF>77</nNF></refNF>", xml);
+            }
+            finally
+            {
+                Tela.Rodar(() => form.Close());
+                Limpar(432);
+                Banco.Executar("delete from coml_nota_referencia where nota_fiscal = 432");
+            }
+        }
+
+        /// <summary>O item de CST 90 fica fora do ICMS desonerado da nota, sem apagar o dos itens anteriores.</summary>
+        [Fact]
+        public void ICMS_desonerado_do_total_deixa_fora_so_o_item_de_CST_90()
+        {
+            Dados.NotaNFe(433);
+            Banco.Executar("update coml_nota_item set cst_icms = '40', base_icms = 0, perc_icms = 0, valor_icms = 0, valor_icms_deson = 10 where nota_fiscal = 433",
+                           "insert into coml_nota_item (empresa, filial, nota_fiscal, serie, item, produto, qtde, preco_unitario, valor_item, cst_icms, valor_icms_deson) " +
+                           "values (1, 1, 433, '1', 2, 'P1', 5, 10, 50, '90', 5)",
+                           "update coml_nota set valor_nota = 150 where nota_fiscal = 433");
+            var form = Abrir();
+            try
+            {
+                string xml = GerarXML(form, 433);
+                Assert.Empty(erros);
+                Assert.Equal("10.00", Trecho(xml.Substring(xml.IndexOf("<ICMSTot>")), "vICMSDeson"));
+            }
+            finally
+            {
+                Tela.Rodar(() => form.Close());
+                Limpar(433);
+            }
+        }
+
+        /// <summary>Item de serviço cujo item da lista de serviços tem três algarismos (701 = 07.01).</summary>
+        [Fact]
+        public void Servico_com_item_da_lista_de_tres_algarismos_gera_o_ISSQN()
+        {
+            Dados.NotaNFe(434);
+            Banco.Executar("insert into cust_produto (codigo, descricao, tipo_produto, unidade, classif_fiscal) values ('S434', 'MANUTENCAO DE MAQUINA', 'S', 'UN', '00') on conflict do nothing",
+                           "insert into coml_nota_item (empresa, filial, nota_fiscal, serie, item, produto, qtde, preco_unitario, valor_item, perc_iss, valor_iss) " +
+                           "values (1, 1, 434, '1', 2, 'S434', 1, 50, 50, 5, 2.5)",
+                           "update coml_nota set item_lista_servico = 701, valor_nota = 150 where nota_fiscal = 434");
+            var form = Abrir();
+            try
+            {
+                string xml = GerarXML(form, 434);
+                Assert.Empty(erros);
+                Assert.Contains("<cListServ>07.01</cListServ>", xml);
+            }
+            finally
+            {
+                Tela.Rodar(() => form.Close());
+                Limpar(434);
+                Banco.Executar("delete from cust_produto where codigo = 'S434'");
+            }
+        }
     }
 }

@@ -426,7 +426,7 @@ namespace QuavoVex
                                     if (chaveNFEref.Length == 0)
                                     {
                                         tempDev = 9;
-                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(_numeroSerie), pNotaFiscal);
+                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(serieref1), nNFref);
                                     }
                                     else
                                     {
@@ -505,6 +505,8 @@ namespace QuavoVex
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Criando chave NFe: A chave de acesso não foi gerada corretamente" + _chaveNFE + " Tamanho: " + _chaveNFE.Length, "", string.Empty);
+                            conPEDV.Close();
+                            conPEDV.Dispose();
                             return enviaLote;
                         }
                     }
@@ -571,6 +573,8 @@ namespace QuavoVex
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Gravando chave NFe: ", mensagem, string.Empty);
+                            conPEDV.Close();
+                            conPEDV.Dispose();
                             return enviaLote;
                         }
 
@@ -860,7 +864,7 @@ namespace QuavoVex
                     }
 
                     int generoItem = Convert.ToInt32(destx["genero_produto_ncm"].ToString());
-                    int cfopItem = Convert.ToInt32(destx["cfop"].ToString());
+                    int cfopItem = destx["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(destx["cfop"].ToString());
                     string unidadeItem = destx["unidade_com"].ToString();
                     string qtdeItem = destx["qtde_com"].ToString().Trim();
                     double qtdeitem2 = Convert.ToDouble(destx["qtde_com"].ToString().Trim());
@@ -874,7 +878,7 @@ namespace QuavoVex
                         valorItem2 = 0;
                     }
                     tempFor = 3;
-                    if (cfopItem.ToString().Length == 0)
+                    if (cfopItem == 0)
                     {
                         if (ServicoItem == "S")
                         {
@@ -1794,7 +1798,7 @@ namespace QuavoVex
                     double pCOFINSST = Convert.ToDouble(destx["PERC_COFINS_ST"].ToString());
                     double vCOFINSST = Convert.ToDouble(destx["VALOR_COFINS_ST"].ToString());
 
-                    util2G.COFINSST(vbcCOFINSST, pCOFINSST, vCOFINSST, 0, vAliqProdCOFINS);
+                    string txtCOFINSST = util2G.COFINSST(vbcCOFINSST, pCOFINSST, vCOFINSST, 0, vAliqProdCOFINS);
 
                     string clEnq = "";
                     string cnpjProd = "";
@@ -1893,7 +1897,7 @@ namespace QuavoVex
                     }
 
                     string cMunFG = Convert.ToString(codservissqn);
-                    string cMun = Convert.ToString(codservissqn);
+                    string cMun = Convert.ToString(codservissqn).PadLeft(4, '0');
                     string itemListaServ = codigoibgeiss;
                     string serviceInfoV = "";
                     string cServicoISS = "";
@@ -1912,6 +1916,8 @@ namespace QuavoVex
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Favor informar o código de serviço do iss na Nota Fiscal", "", string.Empty);
+                            conPEDV.Close();
+                            conPEDV.Dispose();
                             return enviaLote;
                         }
 
@@ -1983,11 +1989,11 @@ namespace QuavoVex
                     string impostoTag = "";
                     if (txtICMS == "")
                     {
-                        impostoTag = util2G.imposto(serviceInfoV, txtIPI, txtII, txtPIS, "", txtCOFINS, "", "");
+                        impostoTag = util2G.imposto(serviceInfoV, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, "");
                     }
                     else
                     {
-                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, "", serviceInfoV, tagICMSUFDest);
+                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, serviceInfoV, tagICMSUFDest);
                     }
                     tempFor = 25;
                     string infAdProd = "";
@@ -2010,7 +2016,7 @@ namespace QuavoVex
                         total_ICMSDeson += valorICMSDeson;
                         if ((itemCST == "900") || (itemCST == "90"))
                         {
-                            total_ICMSDeson = 0;
+                            total_ICMSDeson -= valorICMSDeson;
                         }
                         total_vICMSUFDest += vICMSUFDest;
                         total_vICMSUFRemet += vICMSUFRemet;
@@ -2192,6 +2198,8 @@ namespace QuavoVex
             finally
             {
                 ocTitulo.Dispose();
+                conPEDV.Close();
+                conPEDV.Dispose();
             }
 
 
