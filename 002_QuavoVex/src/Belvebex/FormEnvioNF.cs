@@ -104,7 +104,10 @@ namespace QuavoVex
                                 pProtNFe = ".";
                             }
                             string pSql = ("UPDATE coml_nota  SET protocolo_nfe = :prot,  nfe_autorizada = 'N',  nfe_denegada = 'S'  WHERE empresa = " + this._empresa.ToString() + " AND filial =  " + this._filial.ToString() + " AND nota_fiscal = " + pNF.ToString() + " And serie = :serie");
-                            this.executaDMLParametros(connection2, pSql, new OracleParameter("prot", OracleType.VarChar) { Value = pProtNFe }, new OracleParameter("serie", OracleType.VarChar, 2) { Value = (object)pSerie ?? DBNull.Value });
+                            if (!this.executaDMLParametros(connection2, pSql, new OracleParameter("prot", OracleType.VarChar) { Value = pProtNFe }, new OracleParameter("serie", OracleType.VarChar, 2) { Value = (object)pSerie ?? DBNull.Value }))
+                            {
+                                throw new Exception("Não foi possível realizar a gravação do Protocolo da NFe: " + pSql);
+                            }
                             this._formErroNF.dadosGradeResumo(pNF, pSerie, " Consultando NFe: Falha ao buscar NFe.Nota fiscal Denegada.", "Deve ser cancelada.", string.Empty);
                             pNfeAutorizada = false;
                             return "";
@@ -172,9 +175,13 @@ namespace QuavoVex
                                 pProtNFe = str26.Substring(num15, num16 - num15) + "  " + time4.ToString();
                                 OracleConnection connection3 = this.Classe.ConexaoBanco();
                                 string pSql = ("UPDATE coml_nota  SET protocolo_nfe = :prot,  nfe_autorizada = 'N',  nfe_denegada = 'S'  WHERE empresa = " + this._empresa.ToString() + " AND filial =  " + this._filial.ToString() + " AND nota_fiscal = " + pNF.ToString() + " And serie = :serie");
-                                this.executaDMLParametros(connection3, pSql, new OracleParameter("prot", OracleType.VarChar) { Value = pProtNFe }, new OracleParameter("serie", OracleType.VarChar, 2) { Value = (object)pSerie ?? DBNull.Value });
+                                if (!this.executaDMLParametros(connection3, pSql, new OracleParameter("prot", OracleType.VarChar) { Value = pProtNFe }, new OracleParameter("serie", OracleType.VarChar, 2) { Value = (object)pSerie ?? DBNull.Value }))
+                                {
+                                    throw new Exception("Não foi possível realizar a gravação do Protocolo da NFe: " + pSql);
+                                }
                                 this._formErroNF.dadosGradeResumo(pNF, pSerie, " Consultando NFe: Falha ao Consulta NFe.", "Nota fiscal Denegada", string.Empty);
                                 pNfeAutorizada = false;
+                                return "";
                             }
                             else
                             {
@@ -255,6 +262,7 @@ namespace QuavoVex
                     }
                     catch (OracleException exception13)
                     {
+                        connection4.Close();
                         this._formErroNF.dadosGradeResumo(pNF, pSerie, " Gerando xml ", exception13.Message, string.Empty);
                         pNfeAutorizada = false;
                         return "";
@@ -274,6 +282,7 @@ namespace QuavoVex
                     }
                     catch (OracleException exception15)
                     {
+                        connection4.Close();
                         this._formErroNF.dadosGradeResumo(pNF, pSerie, " Gerando xml ", exception15.Message, string.Empty);
                         pNfeAutorizada = false;
                         return "";
@@ -395,7 +404,7 @@ namespace QuavoVex
             num = xmlResposta.IndexOf("<dhRecbto>", 1) + 10;
             num2 = xmlResposta.IndexOf("</dhRecbto>", num);
             string str4 = xmlResposta.Substring(num, num2 - num);
-            string str5 = string.Concat(new object[] { "<protNFe versao=\"", this.ide_verProc, "\"><infProt Id=\"ID", str, "\"><tpAmb>1</tpAmb><verAplic>", str2, "</verAplic><chNFe>", pChaveNFE, "</chNFe><dhRecbto>", str4, "</dhRecbto><nProt>", str, "</nProt><digVal>", str3, "</digVal><cStat>100</cStat><xMotivo>Autorizado o uso da NF-e</xMotivo></infProt></protNFe>" });
+            string str5 = string.Concat(new object[] { "<protNFe versao=\"", this.ide_verProc, "\"><infProt Id=\"ID", str, "\"><tpAmb>", this._tipoAmbiente, "</tpAmb><verAplic>", str2, "</verAplic><chNFe>", pChaveNFE, "</chNFe><dhRecbto>", str4, "</dhRecbto><nProt>", str, "</nProt><digVal>", str3, "</digVal><cStat>100</cStat><xMotivo>Autorizado o uso da NF-e</xMotivo></infProt></protNFe>" });
             string str6 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + this.ide_verProc + "\">";
             str6 = str6 + xmlNota.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "") + str5;
             return (str6 + "</nfeProc>");
