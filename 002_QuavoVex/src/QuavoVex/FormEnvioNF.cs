@@ -511,6 +511,7 @@ namespace QuavoVex
                     odbConn.Dispose();
                     odbConn.Close();
                     Application.Exit();
+                    return;
                 }
                 cmd.Dispose();
                 odbConn.Dispose();
@@ -556,6 +557,7 @@ namespace QuavoVex
                 Process.Start("http://www.belvebex.example/download/");
                 base.Dispose();
                 Application.Exit();
+                return;
             }
 
             if (_pastaNFE.Length < 1)

@@ -252,7 +252,9 @@ namespace QuavoVex
 					return;
 				}
 				if (!_flagExisteErro) {
-					MessageBox.Show("Lote Validado com Sucesso.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+					if (xMotivoResposta != "P") {
+						MessageBox.Show("Lote Validado com Sucesso.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+					}
 				} else if (_flagLoteEnviado) {
 					MessageBox.Show("Lote enviado com sucesso.\nMas existem notas fiscais com inconsistências.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					// Exibe no formulário de erros de NFe
@@ -469,6 +471,8 @@ namespace QuavoVex
 								} catch (Exception err) {
 									resumoEmail = err.Message;
 									MessageBox.Show(err.Message);
+								} finally {
+									email.Dispose();
 								}
 							} else {
 								MessageBox.Show("1.1 Erro ao enviar XML de cancelamento (E-mail destinatario inválido).", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);

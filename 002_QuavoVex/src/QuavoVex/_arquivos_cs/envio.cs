@@ -311,6 +311,9 @@ namespace QuavoVex
             {
                 MessageBox.Show(@"Não foi possível criar parâmetro clob:" + "\n\n" + ex.Message, @"NFe Belvebex",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                cmd.Dispose();
+                conn2.Close();
+                conn2.Dispose();
                 Cursor.Current = Cursors.Default;
                 return;
             }
@@ -556,6 +559,9 @@ namespace QuavoVex
             {
                 MessageBox.Show(@"Não foi possível criar parâmetro clob:" + "\n\n" + ex.Message, @"NFe Belvebex",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                cmd.Dispose();
+                conn2.Close();
+                conn2.Dispose();
                 Cursor.Current = Cursors.Default;
                 return;
             }

@@ -68,7 +68,7 @@ namespace QuavoVex
             // Adiciona os parâmetros
             cmd.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
             cmd.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
-            cmd.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
+            cmd.Parameters.Add("p_serie", OracleType.VarChar, 3).Value = _numeroSerie;
             cmd.Parameters.Add("cur_nfe_intervalo", OracleType.Cursor).Direction = ParameterDirection.Output;
             OracleDataReader oReader;
 
@@ -86,6 +86,8 @@ namespace QuavoVex
                 if (oReader["nota_min"].ToString() == "")
                 {
                     MessageBox.Show("Não existem Notas Fiscais a serem enviadas para a Receita Federal.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    _notaIncial = 0;
+                    _notaFinal = 0;
                     txtNFfinal.Enabled = false;
                     btGerarNFeLote.Enabled = false;
                 }
@@ -590,7 +592,7 @@ namespace QuavoVex
         private string criaArquivo(string pNotaSerie, string pXmlNfe)
         {
             string nomeArquivo = _pastaNFE + "ErroXML\\Lote-" + _idLote + "-Nota-" + pNotaSerie + ".xml";
-            FileStream Arquivo_Stream = new FileStream(nomeArquivo, FileMode.Append);
+            FileStream Arquivo_Stream = new FileStream(nomeArquivo, FileMode.Create);
             StreamWriter Arquivo_texto = new StreamWriter(Arquivo_Stream, System.Text.Encoding.UTF8);
             Arquivo_texto.Write(pXmlNfe);
             Arquivo_texto.Flush();
