@@ -95,7 +95,8 @@ namespace QuavoVex
             finally
             {
                 cmd_cte.Dispose();
-
+                conex.Close();
+                conex.Dispose();
             }
 
             id_ = 0;
@@ -339,21 +340,21 @@ namespace QuavoVex
                                             tagObsFisco);
 
 
-                conex = Classe.ConexaoBanco();
-                cmd_cte = Classe.ConexaoComando("pkgNFE.cteos_PERCURSO");
-                cmd_cte.Connection = conex;
-                cmd_cte.CommandType = System.Data.CommandType.StoredProcedure;
-                cmd_cte.Parameters.Add("p_empresa", OracleType.Number, 5).Value = _empresa;
-                cmd_cte.Parameters.Add("p_filial", OracleType.Number, 5).Value = _filial;
-                cmd_cte.Parameters.Add("p_Conhecimento", OracleType.Number, 50).Value = pConhecimento;
-                cmd_cte.Parameters.Add("p_serie", OracleType.VarChar, 5).Value = _numeroSerie;
-                cmd_cte.Parameters.Add("cur_CTE_PERCURSO", OracleType.Cursor).Direction = ParameterDirection.Output;
+                con2 = Classe.ConexaoBanco();
+                cmd_cpl = Classe.ConexaoComando("pkgNFE.cteos_PERCURSO");
+                cmd_cpl.Connection = con2;
+                cmd_cpl.CommandType = System.Data.CommandType.StoredProcedure;
+                cmd_cpl.Parameters.Add("p_empresa", OracleType.Number, 5).Value = _empresa;
+                cmd_cpl.Parameters.Add("p_filial", OracleType.Number, 5).Value = _filial;
+                cmd_cpl.Parameters.Add("p_Conhecimento", OracleType.Number, 50).Value = pConhecimento;
+                cmd_cpl.Parameters.Add("p_serie", OracleType.VarChar, 5).Value = _numeroSerie;
+                cmd_cpl.Parameters.Add("cur_CTE_PERCURSO", OracleType.Cursor).Direction = ParameterDirection.Output;
                 try
                 {
-                    conex.Open();
+                    con2.Open();
 
                     OracleDataReader dr2 = Classe.DBReader();
-                    dr2 = cmd_cte.ExecuteReader();
+                    dr2 = cmd_cpl.ExecuteReader();
                     while (dr2.Read())
                     {
                         var ufpercurso = dr2["UFPer"].ToString();
@@ -364,9 +365,9 @@ namespace QuavoVex
                 catch (Exception excep)
                 {
                     MessageBox.Show(excep.Message);
-                    cmd_cte.Dispose();
-                    conex.Close();
-                    conex.Dispose();
+                    cmd_cpl.Dispose();
+                    con2.Close();
+                    con2.Dispose();
                     _flagErroNota = true;
                     _formErroNF.dadosGradeResumo(pConhecimento,
                         _numeroSerie, "Gerando dados do percurso CTe : ", excep.Message, String.Empty);
@@ -374,8 +375,9 @@ namespace QuavoVex
                 }
                 finally
                 {
-                    cmd_cte.Dispose();
-
+                    cmd_cpl.Dispose();
+                    con2.Close();
+                    con2.Dispose();
                 }
                 id_ = 9;
                 ide = CTeUtil.ideCTeOS(cUF,
@@ -786,6 +788,8 @@ namespace QuavoVex
         finally
         {
             cmd_cte.Dispose();
+            conex.Close();
+            conex.Dispose();
         }
 
         
