@@ -66,6 +66,7 @@ namespace QuavoVex
                     if (gerarBoleto == true)
                     {
                         MessageBox.Show("Os Arquivos PDF estão sendo gerados na pasta " + _pastaNFE + ".\nAguarde a finalização do processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        gerarBoleto = false;
                     }
                     if (danfe == "Checked")
                     {
@@ -111,7 +112,7 @@ namespace QuavoVex
                         conn.Close();
                     }
 
-                    Process.Start(exec_reporte, param_reporte);
+                    Process.Start(exec_reporte, param_reporte).Dispose();
 
                     string param_reporte2 = " module='" + Classe.PathBelvebex() + local_reporte + "' USERID='" + _StringConexao + "'" +
                         "  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente +
@@ -120,7 +121,7 @@ namespace QuavoVex
                     "PRINTJOB=NO DESNAME=" + aspas + _pastaNFE + cKeyCte + "_" + _numeroSerie + ".pdf" + aspas;
                     param_reporte2 += " PARAMFORM='NO' ";
 
-                    Process.Start(exec_reporte, param_reporte2);
+                    Process.Start(exec_reporte, param_reporte2).Dispose();
                     System.Threading.Thread.Sleep(8000);
 
                 #endregion Imprimir Nota
