@@ -276,7 +276,7 @@ namespace QuavoVex
 
 			// Cria arquivo de saida para representar a NFe
 			System.IO.FileStream Arquivo =
-				new System.IO.FileStream(texto, System.IO.FileMode.Append);
+				new System.IO.FileStream(texto, System.IO.FileMode.Create);
 			System.IO.StreamWriter ArqTXT =
 				new System.IO.StreamWriter(Arquivo, System.Text.Encoding.UTF8);
 
@@ -308,7 +308,7 @@ namespace QuavoVex
 			int i = xmlResposta.IndexOf("<nProt>", 1) + 7;
 			int j = xmlResposta.IndexOf("</nProt>", i);
 			string nProt = xmlResposta.Substring(i, j - i);
-			i = xmlResposta.IndexOf("<verAplic>", 1) + 9;
+			i = xmlResposta.IndexOf("<verAplic>", 1) + 10;
 			j = xmlResposta.IndexOf("</verAplic>", i);
 			string verAplic = xmlResposta.Substring(i, j - i);
 			i = xmlResposta.IndexOf("<digVal>", 1) + 8;
@@ -565,6 +565,7 @@ namespace QuavoVex
 					+ cnpjEmpresaRemetente + "<br>"
 					+ foneEmpresaRemetente + ".</font>";
 
+				foreach (Attachment anexo in email.Attachments) anexo.Dispose();
 				email.Attachments.Clear();
 				data = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + ".xml");
 				email.Attachments.Add(data);
