@@ -543,7 +543,7 @@ namespace QuavoVex
 
                         strCmdLine = strCmdLine + " PARAMFORM='NO' ";
 
-                        Process.Start(cmd, strCmdLine);
+                        Process.Start(cmd, strCmdLine).Dispose();
                         System.Threading.Thread.Sleep(8000);
                     }
                 }

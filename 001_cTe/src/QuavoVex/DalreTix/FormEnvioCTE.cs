@@ -428,6 +428,10 @@ namespace QuavoVex
                                         _formErroNF.dadosGradeResumo(Convert.ToInt32(cteX), cteSerie, reciboRetorno, xMotivo, "");
                                         _formErroNF.ShowDialog();
                                     }
+                                    finally
+                                    {
+                                        oraConnection.Close();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -558,6 +562,10 @@ namespace QuavoVex
                                             MessageBoxIcon.Asterisk);
                                         _formErroNF.dadosGradeResumo(cteX, cteSerie, reciboRetorno, xMotivo, "");
                                         _formErroNF.ShowDialog();
+                                    }
+                                    finally
+                                    {
+                                        oraConnection.Close();
                                     }
                                 }
                                 catch (Exception ex)

@@ -249,6 +249,10 @@ namespace QuavoVex
 								_formErroNF.dadosGradeResumo(Convert.ToInt32(num_Conhec), serie, texto_rejeicao, texto_erro_forn, string.Empty);
 								_formErroNF.ShowDialog();
 							}
+							finally
+							{
+								conexaoOra3.Close();
+							}
 						}
 						catch (Exception e)
 						{
@@ -536,6 +540,7 @@ namespace QuavoVex
 			if(justificativa.Length == 0)
 			{
 				MessageBox.Show("É necessário informar uma justificativa para o cancelamento do Conhecimento");
+				td.Dispose();
 				return;
 			}
 			#endregion
@@ -659,6 +664,10 @@ namespace QuavoVex
 								MessageBox.Show(oraerr.Message + "Não foi possível efetuar a atualização do Conhecimento na base de dados.", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 								_formErroNF.dadosGradeResumo(Conhecimento, serie, erro, Erros, string.Empty);
 								_formErroNF.ShowDialog();
+							}
+							finally
+							{
+								conexaoOra3.Close();
 							}
 							#endregion
 						}

@@ -169,6 +169,9 @@ namespace QuavoVex {
                                 _formErroNF.dadosGradeResumo(miNumeroNota, sSerieNota, sCnpj, sFantasia, string.Empty);
                                 _formErroNF.ShowDialog();
                             }
+                            finally {
+                                conn1.Close();
+                            }
                         }
                         catch(Exception ex) {
                             MessageBox.Show(ex.Message + "Não foi possível efetuar a atualização do Conhecimento"
