@@ -441,5 +441,33 @@ namespace QuavoVex.Testes
             Assert.Matches("XML de resposta do Web Service:\n\n(<\\?xml[^>]*>\\s*)?<retConsStatServ [^>]*>\r?\n  <tpAmb>2</tpAmb>", caixas[0]);
             Assert.Contains("<xServ>STATUS</xServ>", Recebido("nfe/status"));
         }
+
+        [Fact]
+        public void Imprimir_avisa_uma_vez_por_boleto_marcado_e_nao_nas_linhas_seguintes()
+        {
+            var form = Autorizados(944, 945, 946);
+            var grade = Resumo(form, 944, 946);
+            Marcar(grade, 1, 6);   // só o boleto do 944; as linhas do 945 e do 946 ficam sem marca
+
+            var caixas = Clicar(form, "btImprimir");
+
+            Assert.Single(caixas, c => c.StartsWith("Os Arquivos PDF estão sendo gerados"));
+            Assert.True(File.Exists(PastaNFe(form) + "944_0_BoletoNF .pdf"));
+        }
+
+        [Fact]
+        public void Gerar_lote_fecha_as_conexoes_que_abre_para_cada_conhecimento()
+        {
+            var form = Autorizados(947);   // o pool de conexões já aberto pelo primeiro lote
+            int Conexoes() => int.Parse(Banco.Valor("select count(*) from pg_stat_activity where datname = current_database()"));
+            int antes = Conexoes();
+            Conhecimentos(948, 949, 950);
+            Clicar(form, "btNovoLote");
+
+            Clicar(form, "btGerarNFeLote");
+
+            foreach (int n in new[] { 948, 949, 950 }) Assert.Equal("S", Valor(n, "cte_autorizada"));
+            Assert.InRange(Conexoes() - antes, int.MinValue, 2);
+        }
     }
 }
