@@ -298,6 +298,7 @@ namespace QuavoVex
                     ctnPesquisa.Dispose();
                     ctnPesquisa.Close();
                     Application.Exit();
+                    return;
                 }
                 OracleCommand.Dispose();
                 ctnPesquisa.Dispose();
