@@ -79,33 +79,42 @@ namespace QuavoVex.Testes
             }
         }
 
-        /// <summary>Sem -e o programa avisa e não segue: roda num processo à parte, com outra linha de comando.</summary>
+        /// <summary>Sem -e cada programa avisa uma vez e não segue: roda num processo à parte, com outra linha de comando
+        /// (o Application.Exit encerra a tela do processo).</summary>
         [Fact]
         public void Inicio_sem_empresa_avisa_violacao_nos_parametros()
         {
             var exe = typeof(Inicio).Assembly.Location;
-            var info = new ProcessStartInfo("mono", $"\"{exe}\" -s1 -u25 -f1 --classe {nameof(InicioSemEmpresaFilho)}")
-            { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var filho = Process.Start(info))
+            foreach (string classe in new[] { nameof(InicioSemEmpresaQuavoVexFilho), nameof(InicioSemEmpresaZenthicteFilho) })
             {
-                string saida = filho.StandardOutput.ReadToEnd();
-                filho.WaitForExit();
-                Assert.True(filho.ExitCode == 0, saida);
+                var info = new ProcessStartInfo("mono", $"\"{exe}\" -s1 -u25 -f1 --classe {classe}")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+                using (var filho = Process.Start(info))
+                {
+                    string saida = filho.StandardOutput.ReadToEnd();
+                    filho.WaitForExit();
+                    Assert.True(filho.ExitCode == 0, saida);
+                }
             }
+        }
+
+        public static void Mostra_violacao_e_fecha(Form form)
+        {
+            var caixas = Tela.Rodar(() => { try { form.Show(); } catch (ObjectDisposedException) { } });
+            Assert.Equal(new[] { "Houve Violação nos Parâmetros." }, caixas);
+            Assert.True(form.IsDisposed);
         }
     }
 
-    public class InicioSemEmpresaFilho
+    public class InicioSemEmpresaQuavoVexFilho
     {
         [Fact]
-        public void Mostra_violacao_e_fecha()
-        {
-            foreach (var form in new Form[] { Tela.Em(() => new nfe::QuavoVex.FormEnvioNF()), Tela.Em(() => new cte::QuavoVex.FormEnvioNF()) })
-            {
-                var caixas = Tela.Rodar(() => { try { form.Show(); } catch (ObjectDisposedException) { } });
-                Assert.Equal("Houve Violação nos Parâmetros.", caixas.First());
-                Assert.True(Tela.Em(() => form.IsDisposed));
-            }
-        }
+        public void Mostra_violacao_e_fecha() => Inicio.Mostra_violacao_e_fecha(Tela.Em(() => new nfe::QuavoVex.FormEnvioNF()));
+    }
+
+    public class InicioSemEmpresaZenthicteFilho
+    {
+        [Fact]
+        public void Mostra_violacao_e_fecha() => Inicio.Mostra_violacao_e_fecha(Tela.Em(() => new cte::QuavoVex.FormEnvioNF()));
     }
 }

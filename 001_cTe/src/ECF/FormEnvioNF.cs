@@ -214,6 +214,7 @@ namespace QuavoVex
                     MessageBox.Show("Houve Violação nos Parâmetros.", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     Dispose();
                     Application.Exit();
+                    return;
                 }
 
                 _empresa = Convert.ToInt32(_empresaAmbiente);

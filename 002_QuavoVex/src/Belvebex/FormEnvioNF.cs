@@ -395,7 +395,7 @@ namespace QuavoVex
             int num = xmlResposta.IndexOf("<nProt>", 1) + 7;
             int num2 = xmlResposta.IndexOf("</nProt>", num);
             string str = xmlResposta.Substring(num, num2 - num);
-            num = xmlResposta.IndexOf("<verAplic>", 1) + 9;
+            num = xmlResposta.IndexOf("<verAplic>", 1) + 10;
             num2 = xmlResposta.IndexOf("</verAplic>", num);
             string str2 = xmlResposta.Substring(num, num2 - num);
             num = xmlResposta.IndexOf("<digVal>", 1) + 8;

@@ -385,6 +385,7 @@ namespace QuavoVex
                     MessageBox.Show("Houve Violação nos Parâmetros.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     base.Dispose();
                     Application.Exit();
+                    return;
                 }
                 _empresa = Convert.ToInt32(_empresaAmbiente);
                 _filial = Convert.ToInt32(_filialAmbiente);
