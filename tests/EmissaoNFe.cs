@@ -197,7 +197,7 @@ namespace QuavoVex.Testes
                 Assert.Equal("S", Nota(420, "nfe_autorizada"));
                 Assert.Equal(protocolo.Split(' ')[0], Nota(420, "protocolo_nfe").Split(' ')[0]);
                 Assert.Contains("<nProt>" + protocolo.Split(' ')[0] + "</nProt>", Nota(420, "xml_nfe"));
-                Assert.Contains("<verAplic>SVRS20101129174956</verAplic>", Nota(420, "xml_nfe"));
+                Assert.Contains("<verAplic>" + Trecho(Recebidos("consulta", "resp").Last(), "verAplic") + "</verAplic>", Nota(420, "xml_nfe"));
             }
             finally
             {
