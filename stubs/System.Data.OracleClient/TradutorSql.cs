@@ -3,8 +3,11 @@
 //  - the keyword sysdate (whole word, any case, outside literals)   -> localtimestamp(0)
 //  - the bind placeholders :name                                     -> @name for Npgsql
 //  - the table alias on SET columns (update t a set a.col = ...)     -> set col = ...
+//  - the format element SSSSS of to_char (seconds past midnight, five digits in Oracle, unpadded in
+//    PostgreSQL)                                                       -> lpad(to_char(x, 'SSSS'), 5, '0')
 // String literals '...', quoted names "...", comments and '::' casts are copied unchanged.
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -25,6 +28,11 @@ namespace System.Data.OracleClient
         /// </summary>
         internal static string Traduzir(string sql, Func<string, string> bind)
         {
+            sql = SegundosDoDia.Replace(sql, m => "(" + string.Join(" || ", new[] {
+                    m.Groups[2].Length > 0 ? "to_char(" + m.Groups[1].Value + ", '" + m.Groups[2].Value + "')" : null,
+                    "lpad(to_char(" + m.Groups[1].Value + ", 'SSSS'), 5, '0')",
+                    m.Groups[3].Length > 0 ? "to_char(" + m.Groups[1].Value + ", '" + m.Groups[3].Value + "')" : null
+                }.Where(parte => parte != null)) + ")");
             var saida = new StringBuilder(sql.Length + 16);
             int i = 0, n = sql.Length;
             while (i < n)
@@ -92,6 +100,9 @@ namespace System.Data.OracleClient
             }
             return SemAliasNoSet(saida.ToString());
         }
+
+        private static readonly Regex SegundosDoDia = new Regex(@"\bto_char\(\s*([^,()']+?)\s*,\s*'([^']*?)SSSSS([^']*)'\s*\)",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         private static readonly Regex UpdateComAlias = new Regex(@"^\s*update\s+[\w.$#]+\s+(?!set\b)(\w+)\s+set\s",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
