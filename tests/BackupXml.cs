@@ -197,7 +197,7 @@ namespace QuavoVex.Testes
             Assert.Equal("", Em("rtbOnvio", c => c.Text));
         }
 
-        /// <summary>"Todas empresas" no combo: o PDF e a Onvio são por empresa (observations #23).</summary>
+        /// <summary>"Todas empresas" no combo: o PDF e a Onvio são por empresa.</summary>
         [Fact]
         public void Todas_empresas_no_PDF_e_na_Onvio_pede_uma_empresa()
         {

@@ -1,4 +1,4 @@
-// Emissão de NF-e (issue 4): lote, recibo, consulta por chave, certificado e as utilidades, pelo formulário de
+// Emissão de NF-e: lote, recibo, consulta por chave, certificado e as utilidades, pelo formulário de
 // verdade, o NFe_Util_2G substituto e o SEFAZ substituto. Notas 400 a 499.
 extern alias nfe;
 using System;

@@ -1,4 +1,4 @@
-// Eventos da NF-e (issue 6): cancelamento, inutilização (da nota e por faixa), CC-e (envio, impressão, PDF, XML,
+// Eventos da NF-e: cancelamento, inutilização (da nota e por faixa), CC-e (envio, impressão, PDF, XML,
 // e-mail), XML de cancelamento/inutilização e o desacordo de CT-e, pelo formulário de verdade, o NFe_Util_2G
 // substituto e o SEFAZ substituto. Notas 600 a 699: série 1 as que o SEFAZ precisa conhecer, autorizadas pelo
 // "Gerar NFe Lote" (como em EmissaoNFe); série 2 a da CC-e já registrada, gravada direto no banco.
@@ -274,7 +274,7 @@ namespace QuavoVex.Testes
             return "";
         }
 
-        /// <summary>observations.md #24: o relatório recebe a série da CC-e, não a do lote.</summary>
+        /// <summary>O relatório recebe a série da CC-e, não a do lote.</summary>
         [Fact]
         public void Imprimir_CCe_manda_a_ultima_carta_da_nota_e_serie_ao_rwrun60()
         {
