@@ -58,11 +58,11 @@ namespace Belvebex
         /// <summary>Código de barras: banco(3) moeda 9, DV, fator(4), valor(10), campo livre(25).</summary>
         public static string CodigoBarras(string banco, DateTime vencimento, decimal valor, string campoLivre)
         {
-            string sem = banco + "9" + FatorVencimento(vencimento).ToString("0000") +
+            string numero43 = banco + "9" + FatorVencimento(vencimento).ToString("0000") +
                          ((long)Math.Round(valor * 100m)).ToString("0000000000") + campoLivre;
-            if (sem.Length != 43)
-                throw new ArgumentException("Código de barras com tamanho inválido: " + sem);
-            return sem.Substring(0, 4) + DigitoCodigoBarras(sem) + sem.Substring(4);
+            if (numero43.Length != 43)
+                throw new ArgumentException("Código de barras com tamanho inválido: " + numero43);
+            return numero43.Substring(0, 4) + DigitoCodigoBarras(numero43) + numero43.Substring(4);
         }
 
         /// <summary>Linha digitável: três campos com DV módulo 10, o DV geral e fator + valor.</summary>
