@@ -247,7 +247,7 @@ namespace QuavoVex {
             // btVerificarCon
             // 
             this.btVerificarCon.ID = "btVerificarCon";
-            this.btVerificarCon.SmallImage = (Image)Resources.server_connect;
+            this.btVerificarCon.SmallImage = Resources.server_connect;
             this.btVerificarCon.Text = "Conexão";
             this.btVerificarCon.ToolTip = "Verificar Conexão com o Serviço de Recepção de NF-e";
             this.btVerificarCon.Click += new EventHandler(this.btVerificarCon_Click);
@@ -255,7 +255,7 @@ namespace QuavoVex {
             // btVersaoBib
             // 
             this.btVersaoBib.ID = "btVersaoBib";
-            this.btVersaoBib.SmallImage = (Image)Resources.book_open;
+            this.btVersaoBib.SmallImage = Resources.book_open;
             this.btVersaoBib.Text = "Bibliotecas";
             this.btVersaoBib.ToolTip = "Verificar a Versão da Biblioteca";
             this.btVersaoBib.Click += new EventHandler(this.btVersaoBib_Click);
@@ -317,7 +317,7 @@ namespace QuavoVex {
             // btSalvarResumoEmail
             // 
             this.btSalvarResumoEmail.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            this.btSalvarResumoEmail.Image = (Image)Resources.disk;
+            this.btSalvarResumoEmail.Image = Resources.disk;
             this.btSalvarResumoEmail.ImageTransparentColor = Color.Magenta;
             this.btSalvarResumoEmail.Name = "btSalvarResumoEmail";
             this.btSalvarResumoEmail.Size = new System.Drawing.Size(24, 24);
@@ -332,7 +332,7 @@ namespace QuavoVex {
             // btFecharResumoEmail
             // 
             this.btFecharResumoEmail.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            this.btFecharResumoEmail.Image = (Image)Resources.cross;
+            this.btFecharResumoEmail.Image = Resources.cross;
             this.btFecharResumoEmail.ImageTransparentColor = Color.Magenta;
             this.btFecharResumoEmail.Name = "btFecharResumoEmail";
             this.btFecharResumoEmail.Size = new System.Drawing.Size(24, 24);
@@ -381,7 +381,7 @@ namespace QuavoVex {
             // 
             // consultaNfsedata
             // 
-            this.consultaNfsedata.Image = (Image)Resources.page_find;
+            this.consultaNfsedata.Image = Resources.page_find;
             this.consultaNfsedata.ImageAlign = ContentAlignment.MiddleLeft;
             this.consultaNfsedata.Location = new System.Drawing.Point(495, 85);
             this.consultaNfsedata.MaximumSize = new System.Drawing.Size(133, 22);
@@ -397,7 +397,7 @@ namespace QuavoVex {
             // 
             // consultaNfsData
             // 
-            this.consultaNfsData.Image = (Image)Resources.page_find;
+            this.consultaNfsData.Image = Resources.page_find;
             this.consultaNfsData.ImageAlign = ContentAlignment.MiddleLeft;
             this.consultaNfsData.Location = new System.Drawing.Point(495, 57);
             this.consultaNfsData.MaximumSize = new System.Drawing.Size(133, 22);
@@ -470,7 +470,7 @@ namespace QuavoVex {
             // btImprimir
             // 
             this.btImprimir.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btImprimir.Image = (Image)Resources.printer;
+            this.btImprimir.Image = Resources.printer;
             this.btImprimir.ImageAlign = ContentAlignment.MiddleLeft;
             this.btImprimir.Location = new System.Drawing.Point(7, 20);
             this.btImprimir.Name = "btImprimir";
@@ -483,7 +483,7 @@ namespace QuavoVex {
             // btXMLDanfe
             // 
             this.btXMLDanfe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btXMLDanfe.Image = (Image)Resources.script_code;
+            this.btXMLDanfe.Image = Resources.script_code;
             this.btXMLDanfe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btXMLDanfe.Location = new System.Drawing.Point(7, 44);
             this.btXMLDanfe.Name = "btXMLDanfe";
@@ -496,7 +496,7 @@ namespace QuavoVex {
             // btGerarPDFlote
             // 
             this.btGerarPDFlote.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btGerarPDFlote.Image = (Image)Resources.pdf;
+            this.btGerarPDFlote.Image = Resources.pdf;
             this.btGerarPDFlote.ImageAlign = ContentAlignment.MiddleLeft;
             this.btGerarPDFlote.Location = new System.Drawing.Point(7, 68);
             this.btGerarPDFlote.Name = "btGerarPDFlote";
@@ -509,7 +509,7 @@ namespace QuavoVex {
             // btEnviarEmail
             // 
             this.btEnviarEmail.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btEnviarEmail.Image = (Image)Resources.email;
+            this.btEnviarEmail.Image = Resources.email;
             this.btEnviarEmail.ImageAlign = ContentAlignment.MiddleLeft;
             this.btEnviarEmail.Location = new System.Drawing.Point(7, 92);
             this.btEnviarEmail.Name = "btEnviarEmail";
@@ -523,7 +523,7 @@ namespace QuavoVex {
             // 
             this.btGerarXMLCancelamento.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
             this.btGerarXMLCancelamento.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            this.btGerarXMLCancelamento.Image = (Image)Resources.xml;
+            this.btGerarXMLCancelamento.Image = Resources.xml;
             this.btGerarXMLCancelamento.ImageAlign = ContentAlignment.MiddleLeft;
             this.btGerarXMLCancelamento.Location = new System.Drawing.Point(7, 164);
             this.btGerarXMLCancelamento.Name = "btGerarXMLCancelamento";
@@ -537,7 +537,7 @@ namespace QuavoVex {
             // btBuscarNFautorizadas
             // 
             this.btBuscarNFautorizadas.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btBuscarNFautorizadas.Image = (Image)Resources.page_find;
+            this.btBuscarNFautorizadas.Image = Resources.page_find;
             this.btBuscarNFautorizadas.ImageAlign = ContentAlignment.MiddleLeft;
             this.btBuscarNFautorizadas.Location = new System.Drawing.Point(7, 116);
             this.btBuscarNFautorizadas.Name = "btBuscarNFautorizadas";
@@ -551,7 +551,7 @@ namespace QuavoVex {
             // btCancelarNFe
             // 
             this.btCancelarNFe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btCancelarNFe.Image = (Image)Resources.page_delete;
+            this.btCancelarNFe.Image = Resources.page_delete;
             this.btCancelarNFe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btCancelarNFe.Location = new System.Drawing.Point(7, 140);
             this.btCancelarNFe.Name = "btCancelarNFe";
@@ -581,7 +581,7 @@ namespace QuavoVex {
             // btnPdfCCe
             // 
             this.btnPdfCCe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btnPdfCCe.Image = (Image)Resources.pdf;
+            this.btnPdfCCe.Image = Resources.pdf;
             this.btnPdfCCe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnPdfCCe.Location = new System.Drawing.Point(6, 68);
             this.btnPdfCCe.Name = "btnPdfCCe";
@@ -594,7 +594,7 @@ namespace QuavoVex {
             // btnCCE
             // 
             this.btnCCE.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btnCCE.Image = (Image)Resources.book_open;
+            this.btnCCE.Image = Resources.book_open;
             this.btnCCE.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnCCE.Location = new System.Drawing.Point(6, 20);
             this.btnCCE.Name = "btnCCE";
@@ -607,7 +607,7 @@ namespace QuavoVex {
             // btnemailCCe
             // 
             this.btnemailCCe.Anchor = ((AnchorStyles)(AnchorStyles.Right));
-            this.btnemailCCe.Image = (Image)Resources.email;
+            this.btnemailCCe.Image = Resources.email;
             this.btnemailCCe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnemailCCe.Location = new System.Drawing.Point(6, 92);
             this.btnemailCCe.Name = "btnemailCCe";
@@ -620,7 +620,7 @@ namespace QuavoVex {
             // c1Button1
             // 
             this.c1Button1.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.c1Button1.Image = (Image)Resources.printer;
+            this.c1Button1.Image = Resources.printer;
             this.c1Button1.ImageAlign = ContentAlignment.MiddleLeft;
             this.c1Button1.Location = new System.Drawing.Point(6, 116);
             this.c1Button1.Name = "c1Button1";
@@ -633,7 +633,7 @@ namespace QuavoVex {
             // btnxmlCCe
             // 
             this.btnxmlCCe.Anchor = ((AnchorStyles)(AnchorStyles.Right));
-            this.btnxmlCCe.Image = (Image)Resources.xml;
+            this.btnxmlCCe.Image = Resources.xml;
             this.btnxmlCCe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btnxmlCCe.Location = new System.Drawing.Point(6, 44);
             this.btnxmlCCe.Name = "btnxmlCCe";
@@ -662,7 +662,7 @@ namespace QuavoVex {
             // btCancelarNFSe
             // 
             this.btCancelarNFSe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btCancelarNFSe.Image = (Image)Resources.page_delete;
+            this.btCancelarNFSe.Image = Resources.page_delete;
             this.btCancelarNFSe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btCancelarNFSe.Location = new System.Drawing.Point(6, 116);
             this.btCancelarNFSe.Name = "btCancelarNFSe";
@@ -675,7 +675,7 @@ namespace QuavoVex {
             // btEnvioEmailNfse
             // 
             this.btEnvioEmailNfse.Anchor = ((AnchorStyles)(AnchorStyles.Right));
-            this.btEnvioEmailNfse.Image = (Image)Resources.email;
+            this.btEnvioEmailNfse.Image = Resources.email;
             this.btEnvioEmailNfse.ImageAlign = ContentAlignment.MiddleLeft;
             this.btEnvioEmailNfse.Location = new System.Drawing.Point(6, 68);
             this.btEnvioEmailNfse.Name = "btEnvioEmailNfse";
@@ -688,7 +688,7 @@ namespace QuavoVex {
             // btBuscarNFSeAutorizadas
             // 
             this.btBuscarNFSeAutorizadas.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btBuscarNFSeAutorizadas.Image = (Image)Resources.page_find;
+            this.btBuscarNFSeAutorizadas.Image = Resources.page_find;
             this.btBuscarNFSeAutorizadas.ImageAlign = ContentAlignment.MiddleLeft;
             this.btBuscarNFSeAutorizadas.Location = new System.Drawing.Point(6, 20);
             this.btBuscarNFSeAutorizadas.Name = "btBuscarNFSeAutorizadas";
@@ -702,7 +702,7 @@ namespace QuavoVex {
             // btGerarPdfNfse
             // 
             this.btGerarPdfNfse.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btGerarPdfNfse.Image = (Image)Resources.pdf;
+            this.btGerarPdfNfse.Image = Resources.pdf;
             this.btGerarPdfNfse.ImageAlign = ContentAlignment.MiddleLeft;
             this.btGerarPdfNfse.Location = new System.Drawing.Point(6, 44);
             this.btGerarPdfNfse.Name = "btGerarPdfNfse";
@@ -715,7 +715,7 @@ namespace QuavoVex {
             // btImprimirNfse
             // 
             this.btImprimirNfse.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btImprimirNfse.Image = (Image)Resources.printer;
+            this.btImprimirNfse.Image = Resources.printer;
             this.btImprimirNfse.ImageAlign = ContentAlignment.MiddleLeft;
             this.btImprimirNfse.Location = new System.Drawing.Point(6, 92);
             this.btImprimirNfse.Name = "btImprimirNfse";
@@ -762,7 +762,7 @@ namespace QuavoVex {
             // 
             // c1Button2
             // 
-            this.c1Button2.Image = (Image)Resources.page_find;
+            this.c1Button2.Image = Resources.page_find;
             this.c1Button2.Location = new System.Drawing.Point(309, 20);
             this.c1Button2.Name = "c1Button2";
             this.c1Button2.Size = new System.Drawing.Size(24, 23);
@@ -898,7 +898,7 @@ namespace QuavoVex {
             // 
             // btNovoLote
             // 
-            this.btNovoLote.Image = (Image)Resources.novolote;
+            this.btNovoLote.Image = Resources.novolote;
             this.btNovoLote.ImageAlign = ContentAlignment.MiddleLeft;
             this.btNovoLote.Location = new System.Drawing.Point(446, 71);
             this.btNovoLote.Name = "btNovoLote";
