@@ -328,7 +328,7 @@ namespace QuavoVex
                     Directory.CreateDirectory(_pastaNFE);
                 }
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
                 MessageBox.Show(string.Concat("Não foi possível criar a pasta: ", _pastaNFE, ". Favor criar manualmente"), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
@@ -343,10 +343,10 @@ namespace QuavoVex
 
         private void FormEnvioNF_Load(object sender, EventArgs e)
         {
-            ((Control)btImprimir).Enabled = false;
-            ((Control)btXMLDanfe).Enabled = false;
-            ((Control)btGerarPDFlote).Enabled = false;
-            ((Control)btEnviarEmail).Enabled = false;
+            btImprimir.Enabled = false;
+            btXMLDanfe.Enabled = false;
+            btGerarPDFlote.Enabled = false;
+            btEnviarEmail.Enabled = false;
             string resultado_licenca_versao_nfe = string.Empty;
 
             Text = string.Concat(Text, "     Versão ", Application.ProductVersion.Trim());
@@ -355,7 +355,7 @@ namespace QuavoVex
             int i;
             try
             {
-                for (i = 0; i < checked(environmentvar.Length); i++)
+                for (i = 0; i < environmentvar.Length; i++)
                 {
                     if (environmentvar[i].Substring(0, 2) == "-s")
                     {
@@ -408,10 +408,9 @@ namespace QuavoVex
                 #endregion
 
                 StrSql1 = "select '     Empresa: '||E.FANTASIA||'     Usuário: '||U.LOGIN from sist_empresa e, sist_usuario u  where e.empresa = " + _empresa + " and e.filial = " + _filial + " and U.CODIGO = " + usuarioCodigo;
-                string str = Classe.DBRetornaValor(StrSql1);
-                Text = string.Concat(Text, str);
-                DataInicial_1.Text = DateTime.Now.AddDays(unchecked((double)(0 - DateTime.Now.Day)) + 1.0).ToShortDateString();
-                DataFinal_1.Text = DateTime.Now.AddDays(unchecked((double)(0 - DateTime.Now.Day)) + 1.0).AddMonths(1).AddDays(-1.0).ToShortDateString();
+                Text = string.Concat(Text, Classe.DBRetornaValor(StrSql1));
+                DataInicial_1.Text = DateTime.Now.AddDays(-DateTime.Now.Day + 1.0).ToShortDateString();
+                DataFinal_1.Text = DateTime.Now.AddDays(-DateTime.Now.Day + 1.0).AddMonths(1).AddDays(-1.0).ToShortDateString();
                 OracleConnection odbConn = Classe.ConexaoBanco();
                 AlimentaParametroNFe();
                 try
@@ -431,8 +430,7 @@ namespace QuavoVex
                 try
                 {
                     odbConn.Open();
-                    var _rtReader = Classe.DBReader();
-                    _rtReader = cmd.ExecuteReader();
+                    var _rtReader = cmd.ExecuteReader();
                     while (_rtReader.Read())
                     {
                         _tipoAmbiente = Convert.ToInt32(_rtReader["nfe_tipo_ambiente"].ToString());
@@ -500,10 +498,9 @@ namespace QuavoVex
                         Text = string.Concat(Text, "     Ambiente: TESTES.");
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception ex)
                 {
-                    Exception exception = exception1;
-                    MessageBox.Show(string.Concat("Não foi possível realizar a leitura dos parâmetros.\n\n", exception.Message), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show(string.Concat("Não foi possível realizar a leitura dos parâmetros.\n\n", ex.Message), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 if (_siglaUF.Length < 1)
                 {
@@ -518,10 +515,9 @@ namespace QuavoVex
                 odbConn.Dispose();
                 odbConn.Close();
             }
-            catch (Exception exception5)
+            catch (Exception ex)
             {
-                Exception exception3 = exception5;
-                MessageBox.Show(string.Concat("Não foi possível executar o programa quavovex.exe\n\n", exception3.Message), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(string.Concat("Não foi possível executar o programa quavovex.exe\n\n", ex.Message), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
 
@@ -576,7 +572,7 @@ namespace QuavoVex
                     Directory.CreateDirectory(string.Concat(_pastaNFE, "\\ErroXML"));
                 }
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
                 MessageBox.Show(string.Concat("Não foi possível criar a pasta: ", _pastaNFE, ".\nFavor criar manualmente."), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 _pastaNFE = "c:\\Belvebex\\NFe\\";
@@ -587,7 +583,7 @@ namespace QuavoVex
                         Directory.CreateDirectory(string.Concat(_pastaNFE, "\\ErroXML"));
                     }
                 }
-                catch (Exception exception2)
+                catch (Exception excecao)
                 {
                     MessageBox.Show(string.Concat("Não foi possível criar a pasta: ", _pastaNFE, ".\nFavor criar manualmente."), "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
@@ -627,10 +623,10 @@ namespace QuavoVex
                 tipo_emissor_nfse = "2";
             }
 
-            string StrSql_60 = string.Concat("select valor from sist_parametro_item where empresa = ", _empresa, " and filial = ", _filial, " and campo = 923");
-            string modelo = Classe.DBRetornaValor(StrSql_60);
+            string StrSqlAvisoSemNfse = string.Concat("select valor from sist_parametro_item where empresa = ", _empresa, " and filial = ", _filial, " and campo = 923");
+            string avisoSemNfse = Classe.DBRetornaValor(StrSqlAvisoSemNfse);
 
-            if (modelo == "S")
+            if (avisoSemNfse == "S")
             {
                 if (TxtNFSInicial.TextLength <= 0)
                 {
@@ -673,10 +669,9 @@ namespace QuavoVex
                 pCombo.DisplayMember = pDescricao;
                 pCombo.DataSource = dt1;
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                Exception exception = exception1;
-                MessageBox.Show(exception.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(ex.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally
             {
