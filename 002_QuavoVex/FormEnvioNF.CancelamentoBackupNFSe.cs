@@ -26,7 +26,7 @@ namespace QuavoVex
         {
             string codigo_cancelamento = "";
             string data_hora = "";
-            string tipo6 = "";
+            string codigoMensagem = "";
 
             FormCancelarNF telacancelar = new FormCancelarNF(this);
 
@@ -43,12 +43,12 @@ namespace QuavoVex
 
             _nomeCertificadoEmpresa = nomeCertificado(_nomeCertificadoEmpresa, _CNPJEmpresaPrestadora);
 
-            string tipo5 = string.Empty;
-            string pbstr = "";
-            string pasPath = "";
-            int plparam = 0;
+            string numero_RPS = string.Empty;
+            string xmlResposta = "";
+            string msgRetorno = "";
+            int codigoRetorno = 0;
 
-            string mensagem = string.Empty;
+            string statusFocus = string.Empty;
             string mensagemErro = string.Empty;
             string nota_validada = string.Empty;
             string Serie = telacancelar.Serie;
@@ -56,8 +56,8 @@ namespace QuavoVex
             string orig = "1";
             string erro_completo = "";
 
-            string local_obra;
-            string nota4 = string.Empty;
+            string inscricaoMunicipal;
+            string numeroNfse = string.Empty;
 
             telacancelar.Dispose();
 
@@ -79,21 +79,19 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = Classe.DBReader();
-
-                readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = queryCidade.ExecuteReader();
                 readerCidade.Read();
 
                 nota_validada = readerCidade["nota_validada"].ToString();
                 int situacao = Convert.ToInt32(readerCidade["situacao"].ToString());
-                local_obra = readerCidade["insc_municipal"].ToString();
-                nota4 = readerCidade["nfse_numero"].ToString();
+                inscricaoMunicipal = readerCidade["insc_municipal"].ToString();
+                numeroNfse = readerCidade["nfse_numero"].ToString();
 
-                string cliente_4 = readerCidade["cliente"].ToString();
+                string cliente = readerCidade["cliente"].ToString();
 
-                string tcr_data_4 = readerCidade["data_cancelamento"].ToString();
+                string dataCancelamento = readerCidade["data_cancelamento"].ToString();
 
-                tipo5 = readerCidade["rps"].ToString();
+                numero_RPS = readerCidade["rps"].ToString();
 
                 if (situacao == 0)
                 {
@@ -101,22 +99,20 @@ namespace QuavoVex
                     return;
                 }
 
-                if (tcr_data_4.Length > 0)
+                if (dataCancelamento.Length > 0)
                 {
                     MessageBox.Show("Esta nota já está cancelada na prefeitura.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     return;
                 }
 
-                DialogResult result4 = DialogResult.No;
-
-                result4 = MessageBox.Show("O cancelamento da NOTA: " + ln_notafiscal + " RPS: " + tipo5 + " irá cancelar a \nNFSe: " + nota4 + " - Cliente: " + cliente_4 + " na prefeitura.\nConfirma?", "NFe Belvebex",
+                DialogResult confirmacao = MessageBox.Show("O cancelamento da NOTA: " + ln_notafiscal + " RPS: " + numero_RPS + " irá cancelar a \nNFSe: " + numeroNfse + " - Cliente: " + cliente + " na prefeitura.\nConfirma?", "NFe Belvebex",
                                     MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                                     MessageBoxDefaultButton.Button2);
 
-                if (result4 == DialogResult.No)
+                if (confirmacao == DialogResult.No)
                     return;
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
                 queryCidade.Dispose();
                 conexaoOracleCidade.Close();
@@ -125,7 +121,7 @@ namespace QuavoVex
                 MessageBox.Show("Não foi possível Recuperar os dados da nota para efetuar o cancelamento. ", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
 
-                _formErroNF.dadosGradeResumo(ln_notafiscal, Serie, "Cancelando: Não foi possivel Fazer a leitura da informações de cancelamento.", ex5.Message, String.Empty);
+                _formErroNF.dadosGradeResumo(ln_notafiscal, Serie, "Cancelando: Não foi possivel Fazer a leitura da informações de cancelamento.", ex.Message, String.Empty);
                 _formErroNF.ShowDialog();
 
                 return;
@@ -149,17 +145,17 @@ namespace QuavoVex
                 if (nota_validada == "S")
                 {
 
-                    NFServicoUtil.CancelaNFSe(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref pbstr, ref plparam, ref pasPath, _CNPJEmpresaPrestadora, local_obra, nota4, _codigoMunicipioIBGE, "1", "Erro Emissao", ref codigo_cancelamento, ref data_hora, ref erro_completo, _proxy, _usuario, _senha, _licenca_bibl_servico);
-                    MessageBox.Show("Resultado: " + plparam + "\nMensagem: " + pasPath, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    if (plparam == 5000)//SUCESSO NA TRANSMISSÃO
+                    NFServicoUtil.CancelaNFSe(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref xmlResposta, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, inscricaoMunicipal, numeroNfse, _codigoMunicipioIBGE, "1", "Erro Emissao", ref codigo_cancelamento, ref data_hora, ref erro_completo, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                    MessageBox.Show("Resultado: " + codigoRetorno + "\nMensagem: " + msgRetorno, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    if (codigoRetorno == 5000)//SUCESSO NA TRANSMISSÃO
                     {
-                        NFServicoUtil.CancelaNFSe(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref pbstr, ref plparam, ref pasPath, _CNPJEmpresaPrestadora, local_obra, nota4, _codigoMunicipioIBGE, "1", "Erro Emissao", ref codigo_cancelamento, ref data_hora, ref erro_completo, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                        NFServicoUtil.CancelaNFSe(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref xmlResposta, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, inscricaoMunicipal, numeroNfse, _codigoMunicipioIBGE, "1", "Erro Emissao", ref codigo_cancelamento, ref data_hora, ref erro_completo, _proxy, _usuario, _senha, _licenca_bibl_servico);
 
-                        if (erro_completo.Length > 0) tipo6 = erro_completo.Substring(0, 3);
+                        if (erro_completo.Length > 0) codigoMensagem = erro_completo.Substring(0, 3);
 
-                        if (tipo6 == "E79")
+                        if (codigoMensagem == "E79")
                         {
-                            MessageBox.Show("Retorno: " + tipo6 + " Nota fiscal Cancelada com sucesso!\nMensagem: " + erro_completo, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("Retorno: " + codigoMensagem + " Nota fiscal Cancelada com sucesso!\nMensagem: " + erro_completo, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
                         else
                         {
@@ -174,7 +170,7 @@ namespace QuavoVex
                         _formErroNF.dadosGradeResumo(ln_notafiscal, Serie, "Cancelando NFe: Não foi possível efetuar a consulta do cancelamento da nota fiscal.", erro_completo, String.Empty);
                         _formErroNF.ShowDialog();
                     }
-                    if (tipo6 == "E79")
+                    if (codigoMensagem == "E79")
                     {
 
                         OracleConnection conexaoOracle = Classe.ConexaoBanco();
@@ -205,9 +201,8 @@ namespace QuavoVex
                     else
                     {
                         MessageBox.Show("Não foi possível efetuar o cancelamento.\nVerifique as inconsistencias listadas.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        string xml = string.Empty;
-                        xml = criaArquivo(ln_notafiscal.ToString() + "-" + Serie, pbstr);
-                        _formErroNF.dadosGradeResumo(ln_notafiscal, Serie, "Cancelando NFe: Não foi possível efetuar o cancelamento " + mensagemErro, pasPath, xml);
+                        string nomeArquivo = criaArquivo(ln_notafiscal.ToString() + "-" + Serie, xmlResposta);
+                        _formErroNF.dadosGradeResumo(ln_notafiscal, Serie, "Cancelando NFe: Não foi possível efetuar o cancelamento " + mensagemErro, msgRetorno, nomeArquivo);
                         _formErroNF.ShowDialog();
                     }
                 }
@@ -224,12 +219,12 @@ namespace QuavoVex
                 {
                     var plainTextBytes = System.Text.Encoding.ASCII.GetBytes(token);
 
-                    cancelamento obj = new cancelamento();
-                    obj.justificativa = "Cancelado devido ao preenchimento incorreto.";
-                    String json2 = JsonConvert.SerializeObject(obj);
+                    cancelamento dadosCancelamento = new cancelamento();
+                    dadosCancelamento.justificativa = "Cancelado devido ao preenchimento incorreto.";
+                    String json = JsonConvert.SerializeObject(dadosCancelamento);
 
-                    HttpContent c2 = new StringContent(json2, System.Text.Encoding.UTF8, "application/json");
-                    String numero_RPS = "";
+                    HttpContent conteudo = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                    String codigoFocus = "";
 
                     HttpClient _client;
                     using (_client = new HttpClient())
@@ -237,19 +232,19 @@ namespace QuavoVex
                         _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                         _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(plainTextBytes));
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                        Task<HttpResponseMessage> responseTask = _client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url_cancelamento + tipo5) { Content = c2 });
+                        Task<HttpResponseMessage> responseTask = _client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url_cancelamento + numero_RPS) { Content = conteudo });
 
-                        string retorno2 = responseTask.Result.Content.ReadAsStringAsync().Result;
+                        string respostaFocus = responseTask.Result.Content.ReadAsStringAsync().Result;
 
-                        MessageBox.Show("Resultado: " + retorno2, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show("Resultado: " + respostaFocus, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         try
                         {
-                            retorno xxx = JsonConvert.DeserializeObject<retorno>(retorno2);
+                            retorno retornoFocus = JsonConvert.DeserializeObject<retorno>(respostaFocus);
 
-                            mensagem = xxx.status;
-                            if (xxx.codigo.Length > 0)
+                            statusFocus = retornoFocus.status;
+                            if (retornoFocus.codigo.Length > 0)
                             {
-                                numero_RPS = xxx.codigo;
+                                codigoFocus = retornoFocus.codigo;
                             }
 
 
@@ -259,7 +254,7 @@ namespace QuavoVex
                     }
 
 
-                    if (mensagem == "cancelado" || numero_RPS == "nfe_cancelada")//nota cancelada com sucesso
+                    if (statusFocus == "cancelado" || codigoFocus == "nfe_cancelada")//nota cancelada com sucesso
                     {
 
                         OracleConnection conexaoOracle = Classe.ConexaoBanco();
@@ -312,10 +307,10 @@ namespace QuavoVex
             string orig = "1";
             string protocolo_Envio = string.Empty;
             string resposta = string.Empty;
-            string teste = string.Empty;
-            string numero_4 = "0";
-            string verificacao_4 = "0";
-            string dataemissao_4 = "0";
+            string xmlEnvio = string.Empty;
+            string numeroNfse = "0";
+            string codigoVerificacao = "0";
+            string dataEmissao = "0";
             string numero_RPS = "0";
             string chave_numero = string.Empty;
             string chave_rps = string.Empty;
@@ -326,30 +321,29 @@ namespace QuavoVex
             string sqlReferencia = "select decode(nvl(f_sist_valor_parametro(" + _empresa + "," + _filial + ",922),'N'), 'N', '1', '2') from dual";
             string ValorReferencia = Classe.DBRetornaValor(sqlReferencia);
 
-            string consulta_nfse4 = "";
+            string consulta_nfse = "";
             retornonfse = 1;
 
-            consulta_nfse4 = " select decode(nvl(f_sist_valor_parametro(empresa,filial,922),'N'), 'N', nota_Servico, nota_mista) protocolo "
+            consulta_nfse = " select decode(nvl(f_sist_valor_parametro(empresa,filial,922),'N'), 'N', nota_Servico, nota_mista) protocolo "
             + " from coml_nota_servico "
                 + " WHERE empresa = " + _empresa + " AND filial =  " + _filial + " AND nfse_numero is null and emissao > '31/12/2016'";
 
             OracleConnection conexaoOracleCidade = Classe.ConexaoBanco();
-            OracleCommand queryCidade = Classe.ConexaoComando(consulta_nfse4);
+            OracleCommand queryCidade = Classe.ConexaoComando(consulta_nfse);
             queryCidade.Connection = conexaoOracleCidade;
             queryCidade.CommandType = System.Data.CommandType.Text;
 
             try
             {
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = Classe.DBReader();
-                readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = queryCidade.ExecuteReader();
 
 
                 while (readerCidade.Read())
                 {
                     protocolo_Envio = readerCidade["protocolo"].ToString();
 
-                    resposta = NFServicoUtil.ConsultaNFSeRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref dataHora, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo_Envio, TxtSerieNFS.Text, ValorReferencia, ref teste, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                    resposta = NFServicoUtil.ConsultaNFSeRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref dataHora, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo_Envio, TxtSerieNFS.Text, ValorReferencia, ref xmlEnvio, _proxy, _usuario, _senha, _licenca_bibl_servico);
                     
                     try
                     {
@@ -366,14 +360,14 @@ namespace QuavoVex
                             for (int registro = 0; registro < xmlNodeListPrincipal.Count; registro++) //Segue por todos os nós gerados até acabar as tags principais
                             {
 
-                                XmlNodeList Baixa = documento.GetElementsByTagName("InfNfse");
-                                numero_4 = Baixa[registro]["Numero"].InnerText;
-                                verificacao_4 = Baixa[registro]["CodigoVerificacao"].InnerText;
-                                dataemissao_4 = Baixa[registro]["DataEmissao"].InnerText;
+                                XmlNodeList infNfse = documento.GetElementsByTagName("InfNfse");
+                                numeroNfse = infNfse[registro]["Numero"].InnerText;
+                                codigoVerificacao = infNfse[registro]["CodigoVerificacao"].InnerText;
+                                dataEmissao = infNfse[registro]["DataEmissao"].InnerText;
 
                                 XmlNodeList rps = documento.GetElementsByTagName("IdentificacaoRps");
                                 numero_RPS = rps[registro]["Numero"].InnerText;
-                                string serie_4 = rps[registro]["Serie"].InnerText;
+                                string serieRps = rps[registro]["Serie"].InnerText;
 
                                 var conexaoOracle = Classe.ConexaoBanco();
                                 conexaoOracle.Open();
@@ -388,9 +382,9 @@ namespace QuavoVex
                                     {
                                         command.CommandText = "UPDATE coml_nota_servico  SET nfse_numero = :p_nfse,  nfse_verificacao = :p_verificacao,  nfse_data_emissao = :p_dataemissao,  nota_validada = 'S'  WHERE empresa = " + _empresa + " AND filial =  " + _filial + " AND (nota_mista = :p_rps or nota_servico = :p_rps) and nfse_numero is null";
                                     }
-                                    command.Parameters.Add(":p_nfse", OracleType.VarChar).Value = numero_4;
-                                    command.Parameters.Add(":p_verificacao", OracleType.VarChar).Value = verificacao_4;
-                                    command.Parameters.Add(":p_dataemissao", OracleType.VarChar).Value = dataemissao_4;
+                                    command.Parameters.Add(":p_nfse", OracleType.VarChar).Value = numeroNfse;
+                                    command.Parameters.Add(":p_verificacao", OracleType.VarChar).Value = codigoVerificacao;
+                                    command.Parameters.Add(":p_dataemissao", OracleType.VarChar).Value = dataEmissao;
                                     command.Parameters.Add(":p_rps", OracleType.Number).Value = Convert.ToDecimal(numero_RPS);
 
                                     command.ExecuteNonQuery();
@@ -412,15 +406,15 @@ namespace QuavoVex
 
                                 // CA48751 um / Arquivo RPS ok               
                                 retornonfse = 2;
-                                if (numero_4.Length > 0)
+                                if (numeroNfse.Length > 0)
                                 {
                                     if (chave_numero.Length > 0)
                                     {
-                                        chave_numero = chave_numero + "," + numero_4;
+                                        chave_numero = chave_numero + "," + numeroNfse;
                                     }
                                     else
                                     {
-                                        chave_numero = numero_4;
+                                        chave_numero = numeroNfse;
                                     }
                                 }
                                 if (chave_rps.Length > 0)
@@ -441,9 +435,9 @@ namespace QuavoVex
                         MessageBox.Show("Erro na consulta da RPS: " + protocolo_Envio + "\n" + ex.Message);
                     }
 
-                    numero_4 = "0";
-                    verificacao_4 = "0";
-                    dataemissao_4 = "0";
+                    numeroNfse = "0";
+                    codigoVerificacao = "0";
+                    dataEmissao = "0";
                     numero_RPS = "0";
 
                 }
@@ -483,8 +477,8 @@ namespace QuavoVex
             string orig = "1";
             string protocolo_Envio = string.Empty;
             string resposta = string.Empty;
-            string teste = string.Empty;
-            string numero_4 = "0";
+            string xmlEnvio = string.Empty;
+            string numeroNfse = "0";
 
             string sqlParametro = "select valor from sist_parametro_item where empresa = " + _empresa + " and filial = " + _filial + " and campo = 922";
             string Referencia = Classe.DBRetornaValor(sqlParametro);
@@ -492,13 +486,13 @@ namespace QuavoVex
             string sqlReferencia = "select decode(nvl(f_sist_valor_parametro(" + _empresa + "," + _filial + ",922),'N'), 'N', '1', '2') from dual";
             string ValorReferencia = Classe.DBRetornaValor(sqlReferencia);
 
-            string consulta_nfse4 = "";
+            string consulta_nfse = "";
             retornonfse = 1;
 
-            consulta_nfse4 = "select to_number(:p_protocolo) protocolo from dual";
+            consulta_nfse = "select to_number(:p_protocolo) protocolo from dual";
 
             OracleConnection conexaoOracleCidade = Classe.ConexaoBanco();
-            OracleCommand queryCidade = Classe.ConexaoComando(consulta_nfse4);
+            OracleCommand queryCidade = Classe.ConexaoComando(consulta_nfse);
             queryCidade.Connection = conexaoOracleCidade;
             queryCidade.CommandType = System.Data.CommandType.Text;
             queryCidade.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = tbXmlNfse.Text;
@@ -506,15 +500,14 @@ namespace QuavoVex
             try
             {
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = Classe.DBReader();
-                readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = queryCidade.ExecuteReader();
 
 
                 while (readerCidade.Read())
                 {
                     protocolo_Envio = readerCidade["protocolo"].ToString();
 
-                    resposta = NFServicoUtil.ConsultaNFSeRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref dataHora, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo_Envio, TxtSerieNFS.Text, ValorReferencia, ref teste, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                    resposta = NFServicoUtil.ConsultaNFSeRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa, _tipoAmbienteServicos, orig, ref dataHora, ref codigoRetorno, ref msgRetorno, _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo_Envio, TxtSerieNFS.Text, ValorReferencia, ref xmlEnvio, _proxy, _usuario, _senha, _licenca_bibl_servico);
 
                     try
                     {
@@ -531,11 +524,11 @@ namespace QuavoVex
                             for (int registro = 0; registro < xmlNodeListPrincipal.Count; registro++) //Segue por todos os nós gerados até acabar as tags principais
                             {
 
-                                XmlNodeList Baixa = documento.GetElementsByTagName("InfNfse");
-                                numero_4 = Baixa[registro]["Numero"].InnerText;
+                                XmlNodeList infNfse = documento.GetElementsByTagName("InfNfse");
+                                numeroNfse = infNfse[registro]["Numero"].InnerText;
 
                                 // CA48751 um / Arquivo RPS ok             
-                                if (numero_4.Length > 0)
+                                if (numeroNfse.Length > 0)
                                 {
                                     retornonfse = 2;
                                 }
@@ -557,9 +550,9 @@ namespace QuavoVex
 
                 }
 
-                if (retornonfse == 2 && numero_4.Length > 0)
+                if (retornonfse == 2 && numeroNfse.Length > 0)
                 {
-                    MessageBox.Show("XML da RPS: " + tbXmlNfse.Text + " NFSe: " + numero_4 + " gerado com sucesso! Consultar pasta C:\\Belvebex\\", "Consulta lotes de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("XML da RPS: " + tbXmlNfse.Text + " NFSe: " + numeroNfse + " gerado com sucesso! Consultar pasta C:\\Belvebex\\", "Consulta lotes de NFSe", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
             }
@@ -580,7 +573,7 @@ namespace QuavoVex
         private void btPDFbackup_Click(object sender, EventArgs e)
         {
             Classe.ConexaoBanco();
-            var codigoRetorno = 0;
+            var empresa = 0;
             var filial = 0;
             string pastaNFE = string.Empty;
             int cliente = 0;
@@ -602,10 +595,10 @@ namespace QuavoVex
             RichTextBox richTextBox1 = new RichTextBox();
 
             if (CbEmpresa.SelectedValue.ToString() == "TODAS") { MessageBox.Show("Selecione uma empresa para gerar os PDF.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            codigoRetorno = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(0, 3));
+            empresa = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(0, 3));
             filial = int.Parse(CbEmpresa.SelectedValue.ToString().Substring(3, 3));
 
-            pastaNFE = _pastaNFE + "Emp" + codigoRetorno + "_" + filial + "_Backup\\";
+            pastaNFE = _pastaNFE + "Emp" + empresa + "_" + filial + "_Backup\\";
 
             try
             {
@@ -621,7 +614,7 @@ namespace QuavoVex
             }
 
             string sqlProgresso = string.Empty;
-            if (codigoRetorno == -1)
+            if (empresa == -1)
             {
                 sqlProgresso = "select count(*)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and length(a.xml_protocolo_nfe) > 0 ";
             }
@@ -631,11 +624,11 @@ namespace QuavoVex
                 {
                     if (repres == -1)
                     {
-                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + codigoRetorno + " and a.filial = " + filial + " and length(a.xml_protocolo_nfe) > 0 ";
+                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + empresa + " and a.filial = " + filial + " and length(a.xml_protocolo_nfe) > 0 ";
                     }
                     else
                     {
-                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + codigoRetorno + " and a.filial = " + filial + " and a.repres = " + repres + " and length(a.xml_protocolo_nfe) > 0 ";
+                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + empresa + " and a.filial = " + filial + " and a.repres = " + repres + " and length(a.xml_protocolo_nfe) > 0 ";
                     }
 
                 }
@@ -643,11 +636,11 @@ namespace QuavoVex
                 {
                     if (repres == -1)
                     {
-                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + codigoRetorno + " and a.filial = " + filial + " and a.cliente = " + cliente + " and length(a.xml_protocolo_nfe) > 0 ";
+                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + empresa + " and a.filial = " + filial + " and a.cliente = " + cliente + " and length(a.xml_protocolo_nfe) > 0 ";
                     }
                     else
                     {
-                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + codigoRetorno + " and a.filial = " + filial + " and a.cliente = " + cliente + " and a.repres = " + repres + " and length(a.xml_protocolo_nfe) > 0 ";
+                        sqlProgresso = "select nvl(count(*),0)  FROM COML_NOTA A  WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final  and a.empresa = " + empresa + " and a.filial = " + filial + " and a.cliente = " + cliente + " and a.repres = " + repres + " and length(a.xml_protocolo_nfe) > 0 ";
                     }
 
                 }
@@ -655,8 +648,8 @@ namespace QuavoVex
             }
 
 
-            decimal lnRetorno = retornaNumeroPeriodo(sqlProgresso);
-            BarraProgresso.Maximum = (int)lnRetorno;
+            decimal totalNotas = retornaNumeroPeriodo(sqlProgresso);
+            BarraProgresso.Maximum = (int)totalNotas;
             BarraProgresso.Value = 0;
 
             //Variáveis referente ao tipo de chamada para imprimir
@@ -665,9 +658,9 @@ namespace QuavoVex
             string Relatorio = "";
             string Executavel = "rwrun60.exe";
             string strParametro;
-            bool flag = false;
+            bool gerouPdf = false;
 
-            char c = Convert.ToChar((byte)34);
+            char aspas = Convert.ToChar((byte)34);
 
             if (_tipoLayout == 1)
                 Relatorio = "rel_danfe_lote.rep";
@@ -694,7 +687,7 @@ namespace QuavoVex
 
             string sqlProcesso = "SELECT a.nota_fiscal" +
                                 "                            from coml_nota a" +
-                                "                            where a.empresa    =  " + codigoRetorno + " and a.filial       =  " + filial + " " + selectRepres + " and trunc(a.emissao) between :p_data_inicial and :p_data_final ";
+                                "                            where a.empresa    =  " + empresa + " and a.filial       =  " + filial + " " + selectRepres + " and trunc(a.emissao) between :p_data_inicial and :p_data_final ";
 
 
             OracleConnection conexaoOracleEmpresa = Classe.ConexaoBanco();
@@ -707,25 +700,22 @@ namespace QuavoVex
             try
             {
                 conexaoOracleEmpresa.Open();
-                OracleDataReader readerEmpresa = Classe.DBReader();
-                readerEmpresa = queryEmpresa.ExecuteReader();
+                OracleDataReader readerEmpresa = queryEmpresa.ExecuteReader();
 
                 // CA43070 - parametros
 
 
                 while (readerEmpresa.Read())
                 {
-                    string nota_fiscal = String.Empty;
-
-                    nota_fiscal = readerEmpresa["nota_fiscal"].ToString();
+                    string nota_fiscal = readerEmpresa["nota_fiscal"].ToString();
 
 
                     try
                     {
                         Cursor.Current = Cursors.WaitCursor;
-                        flag = true;
+                        gerouPdf = true;
 
-                        strParametro = " module='" + Classe.PathBelvebex() + Relatorio + "' USERID='" + _StringConexao + "'  p_empresa=" + codigoRetorno + " p_filial=" + filial + " p_login=" + _usuarioAmbiente + " p_nota_fiscal='" + nota_fiscal + "'" + " P_ORIGEM=3000" + " p_serie='" + _numeroSerie + "' DESTYPE=FILE " + " DESFORMAT=PDF MODE=DEFAULT " + " PRINTJOB=NO DESNAME=" + c + pastaNFE + nota_fiscal + "_" + _numeroSerie + "_NF.pdf" + c;
+                        strParametro = " module='" + Classe.PathBelvebex() + Relatorio + "' USERID='" + _StringConexao + "'  p_empresa=" + empresa + " p_filial=" + filial + " p_login=" + _usuarioAmbiente + " p_nota_fiscal='" + nota_fiscal + "'" + " P_ORIGEM=3000" + " p_serie='" + _numeroSerie + "' DESTYPE=FILE " + " DESFORMAT=PDF MODE=DEFAULT " + " PRINTJOB=NO DESNAME=" + aspas + pastaNFE + nota_fiscal + "_" + _numeroSerie + "_NF.pdf" + aspas;
                         strParametro += " PARAMFORM='NO' ";
 
                         System.Diagnostics.Process.Start(Executavel, strParametro);
@@ -765,7 +755,7 @@ namespace QuavoVex
 
 
 
-            if (flag)
+            if (gerouPdf)
                 MessageBox.Show("Os Arquivos PDF foram gerados na pasta " + pastaNFE + " ", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
