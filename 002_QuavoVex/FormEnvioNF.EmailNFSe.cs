@@ -31,14 +31,14 @@ namespace QuavoVex
         #region Methods
         private void btEnvioEmailNfse_Click(object sender, System.EventArgs e)
         {
-            string str = string.Empty;
-            string str2 = string.Empty;
-            bool flag = false;
-            string str3 = _pastaNFE + @"\";
+            string controleNFSe = string.Empty;
+            string controleBoleto = string.Empty;
+            bool notaSelecionada = false;
+            string caminhoXML = _pastaNFE + @"\";
             int row = 0;
             if (!criaPastaArquivosZip())
             {
-                MessageBox.Show("Não foi possível criar a pasta 'ArquivosZip' em " + str3 + "\nCrie a pasta manualmente no endereço indicado e repita o processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show("Não foi possível criar a pasta 'ArquivosZip' em " + caminhoXML + "\nCrie a pasta manualmente no endereço indicado e repita o processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
             else
             {
@@ -52,38 +52,38 @@ namespace QuavoVex
                         montaGradeEmail();
                         for (int i = 1; i < _gridResumo.Rows.Count; i++)
                         {
-                            str = _gridResumo.GetCellCheck(i, 6).ToString();
-                            str2 = _gridResumo.GetCellCheck(i, 9).ToString();
-                            if (str2 == "Checked")
+                            controleNFSe = _gridResumo.GetCellCheck(i, 6).ToString();
+                            controleBoleto = _gridResumo.GetCellCheck(i, 9).ToString();
+                            if (controleBoleto == "Checked")
                             {
-                                str = "Checked";
+                                controleNFSe = "Checked";
                             }
-                            if (str == "Checked")
+                            if (controleNFSe == "Checked")
                             {
-                                flag = true;
-                                string str6 = _gridResumo.GetData(i, 0).ToString();
-                                string str7 = _gridResumo.GetData(i, 1).ToString();
+                                notaSelecionada = true;
+                                string nota = _gridResumo.GetData(i, 0).ToString();
+                                string serie = _gridResumo.GetData(i, 1).ToString();
                                 row++;
                                 try
                                 {
-                                    gridEmail.AddItem(str6 + "\t" + str7 + "\tAguarde, Processando E-mail...");
+                                    gridEmail.AddItem(nota + "\t" + serie + "\tAguarde, Processando E-mail...");
                                     lbMensagemStatus.Text = "Preparando Arquivos para o E-mail...";
-                                    if (!File.Exists(str3 + @"\" + str6 + "_" + str7 + "_nfse.pdf"))
+                                    if (!File.Exists(caminhoXML + @"\" + nota + "_" + serie + "_nfse.pdf"))
                                     {
-                                        gridEmail.SetData(row, 2, (object) "Falha no Envio. É necessária a geração do arquivo PDF desta nota para o envio do E-mail.");
+                                        gridEmail.SetData(row, 2, "Falha no Envio. É necessária a geração do arquivo PDF desta nota para o envio do E-mail.");
                                         continue;
                                     }
-                                    if (str2 == "Checked")
+                                    if (controleBoleto == "Checked")
                                     {
-                                        if (!File.Exists(str3 + @"\" + str6 + "_" + str7 + "_BoletoNF .pdf"))
+                                        if (!File.Exists(caminhoXML + @"\" + nota + "_" + serie + "_BoletoNF .pdf"))
                                         {
-                                            gridEmail.SetData(row, 2, (object) "Falha no Envio. É necessária a geração do arquivo PDF deste boleto para o envio do E-mail.");
+                                            gridEmail.SetData(row, 2, "Falha no Envio. É necessária a geração do arquivo PDF deste boleto para o envio do E-mail.");
                                             continue;
                                         }
                                     }
-                                    if (!criarArquivoZipNFSe(str6, str7, str3, str2))
+                                    if (!criarArquivoZipNFSe(nota, serie, caminhoXML, controleBoleto))
                                     {
-                                        gridEmail.SetData(row, 2, (object) ("2 - Falha no Envio. " + resumoEmail));
+                                        gridEmail.SetData(row, 2, ("2 - Falha no Envio. " + resumoEmail));
                                         continue;
                                     }
                                     lbMensagemStatus.Text = "Buscando Dados do Destinatário...";
@@ -91,33 +91,33 @@ namespace QuavoVex
                                     
                                     email.To.Clear();
                                     email.CC.Clear();
-                                    if (!dadosDestinatarioEmailNFSe(str6, str7))
+                                    if (!dadosDestinatarioEmailNFSe(nota, serie))
                                     {
-                                        gridEmail.SetData(row, 2, (object) resumoEmail);
+                                        gridEmail.SetData(row, 2, resumoEmail);
                                         continue;
                                     }
                                     lbMensagemStatus.Text = "Enviando o E-mail...";
-                                    if (!enviarEmailNFSe(str6, str7, str2))
+                                    if (!enviarEmailNFSe(nota, serie, controleBoleto))
                                     {
-                                        gridEmail.SetData(row, 2, (object) ("3 - Falha no Envio. " + resumoEmail));
+                                        gridEmail.SetData(row, 2, ("3 - Falha no Envio. " + resumoEmail));
                                         continue;
                                     }
-                                    if (salvaDataEnvioEmail(str6, str7))
+                                    if (salvaDataEnvioEmail(nota, serie))
                                     {
-                                        gridEmail.SetData(row, 2, (object) "E-mail enviado com Sucesso!");
+                                        gridEmail.SetData(row, 2, "E-mail enviado com Sucesso!");
                                     }
                                     else
                                     {
-                                        gridEmail.SetData(row, 2, (object) ("E-mail enviado com sucesso, " + resumoEmail));
+                                        gridEmail.SetData(row, 2, ("E-mail enviado com sucesso, " + resumoEmail));
                                     }
                                 }
-                                catch (System.Exception exception)
+                                catch (System.Exception ex)
                                 {
-                                    gridEmail.SetData(row, 2, (object) exception.Message);
+                                    gridEmail.SetData(row, 2, ex.Message);
                                 }
                             }
                         }
-                        if (!flag)
+                        if (!notaSelecionada)
                         {
                             gridEmail.Dispose();
                             MessageBox.Show("Selecione as Notas que deseja enviar por E-mail.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -133,9 +133,9 @@ namespace QuavoVex
                         MessageBox.Show("1 - Não é possível o Envio de E-mails!\n\n" + resumoEmail, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
                 }
-                catch (System.Exception exception2)
+                catch (System.Exception ex)
                 {
-                    MessageBox.Show(exception2.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show(ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 finally
                 {
@@ -153,23 +153,22 @@ namespace QuavoVex
             {
                 file.BeginUpdate();
 
-                var pasta = "";
-                pasta = caminhoXML + @"\" + nota + "_" + serie + "_nfse.pdf";
-                file.NameTransform = new ZipNameTransform (pasta.Substring (0, pasta.LastIndexOf(@"\")));
-                file.Add(pasta);
+                var arquivo = caminhoXML + @"\" + nota + "_" + serie + "_nfse.pdf";
+                file.NameTransform = new ZipNameTransform (arquivo.Substring (0, arquivo.LastIndexOf(@"\")));
+                file.Add(arquivo);
 
                 if (EnviaBoleto == "Checked")
                 {
-                    pasta = caminhoXML + @"\" + nota + "_" + serie + "_BoletoNF .pdf";
-                    file.NameTransform = new ZipNameTransform(pasta.Substring(0, pasta.LastIndexOf(@"\")));
-                    file.Add(pasta);
+                    arquivo = caminhoXML + @"\" + nota + "_" + serie + "_BoletoNF .pdf";
+                    file.NameTransform = new ZipNameTransform(arquivo.Substring(0, arquivo.LastIndexOf(@"\")));
+                    file.Add(arquivo);
                 }
                 file.CommitUpdate();
                 return true;
             }
-            catch (System.Exception exception)
+            catch (System.Exception ex)
             {
-                resumoEmail = "Não foi possível criar o arquivo ZIP. " + exception.Message;
+                resumoEmail = "Não foi possível criar o arquivo ZIP. " + ex.Message;
                 return false;
             }
             finally
@@ -180,14 +179,12 @@ namespace QuavoVex
 
         private bool enviarEmailNFSe(string nota, string serie, string EnviaBoleto)
         {
-            string str = "";
-            string str2 = "";
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string commandText = "";
-
-            commandText = @"select a.nota_mista nota_fiscal,
+            string numeroNfse = "";
+            string numeroRps = "";
+            string codigoCliente = "";
+            string competencia = "";
+            string contrato = "";
+            string commandText = @"select a.nota_mista nota_fiscal,
                 a.serie_mista serie,
                 F_SIST_NOME_CORRENTISTA(a.empresa, a.cliente) cliente,
                 trunc(a.emissao) emissao, 
@@ -225,25 +222,24 @@ namespace QuavoVex
             try
             {
                 connection.Open();
-                OracleDataReader reader = Classe.DBReader();
-                reader = cmd.ExecuteReader();
+                OracleDataReader reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
-                    str = reader["nfse_numero"].ToString();
-                    str2 = reader["nota_servico"].ToString();
-                    str3 = reader["codigo_cliente"].ToString();
-                    str4 = reader["competencia"].ToString();
-                    string str6 = reader["emissao"].ToString();
-                    str5 = reader["contrato"].ToString();
+                    numeroNfse = reader["nfse_numero"].ToString();
+                    numeroRps = reader["nota_servico"].ToString();
+                    codigoCliente = reader["codigo_cliente"].ToString();
+                    competencia = reader["competencia"].ToString();
+                    string emissao = reader["emissao"].ToString();
+                    contrato = reader["contrato"].ToString();
                 }
             }
-            catch (System.Exception exception)
+            catch (System.Exception ex)
             {
                 cmd.Dispose();
                 connection.Close();
                 connection.Dispose();
-                MessageBox.Show("Não foi possível obter os dados de Notas Fiscais.\n\n" + exception.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                resumoEmail = exception.Message;
+                MessageBox.Show("Não foi possível obter os dados de Notas Fiscais.\n\n" + ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                resumoEmail = ex.Message;
                 return false;
             }
             finally
@@ -257,7 +253,7 @@ namespace QuavoVex
             {
                 email.Subject = "NFSe RPS " + nota + "_" + serie + " - " + nomeRazaoRemetente;
                 email.IsBodyHtml = true;
-                email.Body = "<font face='calibri'>Prezado (a)<br><br>Em Anexo segue Nota Fiscal de Serviço Eletrônica (NFSe) da Empresa:<br><b>" + nomeRazaoRemetente + "<br>CNPJ: " + cnpjEmpresaRemetente + "</b><br><br>Para a Empresa:<br><b>" + nomeDestinatario + "<br>CNPJ: " + cnpjDestinatario + "</b><br><br>Número da NFSe: " + str + "<br><br>Número da RPS: " + str2 + "<br>Série: " + serie + "<br><br>Valor Faturado: R$ " + valorFaturado.ToString("##,###,###,##0.00") + "<br> <b></b><br><br><p align='justify'>Caso não consiga abrir o arquivo pdf, favor descompactar o arquivo " + nota + "_" + serie + "nfse.zip. Caso seja necessário a mudança do e-mail para enviar a NFSe, favor responder este e-mail, informando o novo e-mail para mudança.</p><p align='justify'>Para verificar a validade da assinatura e autenticidade do arquivo PDF o destinatário tem à disposição o website https://e-gov.betha.com.br/e-nota/verificar_autenticidade_rps.faces </p><p>Nota eletrônica gerada por Belvebex® Tecnologia - <a href='www.belvebex.example'>www.belvebex.example</a>.</p><br>Atenciosamente<br><br>___________________________________________<br><b>" + nomeFantasiaRemetente + "</b><br>" + nomeRazaoRemetente + "<br>" + cnpjEmpresaRemetente + "<br>" + foneEmpresaRemetente + "<br><br>EVITE FRAUDE!<br><br>Antes de  efetuar o pagamento certifique-se de que o beneficiario do boleto é " + nomeRazaoRemetente + " portador do CNPJ " + cnpjEmpresaRemetente + ".<br>Havendo divergência, não efetue o pagamento, e acione a nossa empresa de sua localidade para a devida análise..</font>";
+                email.Body = "<font face='calibri'>Prezado (a)<br><br>Em Anexo segue Nota Fiscal de Serviço Eletrônica (NFSe) da Empresa:<br><b>" + nomeRazaoRemetente + "<br>CNPJ: " + cnpjEmpresaRemetente + "</b><br><br>Para a Empresa:<br><b>" + nomeDestinatario + "<br>CNPJ: " + cnpjDestinatario + "</b><br><br>Número da NFSe: " + numeroNfse + "<br><br>Número da RPS: " + numeroRps + "<br>Série: " + serie + "<br><br>Valor Faturado: R$ " + valorFaturado.ToString("##,###,###,##0.00") + "<br> <b></b><br><br><p align='justify'>Caso não consiga abrir o arquivo pdf, favor descompactar o arquivo " + nota + "_" + serie + "nfse.zip. Caso seja necessário a mudança do e-mail para enviar a NFSe, favor responder este e-mail, informando o novo e-mail para mudança.</p><p align='justify'>Para verificar a validade da assinatura e autenticidade do arquivo PDF o destinatário tem à disposição o website https://e-gov.betha.com.br/e-nota/verificar_autenticidade_rps.faces </p><p>Nota eletrônica gerada por Belvebex® Tecnologia - <a href='www.belvebex.example'>www.belvebex.example</a>.</p><br>Atenciosamente<br><br>___________________________________________<br><b>" + nomeFantasiaRemetente + "</b><br>" + nomeRazaoRemetente + "<br>" + cnpjEmpresaRemetente + "<br>" + foneEmpresaRemetente + "<br><br>EVITE FRAUDE!<br><br>Antes de  efetuar o pagamento certifique-se de que o beneficiario do boleto é " + nomeRazaoRemetente + " portador do CNPJ " + cnpjEmpresaRemetente + ".<br>Havendo divergência, não efetue o pagamento, e acione a nossa empresa de sua localidade para a devida análise..</font>";
                 foreach (Attachment anexo in email.Attachments) anexo.Dispose();
                 email.Attachments.Clear();
                 Attachment attachment = new Attachment(_pastaNFE + @"\ArquivosZip\" + nota + "_" + serie + "nfse.zip");
@@ -290,29 +286,28 @@ namespace QuavoVex
                 cmd.CommandType = CommandType.Text;
                 cmd.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
                 cmd.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
-                cmd.Parameters.Add("p_cliente", OracleType.VarChar).Value = str3;
-                cmd.Parameters.Add("p_contrato", OracleType.VarChar).Value = str5;
+                cmd.Parameters.Add("p_cliente", OracleType.VarChar).Value = codigoCliente;
+                cmd.Parameters.Add("p_contrato", OracleType.VarChar).Value = contrato;
                 try
                 {
                     connection.Open();
-                    OracleDataReader reader3 = Classe.DBReader();
-                    reader3 = cmd.ExecuteReader();
-                    while (reader3.Read())
+                    OracleDataReader readerArquivos = cmd.ExecuteReader();
+                    while (readerArquivos.Read())
                     {
-                        if (File.Exists(reader3["arquivo"].ToString()) && (reader3["competencia"].ToString() == str4))
+                        if (File.Exists(readerArquivos["arquivo"].ToString()) && (readerArquivos["competencia"].ToString() == competencia))
                         {
-                            attachment = new Attachment(reader3["arquivo"].ToString());
+                            attachment = new Attachment(readerArquivos["arquivo"].ToString());
                             email.Attachments.Add(attachment);
                         }
                     }
                 }
-                catch (System.Exception exception2)
+                catch (System.Exception ex)
                 {
                     cmd.Dispose();
                     connection.Close();
                     connection.Dispose();
-                    MessageBox.Show("Não foi possível obter os arquivos de Contratos.\n\n" + exception2.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                    resumoEmail = exception2.Message;
+                    MessageBox.Show("Não foi possível obter os arquivos de Contratos.\n\n" + ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    resumoEmail = ex.Message;
                     return false;
                 }
                 finally
@@ -323,7 +318,7 @@ namespace QuavoVex
                 }
 
 
-                ServicePointManager.ServerCertificateValidationCallback = ((RemoteCertificateValidationCallback)((param0, param1, param2, param3) => param3 == SslPolicyErrors.None));
+                ServicePointManager.ServerCertificateValidationCallback = (remetente, certificado, cadeia, errosPolitica) => errosPolitica == SslPolicyErrors.None;
                 smtp.Send(email);
                 connection = Classe.ConexaoBanco();
 
@@ -331,20 +326,20 @@ namespace QuavoVex
                                         set A.FATURADO  = 'S'
                                     where a.empresa = "+_empresa+@"
                                         and a.filial    = "+_filial+@"
-                                        and a.contrato  = "+str5+@"
+                                        and a.contrato  = "+contrato+@"
                                         and nvl(a.faturado, 'N') = 'N'
-                                        and to_char(a.ref, 'mm/yyyy') = '"+str4+@"'";
+                                        and to_char(a.ref, 'mm/yyyy') = '"+competencia+@"'";
 
-                bool flag = Classe.ExecutaDML(connection, cmdText);
-                if (!flag)
+                bool atualizou = Classe.ExecutaDML(connection, cmdText);
+                if (!atualizou)
                 {
                     MessageBox.Show("Não foi possível alterar a situação dos arquivos de contrato.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 return true;
             }
-            catch (System.Exception exception3)
+            catch (System.Exception ex)
             {
-                resumoEmail = exception3.Message;
+                resumoEmail = ex.Message;
                 return false;
             }
         }
@@ -405,9 +400,9 @@ namespace QuavoVex
                 }
                 return true;
             }
-            catch (System.Exception exception)
+            catch (System.Exception ex)
             {
-                resumoEmail = "Não foi possível obter os dados do destinatário do E-mail. " + exception.Message;
+                resumoEmail = "Não foi possível obter os dados do destinatário do E-mail. " + ex.Message;
                 return false;
             }
             finally
@@ -435,8 +430,7 @@ namespace QuavoVex
         
         private void btnPdfCCe_Click(object sender, System.EventArgs e)
         {
-            string strFileName = "";
-            strFileName = "rel0537.rep";
+            string strFileName = "rel0537.rep";
             try
             {
                 Cursor.Current = Cursors.WaitCursor;
@@ -455,7 +449,7 @@ namespace QuavoVex
                 string numeroArquivo = string.Empty;
                 string serie = loCce.Serie;
                 int notaFiscal = loCce.notaFiscal;
-                bool visible = false;
+                bool gerouPdf = false;
                 char Aspa = Convert.ToChar(34);
                 int numeroCorrecao = 0;
 
@@ -474,12 +468,11 @@ namespace QuavoVex
                 {
                     Cursor.Current = Cursors.WaitCursor;
                     connection.Open();
-                    OracleDataReader reader = Classe.DBReader();
-                    reader = cmd.ExecuteReader();
+                    OracleDataReader reader = cmd.ExecuteReader();
                     reader.Read();
-                    string keyWord = reader["chave_nfe"].ToString(); //chave_nfe
+                    string chaveNFe = reader["chave_nfe"].ToString(); //chave_nfe
                     string xMotivo = reader["descricao"].ToString();
-                    string dhEvento2 = reader["data_cce"].ToString();
+                    string dhEvento = reader["data_cce"].ToString();
                     numeroCorrecao = Convert.ToInt32(reader["numero_correcao"].ToString ());
                     numeroArquivo = reader["NOTA_FISCAL"].ToString();
                     int situacao = Convert.ToInt32(reader["situacao"].ToString());
@@ -491,8 +484,8 @@ namespace QuavoVex
                         return;
                     }
 
-                    string job2 = "rwrun60.exe";
-                    visible = true;
+                    string executavel = "rwrun60.exe";
+                    gerouPdf = true;
                     
                     string command = " module=" + '\'' + Classe.PathBelvebex() + strFileName + '\'' + " USERID=" + '\'' + _StringConexao + '\'' +
                         "  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente +
@@ -503,20 +496,20 @@ namespace QuavoVex
 
                         command += " PARAMFORM=" + '\'' + "NO" + '\'' + " ";
                     
-                    Process.Start(job2, command);
+                    Process.Start(executavel, command);
                     System.Threading.Thread.Sleep(8000);
-                    if (visible)
+                    if (gerouPdf)
                     {
                         MessageBox.Show("Os Arquivos PDF estão sendo gerados na pasta " + _pastaNFE + ".\nAguarde a finalização do processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     }
                 }
-                catch (System.Exception exception)
+                catch (System.Exception ex)
                 {
                     cmd.Dispose();
                     connection.Close();
                     connection.Dispose();
                     MessageBox.Show("Não foi possível Recuperar os dados da nota para impressão da carta de correção. ", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                    _formErroNF.dadosGradeResumo(notaFiscal, serie, "Carta de correção: Não foi possivel Fazer a leitura da informações da carta de correção.", exception.Message, string.Empty);
+                    _formErroNF.dadosGradeResumo(notaFiscal, serie, "Carta de correção: Não foi possivel Fazer a leitura da informações da carta de correção.", ex.Message, string.Empty);
                     _formErroNF.ShowDialog();
                     return;
                 }
@@ -528,9 +521,9 @@ namespace QuavoVex
                     Cursor.Current = Cursors.Default;
                 }
             }
-            catch (System.Exception exception2)
+            catch (System.Exception ex)
             {
-                MessageBox.Show(exception2.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(ex.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally
             {
