@@ -351,27 +351,27 @@ namespace QuavoVex
 
             Text = string.Concat(Text, "     Versão ", Application.ProductVersion.Trim());
             Classe.VariaveisAmbiente();
-            string[] environmentvar = Environment.GetCommandLineArgs();
+            string[] argumentos = Environment.GetCommandLineArgs();
             int i;
             try
             {
-                for (i = 0; i < environmentvar.Length; i++)
+                for (i = 0; i < argumentos.Length; i++)
                 {
-                    if (environmentvar[i].Substring(0, 2) == "-s")
+                    if (argumentos[i].Substring(0, 2) == "-s")
                     {
-                        _sessaoAmbiente = environmentvar[i].Substring(2, environmentvar[i].Length - 2);
+                        _sessaoAmbiente = argumentos[i].Substring(2, argumentos[i].Length - 2);
                     }
-                    else if (environmentvar[i].Substring(0, 2) == "-u")
+                    else if (argumentos[i].Substring(0, 2) == "-u")
                     {
-                        _usuarioAmbiente = environmentvar[i].Substring(2, environmentvar[i].Length - 2);
+                        _usuarioAmbiente = argumentos[i].Substring(2, argumentos[i].Length - 2);
                     }
-                    else if (environmentvar[i].Substring(0, 2) == "-e")
+                    else if (argumentos[i].Substring(0, 2) == "-e")
                     {
-                        _empresaAmbiente = environmentvar[i].Substring(2, environmentvar[i].Length - 2);
+                        _empresaAmbiente = argumentos[i].Substring(2, argumentos[i].Length - 2);
                     }
-                    else if (environmentvar[i].Substring(0, 2) == "-f")
+                    else if (argumentos[i].Substring(0, 2) == "-f")
                     {
-                        _filialAmbiente = environmentvar[i].Substring(2, environmentvar[i].Length - 2);
+                        _filialAmbiente = argumentos[i].Substring(2, argumentos[i].Length - 2);
                     }
                 }
             }
@@ -662,12 +662,12 @@ namespace QuavoVex
             try
             {
                 odbConn.Open();
-                OracleDataAdapter da1 = Classe.DBDataAdapter(cmd);
-                DataTable dt1 = new DataTable();
-                da1.Fill(dt1);
+                OracleDataAdapter da = Classe.DBDataAdapter(cmd);
+                DataTable dt = new DataTable();
+                da.Fill(dt);
                 pCombo.ValueMember = pChave;
                 pCombo.DisplayMember = pDescricao;
-                pCombo.DataSource = dt1;
+                pCombo.DataSource = dt;
             }
             catch (Exception ex)
             {
