@@ -36,9 +36,9 @@ namespace QuavoVex
 			string retornoWSXML = "";
 			string xMotivo = "";
 			int cStat = 0;
-			string codigoUF = string.Empty;
-			string AutXML = string.Empty;
-			string xObs = string.Empty;
+			string mensagemResultado = string.Empty;
+			string protocoloRetorno = string.Empty;
+			string dataHoraRetorno = string.Empty;
 			string sProtocoloNFe = string.Empty;
 
 			//Declarando variaveis para realizar cancelamento.
@@ -157,14 +157,14 @@ namespace QuavoVex
 				if (ide_verProc == "4.00")
 				{
 					versao = "4.00";
-					util2G.CancelaNFEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, versao, ref retornoWSXML, ref xMotivo, ref cStat, ref codigoUF,
-										   chNFe, nProt, _motivoCancelamento, dataEvento, ref AutXML, ref xObs, _proxy, _usuario,
+					util2G.CancelaNFEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, versao, ref retornoWSXML, ref xMotivo, ref cStat, ref mensagemResultado,
+										   chNFe, nProt, _motivoCancelamento, dataEvento, ref protocoloRetorno, ref dataHoraRetorno, _proxy, _usuario,
 										   _senha, _licenca_biblioteca);
 				}
 				else
 				{
-					util2G.CancelaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, versao, ref retornoWSXML, ref xMotivo, ref cStat, ref codigoUF, chNFe,
-									   nProt, _motivoCancelamento, ref AutXML, ref xObs, _proxy, _usuario, _senha, _licenca_biblioteca);
+					util2G.CancelaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, versao, ref retornoWSXML, ref xMotivo, ref cStat, ref mensagemResultado, chNFe,
+									   nProt, _motivoCancelamento, ref protocoloRetorno, ref dataHoraRetorno, _proxy, _usuario, _senha, _licenca_biblioteca);
 				}
 
 				//Grava o cancelamento no Banco
@@ -175,7 +175,7 @@ namespace QuavoVex
 					OracleCommand sql = Conn1.CreateCommand();
 					DateTime dataRetorno;
 
-					dataRetorno = Convert.ToDateTime(xObs.Replace("T", " "));
+					dataRetorno = Convert.ToDateTime(dataHoraRetorno.Replace("T", " "));
 
 					try
 					{
@@ -189,7 +189,7 @@ namespace QuavoVex
 										  "   And serie = :p_serie";
 
 						sql.Parameters.Add(":p_cancelamento", OracleType.VarChar).Value = retornoWSXML;
-						sql.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = AutXML;
+						sql.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = protocoloRetorno;
 						sql.Parameters.Add(":p_data_canc", OracleType.DateTime).Value = dataRetorno;
 						sql.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = nota_fiscal_i;
 						sql.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
@@ -216,12 +216,12 @@ namespace QuavoVex
 					// Confirma o Cancelameto atraves da Consulta gera o XML da NFe Cancelada           
 					if (ide_verProc == "4.00")
 					{
-						cStat = util2G.ConsultaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00", ref retornoWSXML, ref xMotivo, ref codigoUF, chNFe,
+						cStat = util2G.ConsultaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00", ref retornoWSXML, ref xMotivo, ref mensagemResultado, chNFe,
 													_proxy, _usuario, _senha);
 					}
 					else
 					{
-						cStat = util2G.ConsultaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.10", ref retornoWSXML, ref xMotivo, ref codigoUF, chNFe,
+						cStat = util2G.ConsultaNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.10", ref retornoWSXML, ref xMotivo, ref mensagemResultado, chNFe,
 													_proxy, _usuario, _senha);
 					}
 
@@ -231,7 +231,7 @@ namespace QuavoVex
 						OracleConnection Conn2 = Classe.ConexaoBanco();
 						Conn2.Open();
 						OracleCommand sql2 = Conn2.CreateCommand();
-						dataRetorno = Convert.ToDateTime(xObs.Replace("T", " "));
+						dataRetorno = Convert.ToDateTime(dataHoraRetorno.Replace("T", " "));
 
 						try
 						{
@@ -282,7 +282,7 @@ namespace QuavoVex
 					string criaArquivo_chave = string.Empty;
 					criaArquivo_chave = criaArquivo(nota_fiscal_i + "-" + serie, retornoWSXML);
 					_formErroNF.dadosGradeResumo(
-						nota_fiscal_i, serie, "Cancelando NFe: Não foi possível efetuar o cancelamento " + xMotivo, codigoUF, criaArquivo_chave);
+						nota_fiscal_i, serie, "Cancelando NFe: Não foi possível efetuar o cancelamento " + xMotivo, mensagemResultado, criaArquivo_chave);
 					_formErroNF.ShowDialog();
 				}
 			}
@@ -305,12 +305,12 @@ namespace QuavoVex
 					}
 				}
 
-				string nota_inicial = nota_fiscal;
+				string nota_final = nota_fiscal;
 				if (nota_fiscal_f > 0)
-					nota_inicial = nota_fiscal_f.ToString();
+					nota_final = nota_fiscal_f.ToString();
 				retornoCanc = util2G.InutilizaNroNF2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, versao, ref retornoWSXML, ref xMotivo, ref cStat,
-													  ref codigoUF, cod_ibge, nAno, cnpj, modelo, serie, nota_fiscal, nota_inicial, _motivoCancelamento, ref AutXML,
-													  ref xObs, _proxy, _usuario, _senha, _licenca_biblioteca);
+													  ref mensagemResultado, cod_ibge, nAno, cnpj, modelo, serie, nota_fiscal, nota_final, _motivoCancelamento, ref protocoloRetorno,
+													  ref dataHoraRetorno, _proxy, _usuario, _senha, _licenca_biblioteca);
 
 				if (cStat == 102)
 				{
@@ -319,7 +319,7 @@ namespace QuavoVex
 					Conn1.Open();
 					OracleCommand sql = Conn1.CreateCommand();
 					DateTime dataRetorno;
-					dataRetorno = Convert.ToDateTime(xObs.Replace("T", " "));
+					dataRetorno = Convert.ToDateTime(dataHoraRetorno.Replace("T", " "));
 
 					try
 					{
@@ -334,7 +334,7 @@ namespace QuavoVex
 										  "   And serie = :p_serie";
 
 						sql.Parameters.Add(":p_cancelamento", OracleType.VarChar).Value = retornoCanc;
-						sql.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = AutXML;
+						sql.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = protocoloRetorno;
 						sql.Parameters.Add(":p_data_canc", OracleType.DateTime).Value = dataRetorno;
 						sql.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = nota_fiscal_i;
 						sql.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
@@ -369,7 +369,7 @@ namespace QuavoVex
 					string criaArquivo_chave = string.Empty;
 					criaArquivo_chave = criaArquivo(nota_fiscal_i + "-" + serie, retornoWSXML);
 					_formErroNF.dadosGradeResumo(
-						nota_fiscal_i, serie, "Inutilizando NFe: Não foi possível efetuar a inutilização da NFe, " + xMotivo, codigoUF, criaArquivo_chave);
+						nota_fiscal_i, serie, "Inutilizando NFe: Não foi possível efetuar a inutilização da NFe, " + xMotivo, mensagemResultado, criaArquivo_chave);
 					_formErroNF.ShowDialog();
 				}
 			}
