@@ -87,11 +87,9 @@ namespace QuavoVex
 
 				Conn.Open();
 
-				OracleDataReader lerResultado = Classe.DBReader();
-
 				#region Confirmando consulta no banco e verificando se a mesma realmente existe.
 
-				lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Comm.ExecuteReader();
 
 				lerResultado.Read();
 
@@ -421,8 +419,7 @@ namespace QuavoVex
 			try
 			{
 				Conn.Open();
-				OracleDataReader lerResultado = Classe.DBReader();
-				lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Comm.ExecuteReader();
 				int linha = 1;
 
 				while (lerResultado.Read())
@@ -517,8 +514,7 @@ namespace QuavoVex
 			try
 			{
 				Conn.Open();
-				OracleDataReader lerResultado = Classe.DBReader();
-				lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Comm.ExecuteReader();
 				int linha = 1;
 
 				while (lerResultado.Read())
