@@ -188,12 +188,12 @@ namespace QuavoVex
                             NfeArq = caminho + @"Canceladas\NFe" + nNota + "_" + nSerie + ".xml";
                         }
                         
-                        FileStream fs_2 = new FileStream(NfeArq, FileMode.Create);
-                        StreamWriter sr_2 = new StreamWriter(fs_2, Encoding.UTF8);
-                        sr_2.Write(xmlNFe);
-                        sr_2.Flush();
-                        sr_2.Close();
-                        fs_2.Close();
+                        FileStream fs = new FileStream(NfeArq, FileMode.Create);
+                        StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
+                        sw.Write(xmlNFe);
+                        sw.Flush();
+                        sw.Close();
+                        fs.Close();
                     }
                     else
                     {
@@ -218,12 +218,12 @@ namespace QuavoVex
                             NfeArq = caminho + @"NFe" + nNota + "_" + nSerie + ".xml";
                         }
 
-                        FileStream fs_2 = new FileStream(NfeArq, FileMode.Create);
-                        StreamWriter sr_2 = new StreamWriter(fs_2, Encoding.UTF8);
-                        sr_2.Write(xmlNFe);
-                        sr_2.Flush();
-                        sr_2.Close();
-                        fs_2.Close();
+                        FileStream fs = new FileStream(NfeArq, FileMode.Create);
+                        StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
+                        sw.Write(xmlNFe);
+                        sw.Flush();
+                        sw.Close();
+                        fs.Close();
                     }
 
                     if ((BarraProgresso.Value + 1) <= BarraProgresso.Maximum)
@@ -406,8 +406,8 @@ namespace QuavoVex
                 arq = new Attachment(_pastaNFE + @"\ArquivosZip\" + nota + "_" + serie + ".zip");
                 email.Attachments.Add(arq);
 
-                string sql1 = @" select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1084, 'S') from dual";
-                string comprovante = Classe.DBRetornaValor(sql1);
+                string sql = @" select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1084, 'S') from dual";
+                string comprovante = Classe.DBRetornaValor(sql);
 
                 if (comprovante == "S")
                 {
@@ -415,7 +415,7 @@ namespace QuavoVex
                 }
 
                 email.Headers.Add("Disposition-Notification-To", emailRemetente);
-                ServicePointManager.ServerCertificateValidationCallback = (object param0, System.Security.Cryptography.X509Certificates.X509Certificate param1, System.Security.Cryptography.X509Certificates.X509Chain param2, SslPolicyErrors param3) => param3 == SslPolicyErrors.None;
+                ServicePointManager.ServerCertificateValidationCallback = (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificado, System.Security.Cryptography.X509Certificates.X509Chain cadeia, SslPolicyErrors errosSsl) => errosSsl == SslPolicyErrors.None;
                 smtp.Send(email);
                 return true;
             }
@@ -539,8 +539,8 @@ namespace QuavoVex
                 emailRemetente = ds.Tables["Remetente"].Rows[0]["email"].ToString();
                 emailRemetente = ds.Tables["Remetente"].Rows[0]["login"].ToString();
 
-                int Count = emailRemetente.IndexOf('@');
-                if (Count == -1)
+                int posicaoArroba = emailRemetente.IndexOf('@');
+                if (posicaoArroba == -1)
                     emailRemetente = ds.Tables["Remetente"].Rows[0]["email"].ToString();
 
                 loginEmail = ds.Tables["Remetente"].Rows[0]["login"].ToString();
