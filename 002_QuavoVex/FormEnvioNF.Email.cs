@@ -110,8 +110,7 @@ namespace QuavoVex
             {
 
                 conn.Open(); // abre conexao
-                OracleDataReader rd = Classe.DBReader();
-                rd = cmd.ExecuteReader();
+                OracleDataReader rd = cmd.ExecuteReader();
                 while (rd.Read())
                 {
                     empresaSalva = Convert.ToInt32(rd["empresa"].ToString());
