@@ -375,8 +375,8 @@ namespace QuavoVex
             string motivo_inativar = "";
             string Retorno = "";
             int statusRet = 0;
-            string retorno_xml_assinado = string.Empty;
-            string retorno_assinado = string.Empty;
+            string protocolo_retorno = string.Empty;
+            string data_retorno = string.Empty;
             string retorno_consulta_protocolo = string.Empty;
             string versao_retorno = string.Empty;
             string cnpj_Remetente = string.Empty;
@@ -393,7 +393,7 @@ namespace QuavoVex
             int numero_inicial, numero_final;
             int nota_nova = (int.TryParse(nota_inicial, out numero_inicial) ? numero_inicial : 0) - 1;
             string versao = string.Empty;
-            string Operacao = string.Empty;
+            string mensagem_resultado = string.Empty;
 
             if (ide_verProc != "2.00")
             {
@@ -479,7 +479,7 @@ namespace QuavoVex
                     , ref resultMsg
                     , ref Retorno
                     , ref statusRet
-                    , ref Operacao
+                    , ref mensagem_resultado
                     , cod_mun_ibge
                     , ano
                     , cnpj_emitente
@@ -488,8 +488,8 @@ namespace QuavoVex
                     , nota_inicial
                     , nota_final
                     , _motivoCancelamento
-                    , ref retorno_xml_assinado
-                    , ref retorno_assinado
+                    , ref protocolo_retorno
+                    , ref data_retorno
                     , _proxy
                     , _usuario
                     , _senha
@@ -498,11 +498,11 @@ namespace QuavoVex
 
                 if (statusRet == 102)
                 {
-                    System.Windows.Forms.MessageBox.Show("Faixa de notas inutilizadas com sucesso!" + Operacao  + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                    System.Windows.Forms.MessageBox.Show("Faixa de notas inutilizadas com sucesso!" + mensagem_resultado  + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 else
                 {
-                    System.Windows.Forms.MessageBox.Show("Não foi possível efetuar a Inutilização.\nVerifique as inconsistencias listadas." + Operacao + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                    System.Windows.Forms.MessageBox.Show("Não foi possível efetuar a Inutilização.\nVerifique as inconsistencias listadas." + mensagem_resultado + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 return;
             }
@@ -570,14 +570,14 @@ namespace QuavoVex
 
                         for (int i = 0; i < elemList.Count; i++)
                         {
-                            System.Xml.XmlNodeList elemList2 = RetornoXML.GetElementsByTagName("InfNfse");
-                            nfse_numero = elemList2[i]["Numero"].InnerText;
-                            nfse_verificacao = elemList2[i]["CodigoVerificacao"].InnerText;
-                            nfse_data_emissao = elemList2[i]["DataEmissao"].InnerText;
+                            System.Xml.XmlNodeList elemListInfNfse = RetornoXML.GetElementsByTagName("InfNfse");
+                            nfse_numero = elemListInfNfse[i]["Numero"].InnerText;
+                            nfse_verificacao = elemListInfNfse[i]["CodigoVerificacao"].InnerText;
+                            nfse_data_emissao = elemListInfNfse[i]["DataEmissao"].InnerText;
 
-                            System.Xml.XmlNodeList elemList3 = RetornoXML.GetElementsByTagName("IdentificacaoRps");
-                            rps_numero = elemList3[i]["Numero"].InnerText;
-                            string rps_serie = elemList3[i]["Serie"].InnerText;
+                            System.Xml.XmlNodeList elemListRps = RetornoXML.GetElementsByTagName("IdentificacaoRps");
+                            rps_numero = elemListRps[i]["Numero"].InnerText;
+                            string rps_serie = elemListRps[i]["Serie"].InnerText;
 
                             System.Data.OracleClient.OracleConnection oraConnection = Classe.ConexaoBanco();
                             oraConnection.Open();
