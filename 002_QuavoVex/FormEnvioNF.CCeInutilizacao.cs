@@ -65,8 +65,7 @@ namespace QuavoVex
                 {
                     System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                     Connection.Open();
-                    System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                    dbReadercCCe = oraCommCCe.ExecuteReader();
+                    System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                     dbReadercCCe.Read();
                     chave = dbReadercCCe["chave_nfe"].ToString();
                     string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -167,8 +166,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -292,8 +290,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -381,14 +378,14 @@ namespace QuavoVex
             string versao_retorno = string.Empty;
             string cnpj_Remetente = string.Empty;
             string modelo_dest = string.Empty;
-            string serie_inativa = ((System.Windows.Forms.Control)this.tbInativaSerie).Text;
+            string serie_inativa = this.tbInativaSerie.Text;
             string serie = string.Empty;
             string ano = string.Empty;
             string cnpj_emitente = string.Empty;
             string cnpj_destinatario = string.Empty;
             string cod_mun_ibge = string.Empty;
             string modelo_nfe = string.Empty;
-            string nota_inicial = ((System.Windows.Forms.Control)this.tbInativaIni).Text;
+            string nota_inicial = this.tbInativaIni.Text;
             string nota_final = string.Empty;
             int numero_inicial, numero_final;
             int nota_nova = (int.TryParse(nota_inicial, out numero_inicial) ? numero_inicial : 0) - 1;
@@ -420,8 +417,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = Classe.DBReader();
-                dbReaderDestCanc = oraCommDest.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = oraCommDest.ExecuteReader();
                 dbReaderDestCanc.Read();
 
                 _motivoCancelamento = "ERRO DE DIGITACAO DA SEQUENCIA DAS NOTAS NO SISTEMA";
@@ -429,8 +425,8 @@ namespace QuavoVex
                 ano = dbReaderDestCanc["ano_canc"].ToString();
                 cnpj_emitente = dbReaderDestCanc["CNPJ"].ToString();
                 modelo_nfe = dbReaderDestCanc["MODELO_NFE"].ToString();
-                nota_inicial = ((System.Windows.Forms.Control)this.tbInativaIni).Text;
-                nota_final = ((System.Windows.Forms.Control)this.tbInativaFin).Text;
+                nota_inicial = this.tbInativaIni.Text;
+                nota_final = this.tbInativaFin.Text;
             }
             catch (System.Exception erro)
             {
@@ -539,8 +535,7 @@ namespace QuavoVex
             try
             {
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReader = Classe.DBReader();
-                dbReader = oraCommTotal.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReader = oraCommTotal.ExecuteReader();
                 while (dbReader.Read())
                 {
                     protocoloLote = dbReader["protocolo"].ToString();
