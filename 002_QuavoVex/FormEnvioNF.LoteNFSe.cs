@@ -43,9 +43,9 @@ namespace QuavoVex
             {
                 MessageBox.Show("Certificado: " + NomeCertificadoTela + '\n' + "Titular: " + CertificadoTitular + '\n' + "CPF/CNPJ: " + CertificadoCpfCnpj + '\n' + "série: " + CertificadoSerie + '\n' + "Emissor: " + CertificadoEmissor + '\n' + "Validade: " + CertificadoValidade + " à " + CertificadoValidaAte);
 
-                OracleConnection myConnection11 = Classe.ConexaoBanco();
+                OracleConnection myConnection = Classe.ConexaoBanco();
                 string sql1 = "UPDATE sist_empresa SET nfe_certificado = '" + (NomeCertificadoTela ?? "").Replace("'", "''") + "' WHERE empresa = " + _empresa + " AND filial = " + _filial;
-                bool certificado = Classe.ExecutaDML(myConnection11, sql1);
+                bool certificado = Classe.ExecutaDML(myConnection, sql1);
                 if (!certificado)
                 {
                     MessageBox.Show("Não foi possível realizar a atualização do Certificado no Banco de Dados da Empresa: " + sql1, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -66,8 +66,8 @@ namespace QuavoVex
 
                 if (_selecionarconta == "S")
                 {
-                    string sql2 = @"select valor from sist_parametro_item where empresa = " + _empresa + @" and filial = " + _filial + @" and campo = 998";
-                    string eventocontaentrada = Classe.DBRetornaValor(sql2);
+                    string sqlEventoConta = @"select valor from sist_parametro_item where empresa = " + _empresa + @" and filial = " + _filial + @" and campo = 998";
+                    string eventocontaentrada = Classe.DBRetornaValor(sqlEventoConta);
 
                     if (eventocontaentrada == string.Empty)
                     {
@@ -82,8 +82,8 @@ namespace QuavoVex
                         FormGrade.sql = @"select codigo, nome descricao, Filial from cont_conta_banco where empresa = " + _empresa + @" and filial = " + _filial + @" and cnb <> 0  and data_inativo is null";
                     }
 
-                    string sql5 = @"select f_sist_valor_parametrodef(" + _empresa + @"," + _filial + ", 1035, 0) from dual";
-                    string cont_terminal = Classe.DBRetornaValor(sql5);
+                    string sqlContaTerminal = @"select f_sist_valor_parametrodef(" + _empresa + @"," + _filial + ", 1035, 0) from dual";
+                    string cont_terminal = Classe.DBRetornaValor(sqlContaTerminal);
 
                     if (cont_terminal != "0")
                     {
@@ -517,7 +517,7 @@ namespace QuavoVex
        
         private bool GravaArquivo(string path, string nomeArquivo, string registro)
         {
-            bool notGravado = true;
+            bool gravado = true;
             try
             {
                 if (!Directory.Exists(path))
@@ -538,12 +538,12 @@ namespace QuavoVex
                 writer.Close();
                 stream.Close();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                notGravado = false;
-                MessageBox.Show("Erro ao gravar no arquivo: " + nomeArquivo + " Mensagem do erro: " + x);
+                gravado = false;
+                MessageBox.Show("Erro ao gravar no arquivo: " + nomeArquivo + " Mensagem do erro: " + ex);
             }
-            return notGravado;
+            return gravado;
         }
 
         private void btGerarLoteNFS_Click(object sender, EventArgs e)
@@ -573,12 +573,12 @@ namespace QuavoVex
             }
             if (erroInicialNota == false)
             {
-                bool HouveNescessidadeTransmitirCupom = false;
+                bool houveRegistro = false;
                 if (tipo_emissor_nfse == "1")
                 {
                     /////////////Notas de serviço////////////////////////////
-                    HouveNescessidadeTransmitirCupom = NotasServico();
-                    if (HouveNescessidadeTransmitirCupom)
+                    houveRegistro = NotasServico();
+                    if (houveRegistro)
                     {
                         GerarXMLServico();
                     }
@@ -590,8 +590,8 @@ namespace QuavoVex
                 if (tipo_emissor_nfse == "2")
                 {
                     /////////////Notas de serviço////////////////////////////
-                    HouveNescessidadeTransmitirCupom = NotasServicoFocus();
-                    if (HouveNescessidadeTransmitirCupom)
+                    houveRegistro = NotasServicoFocus();
+                    if (houveRegistro)
                     {
                         VerificaNFSEgeradoFocus();
                     }
