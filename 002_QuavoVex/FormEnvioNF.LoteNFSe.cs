@@ -45,8 +45,7 @@ namespace QuavoVex
 
                 OracleConnection myConnection = Classe.ConexaoBanco();
                 string sql1 = "UPDATE sist_empresa SET nfe_certificado = '" + (NomeCertificadoTela ?? "").Replace("'", "''") + "' WHERE empresa = " + _empresa + " AND filial = " + _filial;
-                bool certificado = Classe.ExecutaDML(myConnection, sql1);
-                if (!certificado)
+                if (!Classe.ExecutaDML(myConnection, sql1))
                 {
                     MessageBox.Show("Não foi possível realizar a atualização do Certificado no Banco de Dados da Empresa: " + sql1, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
@@ -170,8 +169,7 @@ namespace QuavoVex
             {
                 myConnection.Open();
 
-                OracleDataReader dr = Classe.DBReader();
-                dr = Consulta.ExecuteReader();
+                OracleDataReader dr = Consulta.ExecuteReader();
 
                 adapter = new OracleDataAdapter(Consulta);
                 adapter.Fill(dsServico, "nota_servico");
@@ -320,8 +318,7 @@ namespace QuavoVex
             {
                 myConnection.Open();
 
-                var dr = Classe.DBReader();
-                dr = Consulta.ExecuteReader();
+                var dr = Consulta.ExecuteReader();
 
                 adapter = new OracleDataAdapter(Consulta);
                 adapter.Fill(dsServico, "nota_servico");
@@ -476,7 +473,7 @@ namespace QuavoVex
                         }
                     }
                     
-                    servico.codigo_cnae = (dr["CNAE"].ToString()).ToString();
+                    servico.codigo_cnae = dr["CNAE"].ToString();
                     if (servico.codigo_cnae =="2823200")
                     {
                         servico.codigo_cnae = "3321-0/00";
