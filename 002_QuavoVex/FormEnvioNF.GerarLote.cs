@@ -72,7 +72,7 @@ namespace QuavoVex
 			bool _flagExisteErro = false;
 			bool _flagLoteEnviado = false;
 			int _statusEnvioLote = 0;
-			int _tempoRespostaLote = 0;
+			int _statusRetornoLote = 0;
 			int _nota = 0;
 			// *****************************************************************************
 			// Cria a instância do formulário de Erros de NF
@@ -135,15 +135,15 @@ namespace QuavoVex
 				// ********************************************************************
 				// Declaração de Variáveis
 				// ********************************************************************
-				string protNFeRetorno = string.Empty;
-				string infMsgRetorno = string.Empty;
-				string vRetornoSSL = string.Empty;
+				string reciboLote = string.Empty;
+				string dataReciboLote = string.Empty;
+				string retornoBuscaLote = string.Empty;
 				string vversao = string.Empty;
 				string vambiente = string.Empty;
-				string tpEmis = string.Empty;
+				string mensagemResultado = string.Empty;
 				string vchavenfe = string.Empty;
 				string dhRecbto = string.Empty;
-				string xMotivoResposta = string.Empty;
+				string situacaoLote = string.Empty;
 				// ********************************************************************
 				// Verifica se existe algum erro antes de enviar o Lote
 				// ********************************************************************
@@ -156,49 +156,49 @@ namespace QuavoVex
 					}
 					// Realiza o envio de lote dependendo da versão do layout
 					if (ide_verProc == "2.00") {
-						_statusEnvioLote = util2G.EnviaLote2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref xmlLoteTransp, ref cStat, ref xMotivo, ref protNFeRetorno, ref infMsgRetorno, ref vversao, _proxy, _usuario, _senha, _licenca_biblioteca);
+						_statusEnvioLote = util2G.EnviaLote2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref xmlLoteTransp, ref cStat, ref xMotivo, ref reciboLote, ref dataReciboLote, ref vversao, _proxy, _usuario, _senha, _licenca_biblioteca);
 					} else {
-						_statusEnvioLote = util2G.EnviaLoteV3(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, xmlLoteTransp, 0, ref cStat, ref xMotivo, ref protNFeRetorno, ref infMsgRetorno, ref vversao, _proxy, _usuario, _senha, _licenca_biblioteca);
+						_statusEnvioLote = util2G.EnviaLoteV3(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, xmlLoteTransp, 0, ref cStat, ref xMotivo, ref reciboLote, ref dataReciboLote, ref vversao, _proxy, _usuario, _senha, _licenca_biblioteca);
 					}
 
 					// Retorno 103 - Lote Enviado com Sucesso
 					if (_statusEnvioLote == 103) {
 						do {
 							if (ide_verProc == "2.00") {
-								vRetornoSSL = util2G.BuscaLote2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref vambiente, ref _tempoRespostaLote, ref tpEmis, protNFeRetorno, ref vchavenfe, ref dhRecbto, _proxy, _usuario, _senha);
+								retornoBuscaLote = util2G.BuscaLote2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref vambiente, ref _statusRetornoLote, ref mensagemResultado, reciboLote, ref vchavenfe, ref dhRecbto, _proxy, _usuario, _senha);
 							} else {
-								vRetornoSSL = util2G.BuscaLoteV3(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref vambiente, ref _tempoRespostaLote, ref tpEmis, protNFeRetorno, ref vchavenfe, ref dhRecbto, _proxy, _usuario, _senha);
+								retornoBuscaLote = util2G.BuscaLoteV3(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref vambiente, ref _statusRetornoLote, ref mensagemResultado, reciboLote, ref vchavenfe, ref dhRecbto, _proxy, _usuario, _senha);
 							}
 							// Aguarda 5 segundos e faz uma nova busca
 							// *************************************************************************
 							// Verifica se houve erro
 							// ************************************************************************
-							if (_tempoRespostaLote > 106 && _tempoRespostaLote < 1000) {
-								xMotivoResposta = "R";
+							if (_statusRetornoLote > 106 && _statusRetornoLote < 1000) {
+								situacaoLote = "R";
 								caminhoArquivo = string.Empty;
-								caminhoArquivo = criaArquivo(string.Empty, vRetornoSSL);
-								_formErroNF.dadosGradeResumo(_nota, _serieNota, "Não foi possível validar o Lote. " + protNFeRetorno, tpEmis, caminhoArquivo);
+								caminhoArquivo = criaArquivo(string.Empty, retornoBuscaLote);
+								_formErroNF.dadosGradeResumo(_nota, _serieNota, "Não foi possível validar o Lote. " + reciboLote, mensagemResultado, caminhoArquivo);
 								_flagExisteErro = true;
-							} else if (_tempoRespostaLote >= 999) {
-								xMotivoResposta = "E";
+							} else if (_statusRetornoLote >= 999) {
+								situacaoLote = "E";
 								caminhoArquivo = string.Empty;
-								caminhoArquivo = criaArquivo(string.Empty, vRetornoSSL);
-								_formErroNF.dadosGradeResumo(_nota, _serieNota, "Não foi possível validar o Lote. " + protNFeRetorno, tpEmis, caminhoArquivo);
+								caminhoArquivo = criaArquivo(string.Empty, retornoBuscaLote);
+								_formErroNF.dadosGradeResumo(_nota, _serieNota, "Não foi possível validar o Lote. " + reciboLote, mensagemResultado, caminhoArquivo);
 								_flagExisteErro = true;
-							} else if (_tempoRespostaLote == 104) {
-								xMotivoResposta = "A";
-							} else if (_tempoRespostaLote == 105) {
+							} else if (_statusRetornoLote == 104) {
+								situacaoLote = "A";
+							} else if (_statusRetornoLote == 105) {
 								DialogResult novaBusca = DialogResult.No;
 								novaBusca = MessageBox.Show("Lote enviado com sucesso, porém não processado.\n Deseja realizar uma nova busca de processamento?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
 								// Sim
 								if (novaBusca == DialogResult.Yes) {
 									Thread.Sleep(5000);
 								} else {
-									_tempoRespostaLote = 0;
-									xMotivoResposta = "P";
+									_statusRetornoLote = 0;
+									situacaoLote = "P";
 								}
 							}
-						} while (_tempoRespostaLote == 105);
+						} while (_statusRetornoLote == 105);
 					} else {
 						// Cria o arquivo para gravar os dados do erro
 						caminhoArquivo = string.Empty;
@@ -211,7 +211,7 @@ namespace QuavoVex
 						} catch {
 						}
 						MessageBox.Show("Não foi Possível Enviar o Lote." + vambiente + "\nVerifique o Log de erros em " + caminhoArquivo + ".", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-						xMotivoResposta = "N";
+						situacaoLote = "N";
 						return;
 					}
 					_flagLoteEnviado = false;
@@ -222,14 +222,14 @@ namespace QuavoVex
 						_nota = Convert.ToInt32(_gridResumo.GetData(i, 0).ToString());
 						_serieNota = _gridResumo.GetData(i, 1).ToString();
 						OracleConnection conexao2 = Classe.ConexaoBanco();
-						string fSQL2 = "UPDATE coml_nota " + " SET nome_certificado_nfe = '" + escapaAspas(_nomeCertificadoEmpresa) + "', " + " lote_recibo_id = '" + escapaAspas(protNFeRetorno) + "', " + " lote_recibo_data = '" + escapaAspas(infMsgRetorno) + "', nfe_autorizada = 'N', LOTE_NUMERO = " + _idLote + ", lote_nfe_autorizado = '" + escapaAspas(xMotivoResposta) + "'" + " WHERE empresa = " + _empresa + " AND filial = " + _filial + " AND nota_fiscal = " + _nota + " AND serie = '" + escapaAspas(_serieNota) + "'";
-						bool flag = Classe.ExecutaDML(conexao2, fSQL2);
+						string sqlUpdate = "UPDATE coml_nota " + " SET nome_certificado_nfe = '" + escapaAspas(_nomeCertificadoEmpresa) + "', " + " lote_recibo_id = '" + escapaAspas(reciboLote) + "', " + " lote_recibo_data = '" + escapaAspas(dataReciboLote) + "', nfe_autorizada = 'N', LOTE_NUMERO = " + _idLote + ", lote_nfe_autorizado = '" + escapaAspas(situacaoLote) + "'" + " WHERE empresa = " + _empresa + " AND filial = " + _filial + " AND nota_fiscal = " + _nota + " AND serie = '" + escapaAspas(_serieNota) + "'";
+						bool flag = Classe.ExecutaDML(conexao2, sqlUpdate);
 						if (!flag) {
-							MessageBox.Show("Não foi possível realizar a gravação do Lote Nº " + _idLote + " para a Nota Fiscal " + _gridResumo.GetData(i, 0) + ": " + fSQL2, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+							MessageBox.Show("Não foi possível realizar a gravação do Lote Nº " + _idLote + " para a Nota Fiscal " + _gridResumo.GetData(i, 0) + ": " + sqlUpdate, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
 							return;
 						}
 
-						if (_tempoRespostaLote == 104) {
+						if (_statusRetornoLote == 104) {
 							string msg = string.Empty;
 							bool flagDuplicidade = false;
 							msg = buscaNFe(_nota, _serieNota, out flagDuplicidade);
@@ -252,7 +252,7 @@ namespace QuavoVex
 					return;
 				}
 				if (!_flagExisteErro) {
-					if (xMotivoResposta != "P") {
+					if (situacaoLote != "P") {
 						MessageBox.Show("Lote Validado com Sucesso.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					}
 				} else if (_flagLoteEnviado) {
@@ -415,9 +415,9 @@ namespace QuavoVex
 				command.Parameters.AddWithValue(":p_nota_fiscal", _notaCanc);
 				command.Parameters.AddWithValue(":p_serie", _serieCanc);
 				conexao.Open();
-				OracleDataReader OracleDataReader = command.ExecuteReader();
+				OracleDataReader dr = command.ExecuteReader();
 
-				if (OracleDataReader.Read()) {
+				if (dr.Read()) {
 					// ************************************************************
 					// Verifica se a Pasta já existe
 					// ************************************************************
@@ -433,7 +433,7 @@ namespace QuavoVex
 					StreamWriter _gravarXML = new StreamWriter(_arquivoXMLCancelamento, Encoding.UTF8);
 
 					// Grava o arquivo
-					_gravarXML.Write(OracleDataReader[0].ToString());
+					_gravarXML.Write(dr[0].ToString());
 					_gravarXML.Flush();
 					_gravarXML.Close();
 					_arquivoXMLCancelamento.Close();
@@ -506,9 +506,9 @@ namespace QuavoVex
 				command.Parameters.AddWithValue(":p_nota_fiscal", _notaCanc);
 				command.Parameters.AddWithValue(":p_serie", _serieCanc);
 				conexao.Open();
-				OracleDataReader OracleDataReader2 = command.ExecuteReader();
+				OracleDataReader dr = command.ExecuteReader();
 
-				if (OracleDataReader2.Read()) {
+				if (dr.Read()) {
 					// ************************************************************
 					// Verifica o diretório padrão da Belvebex na máquina do usuário
 					// ************************************************************
@@ -524,7 +524,7 @@ namespace QuavoVex
 					StreamWriter _gravarXML = new StreamWriter(_arquivoXMLCancelamento, Encoding.UTF8);
 
 					// Grava o arquivo
-					_gravarXML.Write(OracleDataReader2[0].ToString());
+					_gravarXML.Write(dr[0].ToString());
 					_gravarXML.Flush();
 					_gravarXML.Close();
 					_arquivoXMLCancelamento.Close();
