@@ -103,8 +103,7 @@ namespace QuavoVex
 			try {
 				Cursor.Current = Cursors.WaitCursor;
 				conexao.Open();
-				OracleDataReader GerarResultSet_NFE = Classe.DBReader();
-				GerarResultSet_NFE = cmd_XML.ExecuteReader();
+				OracleDataReader GerarResultSet_NFE = cmd_XML.ExecuteReader();
 
 				while (GerarResultSet_NFE.Read()) {
 					_nota = Convert.ToInt32(GerarResultSet_NFE["nota_fiscal"].ToString());
@@ -223,8 +222,7 @@ namespace QuavoVex
 						_serieNota = _gridResumo.GetData(i, 1).ToString();
 						OracleConnection conexao2 = Classe.ConexaoBanco();
 						string sqlUpdate = "UPDATE coml_nota " + " SET nome_certificado_nfe = '" + escapaAspas(_nomeCertificadoEmpresa) + "', " + " lote_recibo_id = '" + escapaAspas(reciboLote) + "', " + " lote_recibo_data = '" + escapaAspas(dataReciboLote) + "', nfe_autorizada = 'N', LOTE_NUMERO = " + _idLote + ", lote_nfe_autorizado = '" + escapaAspas(situacaoLote) + "'" + " WHERE empresa = " + _empresa + " AND filial = " + _filial + " AND nota_fiscal = " + _nota + " AND serie = '" + escapaAspas(_serieNota) + "'";
-						bool flag = Classe.ExecutaDML(conexao2, sqlUpdate);
-						if (!flag) {
+						if (!Classe.ExecutaDML(conexao2, sqlUpdate)) {
 							MessageBox.Show("Não foi possível realizar a gravação do Lote Nº " + _idLote + " para a Nota Fiscal " + _gridResumo.GetData(i, 0) + ": " + sqlUpdate, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
 							return;
 						}
@@ -289,7 +287,7 @@ namespace QuavoVex
 		private void txtNFfinal_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
 			// Aceita somente números para os campos de intervalo de emissão
-			if (!(char.IsDigit(e.KeyChar)) & e.KeyChar != 8) {
+			if (!(char.IsDigit(e.KeyChar)) & e.KeyChar != (char)Keys.Back) {
 				e.Handled = true;
 			}
 		}
@@ -340,8 +338,7 @@ namespace QuavoVex
 			try {
 				Cursor.Current = Cursors.WaitCursor;
 				conexao.Open();
-				OracleDataReader GerarResultSet_NFE = Classe.DBReader();
-				GerarResultSet_NFE = cmd_XML.ExecuteReader();
+				OracleDataReader GerarResultSet_NFE = cmd_XML.ExecuteReader();
 
 				while (GerarResultSet_NFE.Read()) {
 					string _serie = GerarResultSet_NFE["serie"].ToString();
