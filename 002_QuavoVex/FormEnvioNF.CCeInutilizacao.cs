@@ -65,8 +65,7 @@ namespace QuavoVex
                 {
                     System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                     Connection.Open();
-                    System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                    dbReadercCCe = oraCommCCe.ExecuteReader();
+                    System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                     dbReadercCCe.Read();
                     chave = dbReadercCCe["chave_nfe"].ToString();
                     string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -167,8 +166,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -292,8 +290,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
-                dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -375,25 +372,25 @@ namespace QuavoVex
             string motivo_inativar = "";
             string Retorno = "";
             int statusRet = 0;
-            string retorno_xml_assinado = string.Empty;
-            string retorno_assinado = string.Empty;
+            string protocolo_retorno = string.Empty;
+            string data_retorno = string.Empty;
             string retorno_consulta_protocolo = string.Empty;
             string versao_retorno = string.Empty;
             string cnpj_Remetente = string.Empty;
             string modelo_dest = string.Empty;
-            string serie_inativa = ((System.Windows.Forms.Control)this.tbInativaSerie).Text;
+            string serie_inativa = this.tbInativaSerie.Text;
             string serie = string.Empty;
             string ano = string.Empty;
             string cnpj_emitente = string.Empty;
             string cnpj_destinatario = string.Empty;
             string cod_mun_ibge = string.Empty;
             string modelo_nfe = string.Empty;
-            string nota_inicial = ((System.Windows.Forms.Control)this.tbInativaIni).Text;
+            string nota_inicial = this.tbInativaIni.Text;
             string nota_final = string.Empty;
             int numero_inicial, numero_final;
             int nota_nova = (int.TryParse(nota_inicial, out numero_inicial) ? numero_inicial : 0) - 1;
             string versao = string.Empty;
-            string Operacao = string.Empty;
+            string mensagem_resultado = string.Empty;
 
             if (ide_verProc != "2.00")
             {
@@ -420,8 +417,7 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = Classe.DBReader();
-                dbReaderDestCanc = oraCommDest.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = oraCommDest.ExecuteReader();
                 dbReaderDestCanc.Read();
 
                 _motivoCancelamento = "ERRO DE DIGITACAO DA SEQUENCIA DAS NOTAS NO SISTEMA";
@@ -429,8 +425,8 @@ namespace QuavoVex
                 ano = dbReaderDestCanc["ano_canc"].ToString();
                 cnpj_emitente = dbReaderDestCanc["CNPJ"].ToString();
                 modelo_nfe = dbReaderDestCanc["MODELO_NFE"].ToString();
-                nota_inicial = ((System.Windows.Forms.Control)this.tbInativaIni).Text;
-                nota_final = ((System.Windows.Forms.Control)this.tbInativaFin).Text;
+                nota_inicial = this.tbInativaIni.Text;
+                nota_final = this.tbInativaFin.Text;
             }
             catch (System.Exception erro)
             {
@@ -479,7 +475,7 @@ namespace QuavoVex
                     , ref resultMsg
                     , ref Retorno
                     , ref statusRet
-                    , ref Operacao
+                    , ref mensagem_resultado
                     , cod_mun_ibge
                     , ano
                     , cnpj_emitente
@@ -488,8 +484,8 @@ namespace QuavoVex
                     , nota_inicial
                     , nota_final
                     , _motivoCancelamento
-                    , ref retorno_xml_assinado
-                    , ref retorno_assinado
+                    , ref protocolo_retorno
+                    , ref data_retorno
                     , _proxy
                     , _usuario
                     , _senha
@@ -498,11 +494,11 @@ namespace QuavoVex
 
                 if (statusRet == 102)
                 {
-                    System.Windows.Forms.MessageBox.Show("Faixa de notas inutilizadas com sucesso!" + Operacao  + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                    System.Windows.Forms.MessageBox.Show("Faixa de notas inutilizadas com sucesso!" + mensagem_resultado  + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 else
                 {
-                    System.Windows.Forms.MessageBox.Show("Não foi possível efetuar a Inutilização.\nVerifique as inconsistencias listadas." + Operacao + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                    System.Windows.Forms.MessageBox.Show("Não foi possível efetuar a Inutilização.\nVerifique as inconsistencias listadas." + mensagem_resultado + "\n\n" + Retorno, "NFe Belvebex", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 return;
             }
@@ -539,8 +535,7 @@ namespace QuavoVex
             try
             {
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReader = Classe.DBReader();
-                dbReader = oraCommTotal.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReader = oraCommTotal.ExecuteReader();
                 while (dbReader.Read())
                 {
                     protocoloLote = dbReader["protocolo"].ToString();
@@ -570,14 +565,14 @@ namespace QuavoVex
 
                         for (int i = 0; i < elemList.Count; i++)
                         {
-                            System.Xml.XmlNodeList elemList2 = RetornoXML.GetElementsByTagName("InfNfse");
-                            nfse_numero = elemList2[i]["Numero"].InnerText;
-                            nfse_verificacao = elemList2[i]["CodigoVerificacao"].InnerText;
-                            nfse_data_emissao = elemList2[i]["DataEmissao"].InnerText;
+                            System.Xml.XmlNodeList elemListInfNfse = RetornoXML.GetElementsByTagName("InfNfse");
+                            nfse_numero = elemListInfNfse[i]["Numero"].InnerText;
+                            nfse_verificacao = elemListInfNfse[i]["CodigoVerificacao"].InnerText;
+                            nfse_data_emissao = elemListInfNfse[i]["DataEmissao"].InnerText;
 
-                            System.Xml.XmlNodeList elemList3 = RetornoXML.GetElementsByTagName("IdentificacaoRps");
-                            rps_numero = elemList3[i]["Numero"].InnerText;
-                            string rps_serie = elemList3[i]["Serie"].InnerText;
+                            System.Xml.XmlNodeList elemListRps = RetornoXML.GetElementsByTagName("IdentificacaoRps");
+                            rps_numero = elemListRps[i]["Numero"].InnerText;
+                            string rps_serie = elemListRps[i]["Serie"].InnerText;
 
                             System.Data.OracleClient.OracleConnection oraConnection = Classe.ConexaoBanco();
                             oraConnection.Open();
