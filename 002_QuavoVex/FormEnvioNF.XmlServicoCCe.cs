@@ -30,14 +30,14 @@ namespace QuavoVex
             string mensagemErroESquema = "";
             string versao = "1";
             string loteEnvio = "";
-            string xml_envio_lote = "";
+            string xml_retorno_envio = "";
             string xml_consulta_lote = "";
             string resultado_env = "";
-            string resultado_cons = "";
-            string protocolo = "";
-            string dataRecebimento = "";
-            string proximoLoteEnvio = "";
+            string xml_envio_lote = "";
             string numeroLote = "";
+            string protocolo = "";
+            string proximoLoteEnvio = "";
+            string dataRecebimento = "";
             string mensagemWS = "";
             string resultado_consulta = "";
             string resultado_situacao = "";
@@ -55,10 +55,10 @@ namespace QuavoVex
 
             if (retorno == 5800)
             {
-                resultado_cons = NFServicoUtil.EnviaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
+                xml_envio_lote = NFServicoUtil.EnviaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                 _tipoAmbienteServicos, versao,
-                ref resultado_env, ref retornoWS, ref xml_envio_lote,
-                _CNPJEmpresaPrestadora, ref protocolo, ref numeroLote, ref dataRecebimento, ref mensagemWS,
+                ref resultado_env, ref retornoWS, ref xml_retorno_envio,
+                _CNPJEmpresaPrestadora, ref numeroLote, ref dataRecebimento, ref protocolo, ref mensagemWS,
                 _proxy, _usuario, _senha, _licenca_bibl_servico);
 
                 if (retornoWS == 5000)
@@ -81,8 +81,8 @@ namespace QuavoVex
                         resultado_situacao = NFServicoUtil.ConsultaSituacaoLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                             _tipoAmbienteServicos, versao,
                             ref resultado_consulta, ref retorno, ref mensagem,
-                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, dataRecebimento,
-                            ref protocolo, ref situacao, ref mensagemConsulta, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo,
+                            ref numeroLote, ref situacao, ref mensagemConsulta, _proxy, _usuario, _senha, _licenca_bibl_servico);
                         contador++;
                         if (situacao == "3" || situacao == "4" || contador > 10)
                         {
@@ -101,28 +101,28 @@ namespace QuavoVex
                     formMensagem.Visible = false;
                     formMensagem.Dispose();
 
-                    String errossitu = String.Empty;
+                    String codigoErro = String.Empty;
                     if (mensagemConsulta.Length > 0)
                     {
-                        errossitu = mensagemConsulta.Substring(0, 3);
+                        codigoErro = mensagemConsulta.Substring(0, 3);
                     }
 
-                    if (situacao == "4" || errossitu == "E10")
+                    if (situacao == "4" || codigoErro == "E10")
                     {
                         xml_consulta_lote = NFServicoUtil.ConsultaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                             _tipoAmbienteServicos, versao,
                             ref resultado_consulta, ref retorno, ref mensagem,
-                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, dataRecebimento,
+                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo,
                             ref mensagemWS, _proxy, _usuario, _senha, _licenca_bibl_servico);
 
                         if (retorno == 5000)
                         {
-                            MessageBox.Show("Lote enviado com sucesso sob o número: " + protocolo + " Protocolo: " + dataRecebimento + " Mensagem WS:" + mensagemWS);
+                            MessageBox.Show("Lote enviado com sucesso sob o número: " + numeroLote + " Protocolo: " + protocolo + " Mensagem WS:" + mensagemWS);
                             if (mensagemWS.Length > 0)
                             {
-                                errossitu = mensagemWS.Substring(0, 3);
+                                codigoErro = mensagemWS.Substring(0, 3);
                             }
-                            if (errossitu == "E10")
+                            if (codigoErro == "E10")
                             {
                                 situacao = "4";
                             }
@@ -132,18 +132,18 @@ namespace QuavoVex
                             _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO na consulta do lote",
                                 "É preciso verificar a mensagem abaixo e corrigir se necessário", String.Empty);
                             _formErroNF.dadosGradeResumo(0, String.Empty, "Consulta lote: " + mensagem,
-                                 "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS, String.Empty);
+                                 "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS, String.Empty);
                             houveErroServico = true;
                         }
                     }
-                    else if (errossitu == "E92")
+                    else if (codigoErro == "E92")
                     {
                         MessageBox.Show("Esse RPS foi enviado para a base de dados, mas ainda não foi processado. Faça uma nova consulta mais tarde, através do botão CONSULTAR RETORNO "
-                          + protocolo + " Protocolo: " + dataRecebimento + " Mensagem WS:" + mensagemWS);
+                          + numeroLote + " Protocolo: " + protocolo + " Mensagem WS:" + mensagemWS);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "Houve ERRO na consulta do lote",
                                  "É preciso verificar a mensagem abaixo e corrigir se necessário", string.Empty);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "Consulta lote: " + mensagem,
-                             "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS, string.Empty);
+                             "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS, string.Empty);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "XML: " + resultado_situacao,
                             string.Empty, string.Empty);
                         houveErroServico = true;
@@ -152,22 +152,22 @@ namespace QuavoVex
                     {
                         _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO no processamento do lote",
                             "É preciso corrigir e enviar o lote novamente", String.Empty);
-                        _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_envio_lote,
-                             "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS + " Resultado situação: " + errossitu, String.Empty);
+                        _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_retorno_envio,
+                             "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS + " Resultado situação: " + codigoErro, String.Empty);
                         _formErroNF.dadosGradeResumo(0, String.Empty, "Consulta situação lote: " + mensagem,
                         " Resultado consulta: " + retorno + "XML" + resultado_situacao, String.Empty);
                         houveErroServico = true;
                     }
-                    TxtLoteServico.Text = protocolo;
-                    TxtProtocoloServico.Text = dataRecebimento;
-                    if (errossitu == "E10")
+                    TxtLoteServico.Text = numeroLote;
+                    TxtProtocoloServico.Text = protocolo;
+                    if (codigoErro == "E10")
                     {
-                        GravarXMLConsultaServicoNoBanco(protocolo, dataRecebimento, numeroLote, resultado_cons, xml_consulta_lote,
+                        GravarXMLConsultaServicoNoBanco(numeroLote, protocolo, dataRecebimento, xml_envio_lote, xml_consulta_lote,
                             situacao);
                     }
                     else
                     {
-                        GravarXMLServicoNoBanco(protocolo, dataRecebimento, numeroLote, resultado_cons, xml_consulta_lote,
+                        GravarXMLServicoNoBanco(numeroLote, protocolo, dataRecebimento, xml_envio_lote, xml_consulta_lote,
                             situacao);
                     }
                 }
@@ -175,10 +175,10 @@ namespace QuavoVex
                 {
                     _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO no processamento do lote",
                         "É preciso enviar o lote novamente Resultado: " + retornoWS, String.Empty);
-                    _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_envio_lote,
-                        "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Resultado: " + retornoWS
+                    _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_retorno_envio,
+                        "Lote: " + numeroLote + " Protocolo: " + protocolo + " Resultado: " + retornoWS
                         + " Msg retorno: "+mensagemWS, String.Empty);
-                    MessageBox.Show("Erro no envio do lote:  Resultado: " + retornoWS + " Mensagem: " + xml_envio_lote);
+                    MessageBox.Show("Erro no envio do lote:  Resultado: " + retornoWS + " Mensagem: " + xml_retorno_envio);
                     houveErroServico = true;
                     
                     return;
