@@ -289,8 +289,7 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     NFSCInicial = dr["nota_inicial"].ToString();
@@ -330,12 +329,12 @@ namespace QuavoVex
             _formErroNF.paramentros(_empresa, _filial, Convert.ToInt32(_usuarioAmbiente), _sessaoAmbiente);
             _formErroNF.montaGradeResumo();
 
-            string nomeArq = "";
-            string tipoA = "";
+            string xmlRetorno = "";
+            string mensagem = "";
             int cStat = 0;
             string motivo = string.Empty;
-            string protocolo = string.Empty;
-            string xml = string.Empty;
+            string dataProtocolo = string.Empty;
+            string numeroProtocolo = string.Empty;
             string descEvento = string.Empty;
             string Chave = string.Empty;
             string serie = formCCe.Serie;
@@ -359,8 +358,7 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 dr.Read();
 
                 Chave = dr["chave_nfe"].ToString();
@@ -440,16 +438,16 @@ namespace QuavoVex
 
             }
             //////////////////////////////////////////////////////////////////////////////////
-            string xMsg = util2G.EnviaCCe2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00",
-                ref nomeArq, ref tipoA, ref cStat, ref motivo, Chave, descEvento, 1, numeroCorrecao, "",
-                ref xml, ref protocolo, _proxy, _usuario, _senha, _licenca_biblioteca);
+            string xmlCCe = util2G.EnviaCCe2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00",
+                ref xmlRetorno, ref mensagem, ref cStat, ref motivo, Chave, descEvento, 1, numeroCorrecao, "",
+                ref numeroProtocolo, ref dataProtocolo, _proxy, _usuario, _senha, _licenca_biblioteca);
 
             if (cStat == 135)
             {
                 OracleConnection conn_2 = Classe.ConexaoBanco();
                 conn_2.Open();
                 OracleCommand cmd_2 = conn_2.CreateCommand();
-                DateTime dt = Convert.ToDateTime(protocolo.Replace("T", " "));
+                DateTime dt = Convert.ToDateTime(dataProtocolo.Replace("T", " "));
                 try
                 {
                     cmd_2.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
@@ -462,8 +460,8 @@ namespace QuavoVex
                         + @" AND nota_fiscal = :p_nota_fiscal"
                         + @" And serie = :p_serie"
                         + @" and numero_correcao = :p_numero_correcao";
-                    cmd_2.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = xml;
-                    cmd_2.Parameters.Add(":p_msgDados", OracleType.VarChar).Value = nomeArq;
+                    cmd_2.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = numeroProtocolo;
+                    cmd_2.Parameters.Add(":p_msgDados", OracleType.VarChar).Value = xmlRetorno;
                     cmd_2.Parameters.Add(":p_data_cce", OracleType.DateTime).Value = dt;
                     cmd_2.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
                     cmd_2.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
@@ -488,44 +486,44 @@ namespace QuavoVex
                 {
                     Classe.Sessao = _sessaoAmbiente;
                     OracleConnection cnn = Classe.ConexaoBanco();
-                    OracleCommand cmd22 = new OracleCommand();
+                    OracleCommand cmdClob = new OracleCommand();
                     OracleLob clb = null;
                     try
                     {
                         cnn.Open();
-                        cmd22 = cnn.CreateCommand();
+                        cmdClob = cnn.CreateCommand();
                         OracleTransaction txn = cnn.BeginTransaction();
 
-                        cmd22.Transaction = txn;
-                        cmd22.CommandText = "declare xx clob; begin dbms_lob.createtemporary(xx, false, 0); :tempclob := xx;   end;";
-                        cmd22.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
-                        cmd22.ExecuteNonQuery();
+                        cmdClob.Transaction = txn;
+                        cmdClob.CommandText = "declare xx clob; begin dbms_lob.createtemporary(xx, false, 0); :tempclob := xx;   end;";
+                        cmdClob.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
+                        cmdClob.ExecuteNonQuery();
 
                         // copy a string to a byte[]
-                        byte[] bytes = Encoding.Unicode.GetBytes(xMsg);
+                        byte[] bytes = Encoding.Unicode.GetBytes(xmlCCe);
 
-                        clb = (OracleLob)cmd22.Parameters[0].Value;
+                        clb = (OracleLob)cmdClob.Parameters[0].Value;
                         clb.BeginBatch(OracleLobOpenMode.ReadWrite);
                         clb.Write(bytes, 0, bytes.Length);
                         clb.EndBatch();
 
-                        cmd22.Parameters.Clear();
-                        cmd22.CommandType = CommandType.Text;
-                        cmd22.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
+                        cmdClob.Parameters.Clear();
+                        cmdClob.CommandType = CommandType.Text;
+                        cmdClob.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
                             + @" SET xml_cce = :clb "
                             + @" WHERE empresa = " + _empresa
                             + @" AND filial =  " + _filial
                             + @" AND nota_fiscal = :p_nota_fiscal"
                             + @" And serie = :p_serie"
                             + @" and numero_correcao = :p_numero_correcao";
-                        cmd22.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
-                        cmd22.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
-                        cmd22.Parameters.Add(":p_numero_correcao", OracleType.VarChar).Value = numeroCorrecao;
-                        cmd22.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = clb;
+                        cmdClob.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
+                        cmdClob.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
+                        cmdClob.Parameters.Add(":p_numero_correcao", OracleType.VarChar).Value = numeroCorrecao;
+                        cmdClob.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = clb;
 
                         try
                         {
-                            cmd22.ExecuteNonQuery();
+                            cmdClob.ExecuteNonQuery();
                             txn.Commit();
                         }
                         catch (OracleException ex)
@@ -534,7 +532,7 @@ namespace QuavoVex
                         }
                         finally
                         {
-                            cmd22.Dispose();
+                            cmdClob.Dispose();
                             txn.Dispose();
                             cnn.Close();
                         }
@@ -562,8 +560,8 @@ namespace QuavoVex
             {
                 MessageBox.Show("Não foi possível enviar a Carta de Correção.\nVerifique as inconsistencias listadas.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 string path = string.Empty;
-                path = criaArquivo(_notaFiscal.ToString() + "-" + serie, nomeArq);
-                _formErroNF.dadosGradeResumo(_notaFiscal, serie, "Carta Correção NFe: Não foi possível enviar a Carta de Correção " + tipoA, motivo, path);
+                path = criaArquivo(_notaFiscal.ToString() + "-" + serie, xmlRetorno);
+                _formErroNF.dadosGradeResumo(_notaFiscal, serie, "Carta Correção NFe: Não foi possível enviar a Carta de Correção " + mensagem, motivo, path);
                 _formErroNF.ShowDialog();
             }
         }
@@ -604,10 +602,10 @@ namespace QuavoVex
             }
             pCaminho = _pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml";
             FileStream myFile = new FileStream(pCaminho, FileMode.Create);
-            StreamWriter myString = new StreamWriter(myFile, Encoding.UTF8);
-            myString.Write(xContents);
-            myString.Flush();
-            myString.Close();
+            StreamWriter arquivoTexto = new StreamWriter(myFile, Encoding.UTF8);
+            arquivoTexto.Write(xContents);
+            arquivoTexto.Flush();
+            arquivoTexto.Close();
             myFile.Close();
             try
             {
@@ -659,12 +657,12 @@ namespace QuavoVex
                 "</font>";
 
                 email.Attachments.Clear();
-                Attachment data = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml");
-                email.Attachments.Add(data);
+                Attachment anexo = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml");
+                email.Attachments.Add(anexo);
                 try
                 {
-                    data = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "_cce.pdf");
-                    email.Attachments.Add(data);
+                    anexo = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "_cce.pdf");
+                    email.Attachments.Add(anexo);
                 }
                 catch (Exception ex)
                 {
