@@ -29,8 +29,8 @@ namespace QuavoVex
 
             rps_consulta = 0;
 
-            String Sql_2 = "select valor from sist_parametro_item where empresa = " + _empresa + " and filial = " + _filial + " and campo = 922";
-            string permite_uso_ambos_nfse = Classe.DBRetornaValor(Sql_2);
+            String sqlParametro = "select valor from sist_parametro_item where empresa = " + _empresa + " and filial = " + _filial + " and campo = 922";
+            string permite_uso_ambos_nfse = Classe.DBRetornaValor(sqlParametro);
 
             string query;
 
@@ -51,8 +51,7 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = Classe.DBReader();
-                drt = cm.ExecuteReader();
+                OracleDataReader drt = cm.ExecuteReader();
 
                 while (drt.Read())
                 {
@@ -114,7 +113,7 @@ namespace QuavoVex
                     finally
                     {
                         if (client != null)
-                            ((IDisposable)client).Dispose();
+                            client.Dispose();
                     }
                         
                     if (status == "autorizado")
@@ -199,9 +198,9 @@ namespace QuavoVex
                 }
                
             }
-            catch (Exception ed)
+            catch (Exception ex)
             {
-                MessageBox.Show("Erro: " + ed);
+                MessageBox.Show("Erro: " + ex);
                 cm.Dispose();
                 cn.Dispose();
                 cn.Close();
@@ -363,8 +362,7 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = Classe.DBReader();
-                drt = cm.ExecuteReader();
+                OracleDataReader drt = cm.ExecuteReader();
 
                 int count = 1;
 
@@ -455,8 +453,7 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = Classe.DBReader();
-                drt = cm.ExecuteReader();
+                OracleDataReader drt = cm.ExecuteReader();
 
                 int count = 1;
 
@@ -511,21 +508,21 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
 
-                string situacao = string.Empty;
+                string controleNFSe = string.Empty;
                 string notaparam = string.Empty;
                 string serie = string.Empty;
                 string notaupdate = string.Empty;
-                string notaValidaca = string.Empty;
-                string BoletoHibrido = string.Empty;
+                string impressa = string.Empty;
+                string controleBoleto = string.Empty;
                 string arquivoCompleto = string.Empty;
 
                 for (int i = 1; i < _gridResumo.Rows.Count; i++)
                 {
-                    situacao = _gridResumo.GetCellCheck(i, 6).ToString();
-                    notaValidaca = _gridResumo.GetData(i, 7).ToString();
-                    BoletoHibrido = _gridResumo.GetCellCheck(i, 9).ToString();
+                    controleNFSe = _gridResumo.GetCellCheck(i, 6).ToString();
+                    impressa = _gridResumo.GetData(i, 7).ToString();
+                    controleBoleto = _gridResumo.GetCellCheck(i, 9).ToString();
 
-                    if (situacao == "Checked")
+                    if (controleNFSe == "Checked")
                     {
 
                         if (notaparam != string.Empty)
@@ -536,7 +533,7 @@ namespace QuavoVex
                         notaparam = notaparam + _gridResumo.GetData(i, 0).ToString();
                         serie = _gridResumo.GetData(i, 1).ToString();
 
-                        if (notaValidaca.Equals("N"))
+                        if (impressa.Equals("N"))
                         {
                             if (notaupdate != string.Empty)
                             {
@@ -547,7 +544,7 @@ namespace QuavoVex
                             _gridResumo.SetData(i, 7, 'S');
                         }
 
-                        if (BoletoHibrido == "Checked" )
+                        if (controleBoleto == "Checked" )
                         {
                             string notaBoletoAux = _gridResumo.GetData(i, 0).ToString();
 
@@ -556,7 +553,7 @@ namespace QuavoVex
                             {
                                 Process.Start(Convert.ToChar(34) + arquivoCompleto + Convert.ToChar(34));
                             }
-                            catch (Exception em)
+                            catch (Exception ex)
                             {
                                 MessageBox.Show("Você deve gerar o PDF do boleto antes de selecionar o boleto para impressão.", "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
@@ -594,16 +591,16 @@ namespace QuavoVex
                     Classe.Sessao = _sessaoAmbiente;
                     OracleConnection cn = Classe.ConexaoBanco();
 
-                    string s1 = "update coml_nota " +
+                    string sqlImpressa = "update coml_nota " +
                                 " set impressa = 'S', nfe_autorizada = 'S',  modelo = " + _modeloNFE + ", login = " + _usuarioAmbiente +
                                 " where empresa = " + _empresa + " and filial = " + _filial + " and nota_fiscal in( " + notaupdate + ") " +
                                 " and serie = '" + serie + "'";
 
-                    bool update = Classe.ExecutaDML(cn, s1);
+                    bool update = Classe.ExecutaDML(cn, sqlImpressa);
 
                     if (!update)
                     {
-                        MessageBox.Show("Erro na atualização da nota como impressa = sim.\n\n" + s1, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        MessageBox.Show("Erro na atualização da nota como impressa = sim.\n\n" + sqlImpressa, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     }
 
                     FormBoleto._loteBoleto = Classe.DBRetornaValor("select to_char(sysdate,'DDMMYYHH24MISSSSS') FROM DUAL");
@@ -615,7 +612,7 @@ namespace QuavoVex
                     Process.Start(exeRel, paramRel);
                 
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
 
 
@@ -640,7 +637,7 @@ namespace QuavoVex
             string paramRel;
 
             bool gerar = false;
-            char sn = System.Convert.ToChar(34);
+            char aspas = System.Convert.ToChar(34);
 
             if (_gridResumo.Rows.Count == 0)
             {
@@ -659,7 +656,7 @@ namespace QuavoVex
                 string controleBoleto = string.Empty;
                 string notaparam = string.Empty;
                 string serie = string.Empty;
-                string SituacaoBoleto = string.Empty;
+                string tituloPadrao = string.Empty;
 
                 for (int i = 1; i < _gridResumo.Rows.Count; i++)
                 {
@@ -683,7 +680,7 @@ namespace QuavoVex
                                       "DESFORMAT=PDF " +
                                       "MODE=DEFAULT  " +
                                       "PRINTJOB=NO " +
-                                      "DESNAME=" + sn + _pastaNFE + notaparam + "_" + serie + "_nfse.pdf" + sn;
+                                      "DESNAME=" + aspas + _pastaNFE + notaparam + "_" + serie + "_nfse.pdf" + aspas;
                                       
 
                         paramRel += " PARAMFORM='NO' ";
@@ -696,10 +693,10 @@ namespace QuavoVex
                     if (controleBoleto == "Checked")
                     {
                         gerar = true;
-                        SituacaoBoleto = _gridResumo.GetData(i, 8).ToString();
+                        tituloPadrao = _gridResumo.GetData(i, 8).ToString();
 
                         GerarPDF = true;
-                        ImprimirBoleto(SituacaoBoleto, notaparam, serie);                       
+                        ImprimirBoleto(tituloPadrao, notaparam, serie);                       
                         _selecionarconta = "N";
 
                     }
@@ -716,11 +713,11 @@ namespace QuavoVex
                     MessageBox.Show("Selecione pelo menos uma nota para a criação do Arquivo PDF.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
 
 
-                MessageBox.Show(e1.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 
             }
