@@ -387,7 +387,7 @@ namespace QuavoVex
             DataSet dataset = new DataSet();
             string notaXML = String.Empty;
             string protocoloNfe = String.Empty;
-            string ultracess = String.Empty;
+            string dataHoraRecebimento = String.Empty;
             string chaveNFe = String.Empty;
             string digestValueSignature = String.Empty;
             string versaoApp = String.Empty;
@@ -491,11 +491,11 @@ namespace QuavoVex
 
             if (protocoloNfe.Length == 35)
             {
-                ultracess = protocoloNfe.Substring(protocoloNfe.IndexOf(" ", 1));
+                dataHoraRecebimento = protocoloNfe.Substring(protocoloNfe.IndexOf(" ", 1));
             }
             else if (protocoloNfe.Length == 36)
             {
-                ultracess = protocoloNfe.Substring(protocoloNfe.IndexOf(" ", 2));
+                dataHoraRecebimento = protocoloNfe.Substring(protocoloNfe.IndexOf(" ", 2));
             }
             else
             {
@@ -517,7 +517,7 @@ namespace QuavoVex
                              @"""><tpAmb>1</tpAmb>" +
                              @"<verAplic>" + versaoApp + @"</verAplic>" +
                              @"<chNFe>" + chaveNFe + @"</chNFe>" +
-                             @"<dhRecbto>" + ultracess.Trim().Substring(6, 4) + "-" + ultracess.Trim().Substring(3, 2) + "-" + ultracess.Trim().Substring(0, 2) + "T" + ultracess.Trim().Substring(11, 8) + "</dhRecbto>" +
+                             @"<dhRecbto>" + dataHoraRecebimento.Trim().Substring(6, 4) + "-" + dataHoraRecebimento.Trim().Substring(3, 2) + "-" + dataHoraRecebimento.Trim().Substring(0, 2) + "T" + dataHoraRecebimento.Trim().Substring(11, 8) + "</dhRecbto>" +
                              @"<nProt>" + protocoloNfe + @"</nProt>" +
                              @"<digVal>" + digestValueSignature + @"</digVal>" +
                              @"<cStat>100</cStat>" +
