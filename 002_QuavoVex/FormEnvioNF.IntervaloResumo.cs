@@ -78,7 +78,6 @@ namespace QuavoVex
             {
                 // Abro a conexão com o SGBD
                 conn.Open();
-                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 oReader.Read();
@@ -156,7 +155,6 @@ namespace QuavoVex
             {
                 // Abro a conexão com o SGBD
                 conn.Open();
-                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
                 string lote_numero = string.Empty;
 
@@ -208,7 +206,6 @@ namespace QuavoVex
                 cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = (object)_numeroSerie ?? DBNull.Value;
 
                 conn.Open();
-                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
@@ -253,7 +250,6 @@ namespace QuavoVex
                 cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = (object)_numeroSerie ?? DBNull.Value;
 
                 conn.Open();
-                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
@@ -310,7 +306,6 @@ namespace QuavoVex
                                 + "   and f.situacao   <> 0 "
                                 + "   and f.emissao > '30/01/2017'";
                 conn.Open();
-                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
@@ -435,31 +430,31 @@ namespace QuavoVex
 
         private string nomeCertificado(string pNome, string pCNPJ)
         {
-            string ligacaoCert = string.Empty;
+            string mensagemCert = string.Empty;
             string titularCert = string.Empty;
-            string casaCert = string.Empty;
+            string cnpjCert = string.Empty;
             string validadeCert = string.Empty;
             string numSerieCert = string.Empty;
             string emitidoPor = string.Empty;
             string senhaCert = string.Empty;
             bool certificadoValido = true;
-            DialogResult mensagem;
+            DialogResult resposta;
 
             // Busca corretamente o certificado correspondente ao CNPJ do emitente
             do
             {
-                mensagem = DialogResult.No;
+                resposta = DialogResult.No;
 
-                int msgCorr = util2G.PegaDadosCertificado(ref pNome, ref ligacaoCert, ref titularCert, ref casaCert, ref validadeCert, ref numSerieCert, ref emitidoPor, ref senhaCert);
-                if (msgCorr >= 6004)
+                int retornoCert = util2G.PegaDadosCertificado(ref pNome, ref mensagemCert, ref titularCert, ref cnpjCert, ref validadeCert, ref numSerieCert, ref emitidoPor, ref senhaCert);
+                if (retornoCert >= 6004)
                 {
-                    mensagem = MessageBox.Show(ligacaoCert + "\nDeseja selecionar um novo Certificado?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                    resposta = MessageBox.Show(mensagemCert + "\nDeseja selecionar um novo Certificado?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                     certificadoValido = false;
                     pNome = string.Empty;
                 }
-                else if (casaCert.Substring(0, 8) != pCNPJ.Substring(0, 8))
+                else if (cnpjCert.Substring(0, 8) != pCNPJ.Substring(0, 8))
                 {
-                    mensagem = MessageBox.Show("Este Certificado não pertence a esta empresa.\nDeseja selecionar um novo Certificado?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                    resposta = MessageBox.Show("Este Certificado não pertence a esta empresa.\nDeseja selecionar um novo Certificado?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                     certificadoValido = false;
                     pNome = string.Empty;
                 }
@@ -467,7 +462,7 @@ namespace QuavoVex
                 {
                     certificadoValido = true;
                 }
-            } while (mensagem == DialogResult.Yes);
+            } while (resposta == DialogResult.Yes);
 
             if (certificadoValido)
             {
