@@ -33,7 +33,7 @@ namespace QuavoVex
         {
             int empresa = Convert.ToInt32("1");
             int filial = Convert.ToInt32("0");
-            int cliente = Convert.ToInt32("10374");
+            int notaFiscal = Convert.ToInt32("10374");
             string serie = Convert.ToString("5");
             string xml = "";
             string caminho_pdf = @"c:\Belvebex\";
@@ -43,7 +43,7 @@ namespace QuavoVex
                 " from coml_nota a " +
                 " where a.empresa    =  " + empresa +
                 " and a.filial       =  " + filial +
-                " and a.nota_fiscal  =  " + cliente +
+                " and a.nota_fiscal  =  " + notaFiscal +
                 " and a.serie        = '" + serie + "'";
 
             OracleConnection conn = this.Classe.ConexaoBanco();
@@ -54,8 +54,7 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     xml = dr["nota_fiscal"].ToString();
@@ -80,12 +79,12 @@ namespace QuavoVex
             string sSalvarArquivo = "S";
             string sSalvarLogotipo = "";
             string sConvertePDF_Jpg_Bmp = "T";
-            string sParametros = "[ARQUIVO=" + cliente + "-" + serie + "_NF.pdf][PASTA=" + caminho_pdf + "][MOSTRARICMSST]";
+            string sParametros = "[ARQUIVO=" + notaFiscal + "-" + serie + "_NF.pdf][PASTA=" + caminho_pdf + "][MOSTRARICMSST]";
             string retorno = "";
 
             util2G.geraPdfDANFE(arquivo_xml, sLogotipo, sMensagemCteSimplificado, sImpressaIcmsSt, sSalvarArquivo, sSalvarLogotipo, sConvertePDF_Jpg_Bmp, sParametros, ref retorno);
             MessageBox.Show(retorno);
-            System.Diagnostics.Process.Start(caminho_pdf + cliente + "-" + serie + "_NF.pdf");
+            System.Diagnostics.Process.Start(caminho_pdf + notaFiscal + "-" + serie + "_NF.pdf");
         }
 
         /// <summary>
@@ -171,8 +170,7 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     id_onvio = dr["id_onvio"].ToString();
@@ -365,8 +363,7 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                 try
                 {
                     conn_arq.Open();
-                    OracleDataReader dr = Classe.DBReader();
-                    dr = cmd_arq.ExecuteReader();
+                    OracleDataReader dr = cmd_arq.ExecuteReader();
                     while (dr.Read())
                     {
                         nEmpresa = Convert.ToInt32(dr["empresa"].ToString());
@@ -606,12 +603,11 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
             try
             {
                 conn.Open();
-                OracleDataReader dr1 = Classe.DBReader();
-                dr1 = cmd.ExecuteReader();
-                while (dr1.Read())
+                OracleDataReader dr = cmd.ExecuteReader();
+                while (dr.Read())
                 {
-                    string url_xml = dr1["url_xml"].ToString();
-                    string nota_servico = dr1["nota_servico"].ToString();
+                    string url_xml = dr["url_xml"].ToString();
+                    string nota_servico = dr["nota_servico"].ToString();
                     string diretorioXML = diretorio + "NFSe_" + nota_servico + ".xml";
                     string enderecoBaixar = url_xml;
                     if (!Directory.Exists(diretorio))
