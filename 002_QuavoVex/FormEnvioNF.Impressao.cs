@@ -24,16 +24,16 @@ namespace QuavoVex
 	{
 		private void btEnviarEmail_Click(object sender, EventArgs e)
 		{
-			string xt = string.Empty;
-			string xt2 = string.Empty;
+			string controleNFe = string.Empty;
+			string controleBoleto = string.Empty;
 			this.NfeRepresSelecionado = string.Empty;
 			this.NfeTranspSelecionado = string.Empty;
-			bool flag = false;
-			string str = this._pastaNFE + "\\";
-			int num = 0;
+			bool algumaSelecionada = false;
+			string pastaDestino = this._pastaNFE + "\\";
+			int linhaEmail = 0;
 			if (!this.criaPastaArquivosZip())
 			{
-				MessageBox.Show("Não foi possível criar a pasta 'ArquivosZip' em " + str + "\nCrie a pasta manualmente no endereço indicado e repita o processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				MessageBox.Show("Não foi possível criar a pasta 'ArquivosZip' em " + pastaDestino + "\nCrie a pasta manualmente no endereço indicado e repita o processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return;
 			}
 			try
@@ -50,53 +50,53 @@ namespace QuavoVex
 					this.montaGradeEmail();
 					for (int i = 1; i < this._gridResumo.Rows.Count; i++)
 					{
-						xt = this._gridResumo.GetCellCheck(i, 6).ToString();
-						xt2 = this._gridResumo.GetCellCheck(i, 9).ToString();
+						controleNFe = this._gridResumo.GetCellCheck(i, 6).ToString();
+						controleBoleto = this._gridResumo.GetCellCheck(i, 9).ToString();
 						this.NfeRepresSelecionado = this._gridResumo.GetCellCheck(i, 10).ToString();
 						this.NfeTranspSelecionado = this._gridResumo.GetCellCheck(i, 11).ToString();
-						if (xt2 == "Checked")
+						if (controleBoleto == "Checked")
 						{
-							xt = "Checked";
+							controleNFe = "Checked";
 						}
 						if (this.NfeRepresSelecionado == "Checked")
 						{
-							xt = "Checked";
+							controleNFe = "Checked";
 						}
 						if (this.NfeTranspSelecionado == "Checked")
 						{
-							xt = "Checked";
+							controleNFe = "Checked";
 						}
-						if (xt == "Checked")
+						if (controleNFe == "Checked")
 						{
-							flag = true;
-							string text3 = this._gridResumo.GetData(i, 0).ToString();
-							string text4 = this._gridResumo.GetData(i, 1).ToString();
-							num++;
+							algumaSelecionada = true;
+							string nota = this._gridResumo.GetData(i, 0).ToString();
+							string serie = this._gridResumo.GetData(i, 1).ToString();
+							linhaEmail++;
 							try
 							{
-								this.gridEmail.AddItem(text3 + "\t" + text4 + "\tAguarde, Processando E-mail...");
+								this.gridEmail.AddItem(nota + "\t" + serie + "\tAguarde, Processando E-mail...");
 								this.lbMensagemStatus.Text = "Preparando Arquivos para o E-mail...";
-								if (!File.Exists(str + "\\" + text3 + "_" + text4 + "_NF.pdf"))
+								if (!File.Exists(pastaDestino + "\\" + nota + "_" + serie + "_NF.pdf"))
 								{
-									this.gridEmail.SetData(num, 2, "Falha no Envio. É necessária a geração do arquivo PDF desta nota para o envio do E-mail.");
+									this.gridEmail.SetData(linhaEmail, 2, "Falha no Envio. É necessária a geração do arquivo PDF desta nota para o envio do E-mail.");
 								}
 								else
 								{
-									if (xt2 == "Checked" && !File.Exists(str + "\\" + text3 + "_" + text4 + "_BoletoNF .pdf"))
+									if (controleBoleto == "Checked" && !File.Exists(pastaDestino + "\\" + nota + "_" + serie + "_BoletoNF .pdf"))
 									{
-										this.gridEmail.SetData(num, 2, "Falha no Envio. É necessária a geração do arquivo PDF deste boleto para o envio do E-mail.");
+										this.gridEmail.SetData(linhaEmail, 2, "Falha no Envio. É necessária a geração do arquivo PDF deste boleto para o envio do E-mail.");
 									}
 									else
 									{
-										if (!this.geraXml(text3, text4, str))
+										if (!this.geraXml(nota, serie, pastaDestino))
 										{
-											this.gridEmail.SetData(num, 2, "Falha no Envio. Não foi possível gerar o Arquivo XML.");
+											this.gridEmail.SetData(linhaEmail, 2, "Falha no Envio. Não foi possível gerar o Arquivo XML.");
 										}
 										else
 										{
-											if (!this.criarArquivoZip(text3, text4, str, xt2))
+											if (!this.criarArquivoZip(nota, serie, pastaDestino, controleBoleto))
 											{
-												this.gridEmail.SetData(num, 2, "Falha no Envio. " + this.resumoEmail);
+												this.gridEmail.SetData(linhaEmail, 2, "Falha no Envio. " + this.resumoEmail);
 											}
 											else
 											{
@@ -104,26 +104,26 @@ namespace QuavoVex
 												this.emailDestinatario = string.Empty;
 												this.email.To.Clear();
 												this.email.CC.Clear();
-												if (!this.dadosDestinatarioEmail(text3, text4))
+												if (!this.dadosDestinatarioEmail(nota, serie))
 												{
-													this.gridEmail.SetData(num, 2, this.resumoEmail);
+													this.gridEmail.SetData(linhaEmail, 2, this.resumoEmail);
 												}
 												else
 												{
 													this.lbMensagemStatus.Text = "Enviando o E-mail...";
-													if (!this.enviarEmail(text3, text4, xt2))
+													if (!this.enviarEmail(nota, serie, controleBoleto))
 													{
-														this.gridEmail.SetData(num, 2, "Falha no Envio. " + this.resumoEmail);
+														this.gridEmail.SetData(linhaEmail, 2, "Falha no Envio. " + this.resumoEmail);
 													}
-													else if (this.salvaDataEnvioEmail(text3, text4))
+													else if (this.salvaDataEnvioEmail(nota, serie))
 													{
-														this.gridEmail.SetData(num, 2, "E-mail enviado com Sucesso!");
+														this.gridEmail.SetData(linhaEmail, 2, "E-mail enviado com Sucesso!");
 														this._gridResumo.SetData(i, 5, "E-mail:   " + DateTime.Now.ToShortDateString() + "." + this._gridResumo.GetData(i, 5).ToString().Substring(21));
 														this._gridResumo.SetCellImage(i, 5, Resources.enviado);
 													}
 													else
 													{
-														this.gridEmail.SetData(num, 2, "E-mail enviado com sucesso, " + this.resumoEmail);
+														this.gridEmail.SetData(linhaEmail, 2, "E-mail enviado com sucesso, " + this.resumoEmail);
 													}
 												}
 											}
@@ -131,13 +131,13 @@ namespace QuavoVex
 									}
 								}
 							}
-							catch (Exception ex3)
+							catch (Exception ex)
 							{
-								this.gridEmail.SetData(num, 2, ex3.Message);
+								this.gridEmail.SetData(linhaEmail, 2, ex.Message);
 							}
 						}
 					}
-					if (!flag)
+					if (!algumaSelecionada)
 					{
 						this.gridEmail.Dispose();
 						MessageBox.Show("Selecione as Notas que deseja enviar por E-mail.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -149,9 +149,9 @@ namespace QuavoVex
 					}
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				MessageBox.Show(ex4.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 			finally
 			{
@@ -163,10 +163,10 @@ namespace QuavoVex
 
 		private void btGerarPDFlote_Click(object sender, EventArgs e)
 		{
-			string text = "";
+			string nomeRelatorio = "";
 			string filename = "rwrun60.exe";
-			bool flag = false;
-			char value = Convert.ToChar(34);
+			bool gerar = false;
+			char aspas = Convert.ToChar(34);
 			if (this._gridResumo.Rows.Count == 0)
 			{
 				MessageBox.Show("Informe pelo menos uma nota para Gerar o PDF.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -174,7 +174,7 @@ namespace QuavoVex
 			}
 			if (this._tipoLayout == 1)
 			{
-				text = "rel_danfe_lote.rep";
+				nomeRelatorio = "rel_danfe_lote.rep";
 			}
 			else
 			{
@@ -183,43 +183,43 @@ namespace QuavoVex
 					MessageBox.Show("O layout de impressão precisa ser do tipo 1 ou 2, verifique no cadastro de empresa.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					return;
 				}
-				text = "rel_danfe_2.rep";
+				nomeRelatorio = "rel_danfe_2.rep";
 			}
 			try
 			{
 				Cursor.Current = Cursors.WaitCursor;
-				string str = string.Empty;
-				string text2 = string.Empty;
-				string xt = string.Empty;
-				string text3 = string.Empty;
+				string controleNFe = string.Empty;
+				string controleBoleto = string.Empty;
+				string nota = string.Empty;
+				string tituloPadrao = string.Empty;
 				this._selecionarconta = "S";
 				for (int i = 1; i < this._gridResumo.Rows.Count; i++)
 				{
-					str = this._gridResumo.GetCellCheck(i, 6).ToString();
-					text2 = this._gridResumo.GetCellCheck(i, 9).ToString();
-					xt = this._gridResumo.GetData(i, 0).ToString();
-					if (text2 == "Checked")
+					controleNFe = this._gridResumo.GetCellCheck(i, 6).ToString();
+					controleBoleto = this._gridResumo.GetCellCheck(i, 9).ToString();
+					nota = this._gridResumo.GetData(i, 0).ToString();
+					if (controleBoleto == "Checked")
 					{
-						str = "Checked";
+						controleNFe = "Checked";
 					}
-					if (str == "Checked")
+					if (controleNFe == "Checked")
 					{
-						flag = true;
-						string str3 = " module='" + this.Classe.PathBelvebex() + text + "' USERID='" + this._StringConexao + "'  p_empresa=" + this._empresa + " p_filial=" + this._filial + " p_login=" + this._usuarioAmbiente + " p_nota_fiscal='" + xt + "' P_ORIGEM=3000 p_serie='" + this._numeroSerie + "' DESTYPE=FILE  DESFORMAT=PDF MODE=DEFAULT  PRINTJOB=NO DESNAME=" + value + this._pastaNFE + xt + "_" + this._numeroSerie + "_NF.pdf" + value;
-						str3 += " PARAMFORM='NO' ";
-						Process.Start(filename, str3);
+						gerar = true;
+						string paramRel = " module='" + this.Classe.PathBelvebex() + nomeRelatorio + "' USERID='" + this._StringConexao + "'  p_empresa=" + this._empresa + " p_filial=" + this._filial + " p_login=" + this._usuarioAmbiente + " p_nota_fiscal='" + nota + "' P_ORIGEM=3000 p_serie='" + this._numeroSerie + "' DESTYPE=FILE  DESFORMAT=PDF MODE=DEFAULT  PRINTJOB=NO DESNAME=" + aspas + this._pastaNFE + nota + "_" + this._numeroSerie + "_NF.pdf" + aspas;
+						paramRel += " PARAMFORM='NO' ";
+						Process.Start(filename, paramRel);
 						Thread.Sleep(8000);
 					}
-					if (text2 == "Checked")
+					if (controleBoleto == "Checked")
 					{
-						flag = true;
-						text3 = this._gridResumo.GetData(i, 8).ToString();
+						gerar = true;
+						tituloPadrao = this._gridResumo.GetData(i, 8).ToString();
 						this.GerarPDF = true;
-						this.ImprimirBoleto(text3, xt, this._numeroSerie);
+						this.ImprimirBoleto(tituloPadrao, nota, this._numeroSerie);
 						this._selecionarconta = "N";
 					}
 				}
-				if (flag)
+				if (gerar)
 				{
 					MessageBox.Show("Os Arquivos PDF estão sendo gerados na pasta " + this._pastaNFE + ".\nAguarde a finalização do processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				}
@@ -240,16 +240,16 @@ namespace QuavoVex
 
 		private void btXMLDanfe_Click(object sender, EventArgs e)
 		{
-			string str = this._pastaNFE + "\\";
-			string text = string.Empty;
-			bool flag = false;
-			bool flag2 = false;
-			string text2 = string.Empty;
+			string pastaDestino = this._pastaNFE + "\\";
+			string notasComFalha = string.Empty;
+			bool xmlGerado = false;
+			bool algumaSelecionada = false;
+			string controleNFe = string.Empty;
 			try
 			{
-				if (!Directory.Exists(str))
+				if (!Directory.Exists(pastaDestino))
 				{
-					Directory.CreateDirectory(str);
+					Directory.CreateDirectory(pastaDestino);
 				}
 			}
 			catch
@@ -262,31 +262,31 @@ namespace QuavoVex
 				Cursor.Current = Cursors.WaitCursor;
 				for (int i = 1; i < this._gridResumo.Rows.Count; i++)
 				{
-					text2 = this._gridResumo.GetCellCheck(i, 6).ToString();
-					if (text2 == "Checked")
+					controleNFe = this._gridResumo.GetCellCheck(i, 6).ToString();
+					if (controleNFe == "Checked")
 					{
-						flag2 = true;
-						string text3 = this._gridResumo.GetData(i, 0).ToString();
-						string xt = this._gridResumo.GetData(i, 1).ToString();
-						if (!this.geraXml(text3, xt, str))
+						algumaSelecionada = true;
+						string nota = this._gridResumo.GetData(i, 0).ToString();
+						string serie = this._gridResumo.GetData(i, 1).ToString();
+						if (!this.geraXml(nota, serie, pastaDestino))
 						{
-							text = text + text3 + ", ";
+							notasComFalha = notasComFalha + nota + ", ";
 						}
 						else
 						{
-							flag = true;
+							xmlGerado = true;
 						}
 					}
 				}
-				if (!flag2)
+				if (!algumaSelecionada)
 				{
 					MessageBox.Show("Selecione pelo menos uma nota para a criação do Arquivo XML.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				}
-				else if (flag)
+				else if (xmlGerado)
 				{
-					if (text.Length >= 1)
+					if (notasComFalha.Length >= 1)
 					{
-						MessageBox.Show("Os Arquivos XML estão sendo gerados na pasta " + this._pastaNFE + ".\n\nPorém não foi possível gerar o Arquivo XML da(s) nota(s) " + text.Substring(0, text.Length - 2) + ".", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+						MessageBox.Show("Os Arquivos XML estão sendo gerados na pasta " + this._pastaNFE + ".\n\nPorém não foi possível gerar o Arquivo XML da(s) nota(s) " + notasComFalha.Substring(0, notasComFalha.Length - 2) + ".", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					}
 					else
 					{
@@ -310,10 +310,10 @@ namespace QuavoVex
 
 		private void btImprimir_Click(object sender, EventArgs e)
 		{
-			string text = "";
+			string nomeRelatorio = "";
 			if (this._tipoLayout == 1)
 			{
-				text = "rel_danfe_lote.rep";
+				nomeRelatorio = "rel_danfe_lote.rep";
 			}
 			else
 			{
@@ -322,43 +322,43 @@ namespace QuavoVex
 					MessageBox.Show("O layout de impressão precisa ser do tipo 1 ou 2, verifique no cadastro de Empresa.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					return;
 				}
-				text = "rel_danfe_2.rep";
+				nomeRelatorio = "rel_danfe_2.rep";
 			}
 			try
 			{
 				Cursor.Current = Cursors.WaitCursor;
-				string text2 = string.Empty;
-				string text3 = string.Empty;
-				string text4 = string.Empty;
-				string text5 = string.Empty;
-				string text6 = string.Empty;
+				string controleNFe = string.Empty;
+				string controleBoleto = string.Empty;
+				string notasSelecionadas = string.Empty;
+				string notasNaoImpressas = string.Empty;
+				string impressa = string.Empty;
 				for (int i = 1; i < this._gridResumo.Rows.Count; i++)
 				{
-					text2 = this._gridResumo.GetCellCheck(i, 6).ToString();
-					text6 = this._gridResumo.GetData(i, 7).ToString();
-					text3 = this._gridResumo.GetCellCheck(i, 9).ToString();
-					if (text2 == "Checked")
+					controleNFe = this._gridResumo.GetCellCheck(i, 6).ToString();
+					impressa = this._gridResumo.GetData(i, 7).ToString();
+					controleBoleto = this._gridResumo.GetCellCheck(i, 9).ToString();
+					if (controleNFe == "Checked")
 					{
-						if (text4 != string.Empty)
+						if (notasSelecionadas != string.Empty)
 						{
-							text4 += ",";
+							notasSelecionadas += ",";
 						}
-						text4 += this._gridResumo.GetData(i, 0).ToString();
-						if (text6 == "N")
+						notasSelecionadas += this._gridResumo.GetData(i, 0).ToString();
+						if (impressa == "N")
 						{
-							if (text5 != string.Empty)
+							if (notasNaoImpressas != string.Empty)
 							{
-								text5 += ",";
+								notasNaoImpressas += ",";
 							}
-							text5 += this._gridResumo.GetData(i, 0).ToString();
+							notasNaoImpressas += this._gridResumo.GetData(i, 0).ToString();
 							this._gridResumo.SetData(i, 7, 'S');
 						}
-						if (text3 == "Checked")
+						if (controleBoleto == "Checked")
 						{
-							string fileName = this._gridResumo.GetData(i, 0).ToString();
+							string notaBoleto = this._gridResumo.GetData(i, 0).ToString();
 							try
 							{
-								Process.Start(Convert.ToChar(34) + this._pastaNFE + fileName + "_" + this._numeroSerie + "_BoletoNF .pdf" + Convert.ToChar(34));
+								Process.Start(Convert.ToChar(34) + this._pastaNFE + notaBoleto + "_" + this._numeroSerie + "_BoletoNF .pdf" + Convert.ToChar(34));
 							}
 							catch (Exception)
 							{
@@ -367,26 +367,26 @@ namespace QuavoVex
 						}
 					}
 				}
-				if (text4 == "")
+				if (notasSelecionadas == "")
 				{
 					MessageBox.Show("Selecione pelo menos uma nota para a Impressão.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				}
 				else
 				{
 					string filename = "rwrun60.exe";
-					string str3 = " module='" + this.Classe.PathBelvebex() + text + "' USERID='" + this._StringConexao + "'  p_empresa=" + this._empresa + " p_filial=" + this._filial + " p_login=" + this._usuarioAmbiente + " p_nota_fiscal='" + text4 + "' P_ORIGEM=3000 p_serie='" + this._numeroSerie + "'";
-					str3 += " PARAMFORM='NO' ";
-					if (text5 != "")
+					string paramRel = " module='" + this.Classe.PathBelvebex() + nomeRelatorio + "' USERID='" + this._StringConexao + "'  p_empresa=" + this._empresa + " p_filial=" + this._filial + " p_login=" + this._usuarioAmbiente + " p_nota_fiscal='" + notasSelecionadas + "' P_ORIGEM=3000 p_serie='" + this._numeroSerie + "'";
+					paramRel += " PARAMFORM='NO' ";
+					if (notasNaoImpressas != "")
 					{
 						this.Classe.Sessao = this._sessaoAmbiente;
 						OracleConnection con = this.Classe.ConexaoBanco();
-						bool flag;
-						string text7;
+						bool atualizou;
+						string sqlImpressa;
 						using (OracleCommand comando = new OracleCommand())
 						{
 							comando.Connection = con;
 							string listaNotas = string.Empty;
-							string[] notas = text5.Split(',');
+							string[] notas = notasNaoImpressas.Split(',');
 							for (int j = 0; j < notas.Length; j++)
 							{
 								if (listaNotas != string.Empty)
@@ -396,8 +396,8 @@ namespace QuavoVex
 								listaNotas += ":nota" + j;
 								comando.Parameters.AddWithValue("nota" + j, notas[j]);
 							}
-							text7 = "update coml_nota  set impressa = 'S',  modelo = :modelo, login = :login where empresa = :empresa and filial = :filial and nota_fiscal in( " + listaNotas + ")  and serie = :serie";
-							comando.CommandText = text7;
+							sqlImpressa = "update coml_nota  set impressa = 'S',  modelo = :modelo, login = :login where empresa = :empresa and filial = :filial and nota_fiscal in( " + listaNotas + ")  and serie = :serie";
+							comando.CommandText = sqlImpressa;
 							comando.Parameters.AddWithValue("modelo", this._modeloNFE);
 							comando.Parameters.AddWithValue("login", Convert.ToInt32(this._usuarioAmbiente));
 							comando.Parameters.AddWithValue("empresa", this._empresa);
@@ -410,26 +410,26 @@ namespace QuavoVex
 									con.Open();
 								}
 								comando.ExecuteNonQuery();
-								flag = true;
+								atualizou = true;
 							}
 							catch (Exception)
 							{
-								flag = false;
+								atualizou = false;
 							}
 						}
-						if (!flag)
+						if (!atualizou)
 						{
-							MessageBox.Show("Erro na atualização da nota como impressa = sim.\n\n" + text7, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+							MessageBox.Show("Erro na atualização da nota como impressa = sim.\n\n" + sqlImpressa, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 						}
 						FormBoleto._loteBoleto = this.Classe.DBRetornaValor("select to_char(sysdate,'DDMMYYHH24MISSSSS') FROM DUAL");
 						con.Close();
 					}
-					Process.Start(filename, str3);
+					Process.Start(filename, paramRel);
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				MessageBox.Show(ex2.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(ex.Message, "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 			finally
 			{
