@@ -30,14 +30,14 @@ namespace QuavoVex
             string mensagemErroESquema = "";
             string versao = "1";
             string loteEnvio = "";
-            string xml_envio_lote = "";
+            string xml_retorno_envio = "";
             string xml_consulta_lote = "";
             string resultado_env = "";
-            string resultado_cons = "";
-            string protocolo = "";
-            string dataRecebimento = "";
-            string proximoLoteEnvio = "";
+            string xml_envio_lote = "";
             string numeroLote = "";
+            string protocolo = "";
+            string proximoLoteEnvio = "";
+            string dataRecebimento = "";
             string mensagemWS = "";
             string resultado_consulta = "";
             string resultado_situacao = "";
@@ -55,10 +55,10 @@ namespace QuavoVex
 
             if (retorno == 5800)
             {
-                resultado_cons = NFServicoUtil.EnviaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
+                xml_envio_lote = NFServicoUtil.EnviaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                 _tipoAmbienteServicos, versao,
-                ref resultado_env, ref retornoWS, ref xml_envio_lote,
-                _CNPJEmpresaPrestadora, ref protocolo, ref numeroLote, ref dataRecebimento, ref mensagemWS,
+                ref resultado_env, ref retornoWS, ref xml_retorno_envio,
+                _CNPJEmpresaPrestadora, ref numeroLote, ref dataRecebimento, ref protocolo, ref mensagemWS,
                 _proxy, _usuario, _senha, _licenca_bibl_servico);
 
                 if (retornoWS == 5000)
@@ -81,8 +81,8 @@ namespace QuavoVex
                         resultado_situacao = NFServicoUtil.ConsultaSituacaoLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                             _tipoAmbienteServicos, versao,
                             ref resultado_consulta, ref retorno, ref mensagem,
-                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, dataRecebimento,
-                            ref protocolo, ref situacao, ref mensagemConsulta, _proxy, _usuario, _senha, _licenca_bibl_servico);
+                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo,
+                            ref numeroLote, ref situacao, ref mensagemConsulta, _proxy, _usuario, _senha, _licenca_bibl_servico);
                         contador++;
                         if (situacao == "3" || situacao == "4" || contador > 10)
                         {
@@ -101,28 +101,28 @@ namespace QuavoVex
                     formMensagem.Visible = false;
                     formMensagem.Dispose();
 
-                    String errossitu = String.Empty;
+                    String codigoErro = String.Empty;
                     if (mensagemConsulta.Length > 0)
                     {
-                        errossitu = mensagemConsulta.Substring(0, 3);
+                        codigoErro = mensagemConsulta.Substring(0, 3);
                     }
 
-                    if (situacao == "4" || errossitu == "E10")
+                    if (situacao == "4" || codigoErro == "E10")
                     {
                         xml_consulta_lote = NFServicoUtil.ConsultaLoteRPS(_codigoMunicipioIBGE, _nomeCertificadoEmpresa,
                             _tipoAmbienteServicos, versao,
                             ref resultado_consulta, ref retorno, ref mensagem,
-                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, dataRecebimento,
+                            _CNPJEmpresaPrestadora, _inscricaoMunicipal, protocolo,
                             ref mensagemWS, _proxy, _usuario, _senha, _licenca_bibl_servico);
 
                         if (retorno == 5000)
                         {
-                            MessageBox.Show("Lote enviado com sucesso sob o número: " + protocolo + " Protocolo: " + dataRecebimento + " Mensagem WS:" + mensagemWS);
+                            MessageBox.Show("Lote enviado com sucesso sob o número: " + numeroLote + " Protocolo: " + protocolo + " Mensagem WS:" + mensagemWS);
                             if (mensagemWS.Length > 0)
                             {
-                                errossitu = mensagemWS.Substring(0, 3);
+                                codigoErro = mensagemWS.Substring(0, 3);
                             }
-                            if (errossitu == "E10")
+                            if (codigoErro == "E10")
                             {
                                 situacao = "4";
                             }
@@ -132,18 +132,18 @@ namespace QuavoVex
                             _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO na consulta do lote",
                                 "É preciso verificar a mensagem abaixo e corrigir se necessário", String.Empty);
                             _formErroNF.dadosGradeResumo(0, String.Empty, "Consulta lote: " + mensagem,
-                                 "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS, String.Empty);
+                                 "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS, String.Empty);
                             houveErroServico = true;
                         }
                     }
-                    else if (errossitu == "E92")
+                    else if (codigoErro == "E92")
                     {
                         MessageBox.Show("Esse RPS foi enviado para a base de dados, mas ainda não foi processado. Faça uma nova consulta mais tarde, através do botão CONSULTAR RETORNO "
-                          + protocolo + " Protocolo: " + dataRecebimento + " Mensagem WS:" + mensagemWS);
+                          + numeroLote + " Protocolo: " + protocolo + " Mensagem WS:" + mensagemWS);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "Houve ERRO na consulta do lote",
                                  "É preciso verificar a mensagem abaixo e corrigir se necessário", string.Empty);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "Consulta lote: " + mensagem,
-                             "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS, string.Empty);
+                             "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS, string.Empty);
                         _formErroNF.dadosGradeResumo(0, string.Empty, "XML: " + resultado_situacao,
                             string.Empty, string.Empty);
                         houveErroServico = true;
@@ -152,22 +152,22 @@ namespace QuavoVex
                     {
                         _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO no processamento do lote",
                             "É preciso corrigir e enviar o lote novamente", String.Empty);
-                        _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_envio_lote,
-                             "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Msg retorno: " + mensagemWS + " Resultado situação: " + errossitu, String.Empty);
+                        _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_retorno_envio,
+                             "Lote: " + numeroLote + " Protocolo: " + protocolo + " Msg retorno: " + mensagemWS + " Resultado situação: " + codigoErro, String.Empty);
                         _formErroNF.dadosGradeResumo(0, String.Empty, "Consulta situação lote: " + mensagem,
                         " Resultado consulta: " + retorno + "XML" + resultado_situacao, String.Empty);
                         houveErroServico = true;
                     }
-                    TxtLoteServico.Text = protocolo;
-                    TxtProtocoloServico.Text = dataRecebimento;
-                    if (errossitu == "E10")
+                    TxtLoteServico.Text = numeroLote;
+                    TxtProtocoloServico.Text = protocolo;
+                    if (codigoErro == "E10")
                     {
-                        GravarXMLConsultaServicoNoBanco(protocolo, dataRecebimento, numeroLote, resultado_cons, xml_consulta_lote,
+                        GravarXMLConsultaServicoNoBanco(numeroLote, protocolo, dataRecebimento, xml_envio_lote, xml_consulta_lote,
                             situacao);
                     }
                     else
                     {
-                        GravarXMLServicoNoBanco(protocolo, dataRecebimento, numeroLote, resultado_cons, xml_consulta_lote,
+                        GravarXMLServicoNoBanco(numeroLote, protocolo, dataRecebimento, xml_envio_lote, xml_consulta_lote,
                             situacao);
                     }
                 }
@@ -175,10 +175,10 @@ namespace QuavoVex
                 {
                     _formErroNF.dadosGradeResumo(0, String.Empty, "Houve ERRO no processamento do lote",
                         "É preciso enviar o lote novamente Resultado: " + retornoWS, String.Empty);
-                    _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_envio_lote,
-                        "Lote: " + protocolo + " Protocolo: " + dataRecebimento + " Resultado: " + retornoWS
+                    _formErroNF.dadosGradeResumo(0, String.Empty, "EnviaLote: " + xml_retorno_envio,
+                        "Lote: " + numeroLote + " Protocolo: " + protocolo + " Resultado: " + retornoWS
                         + " Msg retorno: "+mensagemWS, String.Empty);
-                    MessageBox.Show("Erro no envio do lote:  Resultado: " + retornoWS + " Mensagem: " + xml_envio_lote);
+                    MessageBox.Show("Erro no envio do lote:  Resultado: " + retornoWS + " Mensagem: " + xml_retorno_envio);
                     houveErroServico = true;
                     
                     return;
@@ -289,8 +289,7 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     NFSCInicial = dr["nota_inicial"].ToString();
@@ -330,12 +329,12 @@ namespace QuavoVex
             _formErroNF.paramentros(_empresa, _filial, Convert.ToInt32(_usuarioAmbiente), _sessaoAmbiente);
             _formErroNF.montaGradeResumo();
 
-            string nomeArq = "";
-            string tipoA = "";
+            string xmlRetorno = "";
+            string mensagem = "";
             int cStat = 0;
             string motivo = string.Empty;
-            string protocolo = string.Empty;
-            string xml = string.Empty;
+            string dataProtocolo = string.Empty;
+            string numeroProtocolo = string.Empty;
             string descEvento = string.Empty;
             string Chave = string.Empty;
             string serie = formCCe.Serie;
@@ -359,8 +358,7 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conn.Open();
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd.ExecuteReader();
+                OracleDataReader dr = cmd.ExecuteReader();
                 dr.Read();
 
                 Chave = dr["chave_nfe"].ToString();
@@ -440,16 +438,16 @@ namespace QuavoVex
 
             }
             //////////////////////////////////////////////////////////////////////////////////
-            string xMsg = util2G.EnviaCCe2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00",
-                ref nomeArq, ref tipoA, ref cStat, ref motivo, Chave, descEvento, 1, numeroCorrecao, "",
-                ref xml, ref protocolo, _proxy, _usuario, _senha, _licenca_biblioteca);
+            string xmlCCe = util2G.EnviaCCe2G(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "4.00",
+                ref xmlRetorno, ref mensagem, ref cStat, ref motivo, Chave, descEvento, 1, numeroCorrecao, "",
+                ref numeroProtocolo, ref dataProtocolo, _proxy, _usuario, _senha, _licenca_biblioteca);
 
             if (cStat == 135)
             {
                 OracleConnection conn_2 = Classe.ConexaoBanco();
                 conn_2.Open();
                 OracleCommand cmd_2 = conn_2.CreateCommand();
-                DateTime dt = Convert.ToDateTime(protocolo.Replace("T", " "));
+                DateTime dt = Convert.ToDateTime(dataProtocolo.Replace("T", " "));
                 try
                 {
                     cmd_2.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
@@ -462,8 +460,8 @@ namespace QuavoVex
                         + @" AND nota_fiscal = :p_nota_fiscal"
                         + @" And serie = :p_serie"
                         + @" and numero_correcao = :p_numero_correcao";
-                    cmd_2.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = xml;
-                    cmd_2.Parameters.Add(":p_msgDados", OracleType.VarChar).Value = nomeArq;
+                    cmd_2.Parameters.Add(":p_protocolo", OracleType.VarChar).Value = numeroProtocolo;
+                    cmd_2.Parameters.Add(":p_msgDados", OracleType.VarChar).Value = xmlRetorno;
                     cmd_2.Parameters.Add(":p_data_cce", OracleType.DateTime).Value = dt;
                     cmd_2.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
                     cmd_2.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
@@ -488,44 +486,44 @@ namespace QuavoVex
                 {
                     Classe.Sessao = _sessaoAmbiente;
                     OracleConnection cnn = Classe.ConexaoBanco();
-                    OracleCommand cmd22 = new OracleCommand();
+                    OracleCommand cmdClob = new OracleCommand();
                     OracleLob clb = null;
                     try
                     {
                         cnn.Open();
-                        cmd22 = cnn.CreateCommand();
+                        cmdClob = cnn.CreateCommand();
                         OracleTransaction txn = cnn.BeginTransaction();
 
-                        cmd22.Transaction = txn;
-                        cmd22.CommandText = "declare xx clob; begin dbms_lob.createtemporary(xx, false, 0); :tempclob := xx;   end;";
-                        cmd22.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
-                        cmd22.ExecuteNonQuery();
+                        cmdClob.Transaction = txn;
+                        cmdClob.CommandText = "declare xx clob; begin dbms_lob.createtemporary(xx, false, 0); :tempclob := xx;   end;";
+                        cmdClob.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
+                        cmdClob.ExecuteNonQuery();
 
                         // copy a string to a byte[]
-                        byte[] bytes = Encoding.Unicode.GetBytes(xMsg);
+                        byte[] bytes = Encoding.Unicode.GetBytes(xmlCCe);
 
-                        clb = (OracleLob)cmd22.Parameters[0].Value;
+                        clb = (OracleLob)cmdClob.Parameters[0].Value;
                         clb.BeginBatch(OracleLobOpenMode.ReadWrite);
                         clb.Write(bytes, 0, bytes.Length);
                         clb.EndBatch();
 
-                        cmd22.Parameters.Clear();
-                        cmd22.CommandType = CommandType.Text;
-                        cmd22.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
+                        cmdClob.Parameters.Clear();
+                        cmdClob.CommandType = CommandType.Text;
+                        cmdClob.CommandText = @"UPDATE FISC_CARTA_CORRECAO_ELETRONICA "
                             + @" SET xml_cce = :clb "
                             + @" WHERE empresa = " + _empresa
                             + @" AND filial =  " + _filial
                             + @" AND nota_fiscal = :p_nota_fiscal"
                             + @" And serie = :p_serie"
                             + @" and numero_correcao = :p_numero_correcao";
-                        cmd22.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
-                        cmd22.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
-                        cmd22.Parameters.Add(":p_numero_correcao", OracleType.VarChar).Value = numeroCorrecao;
-                        cmd22.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = clb;
+                        cmdClob.Parameters.Add(":p_nota_fiscal", OracleType.VarChar).Value = _notaFiscal;
+                        cmdClob.Parameters.Add(":p_serie", OracleType.VarChar).Value = serie;
+                        cmdClob.Parameters.Add(":p_numero_correcao", OracleType.VarChar).Value = numeroCorrecao;
+                        cmdClob.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = clb;
 
                         try
                         {
-                            cmd22.ExecuteNonQuery();
+                            cmdClob.ExecuteNonQuery();
                             txn.Commit();
                         }
                         catch (OracleException ex)
@@ -534,7 +532,7 @@ namespace QuavoVex
                         }
                         finally
                         {
-                            cmd22.Dispose();
+                            cmdClob.Dispose();
                             txn.Dispose();
                             cnn.Close();
                         }
@@ -562,8 +560,8 @@ namespace QuavoVex
             {
                 MessageBox.Show("Não foi possível enviar a Carta de Correção.\nVerifique as inconsistencias listadas.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 string path = string.Empty;
-                path = criaArquivo(_notaFiscal.ToString() + "-" + serie, nomeArq);
-                _formErroNF.dadosGradeResumo(_notaFiscal, serie, "Carta Correção NFe: Não foi possível enviar a Carta de Correção " + tipoA, motivo, path);
+                path = criaArquivo(_notaFiscal.ToString() + "-" + serie, xmlRetorno);
+                _formErroNF.dadosGradeResumo(_notaFiscal, serie, "Carta Correção NFe: Não foi possível enviar a Carta de Correção " + mensagem, motivo, path);
                 _formErroNF.ShowDialog();
             }
         }
@@ -604,10 +602,10 @@ namespace QuavoVex
             }
             pCaminho = _pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml";
             FileStream myFile = new FileStream(pCaminho, FileMode.Create);
-            StreamWriter myString = new StreamWriter(myFile, Encoding.UTF8);
-            myString.Write(xContents);
-            myString.Flush();
-            myString.Close();
+            StreamWriter arquivoTexto = new StreamWriter(myFile, Encoding.UTF8);
+            arquivoTexto.Write(xContents);
+            arquivoTexto.Flush();
+            arquivoTexto.Close();
             myFile.Close();
             try
             {
@@ -659,12 +657,12 @@ namespace QuavoVex
                 "</font>";
 
                 email.Attachments.Clear();
-                Attachment data = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml");
-                email.Attachments.Add(data);
+                Attachment anexo = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "-CCe.xml");
+                email.Attachments.Add(anexo);
                 try
                 {
-                    data = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "_cce.pdf");
-                    email.Attachments.Add(data);
+                    anexo = new Attachment(_pastaNFE + @"\" + pNotaFiscal + "_" + pSerie + "_cce.pdf");
+                    email.Attachments.Add(anexo);
                 }
                 catch (Exception ex)
                 {
