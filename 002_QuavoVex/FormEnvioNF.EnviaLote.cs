@@ -111,9 +111,7 @@ namespace QuavoVex
             {
                 conPEDV.Open();
 
-                OracleDataReader dados = Classe.DBReader();
-
-                dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = comPEDV.ExecuteReader();
                 dados.Read();
 
                 if (Convert.ToInt32(dados["retorno"].ToString()) == -1)
@@ -154,9 +152,7 @@ namespace QuavoVex
                 conPEDV.Open();
 
 
-                OracleDataReader dados = Classe.DBReader();
-
-                dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = comPEDV.ExecuteReader();
                 while (dados.Read())
                 {
                     string chavenfe = dados["chave_nfe"].ToString();
@@ -312,9 +308,7 @@ namespace QuavoVex
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = Classe.DBReader();
-
-                            dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             dadosNFREF.Read();
                             tempx = 3;
                             string ide_dEmi1 = dadosNFREF["emissao"].ToString();
@@ -342,7 +336,7 @@ namespace QuavoVex
                                 tempx = 9;
                                 if (chaveNFEref.Length < 1)
                                 {
-                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), Convert.ToInt32(nNFref));
+                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), nNFref);
                                 }
                                 else
                                 {
@@ -385,9 +379,7 @@ namespace QuavoVex
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = Classe.DBReader();
-
-                            dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             while (dadosNFREF.Read())
                             {
                                 tempDev = 2;
@@ -720,8 +712,7 @@ namespace QuavoVex
                         tagDest = util2G.destinatario(destCNPJ, destCPF, destNome, destEndereco, destNumero, destComple, destBairro, destCidCod, destCid, destUF, destCEP, destPaisCod, destPaisNome, destFone, destIE, destISUF);
                     }
 
-                    string frete = dados["FRETE"].ToString();
-                    modFrete = frete;
+                    modFrete = dados["FRETE"].ToString();
 
                     if (ecf.Length > 0)
                     {
@@ -843,8 +834,7 @@ namespace QuavoVex
             ocNFeItens.Parameters.Add("cur_itens_venda", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader destx = Classe.DBReader();
-                destx = ocNFeItens.ExecuteReader();
+                OracleDataReader destx = ocNFeItens.ExecuteReader();
                 while (destx.Read())
                 {
                     notaItem++;
@@ -916,7 +906,6 @@ namespace QuavoVex
                     string ufEncomendante = string.Empty;
                     string drawbackAdicao = string.Empty;
 
-                    OracleDataReader dadosDI = Classe.DBReader();
                     OracleCommand comDI = Classe.ConexaoComando("pkgnfe.nfe_di");
                     comDI.Connection = conPEDV;
                     comDI.CommandType = CommandType.StoredProcedure;
@@ -926,7 +915,7 @@ namespace QuavoVex
                     comDI.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comDI.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comDI.Parameters.Add("cur_nfe_DI", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    dadosDI = comDI.ExecuteReader();
+                    OracleDataReader dadosDI = comDI.ExecuteReader();
                     while (dadosDI.Read())
                     {
                         tempFor = 5;
@@ -978,7 +967,6 @@ namespace QuavoVex
                         string codigoFabricante = string.Empty;
                         double valorDescontoDI = 0;
                         tempFor = 51;
-                        OracleDataReader dadosAdicao = Classe.DBReader();
                         OracleCommand comAdicao = Classe.ConexaoComando("pkgnfe.nfe_di_adicao");
                         comAdicao.Connection = conPEDV;
                         comAdicao.CommandType = CommandType.StoredProcedure;
@@ -989,7 +977,7 @@ namespace QuavoVex
                         comAdicao.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                         comAdicao.Parameters.Add("p_numero_di", OracleType.VarChar, 10).Value = numeroDI;
                         comAdicao.Parameters.Add("cur_nfe_di_adicao", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        dadosAdicao = comAdicao.ExecuteReader();
+                        OracleDataReader dadosAdicao = comAdicao.ExecuteReader();
                         while (dadosAdicao.Read())
                         {
                             tempFor = 6;
@@ -1028,7 +1016,6 @@ namespace QuavoVex
                     //produto anp
                     tempFor = 7;
                     string tagComb = string.Empty;
-                    OracleDataReader dadosComb = Classe.DBReader();
                     OracleCommand comComb = Classe.ConexaoComando("pkgnfe.nfe_Comb");
                     comComb.Connection = conPEDV;
                     comComb.CommandType = CommandType.StoredProcedure;
@@ -1038,7 +1025,7 @@ namespace QuavoVex
                     comComb.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comComb.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comComb.Parameters.Add("cur_nfe_Comb", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    dadosComb = comComb.ExecuteReader();
+                    OracleDataReader dadosComb = comComb.ExecuteReader();
                     while (dadosComb.Read())
                     {
                         if (dadosComb["prod_anp"].ToString().Length > 0)
@@ -1077,8 +1064,7 @@ namespace QuavoVex
                         }
                     }
                     tempFor = 9;
-                    string barraTrib = "";
-                    barraTrib = barraItem;
+                    string barraTrib = barraItem;
                     string unidadeTrib = destx["unidade"].ToString();
                     qtdeTrib = destx["qtde_2"].ToString().Trim();
                     qtdeTribValor = Convert.ToDouble(destx["qtde"].ToString().Trim());
@@ -1089,8 +1075,7 @@ namespace QuavoVex
                     valorDesconto = Convert.ToDouble(destx["valor_desconto"].ToString());
                     string tagDIProduto = tagDI;
                     string infAdAux = "";
-                    double valorAcessorias = 0;
-                    valorAcessorias = Convert.ToDouble(destx["valor_outras_despesas"].ToString());
+                    double valorAcessorias = Convert.ToDouble(destx["valor_outras_despesas"].ToString());
                     tempFor = 10;
                     int indTot = 1;
                     string xPed = destx["ordem_compra"].ToString();
@@ -1263,8 +1248,7 @@ namespace QuavoVex
                     // veicProd
                     if (chSSp.Length > 0)
                     {
-                        string veicTagProduto = util2G.veicProd2G(tpOperacao2, chSSp, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
-                        infAdAux = veicTagProduto;
+                        infAdAux = util2G.veicProd2G(tpOperacao2, chSSp, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
                     }
 
                     string txtProduto = string.Empty;
@@ -1404,8 +1388,7 @@ namespace QuavoVex
 
                         if (perRedST > 0)
                         {
-                            string tagpAjuste = util2G.CredPresumido(complemEmpresa, perRedST, _vrWLowSt);
-                            tagCredPresumido = tagpAjuste;
+                            tagCredPresumido = util2G.CredPresumido(complemEmpresa, perRedST, _vrWLowSt);
                         }
                     }
 
@@ -1719,9 +1702,7 @@ namespace QuavoVex
                         try
                         {
                             cerpequise.Open();
-                            OracleDataReader ceqTrib = Classe.DBReader();
-
-                            ceqTrib = ceUFDest.ExecuteReader();
+                            OracleDataReader ceqTrib = ceUFDest.ExecuteReader();
 
                             while (ceqTrib.Read())
                             {
@@ -1791,8 +1772,7 @@ namespace QuavoVex
                     double qBCProdCOFINS = 0;
                     double vAliqProdCOFINS = 0;
 
-                    string txtCOFINS = "";
-                    txtCOFINS = util2G.COFINS(cofinsx, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
+                    string txtCOFINS = util2G.COFINS(cofinsx, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
 
                     double vbcCOFINSST = Convert.ToDouble(destx["BASE_COFINS_ST"].ToString());
                     double pCOFINSST = Convert.ToDouble(destx["PERC_COFINS_ST"].ToString());
@@ -2108,8 +2088,7 @@ namespace QuavoVex
             {
                 tagTotal = util2G.totalICMS(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF);
             }
-            string baseDate;
-            baseDate = ide_dEmi310.Substring(0, 10);
+            string baseDate = ide_dEmi310.Substring(0, 10);
 
             string issTotal = "";
             if (total_vServ > 0)
@@ -2157,8 +2136,7 @@ namespace QuavoVex
             ocTitulo.Parameters.Add("cur_titulos", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader Titulo = Classe.DBReader();
-                Titulo = ocTitulo.ExecuteReader();
+                OracleDataReader Titulo = ocTitulo.ExecuteReader();
                 while (Titulo.Read())
                 {
                     tempTitulo = 1;
@@ -2348,8 +2326,7 @@ namespace QuavoVex
             if (resultadoAssinatura != 5300)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
+                string fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Assina Schema XML: Falha ao assinar ", mensagemErroAssinadorXML, fileXMLName);
                 _flagErroNota = true;
                 return enviaLote;
@@ -2363,8 +2340,7 @@ namespace QuavoVex
             if (snReturn != 5801)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
+                string fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Verifica Assinatura: " + mensagemErroAssinadorXML, errorCode, fileXMLName);
                 _flagErroNota = true;
                 return enviaLote;
@@ -2380,8 +2356,7 @@ namespace QuavoVex
             if (errorAssinadorXML > 5501)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal.ToString() + "-" + _numeroSerie, enviStr);
+                string fileXMLName = criaArquivo(pNotaFiscal.ToString() + "-" + _numeroSerie, enviStr);
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao validar Schema XML: " + errorMessageSchema, errorSourceSchema, fileXMLName);
                 return enviaLote;
             }
