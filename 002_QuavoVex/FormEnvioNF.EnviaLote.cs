@@ -453,8 +453,8 @@ namespace QuavoVex
                     string nNF = Convert.ToString(ide_nNF).Trim();
                     string cNF = "";
                     _codigoseguranca = "Belvebex";
-                    string _cnf = "";
-                    string _cdv = "";
+                    string cNFGerado = "";
+                    string dvGerado = "";
 
                     //CRIA CHAVE DE ACESSO DA NOTA FISCAL
 
@@ -512,20 +512,20 @@ namespace QuavoVex
 
                         if (ide_verProc == "2.00")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         else if (ide_verProc == "3.10")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
 
                         }
                         else if (ide_verProc == "4.00")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         else
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         if (verGerarChaveNFe != 5601)
                         {
@@ -537,8 +537,8 @@ namespace QuavoVex
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Criando chave NFe: Não foi possível criar Chave NFe.", cNF, string.Empty);
                             return enviaLote;
                         }
-                        cChaveNFE = Convert.ToInt32(_cnf);
-                        cDV = Convert.ToInt32(_cdv);
+                        cChaveNFE = Convert.ToInt32(cNFGerado);
+                        cDV = Convert.ToInt32(dvGerado);
                     }
                     OracleDataReader dados2 = Classe.DBReader();
                     OracleCommand comPEDV2 = Classe.ConexaoComando("pkgnfe.nfe_grava_chave");
@@ -834,33 +834,33 @@ namespace QuavoVex
             ocNFeItens.Parameters.Add("cur_itens_venda", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader destx = ocNFeItens.ExecuteReader();
-                while (destx.Read())
+                OracleDataReader dadosItens = ocNFeItens.ExecuteReader();
+                while (dadosItens.Read())
                 {
                     notaItem++;
                     tempFor = 2;
-                    string ServicoItem = destx["tipo_produto"].ToString().ToUpper();
-                    string codigoItem = destx["produto"].ToString();
-                    string barraItem = destx["codigo_barra"].ToString();
-                    string descricaoItem = destx["descricao"].ToString().Replace("&", "&amp;");
-                    string fiscalItem = destx["classif_fiscal"].ToString();
+                    string ServicoItem = dadosItens["tipo_produto"].ToString().ToUpper();
+                    string codigoItem = dadosItens["produto"].ToString();
+                    string barraItem = dadosItens["codigo_barra"].ToString();
+                    string descricaoItem = dadosItens["descricao"].ToString().Replace("&", "&amp;");
+                    string fiscalItem = dadosItens["classif_fiscal"].ToString();
 
-                    aliquotaDesonerado = Convert.ToDouble(destx["PERC_ICMS_SN"].ToString());
+                    aliquotaDesonerado = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
 
                     string extipiItem = "";
-                    if (destx["extipi"].ToString().Length >= 1)
+                    if (dadosItens["extipi"].ToString().Length >= 1)
                     {
-                        extipiItem = destx["extipi"].ToString();
+                        extipiItem = dadosItens["extipi"].ToString();
                     }
 
-                    int generoItem = Convert.ToInt32(destx["genero_produto_ncm"].ToString());
-                    int cfopItem = destx["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(destx["cfop"].ToString());
-                    string unidadeItem = destx["unidade_com"].ToString();
-                    string qtdeItem = destx["qtde_com"].ToString().Trim();
-                    double qtdeitem2 = Convert.ToDouble(destx["qtde_com"].ToString().Trim());
-                    string preco_comissao = destx["preco_unitario_com"].ToString();
-                    double preco_unitario = Convert.ToDouble(destx["preco_unitario"].ToString());
-                    double valorItem2 = Convert.ToDouble(destx["valor_item"].ToString());
+                    int generoItem = Convert.ToInt32(dadosItens["genero_produto_ncm"].ToString());
+                    int cfopItem = dadosItens["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(dadosItens["cfop"].ToString());
+                    string unidadeItem = dadosItens["unidade_com"].ToString();
+                    string qtdeItem = dadosItens["qtde_com"].ToString().Trim();
+                    double qtdeitem2 = Convert.ToDouble(dadosItens["qtde_com"].ToString().Trim());
+                    string preco_comissao = dadosItens["preco_unitario_com"].ToString();
+                    double preco_unitario = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
+                    double valorItem2 = Convert.ToDouble(dadosItens["valor_item"].ToString());
 
                     if (valorNota == 0)
                     {
@@ -882,7 +882,7 @@ namespace QuavoVex
                     double baseCalcItem;
                     if (ServicoItem != "S")
                     {
-                        baseCalcItem = Convert.ToDouble(destx["base_icms"].ToString());
+                        baseCalcItem = Convert.ToDouble(dadosItens["base_icms"].ToString());
                     }
                     else
                     {
@@ -1047,7 +1047,7 @@ namespace QuavoVex
                             if (cProdANP == "210203001")
                             {
                                 pGLP = 100;
-                                vPart = Convert.ToDouble(destx["preco_unitario_2"].ToString());
+                                vPart = Convert.ToDouble(dadosItens["preco_unitario_2"].ToString());
                             }
                             if (ide_verProc == "3.10")
                             {
@@ -1065,27 +1065,27 @@ namespace QuavoVex
                     }
                     tempFor = 9;
                     string barraTrib = barraItem;
-                    string unidadeTrib = destx["unidade"].ToString();
-                    qtdeTrib = destx["qtde_2"].ToString().Trim();
-                    qtdeTribValor = Convert.ToDouble(destx["qtde"].ToString().Trim());
-                    valorUnitTrib = destx["preco_unitario_2"].ToString();
-                    precoUnitTrib = Convert.ToDouble(destx["preco_unitario"].ToString());
-                    valorFrete = Convert.ToDouble(destx["valor_frete"].ToString());
-                    valorSeguro = Convert.ToDouble(destx["valor_seguro"].ToString());
-                    valorDesconto = Convert.ToDouble(destx["valor_desconto"].ToString());
+                    string unidadeTrib = dadosItens["unidade"].ToString();
+                    qtdeTrib = dadosItens["qtde_2"].ToString().Trim();
+                    qtdeTribValor = Convert.ToDouble(dadosItens["qtde"].ToString().Trim());
+                    valorUnitTrib = dadosItens["preco_unitario_2"].ToString();
+                    precoUnitTrib = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
+                    valorFrete = Convert.ToDouble(dadosItens["valor_frete"].ToString());
+                    valorSeguro = Convert.ToDouble(dadosItens["valor_seguro"].ToString());
+                    valorDesconto = Convert.ToDouble(dadosItens["valor_desconto"].ToString());
                     string tagDIProduto = tagDI;
                     string infAdAux = "";
-                    double valorAcessorias = Convert.ToDouble(destx["valor_outras_despesas"].ToString());
+                    double valorAcessorias = Convert.ToDouble(dadosItens["valor_outras_despesas"].ToString());
                     tempFor = 10;
                     int indTot = 1;
-                    string xPed = destx["ordem_compra"].ToString();
-                    string nItemPed = destx["item_ordem_compra"].ToString();
+                    string xPed = dadosItens["ordem_compra"].ToString();
+                    string nItemPed = dadosItens["item_ordem_compra"].ToString();
                     string NVE = "";
                     string nFCI = "";
-                    string drawback = destx["drawback"].ToString();
-                    string regExportacao = destx["reg_exportacao"].ToString();
-                    string chaveExportacao = destx["chave_exportacao"].ToString();
-                    string qtdeExportacao = destx["qtde_exportacao"].ToString();
+                    string drawback = dadosItens["drawback"].ToString();
+                    string regExportacao = dadosItens["reg_exportacao"].ToString();
+                    string chaveExportacao = dadosItens["chave_exportacao"].ToString();
+                    string qtdeExportacao = dadosItens["qtde_exportacao"].ToString();
                     string tagExportaItem = "";
                     if (cfopItem == 7127 && drawback.Length == 0)
                     {
@@ -1095,11 +1095,11 @@ namespace QuavoVex
                     {
                         tagExportaItem = util2G.detExport(drawback, regExportacao, chaveExportacao, qtdeExportacao);
                     }
-                    CEST_Opc = destx["CEST_Opc"].ToString();
+                    CEST_Opc = dadosItens["CEST_Opc"].ToString();
                     tempFor = 11;
 
                     int tpOperacao2 = 0;
-                    string chSSp = "";
+                    string chassi = "";
                     string cCor = "";
                     string xCor = "";
                     string pot = "";
@@ -1125,130 +1125,130 @@ namespace QuavoVex
 
                     try
                     {
-                        tpOperacao2 = Convert.ToInt16(destx["tipo_operacao"].ToString());
+                        tpOperacao2 = Convert.ToInt16(dadosItens["tipo_operacao"].ToString());
                     }
                     catch { }
                     try
                     {
-                        chSSp = destx["chassi"].ToString();
+                        chassi = dadosItens["chassi"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cCor = destx["cor_codigo"].ToString();
+                        cCor = dadosItens["cor_codigo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        xCor = destx["cor_descricao"].ToString();
+                        xCor = dadosItens["cor_descricao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pot = destx["potencia"].ToString();
+                        pot = dadosItens["potencia"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cilin = destx["cilindradas"].ToString();
+                        cilin = dadosItens["cilindradas"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pesoL = destx["peso_liquido"].ToString();
+                        pesoL = dadosItens["peso_liquido"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pesoB = destx["peso_bruto"].ToString();
+                        pesoB = dadosItens["peso_bruto"].ToString();
                     }
                     catch { }
                     try
                     {
-                        nSerie = destx["serial"].ToString();
+                        nSerie = dadosItens["serial"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpComb = destx["tipo_combustivel"].ToString();
+                        tpComb = dadosItens["tipo_combustivel"].ToString();
                     }
                     catch { }
                     try
                     {
-                        nMotor = destx["numero_motor"].ToString();
+                        nMotor = dadosItens["numero_motor"].ToString();
                     }
                     catch { }
                     try
                     {
-                        CMT = destx["cmt"].ToString();
+                        CMT = dadosItens["cmt"].ToString();
                     }
                     catch { }
                     try
                     {
-                        dist = destx["distancia_eixos"].ToString();
+                        dist = dadosItens["distancia_eixos"].ToString();
                     }
                     catch { }
                     try
                     {
-                        anoMod = destx["ano_modelo"].ToString();
+                        anoMod = dadosItens["ano_modelo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        anoFab = destx["ano_fabricacao"].ToString();
+                        anoFab = dadosItens["ano_fabricacao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpPint = destx["tipo_pintura"].ToString();
+                        tpPint = dadosItens["tipo_pintura"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpVeic = destx["tipo_veiculo"].ToString();
+                        tpVeic = dadosItens["tipo_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        espVeic = destx["especie_veiculo"].ToString();
+                        espVeic = dadosItens["especie_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        VIN = destx["vin"].ToString();
+                        VIN = dadosItens["vin"].ToString();
                     }
                     catch { }
                     try
                     {
-                        condVeic = destx["condicao_veiculo"].ToString();
+                        condVeic = dadosItens["condicao_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cModelo = destx["codigo_modelo"].ToString();
+                        cModelo = dadosItens["codigo_modelo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cCorPint = destx["cor_denatran"].ToString();
+                        cCorPint = dadosItens["cor_denatran"].ToString();
                     }
                     catch { }
                     try
                     {
-                        lotacao = destx["lotacao"].ToString();
+                        lotacao = dadosItens["lotacao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpRestricao = destx["tipo_restricao"].ToString();
+                        tpRestricao = dadosItens["tipo_restricao"].ToString();
                     }
                     catch { }
 
 
                     // veicProd
-                    if (chSSp.Length > 0)
+                    if (chassi.Length > 0)
                     {
-                        infAdAux = util2G.veicProd2G(tpOperacao2, chSSp, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
+                        infAdAux = util2G.veicProd2G(tpOperacao2, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
                     }
 
                     string txtProduto = string.Empty;
@@ -1263,21 +1263,21 @@ namespace QuavoVex
                         tempFor = 12;
                         try
                         {
-                            med_nLote = destx["lote_estoque"].ToString();
+                            med_nLote = dadosItens["lote_estoque"].ToString();
                             tempFor = 13;
                             if (med_nLote.Length > 0)
                             {
                                 tempFor = 14;
-                                med_nLote = destx["lote_estoque"].ToString();
+                                med_nLote = dadosItens["lote_estoque"].ToString();
                                 tempFor = 15;
-                                DateTime med_dVal310 = Convert.ToDateTime(destx["lote_validade"].ToString());
+                                DateTime med_dVal310 = Convert.ToDateTime(dadosItens["lote_validade"].ToString());
                                 tempFor = 16;
                                 DateTime med_fab310;
 
                                 try
                                 {
                                     tempFor = 17;
-                                    med_fab310 = Convert.ToDateTime(destx["lote_fabricacao"].ToString());
+                                    med_fab310 = Convert.ToDateTime(dadosItens["lote_fabricacao"].ToString());
                                 }
                                 catch
                                 {
@@ -1285,7 +1285,7 @@ namespace QuavoVex
                                     med_fab310 = DateTime.Now;
                                 }
                                 tempFor = 19;
-                                med_vPMC = Convert.ToDouble(destx["preco_unitario"].ToString());
+                                med_vPMC = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
                                 tempFor = 20;
                                 med_qLote = qtdeitem2 / 10000;
                                 tempFor = 16;
@@ -1320,8 +1320,8 @@ namespace QuavoVex
 
                     // codigo de beneficio fiscal
 
-                    sitTribAux = destx["SITUACAO_TRIBUTARIA"].ToString();
-                    complemEmpresa = destx["benef_fiscal"].ToString();
+                    sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
+                    complemEmpresa = dadosItens["benef_fiscal"].ToString();
                     if ((_siglaWS == "PR"))
                     {
                         if ((sitTribAux == "051") | (sitTribAux == "51"))
@@ -1357,38 +1357,38 @@ namespace QuavoVex
                     string indBemSped = "N";
                     string tagCredPresumido = "";
 
-                    string _parametroSql = " select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1243, 'N') from dual";
+                    string parametroSql = " select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1243, 'N') from dual";
 
-                    indBemSped = (Classe.DBRetornaValor(_parametroSql));
+                    indBemSped = (Classe.DBRetornaValor(parametroSql));
 
                     if (indBemSped == "S" && complemEmpresa.Length > 0)
                     {
                         double perRedST = 0;
-                        double _vrWLowSt = 0;
+                        double valorCredPresumido = 0;
 
-                        aliqICMS = Convert.ToDouble(destx["perc_icms"].ToString());
-                        valorIcms = Convert.ToDouble(destx["valor_icms"].ToString());
+                        aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
+                        valorIcms = Convert.ToDouble(dadosItens["valor_icms"].ToString());
 
                         if (aliqICMS == 17)
                         {
                             perRedST = 75;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
 
                         }
                         if (aliqICMS == 12)
                         {
                             perRedST = 64.583;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
                         }
                         if (aliqICMS == 7)
                         {
                             perRedST = 39.285;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
                         }
 
                         if (perRedST > 0)
                         {
-                            tagCredPresumido = util2G.CredPresumido(complemEmpresa, perRedST, _vrWLowSt);
+                            tagCredPresumido = util2G.CredPresumido(complemEmpresa, perRedST, valorCredPresumido);
                         }
                     }
 
@@ -1443,34 +1443,34 @@ namespace QuavoVex
 
                     // mudanca situacao tributaria
                     tempFor = 13;
-                    sitTribAux = destx["SITUACAO_TRIBUTARIA"].ToString();
+                    sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
                     string itemOrigem = sitTribAux.Substring(0, 1);
                     string itemCST = sitTribAux.Substring(1, 2);
                     int CodSitTrib = 3;
-                    pRedBC = Convert.ToDouble(destx["PERC_REDUCAO_BASE_ICMS"].ToString());
-                    aliqICMS = Convert.ToDouble(destx["perc_icms"].ToString());
-                    valorIcms = Convert.ToDouble(destx["valor_icms"].ToString());
+                    pRedBC = Convert.ToDouble(dadosItens["PERC_REDUCAO_BASE_ICMS"].ToString());
+                    aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
+                    valorIcms = Convert.ToDouble(dadosItens["valor_icms"].ToString());
                     tagpDif = 0;
                     aliquotaDesonerado = 0;
                     valorDesonerado = 0;
-                    baseCalcItemban = Convert.ToDouble(destx["BASE_ICMS_SUB"].ToString());
-                    ItemAliqSubst = Convert.ToDouble(destx["PERC_ICMS_SUB"].ToString());
-                    valorISBST = Convert.ToDouble(destx["VALOR_ICMS_SUB"].ToString());
-                    string retemST = destx["RETEM_ST"].ToString();
-                    double destAliq = Convert.ToDouble(destx["PERC_ICMS_SN"].ToString());
-                    double destAliqUFD = Convert.ToDouble(destx["VALOR_ICMS_SN"].ToString());
+                    baseCalcItemban = Convert.ToDouble(dadosItens["BASE_ICMS_SUB"].ToString());
+                    ItemAliqSubst = Convert.ToDouble(dadosItens["PERC_ICMS_SUB"].ToString());
+                    valorISBST = Convert.ToDouble(dadosItens["VALOR_ICMS_SUB"].ToString());
+                    string retemST = dadosItens["RETEM_ST"].ToString();
+                    double destAliq = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
+                    double destAliqUFD = Convert.ToDouble(dadosItens["VALOR_ICMS_SN"].ToString());
 
-                    double valorICMSDeson = Convert.ToDouble(destx["valor_ICMSDeson"].ToString());
+                    double valorICMSDeson = Convert.ToDouble(dadosItens["valor_ICMSDeson"].ToString());
                     int tagMotDesICMS = 0;
                     if (valorICMSDeson > 0)
                     {
                         tagMotDesICMS = 9;
                     }
 
-                    double valorICMSOperacao = Convert.ToDouble(destx["valor_ICMSOperacao"].ToString());
+                    double valorICMSOperacao = Convert.ToDouble(dadosItens["valor_ICMSOperacao"].ToString());
 
-                    double percDiferimento = Convert.ToDouble(destx["perc_Diferimento"].ToString());
-                    double valorICMSDif = Convert.ToDouble(destx["valor_ICMSDiferido"].ToString());
+                    double percDiferimento = Convert.ToDouble(dadosItens["perc_Diferimento"].ToString());
+                    double valorICMSDif = Convert.ToDouble(dadosItens["valor_ICMSDiferido"].ToString());
 
                     if ((itemCST == "051") || (itemCST == "51"))
                     {
@@ -1480,7 +1480,7 @@ namespace QuavoVex
                         valorICMSDeson = 0;
                     }
 
-                    double ipiBaseItem = Convert.ToDouble(destx["VALOR_IPI"].ToString());
+                    double ipiBaseItem = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
 
                     if ((itemCST == "020") || (itemCST == "20") || (itemCST == "051") || (itemCST == "51"))
                     {
@@ -1499,7 +1499,7 @@ namespace QuavoVex
                     double vbcSTRetChaveNFNT = 0;
                     double vbcSTRetChaveNFE1 = 0;
                     double reBCB = 0;
-                    double valorTotalTributos = Convert.ToDouble(destx["valor_total_tributos"].ToString());
+                    double valorTotalTributos = Convert.ToDouble(dadosItens["valor_total_tributos"].ToString());
 
 
                     if (pRedBC > 0)
@@ -1509,21 +1509,21 @@ namespace QuavoVex
 
                     string pRedFF = string.Empty;
 
-                    vBCUFDest = Convert.ToDouble(destx["vBCUFDest"].ToString());
-                    pFCPUFDest = Convert.ToDouble(destx["pFCPUFDest"].ToString());
-                    pICMSUFDest = Convert.ToDouble(destx["pICMSUFDest"].ToString());
-                    pICMSInter = Convert.ToDouble(destx["pICMSInter"].ToString());
-                    pICMSInterPart = Convert.ToDouble(destx["pICMSInterPart"].ToString());
-                    vFCPUFDest = Convert.ToDouble(destx["vFCPUFDest"].ToString());
-                    vICMSUFDest = Convert.ToDouble(destx["vICMSUFDest"].ToString());
-                    vICMSUFRemet = Convert.ToDouble(destx["vICMSUFRemet"].ToString());
+                    vBCUFDest = Convert.ToDouble(dadosItens["vBCUFDest"].ToString());
+                    pFCPUFDest = Convert.ToDouble(dadosItens["pFCPUFDest"].ToString());
+                    pICMSUFDest = Convert.ToDouble(dadosItens["pICMSUFDest"].ToString());
+                    pICMSInter = Convert.ToDouble(dadosItens["pICMSInter"].ToString());
+                    pICMSInterPart = Convert.ToDouble(dadosItens["pICMSInterPart"].ToString());
+                    vFCPUFDest = Convert.ToDouble(dadosItens["vFCPUFDest"].ToString());
+                    vICMSUFDest = Convert.ToDouble(dadosItens["vICMSUFDest"].ToString());
+                    vICMSUFRemet = Convert.ToDouble(dadosItens["vICMSUFRemet"].ToString());
                     tempFor = 15;
 
                     if (ide_verProc == "2.00")
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
@@ -1552,7 +1552,7 @@ namespace QuavoVex
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
@@ -1582,7 +1582,7 @@ namespace QuavoVex
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
@@ -1635,9 +1635,9 @@ namespace QuavoVex
                     double vBCFCP = 0;
                     double pFCP = 0;
                     double vFCP = 0;
-                    double vBCFCPST = Convert.ToDouble(destx["vBCFCPST"].ToString());
-                    double pFCPST = Convert.ToDouble(destx["pFCPST"].ToString());
-                    double vFCPST = Convert.ToDouble(destx["vFCPST"].ToString());
+                    double vBCFCPST = Convert.ToDouble(dadosItens["vBCFCPST"].ToString());
+                    double pFCPST = Convert.ToDouble(dadosItens["pFCPST"].ToString());
+                    double vFCPST = Convert.ToDouble(dadosItens["vFCPST"].ToString());
                     double vBCFCPSTRet = 0;
                     double pFCPSTRet = 0;
                     double vFCPSTRet = 0;
@@ -1690,27 +1690,27 @@ namespace QuavoVex
                                         "from cust_produto_compra " +
                                         "where empresa = :empresa and filial = :filial and produto = :produto";
 
-                        OracleConnection cerpequise = Classe.ConexaoBanco();
+                        OracleConnection conCustoCompra = Classe.ConexaoBanco();
 
-                        OracleCommand ceUFDest = Classe.ConexaoComando(sql211);
-                        ceUFDest.Connection = cerpequise;
-                        ceUFDest.CommandType = CommandType.Text;
-                        ceUFDest.Parameters.AddWithValue(":empresa", _empresa);
-                        ceUFDest.Parameters.AddWithValue(":filial", _filial);
-                        ceUFDest.Parameters.AddWithValue(":produto", codigoItem);
+                        OracleCommand comCustoCompra = Classe.ConexaoComando(sql211);
+                        comCustoCompra.Connection = conCustoCompra;
+                        comCustoCompra.CommandType = CommandType.Text;
+                        comCustoCompra.Parameters.AddWithValue(":empresa", _empresa);
+                        comCustoCompra.Parameters.AddWithValue(":filial", _filial);
+                        comCustoCompra.Parameters.AddWithValue(":produto", codigoItem);
 
                         try
                         {
-                            cerpequise.Open();
-                            OracleDataReader ceqTrib = ceUFDest.ExecuteReader();
+                            conCustoCompra.Open();
+                            OracleDataReader dadosCustoCompra = comCustoCompra.ExecuteReader();
 
-                            while (ceqTrib.Read())
+                            while (dadosCustoCompra.Read())
                             {
 
-                                vbcSTRet211 = Convert.ToDouble(ceqTrib.GetString(0));
-                                vICMSSubstituto211 = Convert.ToDouble(ceqTrib.GetString(1));
-                                pRedBC211 = Convert.ToDouble(ceqTrib.GetString(2));
-                                pICMSEfet211 = Convert.ToDouble(ceqTrib.GetString(3));
+                                vbcSTRet211 = Convert.ToDouble(dadosCustoCompra.GetString(0));
+                                vICMSSubstituto211 = Convert.ToDouble(dadosCustoCompra.GetString(1));
+                                pRedBC211 = Convert.ToDouble(dadosCustoCompra.GetString(2));
+                                pICMSEfet211 = Convert.ToDouble(dadosCustoCompra.GetString(3));
                                 vbcSTRet211 = vbcSTRet211 * qtdeTribValor;
                                 vICMSSubstituto211 = vICMSSubstituto211 * qtdeTribValor;
                                 pICMSEfet211 = pICMSEfet211 * qtdeTribValor;
@@ -1719,21 +1719,21 @@ namespace QuavoVex
                         }
                         catch (Exception ex)
                         {
-                            ceUFDest.Dispose();
-                            cerpequise.Close();
-                            cerpequise.Dispose();
+                            comCustoCompra.Dispose();
+                            conCustoCompra.Close();
+                            conCustoCompra.Dispose();
                             MessageBox.Show(ex.ToString(), "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                         }
                         finally
                         {
-                            ceUFDest.Dispose();
-                            cerpequise.Close();
-                            cerpequise.Dispose();
+                            comCustoCompra.Dispose();
+                            conCustoCompra.Close();
+                            conCustoCompra.Dispose();
                         }
-                        ceUFDest.Dispose();
-                        cerpequise.Close();
-                        cerpequise.Dispose();
+                        comCustoCompra.Dispose();
+                        conCustoCompra.Close();
+                        conCustoCompra.Dispose();
 
                         if (vbcSTRet211 == 0)
                         {
@@ -1756,27 +1756,27 @@ namespace QuavoVex
                     }
                     tempFor = 18;
 
-                    string pisx = destx["COD_ST_PIS"].ToString();
-                    double vbcPIS = Convert.ToDouble(destx["BASE_PIS"].ToString());
-                    double pPIS = Convert.ToDouble(destx["PERC_PIS"].ToString());
-                    double valorPIS = Convert.ToDouble(destx["VALOR_PIS"].ToString());
+                    string pisx = dadosItens["COD_ST_PIS"].ToString();
+                    double vbcPIS = Convert.ToDouble(dadosItens["BASE_PIS"].ToString());
+                    double pPIS = Convert.ToDouble(dadosItens["PERC_PIS"].ToString());
+                    double valorPIS = Convert.ToDouble(dadosItens["VALOR_PIS"].ToString());
                     double qBCProdPIS = 0;
                     double vAliqProdPIS = 0;
 
                     string txtPIS = util2G.PIS(pisx, vbcPIS, pPIS, valorPIS, qBCProdPIS, vAliqProdPIS);
 
-                    string cofinsx = destx["COD_ST_COFINS"].ToString();
-                    double vbcCOFINS = Convert.ToDouble(destx["BASE_COFINS"].ToString());
-                    double pCOFINS = Convert.ToDouble(destx["PERC_COFINS"].ToString());
-                    double valorCOFINS = Convert.ToDouble(destx["VALOR_COFINS"].ToString());
+                    string cofinsx = dadosItens["COD_ST_COFINS"].ToString();
+                    double vbcCOFINS = Convert.ToDouble(dadosItens["BASE_COFINS"].ToString());
+                    double pCOFINS = Convert.ToDouble(dadosItens["PERC_COFINS"].ToString());
+                    double valorCOFINS = Convert.ToDouble(dadosItens["VALOR_COFINS"].ToString());
                     double qBCProdCOFINS = 0;
                     double vAliqProdCOFINS = 0;
 
                     string txtCOFINS = util2G.COFINS(cofinsx, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
 
-                    double vbcCOFINSST = Convert.ToDouble(destx["BASE_COFINS_ST"].ToString());
-                    double pCOFINSST = Convert.ToDouble(destx["PERC_COFINS_ST"].ToString());
-                    double vCOFINSST = Convert.ToDouble(destx["VALOR_COFINS_ST"].ToString());
+                    double vbcCOFINSST = Convert.ToDouble(dadosItens["BASE_COFINS_ST"].ToString());
+                    double pCOFINSST = Convert.ToDouble(dadosItens["PERC_COFINS_ST"].ToString());
+                    double vCOFINSST = Convert.ToDouble(dadosItens["VALOR_COFINS_ST"].ToString());
 
                     string txtCOFINSST = util2G.COFINSST(vbcCOFINSST, pCOFINSST, vCOFINSST, 0, vAliqProdCOFINS);
 
@@ -1787,16 +1787,16 @@ namespace QuavoVex
                     tempFor = 19;
 
                     // IPI
-                    string enquadramentoipi = destx["ENQUAD_IPI"].ToString();
-                    string cstipi = destx["COD_ST_IPI"].ToString();
-                    double basemipi = Convert.ToDouble(destx["BASE_IPI"].ToString());
-                    double aliqipi = Convert.ToDouble(destx["PERC_IPI"].ToString());
-                    double valoripi = Convert.ToDouble(destx["VALOR_IPI"].ToString());
+                    string enquadramentoipi = dadosItens["ENQUAD_IPI"].ToString();
+                    string cstipi = dadosItens["COD_ST_IPI"].ToString();
+                    double baseipi = Convert.ToDouble(dadosItens["BASE_IPI"].ToString());
+                    double aliqipi = Convert.ToDouble(dadosItens["PERC_IPI"].ToString());
+                    double valoripi = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
                     double qtdeipi = 0;
                     double valiqipi = 0;
 
                     // Retorno CFOP
-                    string retorno_cfop = destx["retorno_cfop"].ToString();
+                    string retorno_cfop = dadosItens["retorno_cfop"].ToString();
 
                     string txtIPI = string.Empty;
                     tempFor = 20;
@@ -1807,23 +1807,23 @@ namespace QuavoVex
                         {
                             if (valoripi > 0)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3551)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3930)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem > 3000 & cfopItem < 4000)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cstipi != "99")
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                         }
 
@@ -1831,32 +1831,32 @@ namespace QuavoVex
                         {
                             if (valoripi > 0)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3551)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3930)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem > 3000 & cfopItem < 4000)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cstipi != "99")
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                         }
                     }
                     tempFor = 21;
 
                     // ISSQN
-                    double valorServico = Convert.ToDouble(destx["valor_item"].ToString());
-                    double aliquotaISS = Convert.ToDouble(destx["perc_iss"].ToString());
-                    double valorISS = Convert.ToDouble(destx["valor_iss"].ToString());
+                    double valorServico = Convert.ToDouble(dadosItens["valor_item"].ToString());
+                    double aliquotaISS = Convert.ToDouble(dadosItens["perc_iss"].ToString());
+                    double valorISS = Convert.ToDouble(dadosItens["valor_iss"].ToString());
                     string listaServ = codigoibgeiss;
                     int codservissqn = Convert.ToInt32(issAliquota);
                     double vDeducao = 0;
@@ -1936,30 +1936,30 @@ namespace QuavoVex
                     tempFor = 23;
 
                     // II
-                    double baseiiss1 = Convert.ToDouble(destx["BASE_CALCULO_II"].ToString());
-                    double despaduansares = Convert.ToDouble(destx["DESPESA_ADUANEIRA"].ToString());
-                    double valorii = Convert.ToDouble(destx["VALOR_II"].ToString());
-                    double valoriof = Convert.ToDouble(destx["VALOR_IOF_II"].ToString());
+                    double baseii = Convert.ToDouble(dadosItens["BASE_CALCULO_II"].ToString());
+                    double despesaAduaneira = Convert.ToDouble(dadosItens["DESPESA_ADUANEIRA"].ToString());
+                    double valorii = Convert.ToDouble(dadosItens["VALOR_II"].ToString());
+                    double valoriof = Convert.ToDouble(dadosItens["VALOR_IOF_II"].ToString());
                     string txtII = "";
                     if (valorii > 0)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3930)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3551)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3102)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem > 3000 & cfopItem < 4000)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else
                     {
@@ -1983,7 +1983,7 @@ namespace QuavoVex
                         total_vProd += valorItem2;
                         total_seguro += valorSeguro;
                         total_ipi += valoripi;
-                        total_baseIPI += basemipi;
+                        total_baseIPI += baseipi;
                         total_vIPI += valoripi;
                         total_vBC += baseCalcICMS;
                         total_vICMS += valorIcms;
