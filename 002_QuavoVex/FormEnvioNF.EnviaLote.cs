@@ -53,7 +53,7 @@ namespace QuavoVex
             string tagIde = "";
             string tagDest = "";
             string tagTransp = string.Empty;
-            string tagTransp1 = "";
+            string tagTransporta = "";
 
             string transpCNPJ = "";
             string transpCPF = "";
@@ -263,15 +263,15 @@ namespace QuavoVex
                     string ide_dSaiEnt310 = dados["DATA_SAIDA_NFE_310"].ToString();
 
                     string cmunfg = dados["CODIGO_IBGE_EMPRESA"].ToString();
-                    int finalidade2 = _tipoLayout;
-                    int tipoAmbiente2 = _tipoAmbiente;
+                    int tipoImpressao = _tipoLayout;
+                    int tipoAmbiente = _tipoAmbiente;
                     finalidade = Convert.ToInt32(dados["FINALIDADE_NFE"].ToString());
                     int tipoEmissao = cbTpEmissao.SelectedIndex + 1;
                     int indPres = 0;
                     string tagNFrefs = "";
                     string chaveNFEref = "";
                     int nNFref = Convert.ToInt32(dados["complemento_ref_nf"].ToString());
-                    string serieref1 = dados["COMPLEMENTO_REF_SERIE"].ToString();
+                    string serieNFref = dados["COMPLEMENTO_REF_SERIE"].ToString();
                     int tpOperacao = Convert.ToInt32(dados["tipo_consumidor"].ToString());
                     int tpConsumidor = Convert.ToInt32(dados["consumidor_presente"].ToString());
 
@@ -290,7 +290,7 @@ namespace QuavoVex
 
                     }
 
-                    int tempx = 1;
+                    int etapaComplementar = 1;
                     if (finalidade == 2 | finalidade == 3)
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -303,28 +303,28 @@ namespace QuavoVex
                         comNFREF.Parameters.Add("p_serie", OracleType.VarChar, 5).Value = _numeroSerie;
 
                         comNFREF.Parameters.Add("cur_nfe_complemetar", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        tempx = 2;
+                        etapaComplementar = 2;
                         try
                         {
                             conNFREF.Open();
 
                             OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             dadosNFREF.Read();
-                            tempx = 3;
-                            string ide_dEmi1 = dadosNFREF["emissao"].ToString();
-                            tempx = 4;
-                            string emi_cpfcnpj1 = dadosNFREF["cpf_cnpj"].ToString();
-                            tempx = 5;
-                            int ide_mod1 = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                            tempx = 6;
+                            etapaComplementar = 3;
+                            string dEmiNFref = dadosNFREF["emissao"].ToString();
+                            etapaComplementar = 4;
+                            string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
+                            etapaComplementar = 5;
+                            int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
+                            etapaComplementar = 6;
                             chaveNFEref = dadosNFREF["chave_nfe"].ToString();
-                            tempx = 7;
+                            etapaComplementar = 7;
                             if (ide_verProc == "2.00")
                             {
-                                tempx = 8;
+                                etapaComplementar = 8;
                                 if (chaveNFEref.Length < 1)
                                 {
-                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), nNFref);
+                                    tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
                                 }
                                 else
                                 {
@@ -333,10 +333,10 @@ namespace QuavoVex
                             }
                             else
                             {
-                                tempx = 9;
+                                etapaComplementar = 9;
                                 if (chaveNFEref.Length < 1)
                                 {
-                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), nNFref);
+                                    tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
                                 }
                                 else
                                 {
@@ -350,7 +350,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + tempx + " NF" + nNFref + " serie " + serieref1, ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + etapaComplementar + " NF" + nNFref + " serie " + serieNFref, ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -360,7 +360,7 @@ namespace QuavoVex
                             conNFREF.Dispose();
                         }
                     }
-                    int tempDev = 0;
+                    int etapaDevolucao = 0;
                     if ((ecf.Length == 0) & (finalidade == 4))
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -374,7 +374,7 @@ namespace QuavoVex
 
                         comNFREF.Parameters.Add("cur_nfe_devolucao", OracleType.Cursor).Direction = ParameterDirection.Output;
 
-                        tempDev = 1;
+                        etapaDevolucao = 1;
                         try
                         {
                             conNFREF.Open();
@@ -382,13 +382,13 @@ namespace QuavoVex
                             OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             while (dadosNFREF.Read())
                             {
-                                tempDev = 2;
-                                string ide_dEmi2 = dadosNFREF["emissao"].ToString();
-                                tempDev = 3;
-                                string emi_cpfcnpj = dadosNFREF["cpf_cnpj"].ToString();
-                                tempDev = 4;
-                                int ide_mod2 = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                                tempDev = 5;
+                                etapaDevolucao = 2;
+                                string dEmiNFref = dadosNFREF["emissao"].ToString();
+                                etapaDevolucao = 3;
+                                string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
+                                etapaDevolucao = 4;
+                                int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
+                                etapaDevolucao = 5;
                                 try
                                 {
                                     chaveNFEref = dadosNFREF["chave_nfe_devolucao"].ToString();
@@ -397,17 +397,17 @@ namespace QuavoVex
                                 {
                                     chaveNFEref = "";
                                 }
-                                tempDev = 6;
+                                etapaDevolucao = 6;
                                 if (ide_verProc == "2.00")
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        tempDev = 7;
-                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(serieref1), nNFref);
+                                        etapaDevolucao = 7;
+                                        tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        tempDev = 8;
+                                        etapaDevolucao = 8;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
 
@@ -417,12 +417,12 @@ namespace QuavoVex
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        tempDev = 9;
-                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(serieref1), nNFref);
+                                        etapaDevolucao = 9;
+                                        tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        tempDev = 10;
+                                        etapaDevolucao = 10;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
                                 }
@@ -434,7 +434,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, tempDev.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, etapaDevolucao.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -540,25 +540,25 @@ namespace QuavoVex
                         cChaveNFE = Convert.ToInt32(cNFGerado);
                         cDV = Convert.ToInt32(dvGerado);
                     }
-                    OracleDataReader dados2 = Classe.DBReader();
-                    OracleCommand comPEDV2 = Classe.ConexaoComando("pkgnfe.nfe_grava_chave");
-                    comPEDV2.Connection = conPEDV;
-                    comPEDV2.CommandType = CommandType.StoredProcedure;
-                    comPEDV2.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
-                    comPEDV2.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
-                    comPEDV2.Parameters.Add("p_nota_fiscal", OracleType.Number, 8).Value = pNotaFiscal;
-                    comPEDV2.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
-                    comPEDV2.Parameters.Add("p_chave_nfe", OracleType.VarChar, 44).Value = _chaveNFE;
-                    comPEDV2.Parameters.Add("cur_nfe_grava_chave", OracleType.Cursor).Direction = ParameterDirection.Output;
+                    OracleDataReader dadosGravaChave = Classe.DBReader();
+                    OracleCommand comGravaChave = Classe.ConexaoComando("pkgnfe.nfe_grava_chave");
+                    comGravaChave.Connection = conPEDV;
+                    comGravaChave.CommandType = CommandType.StoredProcedure;
+                    comGravaChave.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
+                    comGravaChave.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
+                    comGravaChave.Parameters.Add("p_nota_fiscal", OracleType.Number, 8).Value = pNotaFiscal;
+                    comGravaChave.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
+                    comGravaChave.Parameters.Add("p_chave_nfe", OracleType.VarChar, 44).Value = _chaveNFE;
+                    comGravaChave.Parameters.Add("cur_nfe_grava_chave", OracleType.Cursor).Direction = ParameterDirection.Output;
 
                     try
                     {
-                        dados2 = comPEDV2.ExecuteReader();
+                        dadosGravaChave = comGravaChave.ExecuteReader();
 
-                        dados2.Read();
+                        dadosGravaChave.Read();
 
-                        string mensagem = dados2["mensagem"].ToString();
-                        int retorno = Convert.ToInt32(dados2["retorno"].ToString());
+                        string mensagem = dadosGravaChave["mensagem"].ToString();
+                        int retorno = Convert.ToInt32(dadosGravaChave["retorno"].ToString());
 
 
                         if (retorno == -1)
@@ -573,8 +573,8 @@ namespace QuavoVex
                     }
                     catch (Exception ex)
                     {
-                        comPEDV2.Dispose();
-                        dados2.Dispose();
+                        comGravaChave.Dispose();
+                        dadosGravaChave.Dispose();
                         conPEDV.Close();
                         conPEDV.Dispose();
                         _flagErroNota = true;
@@ -583,8 +583,8 @@ namespace QuavoVex
                     }
                     finally
                     {
-                        comPEDV2.Dispose();
-                        dados2.Dispose();
+                        comGravaChave.Dispose();
+                        dadosGravaChave.Dispose();
                     }
 
                     //tagIde
@@ -617,19 +617,19 @@ namespace QuavoVex
                     //ide_tag (constroi a tag ide conforme a versao do xml)
                     if (ide_verProc == "2.00")
                     {
-                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, indPres, ide_verProc, dhCont, xJust);
+                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indPres, ide_verProc, dhCont, xJust);
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust);
+                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust, ide_indIntermed);
+                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust, ide_indIntermed);
                     }
                     else
                     {
-                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, indPres, ide_verProc);
+                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indPres, ide_verProc);
                     }
 
                     if (dados["CPF_CNPJ_DESTINATARIO"].ToString().Length < 14)
@@ -821,7 +821,7 @@ namespace QuavoVex
             double vFCPUFDest = 0;
             double vICMSUFDest = 0;
             double vICMSUFRemet = 0;
-            int tempFor = 1;
+            int etapaItem = 1;
 
             OracleCommand ocNFeItens = Classe.ConexaoComando("pkgNFE.NFE_ITENS_VENDA");
             ocNFeItens.Connection = conPEDV;
@@ -838,7 +838,7 @@ namespace QuavoVex
                 while (dadosItens.Read())
                 {
                     notaItem++;
-                    tempFor = 2;
+                    etapaItem = 2;
                     string ServicoItem = dadosItens["tipo_produto"].ToString().ToUpper();
                     string codigoItem = dadosItens["produto"].ToString();
                     string barraItem = dadosItens["codigo_barra"].ToString();
@@ -857,17 +857,17 @@ namespace QuavoVex
                     int cfopItem = dadosItens["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(dadosItens["cfop"].ToString());
                     string unidadeItem = dadosItens["unidade_com"].ToString();
                     string qtdeItem = dadosItens["qtde_com"].ToString().Trim();
-                    double qtdeitem2 = Convert.ToDouble(dadosItens["qtde_com"].ToString().Trim());
+                    double qtdeItemValor = Convert.ToDouble(dadosItens["qtde_com"].ToString().Trim());
                     string preco_comissao = dadosItens["preco_unitario_com"].ToString();
                     double preco_unitario = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
-                    double valorItem2 = Convert.ToDouble(dadosItens["valor_item"].ToString());
+                    double valorItem = Convert.ToDouble(dadosItens["valor_item"].ToString());
 
                     if (valorNota == 0)
                     {
                         preco_comissao = "0";
-                        valorItem2 = 0;
+                        valorItem = 0;
                     }
-                    tempFor = 3;
+                    etapaItem = 3;
                     if (cfopItem == 0)
                     {
                         if (ServicoItem == "S")
@@ -889,7 +889,7 @@ namespace QuavoVex
                         baseCalcItem = 0;
                     }
                     double baseCalcICMS = baseCalcItem;
-                    tempFor = 4;
+                    etapaItem = 4;
 
                     // Declaracao de importacao
                     string numeroDI = string.Empty;
@@ -918,7 +918,7 @@ namespace QuavoVex
                     OracleDataReader dadosDI = comDI.ExecuteReader();
                     while (dadosDI.Read())
                     {
-                        tempFor = 5;
+                        etapaItem = 5;
                         numeroDI = dadosDI["numero_di"].ToString();
                         DateTime dataRegistro = Convert.ToDateTime(dadosDI["data_registro"].ToString());
                         localDesembaraco = dadosDI["local_desembaraco"].ToString();
@@ -966,7 +966,7 @@ namespace QuavoVex
                         int sequenciaAdicao = 0;
                         string codigoFabricante = string.Empty;
                         double valorDescontoDI = 0;
-                        tempFor = 51;
+                        etapaItem = 51;
                         OracleCommand comAdicao = Classe.ConexaoComando("pkgnfe.nfe_di_adicao");
                         comAdicao.Connection = conPEDV;
                         comAdicao.CommandType = CommandType.StoredProcedure;
@@ -980,7 +980,7 @@ namespace QuavoVex
                         OracleDataReader dadosAdicao = comAdicao.ExecuteReader();
                         while (dadosAdicao.Read())
                         {
-                            tempFor = 6;
+                            etapaItem = 6;
                             numeroAdicao = Convert.ToInt32(dadosAdicao["numero_adicao"].ToString());
                             sequenciaAdicao = Convert.ToInt32(dadosAdicao["sequencia"].ToString());
                             codigoFabricante = dadosAdicao["codigo_fabricante"].ToString();
@@ -1014,7 +1014,7 @@ namespace QuavoVex
                     }
 
                     //produto anp
-                    tempFor = 7;
+                    etapaItem = 7;
                     string tagComb = string.Empty;
                     OracleCommand comComb = Classe.ConexaoComando("pkgnfe.nfe_Comb");
                     comComb.Connection = conPEDV;
@@ -1030,7 +1030,7 @@ namespace QuavoVex
                     {
                         if (dadosComb["prod_anp"].ToString().Length > 0)
                         {
-                            tempFor = 8;
+                            etapaItem = 8;
                             string cProdANP = dadosComb["prod_anp"].ToString();
                             string CODIF_nota = dadosComb["reg_codif"].ToString();
                             double qTemp_nota = Convert.ToDouble(dadosComb["qtde_temp"].ToString());
@@ -1063,7 +1063,7 @@ namespace QuavoVex
                             }
                         }
                     }
-                    tempFor = 9;
+                    etapaItem = 9;
                     string barraTrib = barraItem;
                     string unidadeTrib = dadosItens["unidade"].ToString();
                     qtdeTrib = dadosItens["qtde_2"].ToString().Trim();
@@ -1076,7 +1076,7 @@ namespace QuavoVex
                     string tagDIProduto = tagDI;
                     string infAdAux = "";
                     double valorAcessorias = Convert.ToDouble(dadosItens["valor_outras_despesas"].ToString());
-                    tempFor = 10;
+                    etapaItem = 10;
                     int indTot = 1;
                     string xPed = dadosItens["ordem_compra"].ToString();
                     string nItemPed = dadosItens["item_ordem_compra"].ToString();
@@ -1096,9 +1096,9 @@ namespace QuavoVex
                         tagExportaItem = util2G.detExport(drawback, regExportacao, chaveExportacao, qtdeExportacao);
                     }
                     CEST_Opc = dadosItens["CEST_Opc"].ToString();
-                    tempFor = 11;
+                    etapaItem = 11;
 
-                    int tpOperacao2 = 0;
+                    int tpOp = 0;
                     string chassi = "";
                     string cCor = "";
                     string xCor = "";
@@ -1125,7 +1125,7 @@ namespace QuavoVex
 
                     try
                     {
-                        tpOperacao2 = Convert.ToInt16(dadosItens["tipo_operacao"].ToString());
+                        tpOp = Convert.ToInt16(dadosItens["tipo_operacao"].ToString());
                     }
                     catch { }
                     try
@@ -1248,7 +1248,7 @@ namespace QuavoVex
                     // veicProd
                     if (chassi.Length > 0)
                     {
-                        infAdAux = util2G.veicProd2G(tpOperacao2, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
+                        infAdAux = util2G.veicProd2G(tpOp, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
                     }
 
                     string txtProduto = string.Empty;
@@ -1260,42 +1260,42 @@ namespace QuavoVex
                     }
                     else
                     {
-                        tempFor = 12;
+                        etapaItem = 12;
                         try
                         {
                             med_nLote = dadosItens["lote_estoque"].ToString();
-                            tempFor = 13;
+                            etapaItem = 13;
                             if (med_nLote.Length > 0)
                             {
-                                tempFor = 14;
+                                etapaItem = 14;
                                 med_nLote = dadosItens["lote_estoque"].ToString();
-                                tempFor = 15;
+                                etapaItem = 15;
                                 DateTime med_dVal310 = Convert.ToDateTime(dadosItens["lote_validade"].ToString());
-                                tempFor = 16;
+                                etapaItem = 16;
                                 DateTime med_fab310;
 
                                 try
                                 {
-                                    tempFor = 17;
+                                    etapaItem = 17;
                                     med_fab310 = Convert.ToDateTime(dadosItens["lote_fabricacao"].ToString());
                                 }
                                 catch
                                 {
-                                    tempFor = 18;
+                                    etapaItem = 18;
                                     med_fab310 = DateTime.Now;
                                 }
-                                tempFor = 19;
+                                etapaItem = 19;
                                 med_vPMC = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
-                                tempFor = 20;
-                                med_qLote = qtdeitem2 / 10000;
-                                tempFor = 16;
+                                etapaItem = 20;
+                                med_qLote = qtdeItemValor / 10000;
+                                etapaItem = 16;
                                 if (ide_verProc == "3.10")
                                 {
                                     tagprodMed = util2G.med(med_nLote, med_qLote, med_fab310, med_dVal310, med_vPMC);
                                     infAdAux = tagprodMed;
                                 }
 
-                                tempFor = 17;
+                                etapaItem = 17;
                                 if (ide_verProc == "4.00")
                                 {
                                     tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, tp_rastreamento);
@@ -1312,7 +1312,7 @@ namespace QuavoVex
                             tagprodMed = "";
                         }
                     }
-                    tempFor = 12;
+                    etapaItem = 12;
 
                     string indEscala = "";
                     string cnpjFabricante = "";
@@ -1424,25 +1424,25 @@ namespace QuavoVex
                     if (ide_verProc == "2.00")
                     {
                         infAdAux += tagComb;
-                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, infAdAux, xPed, Convert.ToInt16(nItemPed));
+                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, infAdAux, xPed, Convert.ToInt16(nItemPed));
                     }
                     else if (ide_verProc == "3.10")
                     {
                         infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI);
+                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI);
                     }
                     else if (ide_verProc == "4.00")
                     {
                         infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, compCombST, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
+                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, compCombST, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
                     }
                     else
                     {
-                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeitem2, preco_unitario, valorItem2, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, infAdAux);
+                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeItemValor, preco_unitario, valorItem, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, infAdAux);
                     }
 
                     // mudanca situacao tributaria
-                    tempFor = 13;
+                    etapaItem = 13;
                     sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
                     string itemOrigem = sitTribAux.Substring(0, 1);
                     string itemCST = sitTribAux.Substring(1, 2);
@@ -1490,10 +1490,10 @@ namespace QuavoVex
                         }
                         else
                         {
-                            baseCalcICMS = valorItem2 + valorFrete - ((Math.Round((((valorItem2 + valorFrete) * pRedBC) / 100), 2)));
+                            baseCalcICMS = valorItem + valorFrete - ((Math.Round((((valorItem + valorFrete) * pRedBC) / 100), 2)));
                         }
                     }
-                    tempFor = 14;
+                    etapaItem = 14;
                     double vbcSTRetChaveNFE = 0;
                     double vicmsSTRetChaveNFe = 0;
                     double vbcSTRetChaveNFNT = 0;
@@ -1517,7 +1517,7 @@ namespace QuavoVex
                     vFCPUFDest = Convert.ToDouble(dadosItens["vFCPUFDest"].ToString());
                     vICMSUFDest = Convert.ToDouble(dadosItens["vICMSUFDest"].ToString());
                     vICMSUFRemet = Convert.ToDouble(dadosItens["vICMSUFRemet"].ToString());
-                    tempFor = 15;
+                    etapaItem = 15;
 
                     if (ide_verProc == "2.00")
                     {
@@ -1546,7 +1546,7 @@ namespace QuavoVex
                             vicmsSTRetChaveNFe = valorISBST;
                         }
                     }
-                    tempFor = 16;
+                    etapaItem = 16;
 
                     if (ide_verProc == "3.10")
                     {
@@ -1610,7 +1610,7 @@ namespace QuavoVex
                     {
                         baseCalcICMS = 0;
                     }
-                    tempFor = 17;
+                    etapaItem = 17;
 
                     // ICMS de partilha para a UF de destino
                     string tagICMSUFDest = "";
@@ -1630,7 +1630,7 @@ namespace QuavoVex
                             tagICMSUFDest = util2G.ICMSUFDest400(vBCUFDest, vBCFCPUFDest, pFCPUFDest, pICMSUFDest, pICMSInter, pICMSInterPart, vFCPUFDest, vICMSUFDest, vICMSUFRemet);
                         }
                     }
-                    tempFor = 1701;
+                    etapaItem = 1701;
 
                     double vBCFCP = 0;
                     double pFCP = 0;
@@ -1737,7 +1737,7 @@ namespace QuavoVex
 
                         if (vbcSTRet211 == 0)
                         {
-                            vbcSTRet211 = valorItem2;
+                            vbcSTRet211 = valorItem;
                         }
                         if (pRedBC211 == 0)
                         {
@@ -1745,7 +1745,7 @@ namespace QuavoVex
                         }
                         if (vICMSSubstituto211 == 0)
                         {
-                            vICMSSubstituto211 = valorItem2 * 0.17;
+                            vICMSSubstituto211 = valorItem * 0.17;
                         }
                         if (pICMSEfet211 == 0)
                         {
@@ -1754,7 +1754,7 @@ namespace QuavoVex
 
                         txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pRedBC211, vICMSSubstituto211, pICMSEfet211, pBCProd211, pICMSST211, pFCP211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
                     }
-                    tempFor = 18;
+                    etapaItem = 18;
 
                     string pisx = dadosItens["COD_ST_PIS"].ToString();
                     double vbcPIS = Convert.ToDouble(dadosItens["BASE_PIS"].ToString());
@@ -1784,7 +1784,7 @@ namespace QuavoVex
                     string cnpjProd = "";
                     string cSelo = "";
                     double qSelo = 0;
-                    tempFor = 19;
+                    etapaItem = 19;
 
                     // IPI
                     string enquadramentoipi = dadosItens["ENQUAD_IPI"].ToString();
@@ -1799,7 +1799,7 @@ namespace QuavoVex
                     string retorno_cfop = dadosItens["retorno_cfop"].ToString();
 
                     string txtIPI = string.Empty;
-                    tempFor = 20;
+                    etapaItem = 20;
 
                     if (retorno_cfop != "S")
                     {
@@ -1851,7 +1851,7 @@ namespace QuavoVex
                             }
                         }
                     }
-                    tempFor = 21;
+                    etapaItem = 21;
 
                     // ISSQN
                     double valorServico = Convert.ToDouble(dadosItens["valor_item"].ToString());
@@ -1883,7 +1883,7 @@ namespace QuavoVex
                     string cServicoISS = "";
                     string cMunTributISSQN = "";
                     string indIncentivo = "2";
-                    tempFor = 22;
+                    etapaItem = 22;
                     if (ServicoItem == "S")
                     {
                         total_vServ += valorServico;
@@ -1933,7 +1933,7 @@ namespace QuavoVex
                     {
                         serviceInfoV = "";
                     }
-                    tempFor = 23;
+                    etapaItem = 23;
 
                     // II
                     double baseii = Convert.ToDouble(dadosItens["BASE_CALCULO_II"].ToString());
@@ -1965,7 +1965,7 @@ namespace QuavoVex
                     {
                         txtII = "";
                     }
-                    tempFor = 24;
+                    etapaItem = 24;
                     string impostoTag = "";
                     if (txtICMS == "")
                     {
@@ -1975,12 +1975,12 @@ namespace QuavoVex
                     {
                         impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, serviceInfoV, tagICMSUFDest);
                     }
-                    tempFor = 25;
+                    etapaItem = 25;
                     string infAdProd = "";
                     string infAdProdutoTags = util2G.infAdProd(infAdProd);
                     if (ServicoItem != "S")
                     {
-                        total_vProd += valorItem2;
+                        total_vProd += valorItem;
                         total_seguro += valorSeguro;
                         total_ipi += valoripi;
                         total_baseIPI += baseipi;
@@ -2007,7 +2007,7 @@ namespace QuavoVex
                     total_desconto += valorDesconto;
 
                     tagDetAux += util2G.detalhe(notaItem, txtProduto, impostoTag, infAdProdutoTags);
-                    tempFor = 26;
+                    etapaItem = 26;
                 }
             }
             catch (Exception ex)
@@ -2016,7 +2016,7 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + tempFor + " - ", ex.Message, string.Empty);
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + etapaItem + " - ", ex.Message, string.Empty);
                 return enviaLote;
             }
             finally
@@ -2033,7 +2033,7 @@ namespace QuavoVex
 
             // Dados_Gerais_Transporte
             string tagTransportaVol = "";
-            tagTransp1 = "";
+            tagTransporta = "";
             tagVeic = "";
 
             if (antt.Length >= 1)
@@ -2047,18 +2047,18 @@ namespace QuavoVex
             {
                 transpIE = "";
             }
-            tagTransp1 = util2G.transporta(transpCNPJ, transpCPF, transpNome, transpIE, transpEnder, transpMun, transpUF);
+            tagTransporta = util2G.transporta(transpCNPJ, transpCPF, transpNome, transpIE, transpEnder, transpMun, transpUF);
             if (ide_verProc == "2.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
             }
             else if (ide_verProc == "4.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
             }
             else
             {
-                tagTransp = util2G.transportador(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, tagDetExport);
+                tagTransp = util2G.transportador(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, tagDetExport);
             }
 
             // Dados_Gerais_Totais
@@ -2122,7 +2122,7 @@ namespace QuavoVex
             double vOrig = 0;
             double vDesc = 0;
             double vLiq = 0;
-            int tempTitulo = 0;
+            int etapaTitulo = 0;
             int notaItemDup = 1;
             string nsequencia = "";
             OracleCommand ocTitulo = Classe.ConexaoComando("pkgNFE.NFE_TITULOS");
@@ -2139,12 +2139,12 @@ namespace QuavoVex
                 OracleDataReader Titulo = ocTitulo.ExecuteReader();
                 while (Titulo.Read())
                 {
-                    tempTitulo = 1;
+                    etapaTitulo = 1;
                     string valor_titulo = Titulo["valor_titulo"].ToString().Replace(",", "");
                     valor_titulo = valor_titulo.Replace(",", "");
                     double valorDup = Convert.ToDouble(valor_titulo);
                     valorDup /= 100;
-                    tempTitulo = 4;
+                    etapaTitulo = 4;
                     if (notaItemDup < 10)
                     {
                         nsequencia = "00" + notaItemDup;
@@ -2154,9 +2154,9 @@ namespace QuavoVex
                         nsequencia = "0" + notaItemDup;
                     }
                     cod_duplicata += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
-                    tempTitulo = 5;
+                    etapaTitulo = 5;
                     vOrig += valorDup;
-                    tempTitulo = 6;
+                    etapaTitulo = 6;
                     vLiq += valorDup;
                     notaItemDup++;
                 }
@@ -2167,7 +2167,7 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + tempTitulo +
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + etapaTitulo +
                     " Duplicata: " + cod_duplicata +
                     " Valor Cobrança: " + vOrig +
                     " Valor Liquido: " + vLiq, ex.Message, string.Empty);
