@@ -267,13 +267,13 @@ namespace QuavoVex
                     int tipoAmbiente = _tipoAmbiente;
                     finalidade = Convert.ToInt32(dados["FINALIDADE_NFE"].ToString());
                     int tipoEmissao = cbTpEmissao.SelectedIndex + 1;
-                    int indPres = 0;
+                    int procEmi = 0;
                     string tagNFrefs = "";
                     string chaveNFEref = "";
                     int nNFref = Convert.ToInt32(dados["complemento_ref_nf"].ToString());
                     string serieNFref = dados["COMPLEMENTO_REF_SERIE"].ToString();
-                    int tpOperacao = Convert.ToInt32(dados["tipo_consumidor"].ToString());
-                    int tpConsumidor = Convert.ToInt32(dados["consumidor_presente"].ToString());
+                    int indFinal = Convert.ToInt32(dados["tipo_consumidor"].ToString());
+                    int indPres = Convert.ToInt32(dados["consumidor_presente"].ToString());
 
                     string ecf = dados["cupom_fiscal"].ToString();
 
@@ -610,26 +610,26 @@ namespace QuavoVex
                     if (ecf.Length > 0)
                     {
                         idDest = 1;
-                        tpOperacao = 1;
-                        tpConsumidor = 1;
+                        indFinal = 1;
+                        indPres = 1;
                     }
 
                     //ide_tag (constroi a tag ide conforme a versao do xml)
                     if (ide_verProc == "2.00")
                     {
-                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indPres, ide_verProc, dhCont, xJust);
+                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, procEmi, ide_verProc, dhCont, xJust);
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust);
+                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indFinal, indPres, procEmi, ide_verProc, dhCont310, xJust);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust, ide_indIntermed);
+                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indFinal, indPres, procEmi, ide_verProc, dhCont310, xJust, ide_indIntermed);
                     }
                     else
                     {
-                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indPres, ide_verProc);
+                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, procEmi, ide_verProc);
                     }
 
                     if (dados["CPF_CNPJ_DESTINATARIO"].ToString().Length < 14)
