@@ -81,12 +81,12 @@ namespace QuavoVex
             double pRedBC = 0;
             double aliqICMS = 0;
             double valorIcms = 0;
-            int tagpDif = 0;
-            double aliquotaDesonerado = 0;
-            double valorDesonerado = 0;
-            double baseCalcItemban = 0;
+            int modBCST = 0;
+            double pMVAST = 0;
+            double pRedBCST = 0;
+            double vBCST = 0;
             double ItemAliqSubst = 0;
-            double valorISBST = 0;
+            double vICMSST = 0;
 
             string regimeApuracao = string.Empty;
             int finalidade = 1;
@@ -845,7 +845,7 @@ namespace QuavoVex
                     string descricaoItem = dadosItens["descricao"].ToString().Replace("&", "&amp;");
                     string fiscalItem = dadosItens["classif_fiscal"].ToString();
 
-                    aliquotaDesonerado = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
+                    pMVAST = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
 
                     string extipiItem = "";
                     if (dadosItens["extipi"].ToString().Length >= 1)
@@ -1446,25 +1446,25 @@ namespace QuavoVex
                     sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
                     string itemOrigem = sitTribAux.Substring(0, 1);
                     string itemCST = sitTribAux.Substring(1, 2);
-                    int CodSitTrib = 3;
+                    int modBC = 3;
                     pRedBC = Convert.ToDouble(dadosItens["PERC_REDUCAO_BASE_ICMS"].ToString());
                     aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
                     valorIcms = Convert.ToDouble(dadosItens["valor_icms"].ToString());
-                    tagpDif = 0;
-                    aliquotaDesonerado = 0;
-                    valorDesonerado = 0;
-                    baseCalcItemban = Convert.ToDouble(dadosItens["BASE_ICMS_SUB"].ToString());
+                    modBCST = 0;
+                    pMVAST = 0;
+                    pRedBCST = 0;
+                    vBCST = Convert.ToDouble(dadosItens["BASE_ICMS_SUB"].ToString());
                     ItemAliqSubst = Convert.ToDouble(dadosItens["PERC_ICMS_SUB"].ToString());
-                    valorISBST = Convert.ToDouble(dadosItens["VALOR_ICMS_SUB"].ToString());
+                    vICMSST = Convert.ToDouble(dadosItens["VALOR_ICMS_SUB"].ToString());
                     string retemST = dadosItens["RETEM_ST"].ToString();
-                    double destAliq = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
-                    double destAliqUFD = Convert.ToDouble(dadosItens["VALOR_ICMS_SN"].ToString());
+                    double pCredSN = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
+                    double vCredICMSSN = Convert.ToDouble(dadosItens["VALOR_ICMS_SN"].ToString());
 
                     double valorICMSDeson = Convert.ToDouble(dadosItens["valor_ICMSDeson"].ToString());
-                    int tagMotDesICMS = 0;
+                    int motDesICMS = 0;
                     if (valorICMSDeson > 0)
                     {
-                        tagMotDesICMS = 9;
+                        motDesICMS = 9;
                     }
 
                     double valorICMSOperacao = Convert.ToDouble(dadosItens["valor_ICMSOperacao"].ToString());
@@ -1494,20 +1494,20 @@ namespace QuavoVex
                         }
                     }
                     etapaItem = 14;
-                    double vbcSTRetChaveNFE = 0;
-                    double vicmsSTRetChaveNFe = 0;
-                    double vbcSTRetChaveNFNT = 0;
-                    double vbcSTRetChaveNFE1 = 0;
-                    double reBCB = 0;
+                    double vBCSTRet = 0;
+                    double vICMSSTRet = 0;
+                    double vBCSTDest = 0;
+                    double vICMSSTDest = 0;
+                    double pBCOp = 0;
                     double valorTotalTributos = Convert.ToDouble(dadosItens["valor_total_tributos"].ToString());
 
 
                     if (pRedBC > 0)
                     {
-                        reBCB = 100 - pRedBC;
+                        pBCOp = 100 - pRedBC;
                     }
 
-                    string pRedFF = string.Empty;
+                    string UFST = string.Empty;
 
                     vBCUFDest = Convert.ToDouble(dadosItens["vBCUFDest"].ToString());
                     pFCPUFDest = Convert.ToDouble(dadosItens["pFCPUFDest"].ToString());
@@ -1527,23 +1527,23 @@ namespace QuavoVex
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
                     etapaItem = 16;
@@ -1556,23 +1556,23 @@ namespace QuavoVex
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
 
@@ -1586,23 +1586,23 @@ namespace QuavoVex
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
 
@@ -1647,20 +1647,20 @@ namespace QuavoVex
                     string txtICMS = string.Empty;
                     if (ide_verProc == "2.00")
                     {
-                        txtICMS = util2G.icms2G(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD);
+                        txtICMS = util2G.icms2G(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN);
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        txtICMS = util2G.icms310(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif);
+                        txtICMS = util2G.icms310(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        txtICMS = util2G.icms400(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif,
+                        txtICMS = util2G.icms400(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif,
                             vBCFCP, pFCP, vFCP, vBCFCPST, pFCPST, vFCPST, vBCFCPSTRet, pFCPSTRet, vFCPSTRet, pST);
                     }
                     else
                     {
-                        txtICMS = util2G.icms(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST);
+                        txtICMS = util2G.icms(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST);
                     }
 
 
@@ -1670,11 +1670,11 @@ namespace QuavoVex
                     {
                         double vbcSTRet211 = 0;
                         double vICMSSubstituto211 = 0;
-                        double pRedBC211 = 0;
+                        double pST211 = 0;
+                        double vICMSSTRet211 = 0;
+                        double pRedBCEfet211 = 0;
                         double pICMSEfet211 = 0;
-                        double pBCProd211 = 0;
-                        double pICMSST211 = 0;
-                        double pFCP211 = 0;
+                        double vBCFCPSTRet211 = 0;
                         double pFCPSTRetOp211 = 0;
                         double vFCPOp211 = 0;
                         double vFCPDif211 = 0;
@@ -1709,11 +1709,11 @@ namespace QuavoVex
 
                                 vbcSTRet211 = Convert.ToDouble(dadosCustoCompra.GetString(0));
                                 vICMSSubstituto211 = Convert.ToDouble(dadosCustoCompra.GetString(1));
-                                pRedBC211 = Convert.ToDouble(dadosCustoCompra.GetString(2));
-                                pICMSEfet211 = Convert.ToDouble(dadosCustoCompra.GetString(3));
+                                pST211 = Convert.ToDouble(dadosCustoCompra.GetString(2));
+                                vICMSSTRet211 = Convert.ToDouble(dadosCustoCompra.GetString(3));
                                 vbcSTRet211 = vbcSTRet211 * qtdeTribValor;
                                 vICMSSubstituto211 = vICMSSubstituto211 * qtdeTribValor;
-                                pICMSEfet211 = pICMSEfet211 * qtdeTribValor;
+                                vICMSSTRet211 = vICMSSTRet211 * qtdeTribValor;
 
                             }
                         }
@@ -1739,20 +1739,20 @@ namespace QuavoVex
                         {
                             vbcSTRet211 = valorItem;
                         }
-                        if (pRedBC211 == 0)
+                        if (pST211 == 0)
                         {
-                            pRedBC211 = 17;
+                            pST211 = 17;
                         }
                         if (vICMSSubstituto211 == 0)
                         {
                             vICMSSubstituto211 = valorItem * 0.17;
                         }
-                        if (pICMSEfet211 == 0)
+                        if (vICMSSTRet211 == 0)
                         {
-                            pICMSEfet211 = vICMSSubstituto211;
+                            vICMSSTRet211 = vICMSSubstituto211;
                         }
 
-                        txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pRedBC211, vICMSSubstituto211, pICMSEfet211, pBCProd211, pICMSST211, pFCP211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
+                        txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pST211, vICMSSubstituto211, vICMSSTRet211, pRedBCEfet211, pICMSEfet211, vBCFCPSTRet211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
                     }
                     etapaItem = 18;
 
@@ -1987,8 +1987,8 @@ namespace QuavoVex
                         total_vIPI += valoripi;
                         total_vBC += baseCalcICMS;
                         total_vICMS += valorIcms;
-                        total_vBCST += baseCalcItemban;
-                        total_vST += valorISBST;
+                        total_vBCST += vBCST;
+                        total_vST += vICMSST;
                         total_COFINS += valorCOFINS;
                         total_PIS += valorPIS;
                         total_despesas += valorAcessorias;
