@@ -47,7 +47,7 @@ namespace QuavoVex
             int cfopProdutos = 0;
             int cfopServico = 0;
             string codigoibgeiss = "";
-            double issAliquota = 0;
+            double codigoServicoIss = 0;
 
             string tagEmit = "";
             string tagIde = "";
@@ -233,7 +233,7 @@ namespace QuavoVex
                     cfopServico = Convert.ToInt32(dados["cfop_servico"].ToString());
                     codigoibgeiss = dados["codigo_ibge_iss"].ToString();
 
-                    issAliquota = Convert.ToDouble(dados["COD_ISSQN"].ToString());
+                    codigoServicoIss = Convert.ToDouble(dados["COD_ISSQN"].ToString());
                     valorNota = Convert.ToDouble(dados["valor_nota"].ToString());
 
                     if (ide_verProc == "2.00")
@@ -1857,8 +1857,8 @@ namespace QuavoVex
                     double valorServico = Convert.ToDouble(dadosItens["valor_item"].ToString());
                     double aliquotaISS = Convert.ToDouble(dadosItens["perc_iss"].ToString());
                     double valorISS = Convert.ToDouble(dadosItens["valor_iss"].ToString());
-                    string listaServ = codigoibgeiss;
-                    int codservissqn = Convert.ToInt32(issAliquota);
+                    string cMunFG = codigoibgeiss;
+                    int codservissqn = Convert.ToInt32(codigoServicoIss);
                     double vDeducao = 0;
                     double vOutro = 0;
                     double vDescIncond = 0;
@@ -1876,12 +1876,12 @@ namespace QuavoVex
                         tag_indISS = "3";
                     }
 
-                    string cMunFG = Convert.ToString(codservissqn);
-                    string cMun = Convert.ToString(codservissqn).PadLeft(4, '0');
-                    string itemListaServ = codigoibgeiss;
-                    string serviceInfoV = "";
-                    string cServicoISS = "";
-                    string cMunTributISSQN = "";
+                    string cServico = Convert.ToString(codservissqn);
+                    string cListServ = Convert.ToString(codservissqn).PadLeft(4, '0');
+                    string cMun = codigoibgeiss;
+                    string txtISSQN = "";
+                    string cPais = "";
+                    string nProcesso = "";
                     string indIncentivo = "2";
                     etapaItem = 22;
                     if (ServicoItem == "S")
@@ -1892,7 +1892,7 @@ namespace QuavoVex
                         total_vPISServ += valorPIS;
                         total_vCOFINSServ += valorCOFINS;
 
-                        if (issAliquota == 0)
+                        if (codigoServicoIss == 0)
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Favor informar o código de serviço do iss na Nota Fiscal", "", string.Empty);
@@ -1901,37 +1901,37 @@ namespace QuavoVex
                             return enviaLote;
                         }
 
-                        if ((listaServ == "0"))
+                        if ((cMunFG == "0"))
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Favor informar o código do município do serviço do iss na Nota Fiscal", "", string.Empty);
                             return enviaLote;
                         }
-                        cMun = cMun.Substring(0, 2) + "." + cMun.Substring(2, 2);
+                        cListServ = cListServ.Substring(0, 2) + "." + cListServ.Substring(2, 2);
                         if (ide_verProc == "2.00")
                         {
-                            serviceInfoV = util2G.ISSQN2G(valorServico, aliquotaISS, valorISS, listaServ, codservissqn, "N");
+                            txtISSQN = util2G.ISSQN2G(valorServico, aliquotaISS, valorISS, cMunFG, codservissqn, "N");
                         }
                         else if (ide_verProc == "3.10")
                         {
-                            serviceInfoV = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, listaServ, cMun, vDeducao, vOutro,
-                                vDescIncond, vDescCond, vISSRet, tag_indISS, cMunFG, itemListaServ, cServicoISS, cMunTributISSQN, indIncentivo);
+                            txtISSQN = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, cMunFG, cListServ, vDeducao, vOutro,
+                                vDescIncond, vDescCond, vISSRet, tag_indISS, cServico, cMun, cPais, nProcesso, indIncentivo);
                         }
                         else if (ide_verProc == "4.00")
                         {
-                            serviceInfoV = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, listaServ, cMun, vDeducao, vOutro,
-                                vDescIncond, vDescCond, vISSRet, tag_indISS, cMunFG, itemListaServ, cServicoISS, cMunTributISSQN, indIncentivo);
+                            txtISSQN = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, cMunFG, cListServ, vDeducao, vOutro,
+                                vDescIncond, vDescCond, vISSRet, tag_indISS, cServico, cMun, cPais, nProcesso, indIncentivo);
                         }
                         else
                         {
-                            serviceInfoV = util2G.ISSQN(valorServico, aliquotaISS, valorISS, listaServ, codservissqn);
+                            txtISSQN = util2G.ISSQN(valorServico, aliquotaISS, valorISS, cMunFG, codservissqn);
                         }
 
                         txtICMS = "";
                     }
                     else
                     {
-                        serviceInfoV = "";
+                        txtISSQN = "";
                     }
                     etapaItem = 23;
 
@@ -1969,11 +1969,11 @@ namespace QuavoVex
                     string impostoTag = "";
                     if (txtICMS == "")
                     {
-                        impostoTag = util2G.imposto(serviceInfoV, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, "");
+                        impostoTag = util2G.imposto(txtISSQN, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, "");
                     }
                     else
                     {
-                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, serviceInfoV, tagICMSUFDest);
+                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, txtISSQN, tagICMSUFDest);
                     }
                     etapaItem = 25;
                     string infAdProd = "";
