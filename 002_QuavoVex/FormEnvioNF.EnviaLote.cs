@@ -93,7 +93,7 @@ namespace QuavoVex
             string uFEmb = "";
             string cLocEmb = "";
             double valorII = 0;
-            string complemEmpresa = "";
+            string benefFiscal = "";
 
             Classe.Sessao = _sessaoAmbiente;
             OracleConnection conPEDV = Classe.ConexaoBanco();
@@ -184,7 +184,7 @@ namespace QuavoVex
                     ide_serie = Convert.ToInt32(_numeroSerie);
                     ide_nNF = pNotaFiscal;
 
-                    complemEmpresa = dados["benef_fiscal"].ToString();
+                    benefFiscal = dados["benef_fiscal"].ToString();
 
                     if (emi_CNPJ.Length < 14)
                     {
@@ -858,13 +858,13 @@ namespace QuavoVex
                     string unidadeItem = dadosItens["unidade_com"].ToString();
                     string qtdeItem = dadosItens["qtde_com"].ToString().Trim();
                     double qtdeItemValor = Convert.ToDouble(dadosItens["qtde_com"].ToString().Trim());
-                    string preco_comissao = dadosItens["preco_unitario_com"].ToString();
+                    string valorUnitCom = dadosItens["preco_unitario_com"].ToString();
                     double preco_unitario = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
                     double valorItem = Convert.ToDouble(dadosItens["valor_item"].ToString());
 
                     if (valorNota == 0)
                     {
-                        preco_comissao = "0";
+                        valorUnitCom = "0";
                         valorItem = 0;
                     }
                     etapaItem = 3;
@@ -1035,8 +1035,8 @@ namespace QuavoVex
                             string CODIF_nota = dadosComb["reg_codif"].ToString();
                             double qTemp_nota = Convert.ToDouble(dadosComb["qtde_temp"].ToString());
                             string UFCons_nota = dadosComb["uf_consumo"].ToString();
-                            double vBCProd_nota = Convert.ToDouble(dadosComb["base_cide"].ToString().Trim());
-                            double pCIDE_nota = Convert.ToDouble(dadosComb["perc_cide"].ToString().Trim());
+                            double qBCProd_nota = Convert.ToDouble(dadosComb["base_cide"].ToString().Trim());
+                            double vAliqProd_nota = Convert.ToDouble(dadosComb["perc_cide"].ToString().Trim());
                             double vCIDE_nota = Convert.ToDouble(dadosComb["valor_cide"].ToString().Trim());
                             string complementoComb = "";
                             string descANP_nota = descricaoItem;
@@ -1051,15 +1051,15 @@ namespace QuavoVex
                             }
                             if (ide_verProc == "3.10")
                             {
-                                tagComb += util2G.comb310(cProdANP, 0, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota);
+                                tagComb += util2G.comb310(cProdANP, 0, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota);
                             }
                             else if (ide_verProc == "4.00")
                             {
-                                tagComb += util2G.comb400(cProdANP, descANP_nota, pGLP, pGNn, pGNi, vPart, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota, complementoComb);
+                                tagComb += util2G.comb400(cProdANP, descANP_nota, pGLP, pGNn, pGNi, vPart, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota, complementoComb);
                             }
                             else
                             {
-                                tagComb += util2G.comb2G(cProdANP, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota);
+                                tagComb += util2G.comb2G(cProdANP, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota);
                             }
                         }
                     }
@@ -1074,7 +1074,7 @@ namespace QuavoVex
                     valorSeguro = Convert.ToDouble(dadosItens["valor_seguro"].ToString());
                     valorDesconto = Convert.ToDouble(dadosItens["valor_desconto"].ToString());
                     string tagDIProduto = tagDI;
-                    string infAdAux = "";
+                    string tagEspecifico = "";
                     double valorAcessorias = Convert.ToDouble(dadosItens["valor_outras_despesas"].ToString());
                     etapaItem = 10;
                     int indTot = 1;
@@ -1248,12 +1248,12 @@ namespace QuavoVex
                     // veicProd
                     if (chassi.Length > 0)
                     {
-                        infAdAux = util2G.veicProd2G(tpOp, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
+                        tagEspecifico = util2G.veicProd2G(tpOp, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
                     }
 
                     string txtProduto = string.Empty;
                     string tagrastro = string.Empty;
-                    string tp_rastreamento = "";
+                    string cAgreg = "";
                     if (ServicoItem == "S")
                     {
                         indTot = 0;
@@ -1292,13 +1292,13 @@ namespace QuavoVex
                                 if (ide_verProc == "3.10")
                                 {
                                     tagprodMed = util2G.med(med_nLote, med_qLote, med_fab310, med_dVal310, med_vPMC);
-                                    infAdAux = tagprodMed;
+                                    tagEspecifico = tagprodMed;
                                 }
 
                                 etapaItem = 17;
                                 if (ide_verProc == "4.00")
                                 {
-                                    tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, tp_rastreamento);
+                                    tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, cAgreg);
                                 }
 
                             }
@@ -1316,40 +1316,40 @@ namespace QuavoVex
 
                     string indEscala = "";
                     string cnpjFabricante = "";
-                    string compCombST = "";
+                    string cBenef = "";
 
                     // codigo de beneficio fiscal
 
                     sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
-                    complemEmpresa = dadosItens["benef_fiscal"].ToString();
+                    benefFiscal = dadosItens["benef_fiscal"].ToString();
                     if ((_siglaWS == "PR"))
                     {
                         if ((sitTribAux == "051") | (sitTribAux == "51"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "041") | (sitTribAux == "41"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "050") | (sitTribAux == "50"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "020") | (sitTribAux == "20"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                             if ((fiscalItem == "72162100") | (fiscalItem == "72143000") | (fiscalItem == "72149100") | (fiscalItem == "72149910") | (fiscalItem == "72149990") | (fiscalItem == "72161000") | (fiscalItem == "72162100") | (fiscalItem == "72162200") | (fiscalItem == "72163100") | (fiscalItem == "72163200") | (fiscalItem == "72164010") | (fiscalItem == "72169100"))
                             {
-                                compCombST = "PR820013";
+                                cBenef = "PR820013";
                             }
                         }
                     }
                     else
                     {
-                        if (complemEmpresa.Length > 0)
+                        if (benefFiscal.Length > 0)
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                     }
 
@@ -1361,7 +1361,7 @@ namespace QuavoVex
 
                     indBemSped = (Classe.DBRetornaValor(parametroSql));
 
-                    if (indBemSped == "S" && complemEmpresa.Length > 0)
+                    if (indBemSped == "S" && benefFiscal.Length > 0)
                     {
                         double perRedST = 0;
                         double valorCredPresumido = 0;
@@ -1388,7 +1388,7 @@ namespace QuavoVex
 
                         if (perRedST > 0)
                         {
-                            tagCredPresumido = util2G.CredPresumido(complemEmpresa, perRedST, valorCredPresumido);
+                            tagCredPresumido = util2G.CredPresumido(benefFiscal, perRedST, valorCredPresumido);
                         }
                     }
 
@@ -1423,22 +1423,22 @@ namespace QuavoVex
 
                     if (ide_verProc == "2.00")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, infAdAux, xPed, Convert.ToInt16(nItemPed));
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagEspecifico, xPed, Convert.ToInt16(nItemPed));
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI);
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, tagEspecifico, xPed, nItemPed, nFCI);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, compCombST, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, cBenef, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, tagEspecifico, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
                     }
                     else
                     {
-                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeItemValor, preco_unitario, valorItem, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, infAdAux);
+                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeItemValor, preco_unitario, valorItem, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, tagEspecifico);
                     }
 
                     // mudanca situacao tributaria
@@ -1480,7 +1480,7 @@ namespace QuavoVex
                         valorICMSDeson = 0;
                     }
 
-                    double ipiBaseItem = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
+                    double valorIpiItem = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
 
                     if ((itemCST == "020") || (itemCST == "20") || (itemCST == "051") || (itemCST == "51"))
                     {
@@ -1756,23 +1756,23 @@ namespace QuavoVex
                     }
                     etapaItem = 18;
 
-                    string pisx = dadosItens["COD_ST_PIS"].ToString();
+                    string cstPIS = dadosItens["COD_ST_PIS"].ToString();
                     double vbcPIS = Convert.ToDouble(dadosItens["BASE_PIS"].ToString());
                     double pPIS = Convert.ToDouble(dadosItens["PERC_PIS"].ToString());
                     double valorPIS = Convert.ToDouble(dadosItens["VALOR_PIS"].ToString());
                     double qBCProdPIS = 0;
                     double vAliqProdPIS = 0;
 
-                    string txtPIS = util2G.PIS(pisx, vbcPIS, pPIS, valorPIS, qBCProdPIS, vAliqProdPIS);
+                    string txtPIS = util2G.PIS(cstPIS, vbcPIS, pPIS, valorPIS, qBCProdPIS, vAliqProdPIS);
 
-                    string cofinsx = dadosItens["COD_ST_COFINS"].ToString();
+                    string cstCOFINS = dadosItens["COD_ST_COFINS"].ToString();
                     double vbcCOFINS = Convert.ToDouble(dadosItens["BASE_COFINS"].ToString());
                     double pCOFINS = Convert.ToDouble(dadosItens["PERC_COFINS"].ToString());
                     double valorCOFINS = Convert.ToDouble(dadosItens["VALOR_COFINS"].ToString());
                     double qBCProdCOFINS = 0;
                     double vAliqProdCOFINS = 0;
 
-                    string txtCOFINS = util2G.COFINS(cofinsx, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
+                    string txtCOFINS = util2G.COFINS(cstCOFINS, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
 
                     double vbcCOFINSST = Convert.ToDouble(dadosItens["BASE_COFINS_ST"].ToString());
                     double pCOFINSST = Convert.ToDouble(dadosItens["PERC_COFINS_ST"].ToString());
