@@ -17,12 +17,12 @@ namespace QuavoVex
 
             #region Variaveis
             // Retornos da verificacao da assinatura
-            string errorCode = default;
-            string errorAux = default;
-            string lApplicationFile = default;
-            string lClassName = default;
-            string lMethodName = default;
-            string lErrorCode = default;
+            string metodoAssinatura = default;
+            string metodoDigest = default;
+            string digestValue = default;
+            string signatureValue = default;
+            string certificado = default;
+            string codigoErro = default;
             #endregion
             string enviaLote = string.Empty;
             int modalidade = 0;
@@ -64,10 +64,10 @@ namespace QuavoVex
             string transpUF = "";
             string tagRetTransp = "";
             string tagVeic = "";
-            string antt = "";
+            string veicPlaca = "";
             string veicUF = "";
             string veicRNTRC = "";
-            string tagDetExport = "";
+            string tagVol = "";
 
             double trav_qVol = 0;
             string trav_esp = "";
@@ -735,7 +735,7 @@ namespace QuavoVex
                     transpEnder = dados["ENDERECO_TRANSP"].ToString().Replace("&", "&amp;");
                     transpMun = dados["CIDADE_TRANSP"].ToString();
                     transpUF = dados["UF_TRANSP"].ToString();
-                    antt = dados["PLACA"].ToString();
+                    veicPlaca = dados["PLACA"].ToString();
                     veicUF = dados["UF_TRANSP"].ToString();
                     veicRNTRC = "";
                     trav_qVol = Convert.ToDouble(dados["QTDE_ESPECIE"].ToString());
@@ -2028,17 +2028,17 @@ namespace QuavoVex
             string trav_nLacre = "";
             if (trav_qVol != 0)
             {
-                tagDetExport += util2G.vol(trav_qVol, trav_esp, trav_marca, trav_nVol, trav_pesoL, trav_pesoB, trav_nLacre);
+                tagVol += util2G.vol(trav_qVol, trav_esp, trav_marca, trav_nVol, trav_pesoL, trav_pesoB, trav_nLacre);
             }
 
             // Dados_Gerais_Transporte
-            string tagTransportaVol = "";
+            string tagReboque = "";
             tagTransporta = "";
             tagVeic = "";
 
-            if (antt.Length >= 1)
+            if (veicPlaca.Length >= 1)
             {
-                tagVeic += util2G.veicTransp(antt, veicUF, veicRNTRC);
+                tagVeic += util2G.veicTransp(veicPlaca, veicUF, veicRNTRC);
             }
 
             tagRetTransp = "";
@@ -2050,15 +2050,15 @@ namespace QuavoVex
             tagTransporta = util2G.transporta(transpCNPJ, transpCPF, transpNome, transpIE, transpEnder, transpMun, transpUF);
             if (ide_verProc == "2.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, "", "", tagVol);
             }
             else if (ide_verProc == "4.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, "", "", tagVol);
             }
             else
             {
-                tagTransp = util2G.transportador(modFrete, tagTransporta, tagRetTransp, tagVeic, tagTransportaVol, tagDetExport);
+                tagTransp = util2G.transportador(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, tagVol);
             }
 
             // Dados_Gerais_Totais
@@ -2071,22 +2071,22 @@ namespace QuavoVex
             {
                 total_II = 0;
             }
-            string tagTotal = "";
+            string tagICMSTot = "";
             double total_vIPIDevol = 0;
 
             if (ide_verProc == "3.10")
             {
-                tagTotal = util2G.totalICMSNT2015003(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest);
+                tagICMSTot = util2G.totalICMSNT2015003(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest);
             }
             else if (ide_verProc == "4.00")
             {
                 double total_vFCP = 0, total_vFCPSTRet = 0;
 
-                tagTotal = util2G.totalICMS400(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest, total_vFCP, total_vFCPST, total_vFCPSTRet, total_vIPIDevol);
+                tagICMSTot = util2G.totalICMS400(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest, total_vFCP, total_vFCPST, total_vFCPSTRet, total_vIPIDevol);
             }
             else
             {
-                tagTotal = util2G.totalICMS(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF);
+                tagICMSTot = util2G.totalICMS(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF);
             }
             string baseDate = ide_dEmi310.Substring(0, 10);
 
@@ -2107,7 +2107,7 @@ namespace QuavoVex
                     issTotal = util2G.totalISS(total_vServ, total_vBCISS, total_vISS, total_vPISServ, total_vCOFINSServ);
                 }
             }
-            string tag_total = util2G.total(tagTotal, issTotal, "");
+            string tag_total = util2G.total(tagICMSTot, issTotal, "");
 
             //TAG COBRANCA E PAGAMENTO
             string tagRetirada = "";
@@ -2116,7 +2116,7 @@ namespace QuavoVex
             string tagInfAdic = "";
             string tagExporta = "";
             string tagCompra = "";
-            string cod_duplicata = "";
+            string tagDuplicatas = "";
             string fiscoObs = "";
             string contObs = "";
             double vOrig = 0;
@@ -2153,7 +2153,7 @@ namespace QuavoVex
                     {
                         nsequencia = "0" + notaItemDup;
                     }
-                    cod_duplicata += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
+                    tagDuplicatas += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
                     etapaTitulo = 5;
                     vOrig += valorDup;
                     etapaTitulo = 6;
@@ -2168,7 +2168,7 @@ namespace QuavoVex
                 conPEDV.Dispose();
                 _flagErroNota = true;
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + etapaTitulo +
-                    " Duplicata: " + cod_duplicata +
+                    " Duplicata: " + tagDuplicatas +
                     " Valor Cobrança: " + vOrig +
                     " Valor Liquido: " + vLiq, ex.Message, string.Empty);
                 return enviaLote;
@@ -2181,40 +2181,40 @@ namespace QuavoVex
             }
 
 
-            string indPag = "99";
-            if (cod_duplicata.Length > 0)
+            string tPag = "99";
+            if (tagDuplicatas.Length > 0)
             {
-                indPag = "14";
+                tPag = "14";
             }
 
             double vDebitopag = vLiq;
-            string fPagto = "1";
+            string indPag = "1";
 
             if (vLiq == 0)
             {
-                indPag = "90";
+                tPag = "90";
                 vDebitopag = 0;
-                fPagto = "";
+                indPag = "";
             }
 
             string cCredCartao = "";
             string cAuthCartao = "";
             string tBandCartao = "";
-            string tagpag = util2G.detPag(fPagto, indPag, vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
+            string tagpag = util2G.detPag(indPag, tPag, vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
 
             if (vDebitopag < vPagoNF && vDebitopag > 0)
             {
-                tagpag += util2G.detPag202006(fPagto, "99", "Outros Pagamentos", vPagoNF - vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
+                tagpag += util2G.detPag202006(indPag, "99", "Outros Pagamentos", vPagoNF - vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
             }
 
-            double auxVtroco = 0;
+            double vTroco = 0;
 
             if (vDebitopag > vPagoNF)
             {
-                auxVtroco = vDebitopag - vPagoNF;
+                vTroco = vDebitopag - vPagoNF;
             }
 
-            string pagamento400 = util2G.pagamento400(tagpag, auxVtroco);
+            string pagamento400 = util2G.pagamento400(tagpag, vTroco);
 
             if (ide_verProc == "3.10")
             {
@@ -2222,7 +2222,7 @@ namespace QuavoVex
             }
 
             //cobrança
-            tagCobr = util2G.cobr(pNotaFiscal.ToString(), vOrig, vDesc, vLiq, cod_duplicata);
+            tagCobr = util2G.cobr(pNotaFiscal.ToString(), vOrig, vDesc, vLiq, tagDuplicatas);
 
             //Observacoes internas
             fiscoObs = util2G.obsFisco(obsFisco_codigo, obsFisco_texto.Trim());
@@ -2304,8 +2304,8 @@ namespace QuavoVex
 
             string inicioSignedXml = "infNFe";
             string mensagemErroAssinadorXML = string.Empty;
-            int errorAssinadorXML = 0;
-            int snReturn = 0;
+            int resultadoSchema = 0;
+            int resultadoVerificacao = 0;
 
             string errorMessageSchema = string.Empty;
             string errorSourceSchema = string.Empty;
@@ -2321,7 +2321,7 @@ namespace QuavoVex
             }
 
             int resultadoAssinatura;
-            string auxAssinador = util2G.Assinar(enviStr, inicioSignedXml, _nomeCertificadoEmpresa, out resultadoAssinatura, out mensagemErroAssinadorXML);
+            string xmlAssinado = util2G.Assinar(enviStr, inicioSignedXml, _nomeCertificadoEmpresa, out resultadoAssinatura, out mensagemErroAssinadorXML);
 
             if (resultadoAssinatura != 5300)
             {
@@ -2332,28 +2332,28 @@ namespace QuavoVex
                 return enviaLote;
             }
 
-            enviStr = auxAssinador;
+            enviStr = xmlAssinado;
 
-            snReturn = util2G.ValidaAssinatura(enviStr, ref mensagemErroAssinadorXML, ref errorCode, ref errorAux, ref lApplicationFile,
-                                         ref lClassName, ref lMethodName, ref lErrorCode);
+            resultadoVerificacao = util2G.ValidaAssinatura(enviStr, ref mensagemErroAssinadorXML, ref metodoAssinatura, ref metodoDigest, ref digestValue,
+                                         ref signatureValue, ref certificado, ref codigoErro);
 
-            if (snReturn != 5801)
+            if (resultadoVerificacao != 5801)
             {
                 _flagErroNota = true;
                 string fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Verifica Assinatura: " + mensagemErroAssinadorXML, errorCode, fileXMLName);
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Verifica Assinatura: " + mensagemErroAssinadorXML, metodoAssinatura, fileXMLName);
                 _flagErroNota = true;
                 return enviaLote;
             }
 
-            int snCorpoNota = 0;
-            if (ide_verProc == "2.00") { snCorpoNota = 19; }
-            else if (ide_verProc == "3.10") { snCorpoNota = 52; }
-            else if (ide_verProc == "4.00") { snCorpoNota = 68; }
-            else { snCorpoNota = 1; }
+            int codigoSchema = 0;
+            if (ide_verProc == "2.00") { codigoSchema = 19; }
+            else if (ide_verProc == "3.10") { codigoSchema = 52; }
+            else if (ide_verProc == "4.00") { codigoSchema = 68; }
+            else { codigoSchema = 1; }
 
-            errorAssinadorXML = util2G.ValidaXML(enviStr, snCorpoNota, out errorMessageSchema, out errorNumberSchema, out errorSourceSchema);
-            if (errorAssinadorXML > 5501)
+            resultadoSchema = util2G.ValidaXML(enviStr, codigoSchema, out errorMessageSchema, out errorNumberSchema, out errorSourceSchema);
+            if (resultadoSchema > 5501)
             {
                 _flagErroNota = true;
                 string fileXMLName = criaArquivo(pNotaFiscal.ToString() + "-" + _numeroSerie, enviStr);
