@@ -1363,7 +1363,7 @@ namespace QuavoVex
 
                     if (indBemSped == "S" && benefFiscal.Length > 0)
                     {
-                        double perRedST = 0;
+                        double percCredPresumido = 0;
                         double valorCredPresumido = 0;
 
                         aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
@@ -1371,24 +1371,24 @@ namespace QuavoVex
 
                         if (aliqICMS == 17)
                         {
-                            perRedST = 75;
-                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 75;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
 
                         }
                         if (aliqICMS == 12)
                         {
-                            perRedST = 64.583;
-                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 64.583;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
                         }
                         if (aliqICMS == 7)
                         {
-                            perRedST = 39.285;
-                            valorCredPresumido = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 39.285;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
                         }
 
-                        if (perRedST > 0)
+                        if (percCredPresumido > 0)
                         {
-                            tagCredPresumido = util2G.CredPresumido(benefFiscal, perRedST, valorCredPresumido);
+                            tagCredPresumido = util2G.CredPresumido(benefFiscal, percCredPresumido, valorCredPresumido);
                         }
                     }
 
