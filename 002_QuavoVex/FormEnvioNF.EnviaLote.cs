@@ -17,12 +17,12 @@ namespace QuavoVex
 
             #region Variaveis
             // Retornos da verificacao da assinatura
-            string errorCode = default;
-            string errorAux = default;
-            string lApplicationFile = default;
-            string lClassName = default;
-            string lMethodName = default;
-            string lErrorCode = default;
+            string metodoAssinatura = default;
+            string metodoDigest = default;
+            string digestValue = default;
+            string signatureValue = default;
+            string certificado = default;
+            string codigoErro = default;
             #endregion
             string enviaLote = string.Empty;
             int modalidade = 0;
@@ -47,13 +47,13 @@ namespace QuavoVex
             int cfopProdutos = 0;
             int cfopServico = 0;
             string codigoibgeiss = "";
-            double issAliquota = 0;
+            double codigoServicoIss = 0;
 
             string tagEmit = "";
             string tagIde = "";
             string tagDest = "";
             string tagTransp = string.Empty;
-            string tagTransp1 = "";
+            string tagTransporta = "";
 
             string transpCNPJ = "";
             string transpCPF = "";
@@ -64,10 +64,10 @@ namespace QuavoVex
             string transpUF = "";
             string tagRetTransp = "";
             string tagVeic = "";
-            string antt = "";
+            string veicPlaca = "";
             string veicUF = "";
             string veicRNTRC = "";
-            string tagDetExport = "";
+            string tagVol = "";
 
             double trav_qVol = 0;
             string trav_esp = "";
@@ -81,19 +81,19 @@ namespace QuavoVex
             double pRedBC = 0;
             double aliqICMS = 0;
             double valorIcms = 0;
-            int tagpDif = 0;
-            double aliquotaDesonerado = 0;
-            double valorDesonerado = 0;
-            double baseCalcItemban = 0;
+            int modBCST = 0;
+            double pMVAST = 0;
+            double pRedBCST = 0;
+            double vBCST = 0;
             double ItemAliqSubst = 0;
-            double valorISBST = 0;
+            double vICMSST = 0;
 
             string regimeApuracao = string.Empty;
             int finalidade = 1;
             string uFEmb = "";
             string cLocEmb = "";
             double valorII = 0;
-            string complemEmpresa = "";
+            string benefFiscal = "";
 
             Classe.Sessao = _sessaoAmbiente;
             OracleConnection conPEDV = Classe.ConexaoBanco();
@@ -111,9 +111,7 @@ namespace QuavoVex
             {
                 conPEDV.Open();
 
-                OracleDataReader dados = Classe.DBReader();
-
-                dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = comPEDV.ExecuteReader();
                 dados.Read();
 
                 if (Convert.ToInt32(dados["retorno"].ToString()) == -1)
@@ -154,9 +152,7 @@ namespace QuavoVex
                 conPEDV.Open();
 
 
-                OracleDataReader dados = Classe.DBReader();
-
-                dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = comPEDV.ExecuteReader();
                 while (dados.Read())
                 {
                     string chavenfe = dados["chave_nfe"].ToString();
@@ -188,7 +184,7 @@ namespace QuavoVex
                     ide_serie = Convert.ToInt32(_numeroSerie);
                     ide_nNF = pNotaFiscal;
 
-                    complemEmpresa = dados["benef_fiscal"].ToString();
+                    benefFiscal = dados["benef_fiscal"].ToString();
 
                     if (emi_CNPJ.Length < 14)
                     {
@@ -237,7 +233,7 @@ namespace QuavoVex
                     cfopServico = Convert.ToInt32(dados["cfop_servico"].ToString());
                     codigoibgeiss = dados["codigo_ibge_iss"].ToString();
 
-                    issAliquota = Convert.ToDouble(dados["COD_ISSQN"].ToString());
+                    codigoServicoIss = Convert.ToDouble(dados["COD_ISSQN"].ToString());
                     valorNota = Convert.ToDouble(dados["valor_nota"].ToString());
 
                     if (ide_verProc == "2.00")
@@ -267,17 +263,17 @@ namespace QuavoVex
                     string ide_dSaiEnt310 = dados["DATA_SAIDA_NFE_310"].ToString();
 
                     string cmunfg = dados["CODIGO_IBGE_EMPRESA"].ToString();
-                    int finalidade2 = _tipoLayout;
-                    int tipoAmbiente2 = _tipoAmbiente;
+                    int tipoImpressao = _tipoLayout;
+                    int tipoAmbiente = _tipoAmbiente;
                     finalidade = Convert.ToInt32(dados["FINALIDADE_NFE"].ToString());
                     int tipoEmissao = cbTpEmissao.SelectedIndex + 1;
-                    int indPres = 0;
+                    int procEmi = 0;
                     string tagNFrefs = "";
                     string chaveNFEref = "";
                     int nNFref = Convert.ToInt32(dados["complemento_ref_nf"].ToString());
-                    string serieref1 = dados["COMPLEMENTO_REF_SERIE"].ToString();
-                    int tpOperacao = Convert.ToInt32(dados["tipo_consumidor"].ToString());
-                    int tpConsumidor = Convert.ToInt32(dados["consumidor_presente"].ToString());
+                    string serieNFref = dados["COMPLEMENTO_REF_SERIE"].ToString();
+                    int indFinal = Convert.ToInt32(dados["tipo_consumidor"].ToString());
+                    int indPres = Convert.ToInt32(dados["consumidor_presente"].ToString());
 
                     string ecf = dados["cupom_fiscal"].ToString();
 
@@ -294,7 +290,7 @@ namespace QuavoVex
 
                     }
 
-                    int tempx = 1;
+                    int etapaComplementar = 1;
                     if (finalidade == 2 | finalidade == 3)
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -307,30 +303,28 @@ namespace QuavoVex
                         comNFREF.Parameters.Add("p_serie", OracleType.VarChar, 5).Value = _numeroSerie;
 
                         comNFREF.Parameters.Add("cur_nfe_complemetar", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        tempx = 2;
+                        etapaComplementar = 2;
                         try
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = Classe.DBReader();
-
-                            dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             dadosNFREF.Read();
-                            tempx = 3;
-                            string ide_dEmi1 = dadosNFREF["emissao"].ToString();
-                            tempx = 4;
-                            string emi_cpfcnpj1 = dadosNFREF["cpf_cnpj"].ToString();
-                            tempx = 5;
-                            int ide_mod1 = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                            tempx = 6;
+                            etapaComplementar = 3;
+                            string dEmiNFref = dadosNFREF["emissao"].ToString();
+                            etapaComplementar = 4;
+                            string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
+                            etapaComplementar = 5;
+                            int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
+                            etapaComplementar = 6;
                             chaveNFEref = dadosNFREF["chave_nfe"].ToString();
-                            tempx = 7;
+                            etapaComplementar = 7;
                             if (ide_verProc == "2.00")
                             {
-                                tempx = 8;
+                                etapaComplementar = 8;
                                 if (chaveNFEref.Length < 1)
                                 {
-                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), nNFref);
+                                    tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
                                 }
                                 else
                                 {
@@ -339,10 +333,10 @@ namespace QuavoVex
                             }
                             else
                             {
-                                tempx = 9;
+                                etapaComplementar = 9;
                                 if (chaveNFEref.Length < 1)
                                 {
-                                    tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi1, emi_cpfcnpj1, ide_mod1, Convert.ToInt32(_numeroSerie), Convert.ToInt32(nNFref));
+                                    tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
                                 }
                                 else
                                 {
@@ -356,7 +350,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + tempx + " NF" + nNFref + " serie " + serieref1, ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + etapaComplementar + " NF" + nNFref + " serie " + serieNFref, ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -366,7 +360,7 @@ namespace QuavoVex
                             conNFREF.Dispose();
                         }
                     }
-                    int tempDev = 0;
+                    int etapaDevolucao = 0;
                     if ((ecf.Length == 0) & (finalidade == 4))
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -380,23 +374,21 @@ namespace QuavoVex
 
                         comNFREF.Parameters.Add("cur_nfe_devolucao", OracleType.Cursor).Direction = ParameterDirection.Output;
 
-                        tempDev = 1;
+                        etapaDevolucao = 1;
                         try
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = Classe.DBReader();
-
-                            dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
                             while (dadosNFREF.Read())
                             {
-                                tempDev = 2;
-                                string ide_dEmi2 = dadosNFREF["emissao"].ToString();
-                                tempDev = 3;
-                                string emi_cpfcnpj = dadosNFREF["cpf_cnpj"].ToString();
-                                tempDev = 4;
-                                int ide_mod2 = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                                tempDev = 5;
+                                etapaDevolucao = 2;
+                                string dEmiNFref = dadosNFREF["emissao"].ToString();
+                                etapaDevolucao = 3;
+                                string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
+                                etapaDevolucao = 4;
+                                int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
+                                etapaDevolucao = 5;
                                 try
                                 {
                                     chaveNFEref = dadosNFREF["chave_nfe_devolucao"].ToString();
@@ -405,17 +397,17 @@ namespace QuavoVex
                                 {
                                     chaveNFEref = "";
                                 }
-                                tempDev = 6;
+                                etapaDevolucao = 6;
                                 if (ide_verProc == "2.00")
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        tempDev = 7;
-                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(serieref1), nNFref);
+                                        etapaDevolucao = 7;
+                                        tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        tempDev = 8;
+                                        etapaDevolucao = 8;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
 
@@ -425,12 +417,12 @@ namespace QuavoVex
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        tempDev = 9;
-                                        tagNFrefs += util2G.NFRef(ide_cUF, ide_dEmi2, emi_cpfcnpj, ide_mod2, Convert.ToInt32(serieref1), nNFref);
+                                        etapaDevolucao = 9;
+                                        tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        tempDev = 10;
+                                        etapaDevolucao = 10;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
                                 }
@@ -442,7 +434,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, tempDev.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, etapaDevolucao.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -461,8 +453,8 @@ namespace QuavoVex
                     string nNF = Convert.ToString(ide_nNF).Trim();
                     string cNF = "";
                     _codigoseguranca = "Belvebex";
-                    string _cnf = "";
-                    string _cdv = "";
+                    string cNFGerado = "";
+                    string dvGerado = "";
 
                     //CRIA CHAVE DE ACESSO DA NOTA FISCAL
 
@@ -520,20 +512,20 @@ namespace QuavoVex
 
                         if (ide_verProc == "2.00")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         else if (ide_verProc == "3.10")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
 
                         }
                         else if (ide_verProc == "4.00")
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe2G(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, tpEmis, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         else
                         {
-                            verGerarChaveNFe = util2G.CriaChaveNFe(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, _codigoseguranca, ref cNF, ref _cnf, ref _cdv, ref _chaveNFE);
+                            verGerarChaveNFe = util2G.CriaChaveNFe(cUF, ano, mes, emi_CNPJ, mod, serie, nNF, _codigoseguranca, ref cNF, ref cNFGerado, ref dvGerado, ref _chaveNFE);
                         }
                         if (verGerarChaveNFe != 5601)
                         {
@@ -545,28 +537,28 @@ namespace QuavoVex
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Criando chave NFe: Não foi possível criar Chave NFe.", cNF, string.Empty);
                             return enviaLote;
                         }
-                        cChaveNFE = Convert.ToInt32(_cnf);
-                        cDV = Convert.ToInt32(_cdv);
+                        cChaveNFE = Convert.ToInt32(cNFGerado);
+                        cDV = Convert.ToInt32(dvGerado);
                     }
-                    OracleDataReader dados2 = Classe.DBReader();
-                    OracleCommand comPEDV2 = Classe.ConexaoComando("pkgnfe.nfe_grava_chave");
-                    comPEDV2.Connection = conPEDV;
-                    comPEDV2.CommandType = CommandType.StoredProcedure;
-                    comPEDV2.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
-                    comPEDV2.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
-                    comPEDV2.Parameters.Add("p_nota_fiscal", OracleType.Number, 8).Value = pNotaFiscal;
-                    comPEDV2.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
-                    comPEDV2.Parameters.Add("p_chave_nfe", OracleType.VarChar, 44).Value = _chaveNFE;
-                    comPEDV2.Parameters.Add("cur_nfe_grava_chave", OracleType.Cursor).Direction = ParameterDirection.Output;
+                    OracleDataReader dadosGravaChave = Classe.DBReader();
+                    OracleCommand comGravaChave = Classe.ConexaoComando("pkgnfe.nfe_grava_chave");
+                    comGravaChave.Connection = conPEDV;
+                    comGravaChave.CommandType = CommandType.StoredProcedure;
+                    comGravaChave.Parameters.Add("p_empresa", OracleType.Number, 3).Value = _empresa;
+                    comGravaChave.Parameters.Add("p_filial", OracleType.Number, 3).Value = _filial;
+                    comGravaChave.Parameters.Add("p_nota_fiscal", OracleType.Number, 8).Value = pNotaFiscal;
+                    comGravaChave.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
+                    comGravaChave.Parameters.Add("p_chave_nfe", OracleType.VarChar, 44).Value = _chaveNFE;
+                    comGravaChave.Parameters.Add("cur_nfe_grava_chave", OracleType.Cursor).Direction = ParameterDirection.Output;
 
                     try
                     {
-                        dados2 = comPEDV2.ExecuteReader();
+                        dadosGravaChave = comGravaChave.ExecuteReader();
 
-                        dados2.Read();
+                        dadosGravaChave.Read();
 
-                        string mensagem = dados2["mensagem"].ToString();
-                        int retorno = Convert.ToInt32(dados2["retorno"].ToString());
+                        string mensagem = dadosGravaChave["mensagem"].ToString();
+                        int retorno = Convert.ToInt32(dadosGravaChave["retorno"].ToString());
 
 
                         if (retorno == -1)
@@ -581,8 +573,8 @@ namespace QuavoVex
                     }
                     catch (Exception ex)
                     {
-                        comPEDV2.Dispose();
-                        dados2.Dispose();
+                        comGravaChave.Dispose();
+                        dadosGravaChave.Dispose();
                         conPEDV.Close();
                         conPEDV.Dispose();
                         _flagErroNota = true;
@@ -591,8 +583,8 @@ namespace QuavoVex
                     }
                     finally
                     {
-                        comPEDV2.Dispose();
-                        dados2.Dispose();
+                        comGravaChave.Dispose();
+                        dadosGravaChave.Dispose();
                     }
 
                     //tagIde
@@ -618,26 +610,26 @@ namespace QuavoVex
                     if (ecf.Length > 0)
                     {
                         idDest = 1;
-                        tpOperacao = 1;
-                        tpConsumidor = 1;
+                        indFinal = 1;
+                        indPres = 1;
                     }
 
                     //ide_tag (constroi a tag ide conforme a versao do xml)
                     if (ide_verProc == "2.00")
                     {
-                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, indPres, ide_verProc, dhCont, xJust);
+                        tagIde = util2G.identificador2G(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, hSaiEnt, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, procEmi, ide_verProc, dhCont, xJust);
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust);
+                        tagIde = util2G.identificador300(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indFinal, indPres, procEmi, ide_verProc, dhCont310, xJust);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, tpOperacao, tpConsumidor, indPres, ide_verProc, dhCont310, xJust, ide_indIntermed);
+                        tagIde = util2G.identificador202006(ide_cUF, cChaveNFE, naturezaOperacao, ide_mode, ide_serie, ide_nNF, ide_dEmi310, ide_dSaiEnt310, modalidade, idDest, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, indFinal, indPres, procEmi, ide_verProc, dhCont310, xJust, ide_indIntermed);
                     }
                     else
                     {
-                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, finalidade2, tipoEmissao, cDV, tipoAmbiente2, finalidade, indPres, ide_verProc);
+                        tagIde = util2G.identificador(ide_cUF, cChaveNFE, naturezaOperacao, indicacaoPagto, ide_mode, ide_serie, ide_nNF, dataEmissAux, dataSaiAux, modalidade, cmunfg, tagNFrefs, tipoImpressao, tipoEmissao, cDV, tipoAmbiente, finalidade, procEmi, ide_verProc);
                     }
 
                     if (dados["CPF_CNPJ_DESTINATARIO"].ToString().Length < 14)
@@ -720,8 +712,7 @@ namespace QuavoVex
                         tagDest = util2G.destinatario(destCNPJ, destCPF, destNome, destEndereco, destNumero, destComple, destBairro, destCidCod, destCid, destUF, destCEP, destPaisCod, destPaisNome, destFone, destIE, destISUF);
                     }
 
-                    string frete = dados["FRETE"].ToString();
-                    modFrete = frete;
+                    modFrete = dados["FRETE"].ToString();
 
                     if (ecf.Length > 0)
                     {
@@ -744,7 +735,7 @@ namespace QuavoVex
                     transpEnder = dados["ENDERECO_TRANSP"].ToString().Replace("&", "&amp;");
                     transpMun = dados["CIDADE_TRANSP"].ToString();
                     transpUF = dados["UF_TRANSP"].ToString();
-                    antt = dados["PLACA"].ToString();
+                    veicPlaca = dados["PLACA"].ToString();
                     veicUF = dados["UF_TRANSP"].ToString();
                     veicRNTRC = "";
                     trav_qVol = Convert.ToDouble(dados["QTDE_ESPECIE"].ToString());
@@ -830,7 +821,7 @@ namespace QuavoVex
             double vFCPUFDest = 0;
             double vICMSUFDest = 0;
             double vICMSUFRemet = 0;
-            int tempFor = 1;
+            int etapaItem = 1;
 
             OracleCommand ocNFeItens = Classe.ConexaoComando("pkgNFE.NFE_ITENS_VENDA");
             ocNFeItens.Connection = conPEDV;
@@ -843,41 +834,40 @@ namespace QuavoVex
             ocNFeItens.Parameters.Add("cur_itens_venda", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader destx = Classe.DBReader();
-                destx = ocNFeItens.ExecuteReader();
-                while (destx.Read())
+                OracleDataReader dadosItens = ocNFeItens.ExecuteReader();
+                while (dadosItens.Read())
                 {
                     notaItem++;
-                    tempFor = 2;
-                    string ServicoItem = destx["tipo_produto"].ToString().ToUpper();
-                    string codigoItem = destx["produto"].ToString();
-                    string barraItem = destx["codigo_barra"].ToString();
-                    string descricaoItem = destx["descricao"].ToString().Replace("&", "&amp;");
-                    string fiscalItem = destx["classif_fiscal"].ToString();
+                    etapaItem = 2;
+                    string ServicoItem = dadosItens["tipo_produto"].ToString().ToUpper();
+                    string codigoItem = dadosItens["produto"].ToString();
+                    string barraItem = dadosItens["codigo_barra"].ToString();
+                    string descricaoItem = dadosItens["descricao"].ToString().Replace("&", "&amp;");
+                    string fiscalItem = dadosItens["classif_fiscal"].ToString();
 
-                    aliquotaDesonerado = Convert.ToDouble(destx["PERC_ICMS_SN"].ToString());
+                    pMVAST = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
 
                     string extipiItem = "";
-                    if (destx["extipi"].ToString().Length >= 1)
+                    if (dadosItens["extipi"].ToString().Length >= 1)
                     {
-                        extipiItem = destx["extipi"].ToString();
+                        extipiItem = dadosItens["extipi"].ToString();
                     }
 
-                    int generoItem = Convert.ToInt32(destx["genero_produto_ncm"].ToString());
-                    int cfopItem = destx["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(destx["cfop"].ToString());
-                    string unidadeItem = destx["unidade_com"].ToString();
-                    string qtdeItem = destx["qtde_com"].ToString().Trim();
-                    double qtdeitem2 = Convert.ToDouble(destx["qtde_com"].ToString().Trim());
-                    string preco_comissao = destx["preco_unitario_com"].ToString();
-                    double preco_unitario = Convert.ToDouble(destx["preco_unitario"].ToString());
-                    double valorItem2 = Convert.ToDouble(destx["valor_item"].ToString());
+                    int generoItem = Convert.ToInt32(dadosItens["genero_produto_ncm"].ToString());
+                    int cfopItem = dadosItens["cfop"].ToString().Length == 0 ? 0 : Convert.ToInt32(dadosItens["cfop"].ToString());
+                    string unidadeItem = dadosItens["unidade_com"].ToString();
+                    string qtdeItem = dadosItens["qtde_com"].ToString().Trim();
+                    double qtdeItemValor = Convert.ToDouble(dadosItens["qtde_com"].ToString().Trim());
+                    string valorUnitCom = dadosItens["preco_unitario_com"].ToString();
+                    double preco_unitario = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
+                    double valorItem = Convert.ToDouble(dadosItens["valor_item"].ToString());
 
                     if (valorNota == 0)
                     {
-                        preco_comissao = "0";
-                        valorItem2 = 0;
+                        valorUnitCom = "0";
+                        valorItem = 0;
                     }
-                    tempFor = 3;
+                    etapaItem = 3;
                     if (cfopItem == 0)
                     {
                         if (ServicoItem == "S")
@@ -892,14 +882,14 @@ namespace QuavoVex
                     double baseCalcItem;
                     if (ServicoItem != "S")
                     {
-                        baseCalcItem = Convert.ToDouble(destx["base_icms"].ToString());
+                        baseCalcItem = Convert.ToDouble(dadosItens["base_icms"].ToString());
                     }
                     else
                     {
                         baseCalcItem = 0;
                     }
                     double baseCalcICMS = baseCalcItem;
-                    tempFor = 4;
+                    etapaItem = 4;
 
                     // Declaracao de importacao
                     string numeroDI = string.Empty;
@@ -916,7 +906,6 @@ namespace QuavoVex
                     string ufEncomendante = string.Empty;
                     string drawbackAdicao = string.Empty;
 
-                    OracleDataReader dadosDI = Classe.DBReader();
                     OracleCommand comDI = Classe.ConexaoComando("pkgnfe.nfe_di");
                     comDI.Connection = conPEDV;
                     comDI.CommandType = CommandType.StoredProcedure;
@@ -926,10 +915,10 @@ namespace QuavoVex
                     comDI.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comDI.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comDI.Parameters.Add("cur_nfe_DI", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    dadosDI = comDI.ExecuteReader();
+                    OracleDataReader dadosDI = comDI.ExecuteReader();
                     while (dadosDI.Read())
                     {
-                        tempFor = 5;
+                        etapaItem = 5;
                         numeroDI = dadosDI["numero_di"].ToString();
                         DateTime dataRegistro = Convert.ToDateTime(dadosDI["data_registro"].ToString());
                         localDesembaraco = dadosDI["local_desembaraco"].ToString();
@@ -977,8 +966,7 @@ namespace QuavoVex
                         int sequenciaAdicao = 0;
                         string codigoFabricante = string.Empty;
                         double valorDescontoDI = 0;
-                        tempFor = 51;
-                        OracleDataReader dadosAdicao = Classe.DBReader();
+                        etapaItem = 51;
                         OracleCommand comAdicao = Classe.ConexaoComando("pkgnfe.nfe_di_adicao");
                         comAdicao.Connection = conPEDV;
                         comAdicao.CommandType = CommandType.StoredProcedure;
@@ -989,10 +977,10 @@ namespace QuavoVex
                         comAdicao.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                         comAdicao.Parameters.Add("p_numero_di", OracleType.VarChar, 10).Value = numeroDI;
                         comAdicao.Parameters.Add("cur_nfe_di_adicao", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        dadosAdicao = comAdicao.ExecuteReader();
+                        OracleDataReader dadosAdicao = comAdicao.ExecuteReader();
                         while (dadosAdicao.Read())
                         {
-                            tempFor = 6;
+                            etapaItem = 6;
                             numeroAdicao = Convert.ToInt32(dadosAdicao["numero_adicao"].ToString());
                             sequenciaAdicao = Convert.ToInt32(dadosAdicao["sequencia"].ToString());
                             codigoFabricante = dadosAdicao["codigo_fabricante"].ToString();
@@ -1026,9 +1014,8 @@ namespace QuavoVex
                     }
 
                     //produto anp
-                    tempFor = 7;
+                    etapaItem = 7;
                     string tagComb = string.Empty;
-                    OracleDataReader dadosComb = Classe.DBReader();
                     OracleCommand comComb = Classe.ConexaoComando("pkgnfe.nfe_Comb");
                     comComb.Connection = conPEDV;
                     comComb.CommandType = CommandType.StoredProcedure;
@@ -1038,18 +1025,18 @@ namespace QuavoVex
                     comComb.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comComb.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comComb.Parameters.Add("cur_nfe_Comb", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    dadosComb = comComb.ExecuteReader();
+                    OracleDataReader dadosComb = comComb.ExecuteReader();
                     while (dadosComb.Read())
                     {
                         if (dadosComb["prod_anp"].ToString().Length > 0)
                         {
-                            tempFor = 8;
+                            etapaItem = 8;
                             string cProdANP = dadosComb["prod_anp"].ToString();
                             string CODIF_nota = dadosComb["reg_codif"].ToString();
                             double qTemp_nota = Convert.ToDouble(dadosComb["qtde_temp"].ToString());
                             string UFCons_nota = dadosComb["uf_consumo"].ToString();
-                            double vBCProd_nota = Convert.ToDouble(dadosComb["base_cide"].ToString().Trim());
-                            double pCIDE_nota = Convert.ToDouble(dadosComb["perc_cide"].ToString().Trim());
+                            double qBCProd_nota = Convert.ToDouble(dadosComb["base_cide"].ToString().Trim());
+                            double vAliqProd_nota = Convert.ToDouble(dadosComb["perc_cide"].ToString().Trim());
                             double vCIDE_nota = Convert.ToDouble(dadosComb["valor_cide"].ToString().Trim());
                             string complementoComb = "";
                             string descANP_nota = descricaoItem;
@@ -1060,47 +1047,45 @@ namespace QuavoVex
                             if (cProdANP == "210203001")
                             {
                                 pGLP = 100;
-                                vPart = Convert.ToDouble(destx["preco_unitario_2"].ToString());
+                                vPart = Convert.ToDouble(dadosItens["preco_unitario_2"].ToString());
                             }
                             if (ide_verProc == "3.10")
                             {
-                                tagComb += util2G.comb310(cProdANP, 0, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota);
+                                tagComb += util2G.comb310(cProdANP, 0, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota);
                             }
                             else if (ide_verProc == "4.00")
                             {
-                                tagComb += util2G.comb400(cProdANP, descANP_nota, pGLP, pGNn, pGNi, vPart, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota, complementoComb);
+                                tagComb += util2G.comb400(cProdANP, descANP_nota, pGLP, pGNn, pGNi, vPart, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota, complementoComb);
                             }
                             else
                             {
-                                tagComb += util2G.comb2G(cProdANP, CODIF_nota, qTemp_nota, UFCons_nota, vBCProd_nota, pCIDE_nota, vCIDE_nota);
+                                tagComb += util2G.comb2G(cProdANP, CODIF_nota, qTemp_nota, UFCons_nota, qBCProd_nota, vAliqProd_nota, vCIDE_nota);
                             }
                         }
                     }
-                    tempFor = 9;
-                    string barraTrib = "";
-                    barraTrib = barraItem;
-                    string unidadeTrib = destx["unidade"].ToString();
-                    qtdeTrib = destx["qtde_2"].ToString().Trim();
-                    qtdeTribValor = Convert.ToDouble(destx["qtde"].ToString().Trim());
-                    valorUnitTrib = destx["preco_unitario_2"].ToString();
-                    precoUnitTrib = Convert.ToDouble(destx["preco_unitario"].ToString());
-                    valorFrete = Convert.ToDouble(destx["valor_frete"].ToString());
-                    valorSeguro = Convert.ToDouble(destx["valor_seguro"].ToString());
-                    valorDesconto = Convert.ToDouble(destx["valor_desconto"].ToString());
+                    etapaItem = 9;
+                    string barraTrib = barraItem;
+                    string unidadeTrib = dadosItens["unidade"].ToString();
+                    qtdeTrib = dadosItens["qtde_2"].ToString().Trim();
+                    qtdeTribValor = Convert.ToDouble(dadosItens["qtde"].ToString().Trim());
+                    valorUnitTrib = dadosItens["preco_unitario_2"].ToString();
+                    precoUnitTrib = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
+                    valorFrete = Convert.ToDouble(dadosItens["valor_frete"].ToString());
+                    valorSeguro = Convert.ToDouble(dadosItens["valor_seguro"].ToString());
+                    valorDesconto = Convert.ToDouble(dadosItens["valor_desconto"].ToString());
                     string tagDIProduto = tagDI;
-                    string infAdAux = "";
-                    double valorAcessorias = 0;
-                    valorAcessorias = Convert.ToDouble(destx["valor_outras_despesas"].ToString());
-                    tempFor = 10;
+                    string tagEspecifico = "";
+                    double valorAcessorias = Convert.ToDouble(dadosItens["valor_outras_despesas"].ToString());
+                    etapaItem = 10;
                     int indTot = 1;
-                    string xPed = destx["ordem_compra"].ToString();
-                    string nItemPed = destx["item_ordem_compra"].ToString();
+                    string xPed = dadosItens["ordem_compra"].ToString();
+                    string nItemPed = dadosItens["item_ordem_compra"].ToString();
                     string NVE = "";
                     string nFCI = "";
-                    string drawback = destx["drawback"].ToString();
-                    string regExportacao = destx["reg_exportacao"].ToString();
-                    string chaveExportacao = destx["chave_exportacao"].ToString();
-                    string qtdeExportacao = destx["qtde_exportacao"].ToString();
+                    string drawback = dadosItens["drawback"].ToString();
+                    string regExportacao = dadosItens["reg_exportacao"].ToString();
+                    string chaveExportacao = dadosItens["chave_exportacao"].ToString();
+                    string qtdeExportacao = dadosItens["qtde_exportacao"].ToString();
                     string tagExportaItem = "";
                     if (cfopItem == 7127 && drawback.Length == 0)
                     {
@@ -1110,11 +1095,11 @@ namespace QuavoVex
                     {
                         tagExportaItem = util2G.detExport(drawback, regExportacao, chaveExportacao, qtdeExportacao);
                     }
-                    CEST_Opc = destx["CEST_Opc"].ToString();
-                    tempFor = 11;
+                    CEST_Opc = dadosItens["CEST_Opc"].ToString();
+                    etapaItem = 11;
 
-                    int tpOperacao2 = 0;
-                    string chSSp = "";
+                    int tpOp = 0;
+                    string chassi = "";
                     string cCor = "";
                     string xCor = "";
                     string pot = "";
@@ -1140,181 +1125,180 @@ namespace QuavoVex
 
                     try
                     {
-                        tpOperacao2 = Convert.ToInt16(destx["tipo_operacao"].ToString());
+                        tpOp = Convert.ToInt16(dadosItens["tipo_operacao"].ToString());
                     }
                     catch { }
                     try
                     {
-                        chSSp = destx["chassi"].ToString();
+                        chassi = dadosItens["chassi"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cCor = destx["cor_codigo"].ToString();
+                        cCor = dadosItens["cor_codigo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        xCor = destx["cor_descricao"].ToString();
+                        xCor = dadosItens["cor_descricao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pot = destx["potencia"].ToString();
+                        pot = dadosItens["potencia"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cilin = destx["cilindradas"].ToString();
+                        cilin = dadosItens["cilindradas"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pesoL = destx["peso_liquido"].ToString();
+                        pesoL = dadosItens["peso_liquido"].ToString();
                     }
                     catch { }
                     try
                     {
-                        pesoB = destx["peso_bruto"].ToString();
+                        pesoB = dadosItens["peso_bruto"].ToString();
                     }
                     catch { }
                     try
                     {
-                        nSerie = destx["serial"].ToString();
+                        nSerie = dadosItens["serial"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpComb = destx["tipo_combustivel"].ToString();
+                        tpComb = dadosItens["tipo_combustivel"].ToString();
                     }
                     catch { }
                     try
                     {
-                        nMotor = destx["numero_motor"].ToString();
+                        nMotor = dadosItens["numero_motor"].ToString();
                     }
                     catch { }
                     try
                     {
-                        CMT = destx["cmt"].ToString();
+                        CMT = dadosItens["cmt"].ToString();
                     }
                     catch { }
                     try
                     {
-                        dist = destx["distancia_eixos"].ToString();
+                        dist = dadosItens["distancia_eixos"].ToString();
                     }
                     catch { }
                     try
                     {
-                        anoMod = destx["ano_modelo"].ToString();
+                        anoMod = dadosItens["ano_modelo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        anoFab = destx["ano_fabricacao"].ToString();
+                        anoFab = dadosItens["ano_fabricacao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpPint = destx["tipo_pintura"].ToString();
+                        tpPint = dadosItens["tipo_pintura"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpVeic = destx["tipo_veiculo"].ToString();
+                        tpVeic = dadosItens["tipo_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        espVeic = destx["especie_veiculo"].ToString();
+                        espVeic = dadosItens["especie_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        VIN = destx["vin"].ToString();
+                        VIN = dadosItens["vin"].ToString();
                     }
                     catch { }
                     try
                     {
-                        condVeic = destx["condicao_veiculo"].ToString();
+                        condVeic = dadosItens["condicao_veiculo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cModelo = destx["codigo_modelo"].ToString();
+                        cModelo = dadosItens["codigo_modelo"].ToString();
                     }
                     catch { }
                     try
                     {
-                        cCorPint = destx["cor_denatran"].ToString();
+                        cCorPint = dadosItens["cor_denatran"].ToString();
                     }
                     catch { }
                     try
                     {
-                        lotacao = destx["lotacao"].ToString();
+                        lotacao = dadosItens["lotacao"].ToString();
                     }
                     catch { }
                     try
                     {
-                        tpRestricao = destx["tipo_restricao"].ToString();
+                        tpRestricao = dadosItens["tipo_restricao"].ToString();
                     }
                     catch { }
 
 
                     // veicProd
-                    if (chSSp.Length > 0)
+                    if (chassi.Length > 0)
                     {
-                        string veicTagProduto = util2G.veicProd2G(tpOperacao2, chSSp, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
-                        infAdAux = veicTagProduto;
+                        tagEspecifico = util2G.veicProd2G(tpOp, chassi, cCor, xCor, pot, cilin, pesoL, pesoB, nSerie, tpComb, nMotor, CMT, dist, anoMod, anoFab, tpPint, tpVeic, espVeic, VIN, condVeic, cModelo, cCorPint, lotacao, tpRestricao);
                     }
 
                     string txtProduto = string.Empty;
                     string tagrastro = string.Empty;
-                    string tp_rastreamento = "";
+                    string cAgreg = "";
                     if (ServicoItem == "S")
                     {
                         indTot = 0;
                     }
                     else
                     {
-                        tempFor = 12;
+                        etapaItem = 12;
                         try
                         {
-                            med_nLote = destx["lote_estoque"].ToString();
-                            tempFor = 13;
+                            med_nLote = dadosItens["lote_estoque"].ToString();
+                            etapaItem = 13;
                             if (med_nLote.Length > 0)
                             {
-                                tempFor = 14;
-                                med_nLote = destx["lote_estoque"].ToString();
-                                tempFor = 15;
-                                DateTime med_dVal310 = Convert.ToDateTime(destx["lote_validade"].ToString());
-                                tempFor = 16;
+                                etapaItem = 14;
+                                med_nLote = dadosItens["lote_estoque"].ToString();
+                                etapaItem = 15;
+                                DateTime med_dVal310 = Convert.ToDateTime(dadosItens["lote_validade"].ToString());
+                                etapaItem = 16;
                                 DateTime med_fab310;
 
                                 try
                                 {
-                                    tempFor = 17;
-                                    med_fab310 = Convert.ToDateTime(destx["lote_fabricacao"].ToString());
+                                    etapaItem = 17;
+                                    med_fab310 = Convert.ToDateTime(dadosItens["lote_fabricacao"].ToString());
                                 }
                                 catch
                                 {
-                                    tempFor = 18;
+                                    etapaItem = 18;
                                     med_fab310 = DateTime.Now;
                                 }
-                                tempFor = 19;
-                                med_vPMC = Convert.ToDouble(destx["preco_unitario"].ToString());
-                                tempFor = 20;
-                                med_qLote = qtdeitem2 / 10000;
-                                tempFor = 16;
+                                etapaItem = 19;
+                                med_vPMC = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
+                                etapaItem = 20;
+                                med_qLote = qtdeItemValor / 10000;
+                                etapaItem = 16;
                                 if (ide_verProc == "3.10")
                                 {
                                     tagprodMed = util2G.med(med_nLote, med_qLote, med_fab310, med_dVal310, med_vPMC);
-                                    infAdAux = tagprodMed;
+                                    tagEspecifico = tagprodMed;
                                 }
 
-                                tempFor = 17;
+                                etapaItem = 17;
                                 if (ide_verProc == "4.00")
                                 {
-                                    tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, tp_rastreamento);
+                                    tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, cAgreg);
                                 }
 
                             }
@@ -1328,44 +1312,44 @@ namespace QuavoVex
                             tagprodMed = "";
                         }
                     }
-                    tempFor = 12;
+                    etapaItem = 12;
 
                     string indEscala = "";
                     string cnpjFabricante = "";
-                    string compCombST = "";
+                    string cBenef = "";
 
                     // codigo de beneficio fiscal
 
-                    sitTribAux = destx["SITUACAO_TRIBUTARIA"].ToString();
-                    complemEmpresa = destx["benef_fiscal"].ToString();
+                    sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
+                    benefFiscal = dadosItens["benef_fiscal"].ToString();
                     if ((_siglaWS == "PR"))
                     {
                         if ((sitTribAux == "051") | (sitTribAux == "51"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "041") | (sitTribAux == "41"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "050") | (sitTribAux == "50"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                         if ((sitTribAux == "020") | (sitTribAux == "20"))
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                             if ((fiscalItem == "72162100") | (fiscalItem == "72143000") | (fiscalItem == "72149100") | (fiscalItem == "72149910") | (fiscalItem == "72149990") | (fiscalItem == "72161000") | (fiscalItem == "72162100") | (fiscalItem == "72162200") | (fiscalItem == "72163100") | (fiscalItem == "72163200") | (fiscalItem == "72164010") | (fiscalItem == "72169100"))
                             {
-                                compCombST = "PR820013";
+                                cBenef = "PR820013";
                             }
                         }
                     }
                     else
                     {
-                        if (complemEmpresa.Length > 0)
+                        if (benefFiscal.Length > 0)
                         {
-                            compCombST = complemEmpresa;
+                            cBenef = benefFiscal;
                         }
                     }
 
@@ -1373,39 +1357,38 @@ namespace QuavoVex
                     string indBemSped = "N";
                     string tagCredPresumido = "";
 
-                    string _parametroSql = " select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1243, 'N') from dual";
+                    string parametroSql = " select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1243, 'N') from dual";
 
-                    indBemSped = (Classe.DBRetornaValor(_parametroSql));
+                    indBemSped = (Classe.DBRetornaValor(parametroSql));
 
-                    if (indBemSped == "S" && complemEmpresa.Length > 0)
+                    if (indBemSped == "S" && benefFiscal.Length > 0)
                     {
-                        double perRedST = 0;
-                        double _vrWLowSt = 0;
+                        double percCredPresumido = 0;
+                        double valorCredPresumido = 0;
 
-                        aliqICMS = Convert.ToDouble(destx["perc_icms"].ToString());
-                        valorIcms = Convert.ToDouble(destx["valor_icms"].ToString());
+                        aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
+                        valorIcms = Convert.ToDouble(dadosItens["valor_icms"].ToString());
 
                         if (aliqICMS == 17)
                         {
-                            perRedST = 75;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 75;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
 
                         }
                         if (aliqICMS == 12)
                         {
-                            perRedST = 64.583;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 64.583;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
                         }
                         if (aliqICMS == 7)
                         {
-                            perRedST = 39.285;
-                            _vrWLowSt = (Math.Round(((valorIcms * perRedST) / 100), 2));
+                            percCredPresumido = 39.285;
+                            valorCredPresumido = (Math.Round(((valorIcms * percCredPresumido) / 100), 2));
                         }
 
-                        if (perRedST > 0)
+                        if (percCredPresumido > 0)
                         {
-                            string tagpAjuste = util2G.CredPresumido(complemEmpresa, perRedST, _vrWLowSt);
-                            tagCredPresumido = tagpAjuste;
+                            tagCredPresumido = util2G.CredPresumido(benefFiscal, percCredPresumido, valorCredPresumido);
                         }
                     }
 
@@ -1440,54 +1423,54 @@ namespace QuavoVex
 
                     if (ide_verProc == "2.00")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, infAdAux, xPed, Convert.ToInt16(nItemPed));
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produto2G(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagEspecifico, xPed, Convert.ToInt16(nItemPed));
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI);
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produtoNT2015003(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, tagEspecifico, xPed, nItemPed, nFCI);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        infAdAux += tagComb;
-                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, compCombST, extipiItem, cfopItem, unidadeItem, qtdeItem, preco_comissao, valorItem2, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, infAdAux, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
+                        tagEspecifico += tagComb;
+                        txtProduto = util2G.produtoNT2019001(codigoItem, barraItem, descricaoItem, fiscalItem, NVE, CEST_Opc, indEscala, cnpjFabricante, cBenef, extipiItem, cfopItem, unidadeItem, qtdeItem, valorUnitCom, valorItem, barraTrib, unidadeTrib, qtdeTrib, valorUnitTrib, valorFrete, valorSeguro, valorDesconto, valorAcessorias, indTot, tagDIProduto, tagExportaItem, tagEspecifico, xPed, nItemPed, nFCI, tagrastro, tagCredPresumido);
                     }
                     else
                     {
-                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeitem2, preco_unitario, valorItem2, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, infAdAux);
+                        txtProduto = util2G.produto(codigoItem, barraItem, descricaoItem, fiscalItem, extipiItem, generoItem, cfopItem, unidadeItem, qtdeItemValor, preco_unitario, valorItem, barraTrib, unidadeTrib, qtdeTribValor, precoUnitTrib, valorFrete, valorSeguro, valorDesconto, tagDIProduto, tagEspecifico);
                     }
 
                     // mudanca situacao tributaria
-                    tempFor = 13;
-                    sitTribAux = destx["SITUACAO_TRIBUTARIA"].ToString();
+                    etapaItem = 13;
+                    sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
                     string itemOrigem = sitTribAux.Substring(0, 1);
                     string itemCST = sitTribAux.Substring(1, 2);
-                    int CodSitTrib = 3;
-                    pRedBC = Convert.ToDouble(destx["PERC_REDUCAO_BASE_ICMS"].ToString());
-                    aliqICMS = Convert.ToDouble(destx["perc_icms"].ToString());
-                    valorIcms = Convert.ToDouble(destx["valor_icms"].ToString());
-                    tagpDif = 0;
-                    aliquotaDesonerado = 0;
-                    valorDesonerado = 0;
-                    baseCalcItemban = Convert.ToDouble(destx["BASE_ICMS_SUB"].ToString());
-                    ItemAliqSubst = Convert.ToDouble(destx["PERC_ICMS_SUB"].ToString());
-                    valorISBST = Convert.ToDouble(destx["VALOR_ICMS_SUB"].ToString());
-                    string retemST = destx["RETEM_ST"].ToString();
-                    double destAliq = Convert.ToDouble(destx["PERC_ICMS_SN"].ToString());
-                    double destAliqUFD = Convert.ToDouble(destx["VALOR_ICMS_SN"].ToString());
+                    int modBC = 3;
+                    pRedBC = Convert.ToDouble(dadosItens["PERC_REDUCAO_BASE_ICMS"].ToString());
+                    aliqICMS = Convert.ToDouble(dadosItens["perc_icms"].ToString());
+                    valorIcms = Convert.ToDouble(dadosItens["valor_icms"].ToString());
+                    modBCST = 0;
+                    pMVAST = 0;
+                    pRedBCST = 0;
+                    vBCST = Convert.ToDouble(dadosItens["BASE_ICMS_SUB"].ToString());
+                    ItemAliqSubst = Convert.ToDouble(dadosItens["PERC_ICMS_SUB"].ToString());
+                    vICMSST = Convert.ToDouble(dadosItens["VALOR_ICMS_SUB"].ToString());
+                    string retemST = dadosItens["RETEM_ST"].ToString();
+                    double pCredSN = Convert.ToDouble(dadosItens["PERC_ICMS_SN"].ToString());
+                    double vCredICMSSN = Convert.ToDouble(dadosItens["VALOR_ICMS_SN"].ToString());
 
-                    double valorICMSDeson = Convert.ToDouble(destx["valor_ICMSDeson"].ToString());
-                    int tagMotDesICMS = 0;
+                    double valorICMSDeson = Convert.ToDouble(dadosItens["valor_ICMSDeson"].ToString());
+                    int motDesICMS = 0;
                     if (valorICMSDeson > 0)
                     {
-                        tagMotDesICMS = 9;
+                        motDesICMS = 9;
                     }
 
-                    double valorICMSOperacao = Convert.ToDouble(destx["valor_ICMSOperacao"].ToString());
+                    double valorICMSOperacao = Convert.ToDouble(dadosItens["valor_ICMSOperacao"].ToString());
 
-                    double percDiferimento = Convert.ToDouble(destx["perc_Diferimento"].ToString());
-                    double valorICMSDif = Convert.ToDouble(destx["valor_ICMSDiferido"].ToString());
+                    double percDiferimento = Convert.ToDouble(dadosItens["perc_Diferimento"].ToString());
+                    double valorICMSDif = Convert.ToDouble(dadosItens["valor_ICMSDiferido"].ToString());
 
                     if ((itemCST == "051") || (itemCST == "51"))
                     {
@@ -1497,7 +1480,7 @@ namespace QuavoVex
                         valorICMSDeson = 0;
                     }
 
-                    double ipiBaseItem = Convert.ToDouble(destx["VALOR_IPI"].ToString());
+                    double valorIpiItem = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
 
                     if ((itemCST == "020") || (itemCST == "20") || (itemCST == "051") || (itemCST == "51"))
                     {
@@ -1507,89 +1490,89 @@ namespace QuavoVex
                         }
                         else
                         {
-                            baseCalcICMS = valorItem2 + valorFrete - ((Math.Round((((valorItem2 + valorFrete) * pRedBC) / 100), 2)));
+                            baseCalcICMS = valorItem + valorFrete - ((Math.Round((((valorItem + valorFrete) * pRedBC) / 100), 2)));
                         }
                     }
-                    tempFor = 14;
-                    double vbcSTRetChaveNFE = 0;
-                    double vicmsSTRetChaveNFe = 0;
-                    double vbcSTRetChaveNFNT = 0;
-                    double vbcSTRetChaveNFE1 = 0;
-                    double reBCB = 0;
-                    double valorTotalTributos = Convert.ToDouble(destx["valor_total_tributos"].ToString());
+                    etapaItem = 14;
+                    double vBCSTRet = 0;
+                    double vICMSSTRet = 0;
+                    double vBCSTDest = 0;
+                    double vICMSSTDest = 0;
+                    double pBCOp = 0;
+                    double valorTotalTributos = Convert.ToDouble(dadosItens["valor_total_tributos"].ToString());
 
 
                     if (pRedBC > 0)
                     {
-                        reBCB = 100 - pRedBC;
+                        pBCOp = 100 - pRedBC;
                     }
 
-                    string pRedFF = string.Empty;
+                    string UFST = string.Empty;
 
-                    vBCUFDest = Convert.ToDouble(destx["vBCUFDest"].ToString());
-                    pFCPUFDest = Convert.ToDouble(destx["pFCPUFDest"].ToString());
-                    pICMSUFDest = Convert.ToDouble(destx["pICMSUFDest"].ToString());
-                    pICMSInter = Convert.ToDouble(destx["pICMSInter"].ToString());
-                    pICMSInterPart = Convert.ToDouble(destx["pICMSInterPart"].ToString());
-                    vFCPUFDest = Convert.ToDouble(destx["vFCPUFDest"].ToString());
-                    vICMSUFDest = Convert.ToDouble(destx["vICMSUFDest"].ToString());
-                    vICMSUFRemet = Convert.ToDouble(destx["vICMSUFRemet"].ToString());
-                    tempFor = 15;
+                    vBCUFDest = Convert.ToDouble(dadosItens["vBCUFDest"].ToString());
+                    pFCPUFDest = Convert.ToDouble(dadosItens["pFCPUFDest"].ToString());
+                    pICMSUFDest = Convert.ToDouble(dadosItens["pICMSUFDest"].ToString());
+                    pICMSInter = Convert.ToDouble(dadosItens["pICMSInter"].ToString());
+                    pICMSInterPart = Convert.ToDouble(dadosItens["pICMSInterPart"].ToString());
+                    vFCPUFDest = Convert.ToDouble(dadosItens["vFCPUFDest"].ToString());
+                    vICMSUFDest = Convert.ToDouble(dadosItens["vICMSUFDest"].ToString());
+                    vICMSUFRemet = Convert.ToDouble(dadosItens["vICMSUFRemet"].ToString());
+                    etapaItem = 15;
 
                     if (ide_verProc == "2.00")
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
-                    tempFor = 16;
+                    etapaItem = 16;
 
                     if (ide_verProc == "3.10")
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
 
@@ -1599,27 +1582,27 @@ namespace QuavoVex
                     {
                         if ((Convert.ToInt32(sitTribAux) > 100) && (regimeApuracao == "1"))
                         {
-                            itemOrigem = destx["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
+                            itemOrigem = dadosItens["ORIGEM_SITUACAO_TRIBUTARIA"].ToString();
                             itemCST = sitTribAux;
                         }
 
-                        if (valorISBST > 0)
+                        if (vICMSST > 0)
                         {
-                            if (aliquotaDesonerado > 0)
+                            if (pMVAST > 0)
                             {
-                                CodSitTrib = 0;
-                                tagpDif = 4;
+                                modBC = 0;
+                                modBCST = 4;
                             }
                             else
                             {
-                                CodSitTrib = 1;
-                                tagpDif = 5;
+                                modBC = 1;
+                                modBCST = 5;
                             }
                         }
                         if (retemST == "S")
                         {
-                            vbcSTRetChaveNFE = baseCalcItemban;
-                            vicmsSTRetChaveNFe = valorISBST;
+                            vBCSTRet = vBCST;
+                            vICMSSTRet = vICMSST;
                         }
                     }
 
@@ -1627,7 +1610,7 @@ namespace QuavoVex
                     {
                         baseCalcICMS = 0;
                     }
-                    tempFor = 17;
+                    etapaItem = 17;
 
                     // ICMS de partilha para a UF de destino
                     string tagICMSUFDest = "";
@@ -1647,14 +1630,14 @@ namespace QuavoVex
                             tagICMSUFDest = util2G.ICMSUFDest400(vBCUFDest, vBCFCPUFDest, pFCPUFDest, pICMSUFDest, pICMSInter, pICMSInterPart, vFCPUFDest, vICMSUFDest, vICMSUFRemet);
                         }
                     }
-                    tempFor = 1701;
+                    etapaItem = 1701;
 
                     double vBCFCP = 0;
                     double pFCP = 0;
                     double vFCP = 0;
-                    double vBCFCPST = Convert.ToDouble(destx["vBCFCPST"].ToString());
-                    double pFCPST = Convert.ToDouble(destx["pFCPST"].ToString());
-                    double vFCPST = Convert.ToDouble(destx["vFCPST"].ToString());
+                    double vBCFCPST = Convert.ToDouble(dadosItens["vBCFCPST"].ToString());
+                    double pFCPST = Convert.ToDouble(dadosItens["pFCPST"].ToString());
+                    double vFCPST = Convert.ToDouble(dadosItens["vFCPST"].ToString());
                     double vBCFCPSTRet = 0;
                     double pFCPSTRet = 0;
                     double vFCPSTRet = 0;
@@ -1664,20 +1647,20 @@ namespace QuavoVex
                     string txtICMS = string.Empty;
                     if (ide_verProc == "2.00")
                     {
-                        txtICMS = util2G.icms2G(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD);
+                        txtICMS = util2G.icms2G(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN);
                     }
                     else if (ide_verProc == "3.10")
                     {
-                        txtICMS = util2G.icms310(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif);
+                        txtICMS = util2G.icms310(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif);
                     }
                     else if (ide_verProc == "4.00")
                     {
-                        txtICMS = util2G.icms400(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST, vbcSTRetChaveNFE, vicmsSTRetChaveNFe, vbcSTRetChaveNFNT, vbcSTRetChaveNFE1, tagMotDesICMS, reBCB, pRedFF, destAliq, destAliqUFD, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif,
+                        txtICMS = util2G.icms400(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST, vBCSTRet, vICMSSTRet, vBCSTDest, vICMSSTDest, motDesICMS, pBCOp, UFST, pCredSN, vCredICMSSN, valorICMSDeson, valorICMSOperacao, percDiferimento, valorICMSDif,
                             vBCFCP, pFCP, vFCP, vBCFCPST, pFCPST, vFCPST, vBCFCPSTRet, pFCPSTRet, vFCPSTRet, pST);
                     }
                     else
                     {
-                        txtICMS = util2G.icms(itemOrigem, itemCST, CodSitTrib, pRedBC, baseCalcICMS, aliqICMS, valorIcms, tagpDif, aliquotaDesonerado, valorDesonerado, baseCalcItemban, ItemAliqSubst, valorISBST);
+                        txtICMS = util2G.icms(itemOrigem, itemCST, modBC, pRedBC, baseCalcICMS, aliqICMS, valorIcms, modBCST, pMVAST, pRedBCST, vBCST, ItemAliqSubst, vICMSST);
                     }
 
 
@@ -1687,11 +1670,11 @@ namespace QuavoVex
                     {
                         double vbcSTRet211 = 0;
                         double vICMSSubstituto211 = 0;
-                        double pRedBC211 = 0;
+                        double pST211 = 0;
+                        double vICMSSTRet211 = 0;
+                        double pRedBCEfet211 = 0;
                         double pICMSEfet211 = 0;
-                        double pBCProd211 = 0;
-                        double pICMSST211 = 0;
-                        double pFCP211 = 0;
+                        double vBCFCPSTRet211 = 0;
                         double pFCPSTRetOp211 = 0;
                         double vFCPOp211 = 0;
                         double vFCPDif211 = 0;
@@ -1707,96 +1690,93 @@ namespace QuavoVex
                                         "from cust_produto_compra " +
                                         "where empresa = :empresa and filial = :filial and produto = :produto";
 
-                        OracleConnection cerpequise = Classe.ConexaoBanco();
+                        OracleConnection conCustoCompra = Classe.ConexaoBanco();
 
-                        OracleCommand ceUFDest = Classe.ConexaoComando(sql211);
-                        ceUFDest.Connection = cerpequise;
-                        ceUFDest.CommandType = CommandType.Text;
-                        ceUFDest.Parameters.AddWithValue(":empresa", _empresa);
-                        ceUFDest.Parameters.AddWithValue(":filial", _filial);
-                        ceUFDest.Parameters.AddWithValue(":produto", codigoItem);
+                        OracleCommand comCustoCompra = Classe.ConexaoComando(sql211);
+                        comCustoCompra.Connection = conCustoCompra;
+                        comCustoCompra.CommandType = CommandType.Text;
+                        comCustoCompra.Parameters.AddWithValue(":empresa", _empresa);
+                        comCustoCompra.Parameters.AddWithValue(":filial", _filial);
+                        comCustoCompra.Parameters.AddWithValue(":produto", codigoItem);
 
                         try
                         {
-                            cerpequise.Open();
-                            OracleDataReader ceqTrib = Classe.DBReader();
+                            conCustoCompra.Open();
+                            OracleDataReader dadosCustoCompra = comCustoCompra.ExecuteReader();
 
-                            ceqTrib = ceUFDest.ExecuteReader();
-
-                            while (ceqTrib.Read())
+                            while (dadosCustoCompra.Read())
                             {
 
-                                vbcSTRet211 = Convert.ToDouble(ceqTrib.GetString(0));
-                                vICMSSubstituto211 = Convert.ToDouble(ceqTrib.GetString(1));
-                                pRedBC211 = Convert.ToDouble(ceqTrib.GetString(2));
-                                pICMSEfet211 = Convert.ToDouble(ceqTrib.GetString(3));
+                                vbcSTRet211 = Convert.ToDouble(dadosCustoCompra.GetString(0));
+                                vICMSSubstituto211 = Convert.ToDouble(dadosCustoCompra.GetString(1));
+                                pST211 = Convert.ToDouble(dadosCustoCompra.GetString(2));
+                                vICMSSTRet211 = Convert.ToDouble(dadosCustoCompra.GetString(3));
                                 vbcSTRet211 = vbcSTRet211 * qtdeTribValor;
                                 vICMSSubstituto211 = vICMSSubstituto211 * qtdeTribValor;
-                                pICMSEfet211 = pICMSEfet211 * qtdeTribValor;
+                                vICMSSTRet211 = vICMSSTRet211 * qtdeTribValor;
 
                             }
                         }
                         catch (Exception ex)
                         {
-                            ceUFDest.Dispose();
-                            cerpequise.Close();
-                            cerpequise.Dispose();
+                            comCustoCompra.Dispose();
+                            conCustoCompra.Close();
+                            conCustoCompra.Dispose();
                             MessageBox.Show(ex.ToString(), "ERRO: ", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                         }
                         finally
                         {
-                            ceUFDest.Dispose();
-                            cerpequise.Close();
-                            cerpequise.Dispose();
+                            comCustoCompra.Dispose();
+                            conCustoCompra.Close();
+                            conCustoCompra.Dispose();
                         }
-                        ceUFDest.Dispose();
-                        cerpequise.Close();
-                        cerpequise.Dispose();
+                        comCustoCompra.Dispose();
+                        conCustoCompra.Close();
+                        conCustoCompra.Dispose();
 
                         if (vbcSTRet211 == 0)
                         {
-                            vbcSTRet211 = valorItem2;
+                            vbcSTRet211 = valorItem;
                         }
-                        if (pRedBC211 == 0)
+                        if (pST211 == 0)
                         {
-                            pRedBC211 = 17;
+                            pST211 = 17;
                         }
                         if (vICMSSubstituto211 == 0)
                         {
-                            vICMSSubstituto211 = valorItem2 * 0.17;
+                            vICMSSubstituto211 = valorItem * 0.17;
                         }
-                        if (pICMSEfet211 == 0)
+                        if (vICMSSTRet211 == 0)
                         {
-                            pICMSEfet211 = vICMSSubstituto211;
+                            vICMSSTRet211 = vICMSSubstituto211;
                         }
 
-                        txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pRedBC211, vICMSSubstituto211, pICMSEfet211, pBCProd211, pICMSST211, pFCP211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
+                        txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pST211, vICMSSubstituto211, vICMSSTRet211, pRedBCEfet211, pICMSEfet211, vBCFCPSTRet211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
                     }
-                    tempFor = 18;
+                    etapaItem = 18;
 
-                    string pisx = destx["COD_ST_PIS"].ToString();
-                    double vbcPIS = Convert.ToDouble(destx["BASE_PIS"].ToString());
-                    double pPIS = Convert.ToDouble(destx["PERC_PIS"].ToString());
-                    double valorPIS = Convert.ToDouble(destx["VALOR_PIS"].ToString());
+                    string cstPIS = dadosItens["COD_ST_PIS"].ToString();
+                    double vbcPIS = Convert.ToDouble(dadosItens["BASE_PIS"].ToString());
+                    double pPIS = Convert.ToDouble(dadosItens["PERC_PIS"].ToString());
+                    double valorPIS = Convert.ToDouble(dadosItens["VALOR_PIS"].ToString());
                     double qBCProdPIS = 0;
                     double vAliqProdPIS = 0;
 
-                    string txtPIS = util2G.PIS(pisx, vbcPIS, pPIS, valorPIS, qBCProdPIS, vAliqProdPIS);
+                    string txtPIS = util2G.PIS(cstPIS, vbcPIS, pPIS, valorPIS, qBCProdPIS, vAliqProdPIS);
 
-                    string cofinsx = destx["COD_ST_COFINS"].ToString();
-                    double vbcCOFINS = Convert.ToDouble(destx["BASE_COFINS"].ToString());
-                    double pCOFINS = Convert.ToDouble(destx["PERC_COFINS"].ToString());
-                    double valorCOFINS = Convert.ToDouble(destx["VALOR_COFINS"].ToString());
+                    string cstCOFINS = dadosItens["COD_ST_COFINS"].ToString();
+                    double vbcCOFINS = Convert.ToDouble(dadosItens["BASE_COFINS"].ToString());
+                    double pCOFINS = Convert.ToDouble(dadosItens["PERC_COFINS"].ToString());
+                    double valorCOFINS = Convert.ToDouble(dadosItens["VALOR_COFINS"].ToString());
                     double qBCProdCOFINS = 0;
                     double vAliqProdCOFINS = 0;
 
-                    string txtCOFINS = "";
-                    txtCOFINS = util2G.COFINS(cofinsx, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
+                    string txtCOFINS = util2G.COFINS(cstCOFINS, vbcCOFINS, pCOFINS, valorCOFINS, qBCProdCOFINS, vAliqProdCOFINS);
 
-                    double vbcCOFINSST = Convert.ToDouble(destx["BASE_COFINS_ST"].ToString());
-                    double pCOFINSST = Convert.ToDouble(destx["PERC_COFINS_ST"].ToString());
-                    double vCOFINSST = Convert.ToDouble(destx["VALOR_COFINS_ST"].ToString());
+                    double vbcCOFINSST = Convert.ToDouble(dadosItens["BASE_COFINS_ST"].ToString());
+                    double pCOFINSST = Convert.ToDouble(dadosItens["PERC_COFINS_ST"].ToString());
+                    double vCOFINSST = Convert.ToDouble(dadosItens["VALOR_COFINS_ST"].ToString());
 
                     string txtCOFINSST = util2G.COFINSST(vbcCOFINSST, pCOFINSST, vCOFINSST, 0, vAliqProdCOFINS);
 
@@ -1804,22 +1784,22 @@ namespace QuavoVex
                     string cnpjProd = "";
                     string cSelo = "";
                     double qSelo = 0;
-                    tempFor = 19;
+                    etapaItem = 19;
 
                     // IPI
-                    string enquadramentoipi = destx["ENQUAD_IPI"].ToString();
-                    string cstipi = destx["COD_ST_IPI"].ToString();
-                    double basemipi = Convert.ToDouble(destx["BASE_IPI"].ToString());
-                    double aliqipi = Convert.ToDouble(destx["PERC_IPI"].ToString());
-                    double valoripi = Convert.ToDouble(destx["VALOR_IPI"].ToString());
+                    string enquadramentoipi = dadosItens["ENQUAD_IPI"].ToString();
+                    string cstipi = dadosItens["COD_ST_IPI"].ToString();
+                    double baseipi = Convert.ToDouble(dadosItens["BASE_IPI"].ToString());
+                    double aliqipi = Convert.ToDouble(dadosItens["PERC_IPI"].ToString());
+                    double valoripi = Convert.ToDouble(dadosItens["VALOR_IPI"].ToString());
                     double qtdeipi = 0;
                     double valiqipi = 0;
 
                     // Retorno CFOP
-                    string retorno_cfop = destx["retorno_cfop"].ToString();
+                    string retorno_cfop = dadosItens["retorno_cfop"].ToString();
 
                     string txtIPI = string.Empty;
-                    tempFor = 20;
+                    etapaItem = 20;
 
                     if (retorno_cfop != "S")
                     {
@@ -1827,23 +1807,23 @@ namespace QuavoVex
                         {
                             if (valoripi > 0)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3551)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3930)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem > 3000 & cfopItem < 4000)
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cstipi != "99")
                             {
-                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI(clEnq, cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                         }
 
@@ -1851,34 +1831,34 @@ namespace QuavoVex
                         {
                             if (valoripi > 0)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3551)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem == 3930)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cfopItem > 3000 & cfopItem < 4000)
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                             else if (cstipi != "99")
                             {
-                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, basemipi, aliqipi, valoripi, qtdeipi, valiqipi);
+                                txtIPI = util2G.IPI400(cnpjProd, cSelo, qSelo, enquadramentoipi, cstipi, baseipi, aliqipi, valoripi, qtdeipi, valiqipi);
                             }
                         }
                     }
-                    tempFor = 21;
+                    etapaItem = 21;
 
                     // ISSQN
-                    double valorServico = Convert.ToDouble(destx["valor_item"].ToString());
-                    double aliquotaISS = Convert.ToDouble(destx["perc_iss"].ToString());
-                    double valorISS = Convert.ToDouble(destx["valor_iss"].ToString());
-                    string listaServ = codigoibgeiss;
-                    int codservissqn = Convert.ToInt32(issAliquota);
+                    double valorServico = Convert.ToDouble(dadosItens["valor_item"].ToString());
+                    double aliquotaISS = Convert.ToDouble(dadosItens["perc_iss"].ToString());
+                    double valorISS = Convert.ToDouble(dadosItens["valor_iss"].ToString());
+                    string cMunFG = codigoibgeiss;
+                    int codservissqn = Convert.ToInt32(codigoServicoIss);
                     double vDeducao = 0;
                     double vOutro = 0;
                     double vDescIncond = 0;
@@ -1896,14 +1876,14 @@ namespace QuavoVex
                         tag_indISS = "3";
                     }
 
-                    string cMunFG = Convert.ToString(codservissqn);
-                    string cMun = Convert.ToString(codservissqn).PadLeft(4, '0');
-                    string itemListaServ = codigoibgeiss;
-                    string serviceInfoV = "";
-                    string cServicoISS = "";
-                    string cMunTributISSQN = "";
+                    string cServico = Convert.ToString(codservissqn);
+                    string cListServ = Convert.ToString(codservissqn).PadLeft(4, '0');
+                    string cMun = codigoibgeiss;
+                    string txtISSQN = "";
+                    string cPais = "";
+                    string nProcesso = "";
                     string indIncentivo = "2";
-                    tempFor = 22;
+                    etapaItem = 22;
                     if (ServicoItem == "S")
                     {
                         total_vServ += valorServico;
@@ -1912,7 +1892,7 @@ namespace QuavoVex
                         total_vPISServ += valorPIS;
                         total_vCOFINSServ += valorCOFINS;
 
-                        if (issAliquota == 0)
+                        if (codigoServicoIss == 0)
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Favor informar o código de serviço do iss na Nota Fiscal", "", string.Empty);
@@ -1921,94 +1901,94 @@ namespace QuavoVex
                             return enviaLote;
                         }
 
-                        if ((listaServ == "0"))
+                        if ((cMunFG == "0"))
                         {
                             _flagErroNota = true;
                             _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Favor informar o código do município do serviço do iss na Nota Fiscal", "", string.Empty);
                             return enviaLote;
                         }
-                        cMun = cMun.Substring(0, 2) + "." + cMun.Substring(2, 2);
+                        cListServ = cListServ.Substring(0, 2) + "." + cListServ.Substring(2, 2);
                         if (ide_verProc == "2.00")
                         {
-                            serviceInfoV = util2G.ISSQN2G(valorServico, aliquotaISS, valorISS, listaServ, codservissqn, "N");
+                            txtISSQN = util2G.ISSQN2G(valorServico, aliquotaISS, valorISS, cMunFG, codservissqn, "N");
                         }
                         else if (ide_verProc == "3.10")
                         {
-                            serviceInfoV = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, listaServ, cMun, vDeducao, vOutro,
-                                vDescIncond, vDescCond, vISSRet, tag_indISS, cMunFG, itemListaServ, cServicoISS, cMunTributISSQN, indIncentivo);
+                            txtISSQN = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, cMunFG, cListServ, vDeducao, vOutro,
+                                vDescIncond, vDescCond, vISSRet, tag_indISS, cServico, cMun, cPais, nProcesso, indIncentivo);
                         }
                         else if (ide_verProc == "4.00")
                         {
-                            serviceInfoV = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, listaServ, cMun, vDeducao, vOutro,
-                                vDescIncond, vDescCond, vISSRet, tag_indISS, cMunFG, itemListaServ, cServicoISS, cMunTributISSQN, indIncentivo);
+                            txtISSQN = util2G.ISSQN310(valorServico, aliquotaISS, valorISS, cMunFG, cListServ, vDeducao, vOutro,
+                                vDescIncond, vDescCond, vISSRet, tag_indISS, cServico, cMun, cPais, nProcesso, indIncentivo);
                         }
                         else
                         {
-                            serviceInfoV = util2G.ISSQN(valorServico, aliquotaISS, valorISS, listaServ, codservissqn);
+                            txtISSQN = util2G.ISSQN(valorServico, aliquotaISS, valorISS, cMunFG, codservissqn);
                         }
 
                         txtICMS = "";
                     }
                     else
                     {
-                        serviceInfoV = "";
+                        txtISSQN = "";
                     }
-                    tempFor = 23;
+                    etapaItem = 23;
 
                     // II
-                    double baseiiss1 = Convert.ToDouble(destx["BASE_CALCULO_II"].ToString());
-                    double despaduansares = Convert.ToDouble(destx["DESPESA_ADUANEIRA"].ToString());
-                    double valorii = Convert.ToDouble(destx["VALOR_II"].ToString());
-                    double valoriof = Convert.ToDouble(destx["VALOR_IOF_II"].ToString());
+                    double baseii = Convert.ToDouble(dadosItens["BASE_CALCULO_II"].ToString());
+                    double despesaAduaneira = Convert.ToDouble(dadosItens["DESPESA_ADUANEIRA"].ToString());
+                    double valorii = Convert.ToDouble(dadosItens["VALOR_II"].ToString());
+                    double valoriof = Convert.ToDouble(dadosItens["VALOR_IOF_II"].ToString());
                     string txtII = "";
                     if (valorii > 0)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3930)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3551)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem == 3102)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else if (cfopItem > 3000 & cfopItem < 4000)
                     {
-                        txtII = util2G.II(baseiiss1, despaduansares, valorii, valoriof);
+                        txtII = util2G.II(baseii, despesaAduaneira, valorii, valoriof);
                     }
                     else
                     {
                         txtII = "";
                     }
-                    tempFor = 24;
+                    etapaItem = 24;
                     string impostoTag = "";
                     if (txtICMS == "")
                     {
-                        impostoTag = util2G.imposto(serviceInfoV, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, "");
+                        impostoTag = util2G.imposto(txtISSQN, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, "");
                     }
                     else
                     {
-                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, serviceInfoV, tagICMSUFDest);
+                        impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, txtISSQN, tagICMSUFDest);
                     }
-                    tempFor = 25;
+                    etapaItem = 25;
                     string infAdProd = "";
                     string infAdProdutoTags = util2G.infAdProd(infAdProd);
                     if (ServicoItem != "S")
                     {
-                        total_vProd += valorItem2;
+                        total_vProd += valorItem;
                         total_seguro += valorSeguro;
                         total_ipi += valoripi;
-                        total_baseIPI += basemipi;
+                        total_baseIPI += baseipi;
                         total_vIPI += valoripi;
                         total_vBC += baseCalcICMS;
                         total_vICMS += valorIcms;
-                        total_vBCST += baseCalcItemban;
-                        total_vST += valorISBST;
+                        total_vBCST += vBCST;
+                        total_vST += vICMSST;
                         total_COFINS += valorCOFINS;
                         total_PIS += valorPIS;
                         total_despesas += valorAcessorias;
@@ -2027,7 +2007,7 @@ namespace QuavoVex
                     total_desconto += valorDesconto;
 
                     tagDetAux += util2G.detalhe(notaItem, txtProduto, impostoTag, infAdProdutoTags);
-                    tempFor = 26;
+                    etapaItem = 26;
                 }
             }
             catch (Exception ex)
@@ -2036,7 +2016,7 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + tempFor + " - ", ex.Message, string.Empty);
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + etapaItem + " - ", ex.Message, string.Empty);
                 return enviaLote;
             }
             finally
@@ -2048,17 +2028,17 @@ namespace QuavoVex
             string trav_nLacre = "";
             if (trav_qVol != 0)
             {
-                tagDetExport += util2G.vol(trav_qVol, trav_esp, trav_marca, trav_nVol, trav_pesoL, trav_pesoB, trav_nLacre);
+                tagVol += util2G.vol(trav_qVol, trav_esp, trav_marca, trav_nVol, trav_pesoL, trav_pesoB, trav_nLacre);
             }
 
             // Dados_Gerais_Transporte
-            string tagTransportaVol = "";
-            tagTransp1 = "";
+            string tagReboque = "";
+            tagTransporta = "";
             tagVeic = "";
 
-            if (antt.Length >= 1)
+            if (veicPlaca.Length >= 1)
             {
-                tagVeic += util2G.veicTransp(antt, veicUF, veicRNTRC);
+                tagVeic += util2G.veicTransp(veicPlaca, veicUF, veicRNTRC);
             }
 
             tagRetTransp = "";
@@ -2067,18 +2047,18 @@ namespace QuavoVex
             {
                 transpIE = "";
             }
-            tagTransp1 = util2G.transporta(transpCNPJ, transpCPF, transpNome, transpIE, transpEnder, transpMun, transpUF);
+            tagTransporta = util2G.transporta(transpCNPJ, transpCPF, transpNome, transpIE, transpEnder, transpMun, transpUF);
             if (ide_verProc == "2.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, "", "", tagVol);
             }
             else if (ide_verProc == "4.00")
             {
-                tagTransp = util2G.transportador2G(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, "", "", tagDetExport);
+                tagTransp = util2G.transportador2G(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, "", "", tagVol);
             }
             else
             {
-                tagTransp = util2G.transportador(modFrete, tagTransp1, tagRetTransp, tagVeic, tagTransportaVol, tagDetExport);
+                tagTransp = util2G.transportador(modFrete, tagTransporta, tagRetTransp, tagVeic, tagReboque, tagVol);
             }
 
             // Dados_Gerais_Totais
@@ -2091,25 +2071,24 @@ namespace QuavoVex
             {
                 total_II = 0;
             }
-            string tagTotal = "";
+            string tagICMSTot = "";
             double total_vIPIDevol = 0;
 
             if (ide_verProc == "3.10")
             {
-                tagTotal = util2G.totalICMSNT2015003(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest);
+                tagICMSTot = util2G.totalICMSNT2015003(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest);
             }
             else if (ide_verProc == "4.00")
             {
                 double total_vFCP = 0, total_vFCPSTRet = 0;
 
-                tagTotal = util2G.totalICMS400(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest, total_vFCP, total_vFCPST, total_vFCPSTRet, total_vIPIDevol);
+                tagICMSTot = util2G.totalICMS400(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF, total_tributos, total_ICMSDeson, total_vICMSUFDest, total_vICMSUFRemet, total_vFCPUFDest, total_vFCP, total_vFCPST, total_vFCPSTRet, total_vIPIDevol);
             }
             else
             {
-                tagTotal = util2G.totalICMS(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF);
+                tagICMSTot = util2G.totalICMS(total_vBC, total_vICMS, total_vBCST, total_vST, total_vProd, total_frete, total_seguro, total_desconto, total_II, total_vIPI, total_PIS, total_COFINS, total_despesas, vPagoNF);
             }
-            string baseDate;
-            baseDate = ide_dEmi310.Substring(0, 10);
+            string baseDate = ide_dEmi310.Substring(0, 10);
 
             string issTotal = "";
             if (total_vServ > 0)
@@ -2128,7 +2107,7 @@ namespace QuavoVex
                     issTotal = util2G.totalISS(total_vServ, total_vBCISS, total_vISS, total_vPISServ, total_vCOFINSServ);
                 }
             }
-            string tag_total = util2G.total(tagTotal, issTotal, "");
+            string tag_total = util2G.total(tagICMSTot, issTotal, "");
 
             //TAG COBRANCA E PAGAMENTO
             string tagRetirada = "";
@@ -2137,13 +2116,13 @@ namespace QuavoVex
             string tagInfAdic = "";
             string tagExporta = "";
             string tagCompra = "";
-            string cod_duplicata = "";
+            string tagDuplicatas = "";
             string fiscoObs = "";
             string contObs = "";
             double vOrig = 0;
             double vDesc = 0;
             double vLiq = 0;
-            int tempTitulo = 0;
+            int etapaTitulo = 0;
             int notaItemDup = 1;
             string nsequencia = "";
             OracleCommand ocTitulo = Classe.ConexaoComando("pkgNFE.NFE_TITULOS");
@@ -2157,16 +2136,15 @@ namespace QuavoVex
             ocTitulo.Parameters.Add("cur_titulos", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader Titulo = Classe.DBReader();
-                Titulo = ocTitulo.ExecuteReader();
+                OracleDataReader Titulo = ocTitulo.ExecuteReader();
                 while (Titulo.Read())
                 {
-                    tempTitulo = 1;
+                    etapaTitulo = 1;
                     string valor_titulo = Titulo["valor_titulo"].ToString().Replace(",", "");
                     valor_titulo = valor_titulo.Replace(",", "");
                     double valorDup = Convert.ToDouble(valor_titulo);
                     valorDup /= 100;
-                    tempTitulo = 4;
+                    etapaTitulo = 4;
                     if (notaItemDup < 10)
                     {
                         nsequencia = "00" + notaItemDup;
@@ -2175,10 +2153,10 @@ namespace QuavoVex
                     {
                         nsequencia = "0" + notaItemDup;
                     }
-                    cod_duplicata += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
-                    tempTitulo = 5;
+                    tagDuplicatas += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
+                    etapaTitulo = 5;
                     vOrig += valorDup;
-                    tempTitulo = 6;
+                    etapaTitulo = 6;
                     vLiq += valorDup;
                     notaItemDup++;
                 }
@@ -2189,8 +2167,8 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + tempTitulo +
-                    " Duplicata: " + cod_duplicata +
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + etapaTitulo +
+                    " Duplicata: " + tagDuplicatas +
                     " Valor Cobrança: " + vOrig +
                     " Valor Liquido: " + vLiq, ex.Message, string.Empty);
                 return enviaLote;
@@ -2203,40 +2181,40 @@ namespace QuavoVex
             }
 
 
-            string indPag = "99";
-            if (cod_duplicata.Length > 0)
+            string tPag = "99";
+            if (tagDuplicatas.Length > 0)
             {
-                indPag = "14";
+                tPag = "14";
             }
 
             double vDebitopag = vLiq;
-            string fPagto = "1";
+            string indPag = "1";
 
             if (vLiq == 0)
             {
-                indPag = "90";
+                tPag = "90";
                 vDebitopag = 0;
-                fPagto = "";
+                indPag = "";
             }
 
             string cCredCartao = "";
             string cAuthCartao = "";
             string tBandCartao = "";
-            string tagpag = util2G.detPag(fPagto, indPag, vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
+            string tagpag = util2G.detPag(indPag, tPag, vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
 
             if (vDebitopag < vPagoNF && vDebitopag > 0)
             {
-                tagpag += util2G.detPag202006(fPagto, "99", "Outros Pagamentos", vPagoNF - vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
+                tagpag += util2G.detPag202006(indPag, "99", "Outros Pagamentos", vPagoNF - vDebitopag, "", cCredCartao, cAuthCartao, tBandCartao);
             }
 
-            double auxVtroco = 0;
+            double vTroco = 0;
 
             if (vDebitopag > vPagoNF)
             {
-                auxVtroco = vDebitopag - vPagoNF;
+                vTroco = vDebitopag - vPagoNF;
             }
 
-            string pagamento400 = util2G.pagamento400(tagpag, auxVtroco);
+            string pagamento400 = util2G.pagamento400(tagpag, vTroco);
 
             if (ide_verProc == "3.10")
             {
@@ -2244,7 +2222,7 @@ namespace QuavoVex
             }
 
             //cobrança
-            tagCobr = util2G.cobr(pNotaFiscal.ToString(), vOrig, vDesc, vLiq, cod_duplicata);
+            tagCobr = util2G.cobr(pNotaFiscal.ToString(), vOrig, vDesc, vLiq, tagDuplicatas);
 
             //Observacoes internas
             fiscoObs = util2G.obsFisco(obsFisco_codigo, obsFisco_texto.Trim());
@@ -2326,8 +2304,8 @@ namespace QuavoVex
 
             string inicioSignedXml = "infNFe";
             string mensagemErroAssinadorXML = string.Empty;
-            int errorAssinadorXML = 0;
-            int snReturn = 0;
+            int resultadoSchema = 0;
+            int resultadoVerificacao = 0;
 
             string errorMessageSchema = string.Empty;
             string errorSourceSchema = string.Empty;
@@ -2343,45 +2321,42 @@ namespace QuavoVex
             }
 
             int resultadoAssinatura;
-            string auxAssinador = util2G.Assinar(enviStr, inicioSignedXml, _nomeCertificadoEmpresa, out resultadoAssinatura, out mensagemErroAssinadorXML);
+            string xmlAssinado = util2G.Assinar(enviStr, inicioSignedXml, _nomeCertificadoEmpresa, out resultadoAssinatura, out mensagemErroAssinadorXML);
 
             if (resultadoAssinatura != 5300)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
+                string fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Assina Schema XML: Falha ao assinar ", mensagemErroAssinadorXML, fileXMLName);
                 _flagErroNota = true;
                 return enviaLote;
             }
 
-            enviStr = auxAssinador;
+            enviStr = xmlAssinado;
 
-            snReturn = util2G.ValidaAssinatura(enviStr, ref mensagemErroAssinadorXML, ref errorCode, ref errorAux, ref lApplicationFile,
-                                         ref lClassName, ref lMethodName, ref lErrorCode);
+            resultadoVerificacao = util2G.ValidaAssinatura(enviStr, ref mensagemErroAssinadorXML, ref metodoAssinatura, ref metodoDigest, ref digestValue,
+                                         ref signatureValue, ref certificado, ref codigoErro);
 
-            if (snReturn != 5801)
+            if (resultadoVerificacao != 5801)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Verifica Assinatura: " + mensagemErroAssinadorXML, errorCode, fileXMLName);
+                string fileXMLName = criaArquivo(pNotaFiscal + "-" + _numeroSerie, enviStr);
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Verifica Assinatura: " + mensagemErroAssinadorXML, metodoAssinatura, fileXMLName);
                 _flagErroNota = true;
                 return enviaLote;
             }
 
-            int snCorpoNota = 0;
-            if (ide_verProc == "2.00") { snCorpoNota = 19; }
-            else if (ide_verProc == "3.10") { snCorpoNota = 52; }
-            else if (ide_verProc == "4.00") { snCorpoNota = 68; }
-            else { snCorpoNota = 1; }
+            int codigoSchema = 0;
+            if (ide_verProc == "2.00") { codigoSchema = 19; }
+            else if (ide_verProc == "3.10") { codigoSchema = 52; }
+            else if (ide_verProc == "4.00") { codigoSchema = 68; }
+            else { codigoSchema = 1; }
 
-            errorAssinadorXML = util2G.ValidaXML(enviStr, snCorpoNota, out errorMessageSchema, out errorNumberSchema, out errorSourceSchema);
-            if (errorAssinadorXML > 5501)
+            resultadoSchema = util2G.ValidaXML(enviStr, codigoSchema, out errorMessageSchema, out errorNumberSchema, out errorSourceSchema);
+            if (resultadoSchema > 5501)
             {
                 _flagErroNota = true;
-                string fileXMLName = string.Empty;
-                fileXMLName = criaArquivo(pNotaFiscal.ToString() + "-" + _numeroSerie, enviStr);
+                string fileXMLName = criaArquivo(pNotaFiscal.ToString() + "-" + _numeroSerie, enviStr);
                 _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao validar Schema XML: " + errorMessageSchema, errorSourceSchema, fileXMLName);
                 return enviaLote;
             }
