@@ -247,18 +247,17 @@ namespace QuavoVex
                 }
 
                 
-                OracleCommand OracleCommand = Classe.ConexaoComando("pkgNFE.NFE_SERVER");
-                OracleCommand.Connection = ctnPesquisa;
-                OracleCommand.CommandType = CommandType.StoredProcedure;
-                OracleCommand.Parameters.Add("p_empresa", OracleType.Number, 5).Value = _empresa;
-                OracleCommand.Parameters.Add("p_filial", OracleType.Number, 5).Value = _filial;
-                OracleCommand.Parameters.Add("cur_nfe", OracleType.Cursor).Direction = ParameterDirection.Output;
+                OracleCommand cmd = Classe.ConexaoComando("pkgNFE.NFE_SERVER");
+                cmd.Connection = ctnPesquisa;
+                cmd.CommandType = CommandType.StoredProcedure;
+                cmd.Parameters.Add("p_empresa", OracleType.Number, 5).Value = _empresa;
+                cmd.Parameters.Add("p_filial", OracleType.Number, 5).Value = _filial;
+                cmd.Parameters.Add("cur_nfe", OracleType.Cursor).Direction = ParameterDirection.Output;
                 _siglaUF = "";
                 try
                 {
                     ctnPesquisa.Open();
-                    OracleDataReader rsNFe = Classe.DBReader();
-                    rsNFe = OracleCommand.ExecuteReader();
+                    OracleDataReader rsNFe = cmd.ExecuteReader();
                     while (rsNFe.Read() == true)
                     {
                         _tipoAmbiente = Convert.ToInt32(rsNFe["cte_tipo_ambiente"].ToString());
@@ -295,13 +294,13 @@ namespace QuavoVex
                 if (_siglaUF.Length < 1)
                 {
                     MessageBox.Show("Não foi possível ler os dados para a empresa " + _empresa + "/" + _filial + ". Utilize o programa 2 para cadastrar as informações para cte", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    OracleCommand.Dispose();
+                    cmd.Dispose();
                     ctnPesquisa.Dispose();
                     ctnPesquisa.Close();
                     Application.Exit();
                     return;
                 }
-                OracleCommand.Dispose();
+                cmd.Dispose();
                 ctnPesquisa.Dispose();
                 ctnPesquisa.Close();
             }
