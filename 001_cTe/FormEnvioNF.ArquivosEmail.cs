@@ -64,8 +64,7 @@ namespace QuavoVex
 			{
 				con.Open();
 
-				OracleDataReader dr = Classe.DBReader();
-				dr = comando.ExecuteReader();
+				OracleDataReader dr = comando.ExecuteReader();
 				dr.Read();
 
 				if (dr["nota_min"].ToString() == String.Empty)
@@ -156,39 +155,39 @@ namespace QuavoVex
 		{
 			string msgErr = String.Empty;
 			string titular = String.Empty;
-			string validade = String.Empty;
+			string numeroSerieCertificado = String.Empty;
 			string cpfcnpj = String.Empty;
 			string nomeca = String.Empty;
-			string numerocertificado = String.Empty;
-			string dados = String.Empty;
-			bool fl = true;
+			string validadeInicio = String.Empty;
+			string validadeFim = String.Empty;
+			bool certificadoValido = true;
 
-			DialogResult d;
+			DialogResult resposta;
 
 			do
 			{
-				d = DialogResult.No;
+				resposta = DialogResult.No;
 
-				int i = util2G.PegaDadosCertificado(ref pNome, ref msgErr, ref titular, ref cpfcnpj, ref validade, ref nomeca, ref numerocertificado, ref dados);
+				int retorno = util2G.PegaDadosCertificado(ref pNome, ref msgErr, ref titular, ref cpfcnpj, ref numeroSerieCertificado, ref nomeca, ref validadeInicio, ref validadeFim);
 
-				if (i >= 6004)
+				if (retorno >= 6004)
 				{
-					d = MessageBox.Show(msgErr + "\nDeseja selecionar um novo Certificado?", "cte Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-					fl = false;
+					resposta = MessageBox.Show(msgErr + "\nDeseja selecionar um novo Certificado?", "cte Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+					certificadoValido = false;
 					pNome = String.Empty;
 				}
 				else if (cpfcnpj.Substring(0, 8) != pCNPJ.Substring(0, 8))
 				{
-					d = MessageBox.Show("Este Certificado não pertence a esta empresa.\nDeseja selecionar um novo Certificado?", "cte Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-					fl = false;
+					resposta = MessageBox.Show("Este Certificado não pertence a esta empresa.\nDeseja selecionar um novo Certificado?", "cte Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+					certificadoValido = false;
 					pNome = String.Empty;
 				}
 				else
-					fl = true;
+					certificadoValido = true;
 			}
-			while (d == DialogResult.Yes);
+			while (resposta == DialogResult.Yes);
 
-			if (fl)
+			if (certificadoValido)
 			{
 				OracleConnection con = Classe.ConexaoBanco();
 
@@ -196,9 +195,9 @@ namespace QuavoVex
 					+ "' WHERE empresa = " + _empresa
 					+ " AND filial = " + _filial;
 
-				bool r = Classe.ExecutaDML(con, sql);
+				bool sucesso = Classe.ExecutaDML(con, sql);
 
-				if (!r)
+				if (!sucesso)
 				{
 					MessageBox.Show("Não foi possível realizar a atualização do Certificado no Banco de Dados da Empresa: " + sql, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
@@ -272,11 +271,11 @@ namespace QuavoVex
 
 		private String criaArquivo(String pNotaSerie, String pXmlNfe)
 		{
-			string texto = _pastaNFE + "ErroXML\\Lote-" + _idLote + "-Nota-" + pNotaSerie + ".xml";
+			string nomeArquivo = _pastaNFE + "ErroXML\\Lote-" + _idLote + "-Nota-" + pNotaSerie + ".xml";
 
 			// Cria arquivo de saida para representar a NFe
 			System.IO.FileStream Arquivo =
-				new System.IO.FileStream(texto, System.IO.FileMode.Create);
+				new System.IO.FileStream(nomeArquivo, System.IO.FileMode.Create);
 			System.IO.StreamWriter ArqTXT =
 				new System.IO.StreamWriter(Arquivo, System.Text.Encoding.UTF8);
 
@@ -285,7 +284,7 @@ namespace QuavoVex
 			ArqTXT.Close();
 
 			Arquivo.Close();
-			return texto;
+			return nomeArquivo;
 		}
 
 		private String ajustaXML(String xmlNota, String xmlResposta)
@@ -333,8 +332,7 @@ namespace QuavoVex
 			Classe.Sessao = _sessaoAmbiente;
 			OracleConnection con = Classe.ConexaoBanco();
 			con.Open();
-			OracleCommand cmd = new OracleCommand();
-			cmd = con.CreateCommand();
+			OracleCommand cmd = con.CreateCommand();
 
 			OracleTransaction Trans = con.BeginTransaction();
 			cmd.Transaction = Trans;
@@ -351,8 +349,7 @@ namespace QuavoVex
 			ImgBarra.Image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 			byte[] arrImage = ms.ToArray();
 
-			OracleLob valueLOB = null;
-			valueLOB = (OracleLob)cmd.Parameters[1].Value;
+			OracleLob valueLOB = (OracleLob)cmd.Parameters[1].Value;
 
 			// grava imagem no Blob
 			valueLOB.BeginBatch(OracleLobOpenMode.ReadWrite);
@@ -369,9 +366,9 @@ namespace QuavoVex
 				cmd.ExecuteNonQuery();
 				Trans.Commit();
 			}
-			catch (OracleException Ex)
+			catch (OracleException ex)
 			{
-				throw new Exception("Erro na atualização do xml na nota ", Ex);
+				throw new Exception("Erro na atualização do xml na nota ", ex);
 			}
 			finally
 			{
@@ -480,31 +477,31 @@ namespace QuavoVex
 
 		private bool criarArquivoZip(string nota, string serie, string caminhoXML, string EnviaBoleto)
 		{
-			ZipFile fz = ZipFile.Create(caminhoXML + "\\ArquivosZip\\" + nota + "_" + serie + ".zip");
+			ZipFile zip = ZipFile.Create(caminhoXML + "\\ArquivosZip\\" + nota + "_" + serie + ".zip");
 			try
 			{
 				String path;
-				fz.BeginUpdate();
+				zip.BeginUpdate();
 
 				// Coloco o XML referente a NFe
 				path = caminhoXML + "\\" + nota + "_" + serie + ".xml";
-				fz.NameTransform = new ZipNameTransform(path.Substring(0,path.LastIndexOf("\\")));
-				fz.Add(path);
+				zip.NameTransform = new ZipNameTransform(path.Substring(0,path.LastIndexOf("\\")));
+				zip.Add(path);
 				
 				// Coloco o PDF (DANFE)
 				path = caminhoXML + "\\" + nota + "_" + serie + ".pdf";
-				fz.NameTransform = new ZipNameTransform(path.Substring(0, path.LastIndexOf("\\")));
-				fz.Add(path);
+				zip.NameTransform = new ZipNameTransform(path.Substring(0, path.LastIndexOf("\\")));
+				zip.Add(path);
 
 				// Coloco o PDF referente ao boleto caso exista
 				if (EnviaBoleto == "Checked")
 				{
 					path = caminhoXML + "\\" + nota + "_" + serie + "_BoletoNF .pdf";
-					fz.NameTransform = new ZipNameTransform(path.Substring(0, path.LastIndexOf("\\")));
-					fz.Add(path);
+					zip.NameTransform = new ZipNameTransform(path.Substring(0, path.LastIndexOf("\\")));
+					zip.Add(path);
 				}
 
-				fz.CommitUpdate();
+				zip.CommitUpdate();
 
 				return true;
 			}
@@ -515,7 +512,7 @@ namespace QuavoVex
 			}
 			finally
 			{
-				fz.Close();
+				zip.Close();
 			}
 		}
 
@@ -537,7 +534,7 @@ namespace QuavoVex
 
 		private Boolean enviarEmail(string nota, string serie, string EnviaBoleto)
 		{
-			Attachment data;
+			Attachment arq;
 
 			try
 			{
@@ -567,20 +564,20 @@ namespace QuavoVex
 
 				foreach (Attachment anexo in email.Attachments) anexo.Dispose();
 				email.Attachments.Clear();
-				data = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + ".xml");
-				email.Attachments.Add(data);
+				arq = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + ".xml");
+				email.Attachments.Add(arq);
 
-				data = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + ".pdf");
-				email.Attachments.Add(data);
+				arq = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + ".pdf");
+				email.Attachments.Add(arq);
 
 				if (EnviaBoleto == "Checked")
 				{
-					data = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + "_BoletoNF .pdf");
-					email.Attachments.Add(data);
+					arq = new Attachment(_pastaNFE + "\\" + nota + "_" + serie + "_BoletoNF .pdf");
+					email.Attachments.Add(arq);
 				}
 
-				data = new Attachment(_pastaNFE + "\\ArquivosZip\\" + nota + "_" + serie + ".zip");
-				email.Attachments.Add(data);
+				arq = new Attachment(_pastaNFE + "\\ArquivosZip\\" + nota + "_" + serie + ".zip");
+				email.Attachments.Add(arq);
 
 				smtp.Send(email);
 
