@@ -27,9 +27,9 @@ namespace QuavoVex
 			string texto_erro     = "";
 			string xml_retorno    = "";
 
-			string tipoCancelado  = "";
-			string num_protocolo  = "";
-			string recibosemaspa  = "";
+			string numero_protocolo  = "";
+			string data_protocolo  = "";
+			string recibo  = "";
 			string xml_assinado   = "";
 			string texto_erro_forn = "";
 			string texto_rejeicao  = "";
@@ -60,25 +60,24 @@ namespace QuavoVex
 			try
 			{
 				conexaoOra.Open();
-				OracleDataReader reader = Classe.DBReader();
-                reader = cmd.ExecuteReader();
+				OracleDataReader reader = cmd.ExecuteReader();
                 while (reader.Read()) //retorno
 				{
-					recibosemaspa      = reader["recibo"].ToString();
+					recibo      = reader["recibo"].ToString();
 					#region fill
-					recibo_Rec         = recibosemaspa;
+					recibo_Rec         = recibo;
 					xml_assinado       = reader["xml_assinado"].ToString();
 					num_Conhec         = reader["Conhecimento"].ToString();
 					serie              = reader["serie"].ToString();
 
 
 					retornoLote = CTeUtil.BuscaCTe(_siglaWS, _tipoAmbiente, _siglaUF, ref xml_assinado, ref recibo_Rec,
-						out xml_retorno, out tipoCancelado, out num_protocolo,
+						out xml_retorno, out numero_protocolo, out data_protocolo,
 						_nomeCertificadoEmpresa, "3.00", out texto_erro, out texto_erro_forn,
 						out texto_rejeicao, _proxy, _usuario, _senha, _licenca_bibl_cte);
 					#endregion
-					string xml_protocol;
-					xml_protocol     = tipoCancelado + " " + num_protocolo;
+					string protocolo;
+					protocolo     = numero_protocolo + " " + data_protocolo;
 
 
 					//processado com sucesso
@@ -92,9 +91,9 @@ namespace QuavoVex
 						try
 						{
 							cmd.CommandText = "UPDATE coml_cteos "
-								              + " SET protocolo = '" + EscapaTextoSql(xml_protocol) + "', "
-								              + " numero_protocolo = '" + EscapaTextoSql(tipoCancelado) + "', "
-								              + " data_protocolo = '" + EscapaTextoSql(num_protocolo) + "', "
+								              + " SET protocolo = '" + EscapaTextoSql(protocolo) + "', "
+								              + " numero_protocolo = '" + EscapaTextoSql(numero_protocolo) + "', "
+								              + " data_protocolo = '" + EscapaTextoSql(data_protocolo) + "', "
 								              + " cte_autorizada = 'S' "
 								              + " WHERE empresa = " + _empresa + " AND filial =  " + _filial + " AND recibo = '" + EscapaTextoSql(recibo_Rec) + "' "
 								              + " and Conhecimento = " + num_Conhec + " and serie = '" + EscapaTextoSql(serie) + "'";
@@ -136,12 +135,12 @@ namespace QuavoVex
 								cmd2.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
 								cmd2.ExecuteNonQuery();
 
-								byte[] arrayNfe1           = System.Text.Encoding.Unicode.GetBytes(xml_retorno);
+								byte[] buffer           = System.Text.Encoding.Unicode.GetBytes(xml_retorno);
 								lobLocatorWrite            = (OracleLob)cmd2.Parameters[0].Value;
 
 								lobLocatorWrite.BeginBatch(OracleLobOpenMode.ReadWrite);
 
-								lobLocatorWrite.Write(arrayNfe1, 0, arrayNfe1.Length);
+								lobLocatorWrite.Write(buffer, 0, buffer.Length);
 								lobLocatorWrite.EndBatch();
 								cmd2.Parameters.Clear();
 								cmd2.CommandType       = CommandType.Text;
@@ -194,7 +193,7 @@ namespace QuavoVex
 								}
 
 								#region blob
-								OracleLob       lobLocatorWritese  = null;
+								OracleLob       lobLocatorCodigoBarras  = null;
 
 
 								try
@@ -203,12 +202,12 @@ namespace QuavoVex
 									codBarraLote.Text         = chave;
 									ImgBarra.Image            = codBarraLote.GetImage(System.Drawing.Imaging.ImageFormat.Jpeg);
 									ImgBarra.Image.Save(strmMemoria, System.Drawing.Imaging.ImageFormat.Jpeg);
-									byte[] arrayNfe = strmMemoria.ToArray();
-									lobLocatorWritese = (OracleLob)cmd2.Parameters[0].Value;
-									lobLocatorWritese.BeginBatch(OracleLobOpenMode.ReadWrite);
+									byte[] arrayCodigoBarras = strmMemoria.ToArray();
+									lobLocatorCodigoBarras = (OracleLob)cmd2.Parameters[0].Value;
+									lobLocatorCodigoBarras.BeginBatch(OracleLobOpenMode.ReadWrite);
 
-									lobLocatorWritese.Write(arrayNfe, 0, arrayNfe.Length);
-									lobLocatorWritese.EndBatch();
+									lobLocatorCodigoBarras.Write(arrayCodigoBarras, 0, arrayCodigoBarras.Length);
+									lobLocatorCodigoBarras.EndBatch();
 								}
 								catch (OracleException oraerr)
 								{
@@ -223,7 +222,7 @@ namespace QuavoVex
 									               + " WHERE empresa = " + _empresa + " AND filial =  " + _filial
 									               + " AND Conhecimento = " + num_Conhec + " And serie = '" + EscapaTextoSql(serie) + "'";
 
-								cmd2.Parameters.Add(new OracleParameter("blb", OracleType.Blob)).Value = lobLocatorWritese;
+								cmd2.Parameters.Add(new OracleParameter("blb", OracleType.Blob)).Value = lobLocatorCodigoBarras;
 
 								try
 								{
@@ -298,7 +297,7 @@ namespace QuavoVex
 		#region Tratamento_Campos
 		private void txtNFfinal_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
-			if (!char.IsDigit(e.KeyChar) && e.KeyChar != (char)8)
+			if (!char.IsDigit(e.KeyChar) && e.KeyChar != (char)Keys.Back)
 			{
 				e.Handled = true;
 			}
@@ -507,13 +506,13 @@ namespace QuavoVex
 
 		private void btCancelarNFe_Click_1(object sender, EventArgs e)
 		{
-			FormCancelarNF td = new FormCancelarNF(this);
-			td.Text = "Cancelar cte";
-			td.ShowDialog();
+			FormCancelarNF formCancelar = new FormCancelarNF(this);
+			formCancelar.Text = "Cancelar cte";
+			formCancelar.ShowDialog();
 
-			if (!td.flagRetornoCanc)
+			if (!formCancelar.flagRetornoCanc)
 			{
-				td.Dispose();
+				formCancelar.Dispose();
 				return;
 			}
 			_formErroNF = new FormErroNF(this);
@@ -525,27 +524,27 @@ namespace QuavoVex
 			string datafinal = dataautoriza.ToString("yyyy-MM-dd HH:mm:ss");
 
 			#region variaveis
-			int    Conhecimento       = td.notaFiscal;
-			string serie       = td.Serie;
-			string justificativa = td.justificativa;
-			string chave_xml  = "";
+			int    Conhecimento       = formCancelar.notaFiscal;
+			string serie       = formCancelar.Serie;
+			string justificativa = formCancelar.justificativa;
+			string xml_cancelamento  = "";
 			string chave      = "";
 			string xmlcan  = "";
 			string protcan = "";
 			string num_protocolo = "";
 			int retornocan = 0;
 			string erro       = "";
-			string erro_rejei = "";
+			string protocolo_canc = "";
 
 			if(justificativa.Length == 0)
 			{
 				MessageBox.Show("É necessário informar uma justificativa para o cancelamento do Conhecimento");
-				td.Dispose();
+				formCancelar.Dispose();
 				return;
 			}
 			#endregion
 
-			td.Dispose();
+			formCancelar.Dispose();
 			Classe.Sessao          = _sessaoAmbiente;
 			OracleConnection conexaoOra   = Classe.ConexaoBanco();
 			OracleCommand cmdVerifica  = new OracleCommand();
@@ -566,23 +565,22 @@ namespace QuavoVex
             cmdVerifica.Parameters.Add("p_serie", OracleType.VarChar, 2).Value         = serie;
             
             #region oracon
-            int flag = 0;
+            int cancelou = 0;
             #region try
 			try
 			{
 				conexaoOra.Open();
-				OracleDataReader maReader = Classe.DBReader();
-                maReader = cmdVerifica.ExecuteReader();
+				OracleDataReader maReader = cmdVerifica.ExecuteReader();
 				while (maReader.Read())
 				{
-					chave_xml         = "";
+					xml_cancelamento         = "";
 					
-					string nformreferencia     = "";
+					string data_protocolo_canc     = "";
 					chave             = maReader["chavecte"].ToString();
 					num_protocolo     = maReader["numero_protocolo"].ToString();
 					
-					chave_xml         = CTeUtil.CancelaCTEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.00", out xmlcan, out protcan,
-						out retornocan, out erro, chave, num_protocolo,         justificativa,"", out erro_rejei, out nformreferencia, _proxy, _usuario, _senha, _licenca_bibl_cte);
+					xml_cancelamento         = CTeUtil.CancelaCTEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.00", out xmlcan, out protcan,
+						out retornocan, out erro, chave, num_protocolo,         justificativa,"", out protocolo_canc, out data_protocolo_canc, _proxy, _usuario, _senha, _licenca_bibl_cte);
 
 					string Erros = xmlcan + ' ' + protcan + " " + erro;
 
@@ -591,15 +589,15 @@ namespace QuavoVex
 						OracleConnection conexaoOra2     = Classe.ConexaoBanco();
 						string    cSQLUpdate             = "UPDATE coml_cteos "
                                                                                  + " SET data_cancelamento = '" + datafinal + "', "
-                                                                                 + " data_protocolo_canc = '" + EscapaTextoSql(nformreferencia) + "',"
+                                                                                 + " data_protocolo_canc = '" + EscapaTextoSql(data_protocolo_canc) + "',"
                                                                                  + " situacao = 1, "
-                                                                                 + " protocolo_cancelamento = '" + EscapaTextoSql(erro_rejei) + "', "
+                                                                                 + " protocolo_cancelamento = '" + EscapaTextoSql(protocolo_canc) + "', "
                                                                                  + " justificativa_cancelamento = '" + EscapaTextoSql(justificativa) + "' "
                                                                                  + " WHERE empresa = " + _empresa + " AND filial = " + _filial + " AND Conhecimento = " + Conhecimento + " AND serie = '" + EscapaTextoSql(serie) + "'";
 
-						bool accld               = Classe.ExecutaDML(conexaoOra2, cSQLUpdate);
+						bool sucesso               = Classe.ExecutaDML(conexaoOra2, cSQLUpdate);
 
-						if (!accld)
+						if (!sucesso)
 						{
 							MessageBox.Show("Não foi possível realizar a gravação do cancelamento do Conhecimento " + Conhecimento + ": " + cSQLUpdate, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
 							return;
@@ -627,12 +625,12 @@ namespace QuavoVex
 								cmd2.Parameters.Add(new OracleParameter("tempclob", OracleType.Clob)).Direction = ParameterDirection.Output;
 								cmd2.ExecuteNonQuery();
 
-								byte[] arrayNfe1           = System.Text.Encoding.Unicode.GetBytes(chave_xml);
+								byte[] buffer           = System.Text.Encoding.Unicode.GetBytes(xml_cancelamento);
 								lobLocatorWrite            = (OracleLob)cmd2.Parameters[0].Value;
 
 								lobLocatorWrite.BeginBatch(OracleLobOpenMode.ReadWrite);
 
-								lobLocatorWrite.Write(arrayNfe1, 0, arrayNfe1.Length);
+								lobLocatorWrite.Write(buffer, 0, buffer.Length);
 								lobLocatorWrite.EndBatch();
 								cmd2.Parameters.Clear();
 								cmd2.CommandType       = CommandType.Text;
@@ -680,7 +678,7 @@ namespace QuavoVex
 						#endregion
 
 						MessageBox.Show("Concluido o cancelamento do Conhecimento " + Conhecimento, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
-						flag = 1;
+						cancelou = 1;
 
 					}
 					else
@@ -703,7 +701,7 @@ namespace QuavoVex
 					}
 				}
 
-				if(flag == 0)
+				if(cancelou == 0)
 				{
 					MessageBox.Show("Conhecimento já encerrado ou cancelado no sistema: " + Conhecimento, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
 				}
