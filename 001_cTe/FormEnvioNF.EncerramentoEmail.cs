@@ -23,12 +23,12 @@ namespace QuavoVex {
 
         private void btEncerrarcte_Click(object sender, EventArgs e) {
 
-            var cancNFE = new FormCancelarNF(this);
-            cancNFE.Text = "Encerrar cte";
+            var formEncerrar = new FormCancelarNF(this);
+            formEncerrar.Text = "Encerrar cte";
 
-            cancNFE.ShowDialog();
-            if(!cancNFE.flagRetornoCanc) {
-                cancNFE.Dispose();
+            formEncerrar.ShowDialog();
+            if(!formEncerrar.flagRetornoCanc) {
+                formEncerrar.Dispose();
                 return;
             }
 
@@ -37,24 +37,24 @@ namespace QuavoVex {
             _formErroNF.montaGradeResumo();
 
             // ---------------------------- encerrando o conhecimento  
-            var sDataCanc = DateTime.Now.AddMinutes(-15.00).ToString("yyyy-MM-dd HH:mm:ss");
-            var sDataProtocolo = DateTime.Now.AddMinutes(-15.00).ToString("yyyy-MM-dd");
+            var sDataHoraEncerramento = DateTime.Now.AddMinutes(-15.00).ToString("yyyy-MM-dd HH:mm:ss");
+            var sDataEncerramento = DateTime.Now.AddMinutes(-15.00).ToString("yyyy-MM-dd");
 
-            var miNumeroNota = cancNFE.notaFiscal;
-            var sSerieNota = cancNFE.Serie;
+            var miNumeroNota = formEncerrar.notaFiscal;
+            var sSerieNota = formEncerrar.Serie;
             var sChaveNFe = "";
-            var sProtCanc = string.Empty;
+            var sNumeroProtocolo = string.Empty;
             var sCnpj = string.Empty;
             var sFantasia = string.Empty;
             var sProtocoloEncerramento = string.Empty;
             var sDataProtocoloEncerramento = string.Empty;
-            var iCodigoUf = 0;
+            var iCStat = 0;
             var sXmlEncerramento = string.Empty;
             var sUfDescarrega = string.Empty;
             var sCidadeDescarrega = string.Empty;
-            int flag = 0;
+            int encerrou = 0;
 
-            cancNFE.Dispose();
+            formEncerrar.Dispose();
             Classe.Sessao = _sessaoAmbiente;
 
             var conn = Classe.ConexaoBanco();
@@ -78,28 +78,27 @@ namespace QuavoVex {
             cmd.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = sSerieNota;          
             try {
                 conn.Open();
-                var reader = Classe.DBReader();
-                reader = cmd.ExecuteReader();
+                var reader = cmd.ExecuteReader();
 
                 while(reader.Read()) {
                     sChaveNFe = reader["chavecte"].ToString();
-                    sProtCanc = reader["numero_protocolo"].ToString();
+                    sNumeroProtocolo = reader["numero_protocolo"].ToString();
                     sUfDescarrega = reader["uf_descarrega"].ToString();
                     sCidadeDescarrega = reader["cidade_descarrega"].ToString();
-                    sXmlEncerramento = CTeUtil.EncerraCTEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.00", sChaveNFe, sProtCanc, sDataProtocolo, sUfDescarrega, sCidadeDescarrega,
-                        out iCodigoUf, out sProtocoloEncerramento, out sDataProtocoloEncerramento, _proxy, _usuario, _senha, _licenca_bibl_cte);
+                    sXmlEncerramento = CTeUtil.EncerraCTEvento(_siglaWS, _tipoAmbiente, _nomeCertificadoEmpresa, "3.00", sChaveNFe, sNumeroProtocolo, sDataEncerramento, sUfDescarrega, sCidadeDescarrega,
+                        out iCStat, out sProtocoloEncerramento, out sDataProtocoloEncerramento, _proxy, _usuario, _senha, _licenca_bibl_cte);
 
-                    if(iCodigoUf == 135) {
+                    if(iCStat == 135) {
 
                         var connUpdate = Classe.ConexaoBanco();
-                        string str2 = "UPDATE coml_cteos " + " SET data_encerramento = '" + sDataCanc + "'" + ",  data_protocolo_encerra = '" + sDataProtocoloEncerramento + "'"
+                        string sSqlEncerramento = "UPDATE coml_cteos " + " SET data_encerramento = '" + sDataHoraEncerramento + "'" + ",  data_protocolo_encerra = '" + sDataProtocoloEncerramento + "'"
                                       + ", situacao = 2"
                                       + ",  protocolo_encerramento = '" + sProtocoloEncerramento + "'" + " WHERE empresa = " + _empresa + " AND filial = " + _filial + " AND Conhecimento = " + miNumeroNota + " AND serie = '" + (sSerieNota ?? string.Empty).Replace("'", "''") + "'";
 
-                        bool lUpdateEncerramento = Classe.ExecutaDML(connUpdate, str2);
+                        bool lUpdateEncerramento = Classe.ExecutaDML(connUpdate, sSqlEncerramento);
 
                         if(!lUpdateEncerramento) {
-                            MessageBox.Show("Não foi possível realizar a gravação do encerramento do Conhecimento " + miNumeroNota + ": " + str2, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                            MessageBox.Show("Não foi possível realizar a gravação do encerramento do Conhecimento " + miNumeroNota + ": " + sSqlEncerramento, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             return;
                         }
 
@@ -125,14 +124,14 @@ namespace QuavoVex {
 
                                 cmmd1.ExecuteNonQuery();
 
-                                byte[] x = System.Text.Encoding.Unicode.GetBytes(sXmlEncerramento);
+                                byte[] buffer = System.Text.Encoding.Unicode.GetBytes(sXmlEncerramento);
 
                                 // Get the LOB locator for writing
                                 clob1 = (OracleLob)cmmd1.Parameters[0].Value;
 
                                 // Start the LOB write batch
                                 clob1.BeginBatch(OracleLobOpenMode.ReadWrite);
-                                clob1.Write(x, 0, x.Length);
+                                clob1.Write(buffer, 0, buffer.Length);
                                 clob1.EndBatch();
                                 cmmd1.Parameters.Clear();
 
@@ -182,7 +181,7 @@ namespace QuavoVex {
                         }
 
                         MessageBox.Show("Concluido o encerramento do Conhecimento " + miNumeroNota, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                        flag = 1;
+                        encerrou = 1;
                     }
                     else {
 
@@ -196,7 +195,7 @@ namespace QuavoVex {
                     }
                 }
 
-                if(flag == 0) {
+                if(encerrou == 0) {
                     MessageBox.Show("Conhecimento já encerrado ou cancelado no sistema: " + miNumeroNota, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
             }
@@ -217,7 +216,7 @@ namespace QuavoVex {
         private void btEnviarEmail_Click(object sender, EventArgs e) {
 
             var statusEmail = string.Empty;
-            var emailZip = string.Empty;
+            var enviaBoleto = string.Empty;
             var lSelecionado = false;
             var pastaDestino = _pastaNFE + "\\";
             var iContLinha = 0;
@@ -239,42 +238,42 @@ namespace QuavoVex {
                 }
 
                 montaGradeEmail();
-                for(var i1 = 1; i1 < _gridResumo.Rows.Count; i1++) {
-                    statusEmail = _gridResumo.GetCellCheck(i1, 3).ToString();
-                    emailZip = _gridResumo.GetCellCheck(i1, 6).ToString();
-                    if(emailZip == "Checked") {
+                for(var i = 1; i < _gridResumo.Rows.Count; i++) {
+                    statusEmail = _gridResumo.GetCellCheck(i, 3).ToString();
+                    enviaBoleto = _gridResumo.GetCellCheck(i, 6).ToString();
+                    if(enviaBoleto == "Checked") {
                         statusEmail = "Checked";
                     }
 
                     if(statusEmail == "Checked") {
                         lSelecionado = true;
-                        var idnfe = _gridResumo.GetData(i1, 0).ToString();
+                        var nota = _gridResumo.GetData(i, 0).ToString();
                         var sSerie = _numeroSerie;
                         iContLinha = iContLinha + 1;
                         try {
 
-                            gridEmail.AddItem(idnfe + "\t" + _numeroSerie + "\tAguarde, Processando E-mail...");
+                            gridEmail.AddItem(nota + "\t" + _numeroSerie + "\tAguarde, Processando E-mail...");
 
                             lbMensagemStatus.Text = "Preparando Arquivos para o E-mail...";
                             //Verificando a existencia dos arquivos
-                            if(!File.Exists(pastaDestino + "\\" + idnfe + "_" + sSerie + ".pdf")) {
+                            if(!File.Exists(pastaDestino + "\\" + nota + "_" + sSerie + ".pdf")) {
                                 gridEmail.SetData(iContLinha, 2, "Falha no Envio. É necessária a geração do arquivo PDF desta nota para o envio do E-mail.");
                                 continue;
                             }
 
-                            if(emailZip == "Checked") {
-                                if(!File.Exists(pastaDestino + "\\" + idnfe + "_" + sSerie + "_BoletoNF .pdf")) {
+                            if(enviaBoleto == "Checked") {
+                                if(!File.Exists(pastaDestino + "\\" + nota + "_" + sSerie + "_BoletoNF .pdf")) {
                                     gridEmail.SetData(iContLinha, 2, "Falha no Envio. É necessária a geração do arquivo PDF deste boleto para o envio do E-mail.");
                                     continue;
                                 }
                             }
 
-                            if(!geraXml(idnfe, sSerie, pastaDestino)) {
+                            if(!geraXml(nota, sSerie, pastaDestino)) {
                                 gridEmail.SetData(iContLinha, 2, "Falha no Envio. Não foi possível gerar o Arquivo XML.");
                                 continue;
                             }
 
-                            if(!criarArquivoZip(idnfe, sSerie, pastaDestino, emailZip)) {
+                            if(!criarArquivoZip(nota, sSerie, pastaDestino, enviaBoleto)) {
                                 gridEmail.SetData(iContLinha, 2, "Falha no Envio. " + resumoEmail);
                                 continue;
                             }
@@ -284,26 +283,26 @@ namespace QuavoVex {
                             emailDestinatario = string.Empty;
                             email.To.Clear();
                             email.CC.Clear();
-                            if(!dadosDestinatarioEmail(idnfe, sSerie)) {
+                            if(!dadosDestinatarioEmail(nota, sSerie)) {
                                 gridEmail.SetData(iContLinha, 2, resumoEmail);
                                 continue;
                             }
                             // enviar e-mail
                             lbMensagemStatus.Text = "Enviando o E-mail...";
-                            if(!enviarEmail(idnfe, sSerie, emailZip)) {
+                            if(!enviarEmail(nota, sSerie, enviaBoleto)) {
                                 gridEmail.SetData(iContLinha, 2, "Falha no Envio. " + resumoEmail);
                                 continue;
                             }
                             //Salva a data de envio do e-mail no banco
-                            if(salvaDataEnvioEmail(idnfe, sSerie)) {
+                            if(salvaDataEnvioEmail(nota, sSerie)) {
                                 gridEmail.SetData(iContLinha, 2, "E-mail enviado com Sucesso!");
                             }
                             else {
                                 gridEmail.SetData(iContLinha, 2, "E-mail enviado com sucesso, " + resumoEmail);
                             }
                         }
-                        catch(Exception x) {
-                            gridEmail.SetData(iContLinha, 2, x.Message);
+                        catch(Exception ex) {
+                            gridEmail.SetData(iContLinha, 2, ex.Message);
                         }
                     }
                 }
@@ -317,8 +316,8 @@ namespace QuavoVex {
                 painelMenuNFeLote.Enabled = false;
                 panelResumoEmail.Visible = true;
             }
-            catch(Exception x) {
-                MessageBox.Show(x.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            catch(Exception ex) {
+                MessageBox.Show(ex.Message, "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally {
                 email.Dispose();
