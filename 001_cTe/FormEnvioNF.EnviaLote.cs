@@ -18,11 +18,11 @@ namespace QuavoVex
             string chave = "";
 
             int cUF, tpImp, tpEmis, tpAmb, tpCTe, procEmi;
-            int modelo, serie, nCT, numeroCT, tpServ;
+            int modelo, serie, cCT, numeroCT, tpServ;
             string modal;
 
+            int cCTchave = 0;
             int cDV = 0;
-            int ccNT = 0;
             int qrId = 0;
 
             double vTPrest = 0.0;
@@ -31,7 +31,7 @@ namespace QuavoVex
             string strCST = "";
             double tBaseICMS = 0, tPercICMS = 0, tValorICMS = 0;
 
-            double id_;
+            double etapa;
 
             Classe.Sessao = _sessaoAmbiente;
             OracleConnection conex = Classe.ConexaoBanco();
@@ -51,8 +51,7 @@ namespace QuavoVex
             {
                 conex.Open();
 
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd_cte.ExecuteReader();
+                OracleDataReader dr = cmd_cte.ExecuteReader();
                 while (dr.Read())
                 {
                     var cUFChave = dr["cUF"].ToString();
@@ -65,10 +64,10 @@ namespace QuavoVex
                     var tpemis = dr["tpemis"].ToString();
                     var codigoseguranca = dr["codigoseguranca"].ToString();
 
+                    string pcCTchave="";
                     string pcDVchave="";
-                    string pnchave="";
 
-                    var retorno = CTeUtil.CriaChaveCTeNovo(cUFChave, ano, mes, cnpj, modeloChave, serieChave, numero, tpemis, codigoseguranca, out xMsgErro, out pcDVchave, out pnchave, out chave);
+                    var retorno = CTeUtil.CriaChaveCTeNovo(cUFChave, ano, mes, cnpj, modeloChave, serieChave, numero, tpemis, codigoseguranca, out xMsgErro, out pcCTchave, out pcDVchave, out chave);
                     if (retorno != 0)
                     {
                         _flagErroNota = true;
@@ -77,8 +76,8 @@ namespace QuavoVex
                         return "";
                     }
 
+                    cCTchave = Convert.ToInt32(pcCTchave);
                     cDV = Convert.ToInt32(pcDVchave);
-                    ccNT = Convert.ToInt32(pnchave);
 
                 }
             }
@@ -99,7 +98,7 @@ namespace QuavoVex
                 conex.Dispose();
             }
 
-            id_ = 0;
+            etapa = 0;
             conex = Classe.ConexaoBanco();
             cmd_cte = Classe.ConexaoComando("pkgNFE.cteos");
             cmd_cte.Connection = conex;
@@ -115,14 +114,13 @@ namespace QuavoVex
 
                 conex.Open();
 
-                OracleDataReader dr = Classe.DBReader();
-                dr = cmd_cte.ExecuteReader();
+                OracleDataReader dr = cmd_cte.ExecuteReader();
                 while (dr.Read())
                 {
-                id_ = 1;
+                etapa = 1;
 
                 cUF = Convert.ToInt32(dr["CUF"].ToString());
-                nCT = cDV;
+                cCT = cCTchave;
                 var cfop = dr["cfop"].ToString();
                 var natOp = dr["NATOP"].ToString();
                 var forPag = Convert.ToInt32(dr["FORPAG"].ToString());
@@ -137,7 +135,7 @@ namespace QuavoVex
                 tpCTe = Convert.ToInt32(dr["TPCTE"].ToString());
                 procEmi = Convert.ToInt32(dr["PROCEMI"].ToString());
                 var verProc = dr["VERPROC"].ToString();
-                var cEnvemiuf = dr["CMUNENV"].ToString();
+                var cMunEnv = dr["CMUNENV"].ToString();
                 var xMunEmi = dr["XMUNENV"].ToString();
                 var UF = dr["UFENV"].ToString();
                 modal = dr["MODAL"].ToString();
@@ -151,8 +149,8 @@ namespace QuavoVex
                 var UFFim = dr["UFFIM"].ToString();
                 var retirada = Convert.ToInt32(dr["RETIRA"].ToString());
                 var xRetirada = dr["XDETRETIRA"].ToString();
-                var entalia = dr["placa_veiculo"].ToString();
-                id_ = 2;
+                var placaVeiculo = dr["placa_veiculo"].ToString();
+                etapa = 2;
 
                 var reme_CNPJ = dr["CNPJ"].ToString();
                 var reme_IE = dr["IE"].ToString();
@@ -189,13 +187,13 @@ namespace QuavoVex
                 TAF = dr["taf"].ToString();
                 NroRegEstadual = dr["NroRegEstadual"].ToString();
 
-                id_ = 3;
+                etapa = 3;
 
                 OracleConnection con2 = Classe.ConexaoBanco();
                 con2 = Classe.ConexaoBanco();
                 OracleCommand cmd_cpl = Classe.ConexaoComando("pkgNFE.CTEos_CLIENTE");
                 cmd_cpl.Connection = con2;
-                id_ = 4;
+                etapa = 4;
                 var p_cliente = "";
                 try
                 {
@@ -203,7 +201,7 @@ namespace QuavoVex
                 }
                 catch { }
 
-                id_ = 5;
+                etapa = 5;
                 string xmlTomador = "";
                 int ind_IEToma = 1;
                 if (p_cliente.Length > 0)
@@ -219,12 +217,11 @@ namespace QuavoVex
                     {
                         con2.Open();
 
-                        OracleDataReader dr2 = Classe.DBReader();
-                        dr2 = cmd_cpl.ExecuteReader();
-                        while (dr2.Read())
+                        OracleDataReader drTomador = cmd_cpl.ExecuteReader();
+                        while (drTomador.Read())
                         {
-                            var tDoc_CNPJ = dr2["CNPJ"].ToString();
-                            var tDoc_CPF = dr2["CPF"].ToString();
+                            var tDoc_CNPJ = drTomador["CNPJ"].ToString();
+                            var tDoc_CPF = drTomador["CPF"].ToString();
                             
 
                             if (tDoc_CPF.Length > 11)
@@ -236,21 +233,21 @@ namespace QuavoVex
                                 tDoc_CNPJ = "";
                             }
 
-                            var tomador_IE = dr2["IE"].ToString();
-                            var tomador_xNome = dr2["xNome"].ToString();
-                            var tomador_xFant = dr2["xFant_Opc"].ToString();
-                            var tomador_fone = dr2["fone_Opc"].ToString();
-                            var tomador_xLgr = dr2["xLgr"].ToString();
-                            var tomador_nro = dr2["nro"].ToString();
-                            var tomador_xCpl = dr2["xCpl_Opc"].ToString();
-                            var tomador_xBairro = dr2["xBairro"].ToString();
-                            var tomador_cMun = dr2["cMun"].ToString();
-                            var tomador_xMun = dr2["xMun"].ToString();
-                            var tomador_CEP = dr2["CEP_Opc"].ToString();
-                            var tomador_UF = dr2["UF"].ToString();
-                            var tomador_cPais = dr2["cPais_Opc"].ToString();
-                            var tomador_xPais = dr2["xPais_Opc"].ToString();
-                            var tomador_email = dr2["email_Opc"].ToString();
+                            var tomador_IE = drTomador["IE"].ToString();
+                            var tomador_xNome = drTomador["xNome"].ToString();
+                            var tomador_xFant = drTomador["xFant_Opc"].ToString();
+                            var tomador_fone = drTomador["fone_Opc"].ToString();
+                            var tomador_xLgr = drTomador["xLgr"].ToString();
+                            var tomador_nro = drTomador["nro"].ToString();
+                            var tomador_xCpl = drTomador["xCpl_Opc"].ToString();
+                            var tomador_xBairro = drTomador["xBairro"].ToString();
+                            var tomador_cMun = drTomador["cMun"].ToString();
+                            var tomador_xMun = drTomador["xMun"].ToString();
+                            var tomador_CEP = drTomador["CEP_Opc"].ToString();
+                            var tomador_UF = drTomador["UF"].ToString();
+                            var tomador_cPais = drTomador["cPais_Opc"].ToString();
+                            var tomador_xPais = drTomador["xPais_Opc"].ToString();
+                            var tomador_email = drTomador["email_Opc"].ToString();
                             
                             if (tomador_IE.Length ==0)
                                 ind_IEToma = 3;
@@ -297,7 +294,7 @@ namespace QuavoVex
                 else
                     xmlTomador = "0";
 
-                id_ = 6;
+                etapa = 6;
 
                 string compl_xCaracAd = "";
                 string compl_xCaracSer = "";
@@ -317,14 +314,14 @@ namespace QuavoVex
                 if (compl_xTexto.Length > 160) compl_xTexto = compl_xTexto.Substring(0, 160);
                 tagObsCont = CTeUtil.obsCont(compl_xObs, compl_xTexto);
 
-                id_ = 7;
+                etapa = 7;
 
                 compl_xObs = "ObsFisco";
                 compl_xTexto = obsFisco;
                 if (compl_xTexto.Length > 160) compl_xTexto = compl_xTexto.Substring(0, 160);
                 tagObsFisco = CTeUtil.obsFisco(compl_xObs, compl_xTexto);
 
-                id_ = 8;
+                etapa = 8;
 
                 compl_xObsGeral = obsGeral + obsTomador;
 
@@ -353,11 +350,10 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader dr2 = Classe.DBReader();
-                    dr2 = cmd_cpl.ExecuteReader();
-                    while (dr2.Read())
+                    OracleDataReader drPercurso = cmd_cpl.ExecuteReader();
+                    while (drPercurso.Read())
                     {
-                        var ufpercurso = dr2["UFPer"].ToString();
+                        var ufpercurso = drPercurso["UFPer"].ToString();
 
                         infPercurso_xmlparcial += CTeUtil.infPercurso(ufpercurso);
                     }
@@ -379,9 +375,9 @@ namespace QuavoVex
                     con2.Close();
                     con2.Dispose();
                 }
-                id_ = 9;
+                etapa = 9;
                 ide = CTeUtil.ideCTeOS(cUF,
-                    nCT,
+                    cCT,
                     cfop,
                     natOp,
                     modelo,
@@ -390,12 +386,12 @@ namespace QuavoVex
                     dtEmi,
                     tpImp,
                     tpEmis, 
-                    ccNT,
+                    cDV,
                     tpAmb,
                     tpCTe,
                     procEmi,
                     "3",
-                    cEnvemiuf,
+                    cMunEnv,
                     xMunEmi,
                     UF,
                     modal,
@@ -410,7 +406,7 @@ namespace QuavoVex
                     infPercurso_xmlparcial,
                     "",
                     statusRetorno);
-                id_ = 10;
+                etapa = 10;
 
                 var emit_xml = "";
 
@@ -430,7 +426,7 @@ namespace QuavoVex
                                               reme_fone);
 
                 
-                id_ = 15;
+                etapa = 15;
                 
                 var tagVPrest = "";
                 var tagComp = "";
@@ -443,7 +439,7 @@ namespace QuavoVex
 
                 tagVPrest = CTeUtil.vPrest(vTPrest, vRec, tagComp);
 
-                id_ = 16;
+                etapa = 16;
 
                 string tagImpICMS = "";
                 string tagImpICMS20 = "";
@@ -469,7 +465,7 @@ namespace QuavoVex
                 double tValorICMSCredPres = 0.00;
                 double tPercRedBC_ICMS90 = 0.00;
 
-                id_ = 17;
+                etapa = 17;
 
                 strCST = dr["CST"].ToString();
                 tBaseICMS = Convert.ToDouble(dr["BASE_ICMS"].ToString());
@@ -488,7 +484,7 @@ namespace QuavoVex
 
                 tPercRedBC_ICMS90 = pRedBC;
 
-                id_ = 18;
+                etapa = 18;
 
                 double vBCUFDest = 0.00;
                 double pFCPUFDest = 0.00;
@@ -499,7 +495,7 @@ namespace QuavoVex
                 double vICMSUFDest = 0.00;
                 double vICMSUFRemet = 0.00;
 
-                id_ = 19;
+                etapa = 19;
 
                 try { vBCUFDest = Convert.ToDouble(dr["BASE_ICMS_UF_DEST"].ToString()); } catch { }
                 try { pFCPUFDest = Convert.ToDouble(dr["PERC_FCP_UF_DEST"].ToString()); } catch { }
@@ -510,12 +506,12 @@ namespace QuavoVex
                 try { vICMSUFDest = Convert.ToDouble(dr["VALOR_ICMS_UF_DEST"].ToString()); } catch { }
                 try { vICMSUFRemet = Convert.ToDouble(dr["VALOR_ICMS_UF_REMET"].ToString()); } catch { }
 
-                id_ = 20;
+                etapa = 20;
 
                 if (vICMSUFDest > 0)
                     tagicmsufFim = CTeUtil.ICMSUFFim(vBCUFDest, pFCPUFDest, pICMSUFDest, pICMSInter, pICMSInterPart, vFCPUFDest, vICMSUFDest, vICMSUFRemet);
 
-                id_ = 21;
+                etapa = 21;
 
                 double tPIS = 0.00;
                 double tCOFINS = 0.00;
@@ -538,7 +534,7 @@ namespace QuavoVex
                 if (strCST == "99")
                     tagImpICMSSN = CTeUtil.ImpICMSSNCTeOS(valorTributos, tagICMSOutraUF, tagicmsufFim, tagInfTribFed);
 
-                id_ = 22;
+                etapa = 22;
 
                 tagICMS = tagImpICMS + tagImpICMS20 + tagImpICMS45 + tagImpICMS60 + tagImpICMS90 + tagImpOutraUF + tagImpICMSSN;
 
@@ -555,12 +551,12 @@ namespace QuavoVex
                 string infQ_tpMed = "";
                 double infQ_qCarga = 0.00;
 
-                id_ = 23;
+                etapa = 23;
 
                 tagInfQ = CTeUtil.infQ(infQ_cUnid, infQ_tpMed, infQ_qCarga);
                 CTeUtil.infCarga300(iValorCargaAverbacao, carga_proPred, carga_xOutCat, tagInfQ, iValorCargaAverbacao);
 
-                id_ = 24;
+                etapa = 24;
 
                 string infNFe = "";
                 con2 = Classe.ConexaoBanco();
@@ -576,8 +572,7 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader drNotas = Classe.DBReader();
-                    drNotas = cmd_cpl.ExecuteReader();
+                    OracleDataReader drNotas = cmd_cpl.ExecuteReader();
                     while (drNotas.Read())
                     {
                         var chaveNFe = drNotas["chave"].ToString();
@@ -606,7 +601,7 @@ namespace QuavoVex
                     con2.Dispose();
                 }
 
-                id_ = 25;
+                etapa = 25;
 
                 tagInfDoc = infNFe;
 
@@ -615,7 +610,7 @@ namespace QuavoVex
                 string seguroApolice = "";
                 string seguroAverbacao = "";
 
-                id_ = 26;
+                etapa = 26;
 
                 seguroRespons = Convert.ToInt32(dr["SEGURO_RESPONS"].ToString());
                 seguroSeguradora = dr["SEGURO_SEGURADORA"].ToString();
@@ -628,9 +623,9 @@ namespace QuavoVex
                                     seguroAverbacao,
                                     iValorCargaAverbacao);
 
-                id_ = 27;
+                etapa = 27;
 
-                var antt_rntrc = "3.00";
+                var versaoModal = "3.00";
                 var rodoRntrc = dr["RNTRC"].ToString();
                 var dhEmiTexto = dr["DHEMI"].ToString();
                 var anoEmi = Convert.ToInt32(dhEmiTexto.Substring(6, 4));
@@ -639,9 +634,9 @@ namespace QuavoVex
                 var dataEmissao = new DateTime(anoEmi, mesEmi, diaEmi);
                 var rodoOcc = "";
 
-                id_ = 28;
+                etapa = 28;
 
-                CTeUtil.rod300(antt_rntrc, rodoRntrc, rodoOcc);
+                CTeUtil.rod300(versaoModal, rodoRntrc, rodoOcc);
 
                 string fatNumero = "";
                 double fatValorOriginal = 0.00;
@@ -654,7 +649,7 @@ namespace QuavoVex
                 fatValorDesconto = Convert.ToDouble(dr["FATURA_VALOR_DESC"].ToString());
                 fatValorLiquido = Convert.ToDouble(dr["FATURA_VALOR_LIQ"].ToString());
 
-                id_ = 29;
+                etapa = 29;
 
                 con2 = Classe.ConexaoBanco();
                 cmd_cpl = Classe.ConexaoComando("pkgNFE.cteos_duplicatas");
@@ -669,8 +664,7 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader drDuplicatas = Classe.DBReader();
-                    drDuplicatas = cmd_cpl.ExecuteReader();
+                    OracleDataReader drDuplicatas = cmd_cpl.ExecuteReader();
                     while (drDuplicatas.Read())
                     {
                         var dupNumero = drDuplicatas["numero"].ToString();
@@ -702,27 +696,27 @@ namespace QuavoVex
                     con2.Dispose();
                 }
 
-                id_ = 30;
+                etapa = 30;
 
                 tagFat = CTeUtil.cobr( fatNumero , fatValorOriginal , fatValorDesconto , fatValorLiquido , duplicatas );
 
-                id_ = 30.1;
+                etapa = 30.1;
 
                 var tagSupl = CTeUtil.infCTeSupl("https://dfe-portal.svrs.rs.gov.br/cte/qrCode", chave, _tipoAmbiente, _nomeCertificadoEmpresa, ref conteudoQrCode, ref qrId, ref xMsgErro);
 
                 qrcode_img = conteudoQrCode;
 
-                id_ = 30.2;
+                etapa = 30.2;
 
                 var tagInfServico = CTeUtil.infServico(dr["DESC_PRODUTO_PREDOM"].ToString(),
                                                   "");
 
-                id_ = 30.3;
+                etapa = 30.3;
 
                 seg_ = CTeUtil.segCTeOS(seguroRespons.ToString(),
                                         seguroSeguradora,
                                         seguroApolice);
-                id_ = 30.4;
+                etapa = 30.4;
                 var motorista_xml = "";
                 var tagFretamento = "";
                 var infEntrega = "";
@@ -730,21 +724,21 @@ namespace QuavoVex
                 tagFretamento = CTeUtil.infFretamento( "1" , infFretamento_dhEmi);
                 if (reme_UF != UF)
                 {
-                    motorista_xml = CTeUtil.rodOS_2018002(antt_rntrc, TAF.PadLeft(12, '0'), NroRegEstadual,
+                    motorista_xml = CTeUtil.rodOS_2018002(versaoModal, TAF.PadLeft(12, '0'), NroRegEstadual,
                         motorista_xml, tagFretamento);
                 }
                 else
                 {
-                    motorista_xml = CTeUtil.rodOS_2018002(antt_rntrc, "", NroRegEstadual, motorista_xml,
+                    motorista_xml = CTeUtil.rodOS_2018002(versaoModal, "", NroRegEstadual, motorista_xml,
                         tagFretamento);
                 }
-                id_ = 30.5;
+                etapa = 30.5;
 
                 tagInfCTeOSNorm = CTeUtil.infCTeOSNormNT201702(tagInfServico, tagInfDoc, seg_, motorista_xml, infVeic,
                     infEntrega, tagFat);
 
 
-                id_ = 31;
+                etapa = 31;
 
                 var cte_ = "";
 
@@ -779,7 +773,7 @@ namespace QuavoVex
             cmd_cte.Dispose();
             conex.Close();
             conex.Dispose();
-            MessageBox.Show("Gerando Cte : " + id_ + " " + excep.Message);
+            MessageBox.Show("Gerando Cte : " + etapa + " " + excep.Message);
             _flagErroNota = true;
             _formErroNF.dadosGradeResumo(pConhecimento,
                 _numeroSerie, "Gerando Cte : ", excep.Message, String.Empty);
