@@ -42,7 +42,6 @@ namespace QuavoVex
 
             if (_tipoAmbiente == 2)
             {
-                resultado = DialogResult.No;
                 resultado = MessageBox.Show("O cte Belvebex encontra-se em ambiente de TESTES.\nDeseja realizar o envio utilizando essa configuração?",
                                             "cte Belvebex",
                                             MessageBoxButtons.YesNo,
@@ -59,8 +58,8 @@ namespace QuavoVex
 
             _nomeCertificadoEmpresa = nomeCertificado(_nomeCertificadoEmpresa, emi_CNPJ);
 
-            string idLote = string.Empty;
-            string recibo = "";
+            string xmlValidado = string.Empty;
+            string xmlEnvio = "";
             string xMotivo = string.Empty;
             string reciboRetorno = "";
 
@@ -89,7 +88,7 @@ namespace QuavoVex
 
             Comando_retorno.Parameters.Add("cur_cte_intervalo", OracleType.Cursor).Direction = System.Data.ParameterDirection.Output;
 
-            int cteX = 0; 
+            int cteNumero = 0; 
             string cteSerie = String.Empty;
             OracleDataReader dr_retorno;
             string dhRecbto = null;
@@ -101,18 +100,17 @@ namespace QuavoVex
                 Cursor.Current = Cursors.WaitCursor;
                 Conexao_retorno.Open();
 
-                dr_retorno = Classe.DBReader();
                 dr_retorno = Comando_retorno.ExecuteReader();
 
                 while (dr_retorno.Read())
                 {
-                    cteX = Convert.ToInt32(dr_retorno["Conhecimento"].ToString());
+                    cteNumero = Convert.ToInt32(dr_retorno["Conhecimento"].ToString());
                     cteSerie = dr_retorno["serie"].ToString();
-                    idLote = string.Empty;
+                    xmlValidado = string.Empty;
                     chave_cte = "";
                     qrcode_img = "";
                     
-                    idLote = enviaLote(cteX);
+                    xmlValidado = enviaLote(cteNumero);
 
                     if (_flagErroNota == true)
                     {
@@ -123,10 +121,10 @@ namespace QuavoVex
                     {
                         flagSucesso = true;
                         
-                        recibo = idLote;
+                        xmlEnvio = xmlValidado;
 
                         // grid resumo
-                        _gridResumo.AddItem(cteX + "\t" + dr_retorno["emissao"] + "\t" + chave_cte + "\t\t\tN");
+                        _gridResumo.AddItem(cteNumero + "\t" + dr_retorno["emissao"] + "\t" + chave_cte + "\t\t\tN");
                         _gridResumo.SetCellCheck(_gridResumo.Rows.Count - 1, 3, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                         _gridResumo.SetCellCheck(_gridResumo.Rows.Count - 1, 6, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                         // grid resumo
@@ -151,7 +149,7 @@ namespace QuavoVex
                             var cte_ret = CTeUtil.EnviaCTeOS(_siglaWS,
                                                                 "4.00",
                                                                 _nomeCertificadoEmpresa,
-                                                                recibo,
+                                                                xmlEnvio,
                                                                 ref error_desc,
                                                                 ref xMotivo,
                                                                 ref cStatus,
@@ -191,7 +189,7 @@ namespace QuavoVex
                                                             + ",  cte_autorizada = 'S'"
                                                             + "  WHERE empresa = " + _empresa
                                                             + " AND filial =  " + _filial
-                                                            + " and Conhecimento = " + cteX
+                                                            + " and Conhecimento = " + cteNumero
                                                             + " and serie = :serie";
                                     Comando_retorno.Parameters.Add("protocolo", OracleType.VarChar).Value = (object)protocolo ?? DBNull.Value;
                                     Comando_retorno.Parameters.Add("numero_protocolo", OracleType.VarChar).Value = (object)protocolo ?? DBNull.Value;
@@ -248,7 +246,7 @@ namespace QuavoVex
                                                               + " SET xml_proccte = :clb"
                                                               + "  WHERE empresa = " + _empresa
                                                               + " AND filial =  " + _filial
-                                                              + " AND Conhecimento = " + cteX + " And serie = :serie";
+                                                              + " AND Conhecimento = " + cteNumero + " And serie = :serie";
 
                                         oraCommand.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = ClobOut_Xml;
                                         oraCommand.Parameters.Add("serie", OracleType.VarChar).Value = cteSerie;
@@ -318,7 +316,7 @@ namespace QuavoVex
                                                               + " SET codigo_barras_cte = :blb"
                                                               + "  WHERE empresa = " + _empresa
                                                               + " AND filial =  " + _filial
-                                                              + " AND Conhecimento = " + cteX + " And serie = :serie";
+                                                              + " AND Conhecimento = " + cteNumero + " And serie = :serie";
 
                                         oraCommand.Parameters.Add(new OracleParameter("blb", OracleType.Blob)).Value = BlobOut;
                                         oraCommand.Parameters.Add("serie", OracleType.VarChar).Value = cteSerie;
@@ -366,22 +364,21 @@ namespace QuavoVex
                                         encoder.QRCodeScale = 6;
                                         encoder.QRCodeVersion = 0;
                                         encoder.QRCodeErrorCorrect = QRCodeEncoder.ERROR_CORRECTION.Q;
-                                        string conteudoN = qrcode_img;
-                                        System.Drawing.Image imagemQRCode = encoder.Encode(conteudoN);
+                                        System.Drawing.Image imagemQRCode = encoder.Encode(qrcode_img);
 
                                         BlobOut = null;
                                         try
                                         {
-                                            MemoryStream pic1 = new MemoryStream();
+                                            MemoryStream pic_qrcode = new MemoryStream();
 
                                             ImgBarra.Image = imagemQRCode;
-                                            ImgBarra.Image.Save(pic1, ImageFormat.Jpeg);
+                                            ImgBarra.Image.Save(pic_qrcode, ImageFormat.Jpeg);
 
-                                            byte[] pic_arr1 = pic1.ToArray();
+                                            byte[] pic_arr_qrcode = pic_qrcode.ToArray();
 
                                             BlobOut = (OracleLob)oraCommand.Parameters[0].Value;
                                             BlobOut.BeginBatch(OracleLobOpenMode.ReadWrite);
-                                            BlobOut.Write(pic_arr1, 0, pic_arr1.Length);
+                                            BlobOut.Write(pic_arr_qrcode, 0, pic_arr_qrcode.Length);
                                             BlobOut.EndBatch();
                                         }
                                         catch (OracleException ex)
@@ -398,7 +395,7 @@ namespace QuavoVex
                                                               + " SET qrcode_img = :blb"
                                                               + "  WHERE empresa = " + _empresa
                                                               + " AND filial =  " + _filial
-                                                              + " AND Conhecimento = " + cteX + " And serie = :serie";
+                                                              + " AND Conhecimento = " + cteNumero + " And serie = :serie";
 
                                         oraCommand.Parameters.Add(new OracleParameter("blb", OracleType.Blob)).Value = BlobOut;
                                         oraCommand.Parameters.Add("serie", OracleType.VarChar).Value = cteSerie;
@@ -425,7 +422,7 @@ namespace QuavoVex
                                             "cte Belvebex",
                                             MessageBoxButtons.OK,
                                             MessageBoxIcon.Asterisk);
-                                        _formErroNF.dadosGradeResumo(Convert.ToInt32(cteX), cteSerie, reciboRetorno, xMotivo, "");
+                                        _formErroNF.dadosGradeResumo(cteNumero, cteSerie, reciboRetorno, xMotivo, "");
                                         _formErroNF.ShowDialog();
                                     }
                                     finally
@@ -439,13 +436,13 @@ namespace QuavoVex
                                         "cte Belvebex",
                                         MessageBoxButtons.OK,
                                         MessageBoxIcon.Asterisk);
-                                    _formErroNF.dadosGradeResumo(Convert.ToInt32(cteX), cteSerie, "Não foi possível efetuar a atualização do Conhecimento na base de dados.", ex.Message, "");
+                                    _formErroNF.dadosGradeResumo(cteNumero, cteSerie, "Não foi possível efetuar a atualização do Conhecimento na base de dados.", ex.Message, "");
                                     _formErroNF.ShowDialog();
 
                                     flagLote = true;
                                 }
 
-                                MessageBox.Show("cte: " + cteX + " validado com sucesso!",
+                                MessageBox.Show("cte: " + cteNumero + " validado com sucesso!",
                                     "Consulta lotes cte",
                                     MessageBoxButtons.OK,
                                     MessageBoxIcon.Asterisk);
@@ -459,7 +456,7 @@ namespace QuavoVex
                                     MessageBoxButtons.OK,
                                     MessageBoxIcon.Asterisk);
 
-                                _formErroNF.dadosGradeResumo(Convert.ToInt32(cteX), cteSerie, reciboRetorno, xMotivo, "");
+                                _formErroNF.dadosGradeResumo(cteNumero, cteSerie, reciboRetorno, xMotivo, "");
                                 _formErroNF.ShowDialog();
 
                                 flagLote = true;
@@ -479,18 +476,18 @@ namespace QuavoVex
                                             " LOTE_NUMERO = " + _idLote + " " +
                                             "WHERE empresa = " + _empresa +
                                             " AND filial = " + _filial +
-                                            " AND Conhecimento = " + cteX +
+                                            " AND Conhecimento = " + cteNumero +
                                             " AND serie = '" + cteSerie.Replace("'", "''") +"'"
                                             );
 
 
                                 OracleConnection Conexao_Nota = Classe.ConexaoBanco();
 
-                                bool ret1 = Classe.ExecutaDML(Conexao_Nota, sql);
+                                bool sucesso = Classe.ExecutaDML(Conexao_Nota, sql);
 
-                                if (!ret1)
+                                if (!sucesso)
                                 {
-                                    System.Windows.Forms.MessageBox.Show("Não foi possível realizar a gravação do Lote Nº " + _idLote + " para a Nota Fiscal " + cteX + ": " + sql, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    System.Windows.Forms.MessageBox.Show("Não foi possível realizar a gravação do Lote Nº " + _idLote + " para a Nota Fiscal " + cteNumero + ": " + sql, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     flagLote = true;
                                     return;
                                 }
@@ -533,7 +530,7 @@ namespace QuavoVex
                                                               + " SET xml_assinado = :clb"
                                                               + "  WHERE empresa = " + _empresa
                                                               + " AND filial =  " + _filial
-                                                               + " AND Conhecimento = " + cteX + " And serie = :serie";
+                                                               + " AND Conhecimento = " + cteNumero + " And serie = :serie";
 
                                         oraCommand.Parameters.Add(new OracleParameter("clb", OracleType.Clob)).Value = ClobOut;
                                         oraCommand.Parameters.Add("serie", OracleType.VarChar).Value = cteSerie;
@@ -560,7 +557,7 @@ namespace QuavoVex
                                             "cte Belvebex",
                                             MessageBoxButtons.OK,
                                             MessageBoxIcon.Asterisk);
-                                        _formErroNF.dadosGradeResumo(cteX, cteSerie, reciboRetorno, xMotivo, "");
+                                        _formErroNF.dadosGradeResumo(cteNumero, cteSerie, reciboRetorno, xMotivo, "");
                                         _formErroNF.ShowDialog();
                                     }
                                     finally
@@ -574,7 +571,7 @@ namespace QuavoVex
                                         "cte Belvebex",
                                         MessageBoxButtons.OK,
                                         MessageBoxIcon.Asterisk);
-                                    _formErroNF.dadosGradeResumo(cteX, cteSerie, "Carta Correção NFe: Não foi possível efetuar a atualização do Conhecimento na base de dados.", ex.Message, "");
+                                    _formErroNF.dadosGradeResumo(cteNumero, cteSerie, "Carta Correção NFe: Não foi possível efetuar a atualização do Conhecimento na base de dados.", ex.Message, "");
                                     _formErroNF.ShowDialog();
                                 }
                                 //------------------------------------
@@ -585,7 +582,7 @@ namespace QuavoVex
                                                 MessageBoxButtons.OK,
                                                 MessageBoxIcon.Warning);
 
-                                _formErroNF.dadosGradeResumo(cteX, cteSerie, reciboRetorno, xMotivo, "");
+                                _formErroNF.dadosGradeResumo(cteNumero, cteSerie, reciboRetorno, xMotivo, "");
                                 _formErroNF.ShowDialog();
 
                                 return;
@@ -611,16 +608,16 @@ namespace QuavoVex
                             }
                         }
                     }
-                    idLote = string.Empty;
+                    xmlValidado = string.Empty;
                 }
             }
-            catch (Exception woe)
+            catch (Exception ex)
             {
                 Comando_retorno.Dispose();
                 Conexao_retorno.Close();
                 Conexao_retorno.Dispose();
 
-                MessageBox.Show(woe.Message + "\nNão foi possível buscar Lote de Conhecimentos.",
+                MessageBox.Show(ex.Message + "\nNão foi possível buscar Lote de Conhecimentos.",
                                 "cte Belvebex",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
