@@ -17,8 +17,7 @@ namespace QuavoVex
         private void btImprimir_Click(System.Object sender, System.EventArgs e)
         {
             bool gerarBoleto = false;
-            string local_reporte = "";
-            local_reporte = "rel_danfe_cteos.rep";
+            string local_reporte = "rel_danfe_cteos.rep";
             char aspas;
             aspas = Convert.ToChar(34);
             try
@@ -26,24 +25,24 @@ namespace QuavoVex
                 Cursor.Current = Cursors.WaitCursor;
                 #region  Imprimir Nota
                 string selecionado = string.Empty;
-                string cKeyCte = string.Empty;
+                string conhecimentos = string.Empty;
                 string impressas = string.Empty;
                 string tipo_nf = string.Empty;
-                string danfe = string.Empty;
-                string tem_titulo = string.Empty;
+                string boletoSelecionado = string.Empty;
+                string titulo = string.Empty;
                 for (int i = 1; i < _gridResumo.Rows.Count; i++)
                 {
                     selecionado = _gridResumo.GetCellCheck(i, 3).ToString();
-                    danfe = _gridResumo.GetCellCheck(i, 6).ToString();
+                    boletoSelecionado = _gridResumo.GetCellCheck(i, 6).ToString();
                     tipo_nf = "N";
                     if (selecionado == "Checked")
                     {
 
-                        if (cKeyCte != string.Empty)
+                        if (conhecimentos != string.Empty)
                         {
-                            cKeyCte = cKeyCte + ",";
+                            conhecimentos = conhecimentos + ",";
                         }
-                        cKeyCte = cKeyCte + _gridResumo.GetData(i, 0).ToString();
+                        conhecimentos = conhecimentos + _gridResumo.GetData(i, 0).ToString();
 
                         if (tipo_nf == "N")
                         {
@@ -54,13 +53,13 @@ namespace QuavoVex
                             impressas = impressas + _gridResumo.GetData(i, 0).ToString();
                         }
                     }
-                    if (danfe == "Checked")
+                    if (boletoSelecionado == "Checked")
                     {
                         _selecionarconta = "S";
                         gerarBoleto = true;
-                        tem_titulo = _gridResumo.GetData(i, 7).ToString();
+                        titulo = _gridResumo.GetData(i, 7).ToString();
                         GerarPDF = true;
-                        ImprimirBoleto(tem_titulo, _gridResumo.GetData(i, 0).ToString(), _numeroSerie);
+                        ImprimirBoleto(titulo, _gridResumo.GetData(i, 0).ToString(), _numeroSerie);
                         _selecionarconta = "N";
                     }
                     if (gerarBoleto == true)
@@ -68,12 +67,12 @@ namespace QuavoVex
                         MessageBox.Show("Os Arquivos PDF estão sendo gerados na pasta " + _pastaNFE + ".\nAguarde a finalização do processo.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         gerarBoleto = false;
                     }
-                    if (danfe == "Checked")
+                    if (boletoSelecionado == "Checked")
                     {
-                        string numerolote = _gridResumo.GetData(i, 0).ToString();
+                        string conhecimento = _gridResumo.GetData(i, 0).ToString();
                         try
                         {
-                            Process.Start(aspas + _pastaNFE + numerolote + "_" + _numeroSerie + "_BoletoNF .pdf" + aspas);
+                            Process.Start(aspas + _pastaNFE + conhecimento + "_" + _numeroSerie + "_BoletoNF .pdf" + aspas);
                         }
                         catch (Exception)
                         {
@@ -81,7 +80,7 @@ namespace QuavoVex
                         }
                     }
                 }
-                    if (cKeyCte == "")
+                    if (conhecimentos == "")
                     {
                         MessageBox.Show("Selecione pelo menos uma nota para a Impressão.", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
@@ -90,23 +89,23 @@ namespace QuavoVex
                     string exec_reporte = "rwrun60.exe";
                     string param_reporte = " module='" + Classe.PathBelvebex() + local_reporte + "' USERID='" + _StringConexao + "'" +
                         "  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente +
-                    " p_nota_fiscal='" + cKeyCte + "' P_ORIGEM=3004 p_serie='" + _numeroSerie + "'";
+                    " p_nota_fiscal='" + conhecimentos + "' P_ORIGEM=3004 p_serie='" + _numeroSerie + "'";
                     param_reporte += " PARAMFORM='NO' ";
 
                     if (impressas != "")
                     {
                         Classe.Sessao = _sessaoAmbiente;
-                        var conn = (OracleConnection)Classe.ConexaoBanco();
+                        var conn = Classe.ConexaoBanco();
 
-                        string SqlupdateCorrigir = "update coml_cteos  set impressa = 'S' " +
+                        string sqlImpressa = "update coml_cteos  set impressa = 'S' " +
                                                     " where empresa = " + _empresa +
                                                     " and filial = " + _filial +
                                                     " and conhecimento in( " + impressas + ") " +
                                                     " and serie = '" + _numeroSerie + "'";
-                        bool DalterouCorrigir = Classe.ExecutaDML(conn, SqlupdateCorrigir);
-                        if (!DalterouCorrigir)
+                        bool alterouImpressa = Classe.ExecutaDML(conn, sqlImpressa);
+                        if (!alterouImpressa)
                         {
-                            MessageBox.Show("Erro na atualização do conhecimento como impressa = sim." + "\n\n" + SqlupdateCorrigir,
+                            MessageBox.Show("Erro na atualização do conhecimento como impressa = sim." + "\n\n" + sqlImpressa,
                                             "Cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                         conn.Close();
@@ -114,14 +113,14 @@ namespace QuavoVex
 
                     Process.Start(exec_reporte, param_reporte).Dispose();
 
-                    string param_reporte2 = " module='" + Classe.PathBelvebex() + local_reporte + "' USERID='" + _StringConexao + "'" +
+                    string param_reporte_pdf = " module='" + Classe.PathBelvebex() + local_reporte + "' USERID='" + _StringConexao + "'" +
                         "  p_empresa=" + _empresa + " p_filial=" + _filial + " p_login=" + _usuarioAmbiente +
-                    " p_nota_fiscal='" + cKeyCte + "' P_ORIGEM=3000 p_serie='" + _numeroSerie + "'";
-                    param_reporte2 = param_reporte2 + " DESTYPE=FILE  DESFORMAT=PDF MODE=DEFAULT  " +
-                    "PRINTJOB=NO DESNAME=" + aspas + _pastaNFE + cKeyCte + "_" + _numeroSerie + ".pdf" + aspas;
-                    param_reporte2 += " PARAMFORM='NO' ";
+                    " p_nota_fiscal='" + conhecimentos + "' P_ORIGEM=3000 p_serie='" + _numeroSerie + "'";
+                    param_reporte_pdf = param_reporte_pdf + " DESTYPE=FILE  DESFORMAT=PDF MODE=DEFAULT  " +
+                    "PRINTJOB=NO DESNAME=" + aspas + _pastaNFE + conhecimentos + "_" + _numeroSerie + ".pdf" + aspas;
+                    param_reporte_pdf += " PARAMFORM='NO' ";
 
-                    Process.Start(exec_reporte, param_reporte2).Dispose();
+                    Process.Start(exec_reporte, param_reporte_pdf).Dispose();
                     System.Threading.Thread.Sleep(8000);
 
                 #endregion Imprimir Nota
@@ -140,14 +139,14 @@ namespace QuavoVex
         #endregion Impressão de DANFE
 
         #region Impressão de Boleto
-        private void ImprimirBoleto(string _tituloPadrao, string nota_fiscal, string serie)
+        private void ImprimirBoleto(string tituloPadrao, string nota_fiscal, string serie)
         {
 
-            if (_tituloPadrao.Length > 0 && nota_fiscal.Length > 0 && _selecionarconta == "S")
+            if (tituloPadrao.Length > 0 && nota_fiscal.Length > 0 && _selecionarconta == "S")
             {
                 string valor;
                 string sql;
-                string vl_temp;
+                string contaPadrao;
                 
                 sql = "select valor from sist_parametro_item where empresa = " + _empresa + " and filial = " + _filial + " and campo = 998";
                 valor = Classe.DBRetornaValor(sql);
@@ -168,15 +167,15 @@ namespace QuavoVex
 
                 string vl_sql;
                 vl_sql = "select f_sist_valor_parametrodef(" + _empresa + "," + _filial + ", 1035, 0) from dual";
-                vl_temp = Classe.DBRetornaValor(vl_sql);
+                contaPadrao = Classe.DBRetornaValor(vl_sql);
 
-                if (vl_temp != "0")
+                if (contaPadrao != "0")
                 {
 
                     DialogResult Opcao = MessageBox.Show("Usar conta padrão para boleto?", "QuavoVex - Gerar Boleto", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                     if (Opcao.ToString().ToUpper() == "YES")
                     {
-                        FormGrade.sql = "select codigo, nome descricao, Filial from cont_conta_banco where empresa = " + _empresa + " and filial = " + _filial + " and codigo = " + vl_temp + " and cnb <> 0  and data_inativo is null";
+                        FormGrade.sql = "select codigo, nome descricao, Filial from cont_conta_banco where empresa = " + _empresa + " and filial = " + _filial + " and codigo = " + contaPadrao + " and cnb <> 0  and data_inativo is null";
                     }
                 }
 
