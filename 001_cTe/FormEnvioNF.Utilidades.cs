@@ -96,29 +96,29 @@ namespace QuavoVex
         {
             Classe.Sessao = _sessaoAmbiente;
             OracleConnection Conn = Classe.ConexaoBanco();
-            var da1 = new OracleDataAdapter();
-            var da2 = new OracleDataAdapter();
+            var daRemetente = new OracleDataAdapter();
+            var daEmpresa = new OracleDataAdapter();
             var ds = new DataSet();
 
-            da1.SelectCommand = new OracleCommand("SELECT a.email email, b.usuario_email login, b.senha_email senha, b.smtp_email smtp, b.ssl_email ssl, b.porta_smtp porta FROM sist_usuario a, sist_chat_contatos b WHERE a.codigo = :p_usuario AND a.email = b.contato ", Conn);
-            da2.SelectCommand = new OracleCommand("SELECT razao_social, fantasia, cnpj, ddd_fone ddd, fone FROM sist_empresa WHERE empresa = :p_empresa AND filial = :p_filial ", Conn);
+            daRemetente.SelectCommand = new OracleCommand("SELECT a.email email, b.usuario_email login, b.senha_email senha, b.smtp_email smtp, b.ssl_email ssl, b.porta_smtp porta FROM sist_usuario a, sist_chat_contatos b WHERE a.codigo = :p_usuario AND a.email = b.contato ", Conn);
+            daEmpresa.SelectCommand = new OracleCommand("SELECT razao_social, fantasia, cnpj, ddd_fone ddd, fone FROM sist_empresa WHERE empresa = :p_empresa AND filial = :p_filial ", Conn);
 
             try
             {
-                da1.SelectCommand
+                daRemetente.SelectCommand
                   .Parameters
                   .Add(":p_usuario", OracleType.Number, 7)
                   .Value = Convert.ToInt32(_usuarioAmbiente);
-                da2.SelectCommand
+                daEmpresa.SelectCommand
                   .Parameters
                   .Add(":p_empresa", OracleType.Number, 3)
                   .Value = _empresa;
-                da2.SelectCommand
+                daEmpresa.SelectCommand
                   .Parameters
                   .Add(":p_filial", OracleType.Number, 3)
                   .Value = _filial;
-                da1.Fill(ds, "Remetente");
-                da2.Fill(ds, "Empresa");
+                daRemetente.Fill(ds, "Remetente");
+                daEmpresa.Fill(ds, "Empresa");
 
                 emailRemetente = ds.Tables["Remetente"].Rows[0]["email"].ToString();
                 loginEmail = ds.Tables["Remetente"].Rows[0]["login"].ToString();
@@ -208,8 +208,8 @@ namespace QuavoVex
             finally
             {
                 ds.Dispose();
-                da1.Dispose();
-                da2.Dispose();
+                daRemetente.Dispose();
+                daEmpresa.Dispose();
                 Conn.Dispose();
             }
         }
@@ -345,14 +345,14 @@ namespace QuavoVex
         /// </summary>
         private void btVerificarCon_Click(object sender, EventArgs e)
         {
-            string rt = "";
-            var vsStr = "";
+            string xmlRetorno = "";
+            var mensagem = "";
             var cStat = "";
 
-            util2G.ConsultaStatus2G(_siglaWS, _siglaUF, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref cStat, ref rt, ref vsStr, _proxy, _usuario, _senha);
-            rt = IndentarXML(rt);
+            util2G.ConsultaStatus2G(_siglaWS, _siglaUF, _tipoAmbiente, _nomeCertificadoEmpresa, ide_verProc, ref cStat, ref xmlRetorno, ref mensagem, _proxy, _usuario, _senha);
+            xmlRetorno = IndentarXML(xmlRetorno);
 
-            MessageBox.Show("Status do Serviço de Recepção de NF-e:" + "\n" + vsStr + "\n\n" + "XML de resposta do Web Service:" + "\n\n" + rt,
+            MessageBox.Show("Status do Serviço de Recepção de NF-e:" + "\n" + mensagem + "\n\n" + "XML de resposta do Web Service:" + "\n\n" + xmlRetorno,
                             "cte Belvebex",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Information);
@@ -365,7 +365,7 @@ namespace QuavoVex
         /// <returns></returns>
         private string IndentarXML(string xml)
         {
-            var stringBuilder1 = new StringBuilder();
+            var xmlIndentado = new StringBuilder();
             var writer = new XmlTextWriter(new MemoryStream(), Encoding.Unicode);
             var doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -379,13 +379,13 @@ namespace QuavoVex
                 writer.Flush();
 
                 writer.BaseStream.Seek(0, SeekOrigin.Begin);
-                stringBuilder1.Append(new StreamReader(writer.BaseStream).ReadToEnd());
+                xmlIndentado.Append(new StreamReader(writer.BaseStream).ReadToEnd());
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
             }
-            return stringBuilder1.ToString();
+            return xmlIndentado.ToString();
         }
 
         private void btCancelarNFe_Click(object sender, EventArgs e)
@@ -445,8 +445,7 @@ namespace QuavoVex
                 try
                 {
                     Conn.Open();
-                    var Retorno = Classe.DBReader();
-                    Retorno = Cmd.ExecuteReader();
+                    var Retorno = Cmd.ExecuteReader();
                     int linha = 1;
                     while (Retorno.Read())
                     {
@@ -512,20 +511,20 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
 
-                var strCheckSped = string.Empty;
-                var strCheckCliente = string.Empty;
+                var strCheckSelecionado = string.Empty;
+                var strCheckBoleto = string.Empty;
                 var strNota = string.Empty;
                 var strLote = string.Empty;
                 var strIncluir = string.Empty;
 
                 for (int i = 1; i < _gridResumo.Rows.Count; i++)
                 {
-                    strCheckSped = _gridResumo.GetCellCheck(i, 3).ToString();
-                    strCheckCliente = _gridResumo.GetCellCheck(i, 6).ToString();
+                    strCheckSelecionado = _gridResumo.GetCellCheck(i, 3).ToString();
+                    strCheckBoleto = _gridResumo.GetCellCheck(i, 6).ToString();
                     strNota = _gridResumo.GetData(i, 0).ToString(); //nota
                     strNota = LimpaParametro(strNota);
-                    if (strCheckCliente == "Checked") strCheckSped = "Checked";
-                    if (strCheckSped == "Checked")
+                    if (strCheckBoleto == "Checked") strCheckSelecionado = "Checked";
+                    if (strCheckSelecionado == "Checked")
                     {
                         chk = true;
 
@@ -586,8 +585,8 @@ namespace QuavoVex
         private void btXMLDanfe_Click(object sender, EventArgs e)
         {
             string pathNFe = _pastaNFE + "\\";
-            string arquivosGerados = string.Empty;
-            var ret = false;
+            string arquivosNaoGerados = string.Empty;
+            var gerouXml = false;
             var chk = false;
             var strCheck = string.Empty;
 
@@ -621,9 +620,9 @@ namespace QuavoVex
                         var sucesso = geraXml(nota, serie, pathNFe);
                         if (sucesso == false)
                         {
-                            arquivosGerados = arquivosGerados + (nota + ", ");
+                            arquivosNaoGerados = arquivosNaoGerados + (nota + ", ");
                         }
-                        else ret = true;
+                        else gerouXml = true;
                     }
                 }
                 if (chk == false)
@@ -631,13 +630,13 @@ namespace QuavoVex
                     MessageBox.Show("Selecione pelo menos uma nota para a criação do Arquivo XML.",
                                        "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
-                else if (ret)
+                else if (gerouXml)
                 {
-                    if (arquivosGerados.Length >= 1)
+                    if (arquivosNaoGerados.Length >= 1)
                     {
                         MessageBox.Show("Os Arquivos XML estão sendo gerados na pasta " + _pastaNFE + ".\n\n" +
                                             "Porém não foi possível gerar o Arquivo XML da(s) nota(s) " +
-                                            arquivosGerados.Substring(0, arquivosGerados.Length - 2) + ".",
+                                            arquivosNaoGerados.Substring(0, arquivosNaoGerados.Length - 2) + ".",
                                            "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     else
