@@ -171,7 +171,7 @@ namespace QuavoVex
             // btVerificarCon
             // 
             this.btVerificarCon.ID = "btVerificarCon";
-            this.btVerificarCon.SmallImage = (Image)Resources.server_connect;
+            this.btVerificarCon.SmallImage = Resources.server_connect;
             this.btVerificarCon.Text = "Conexão";
             this.btVerificarCon.ToolTip = "Verificar Conexão com o Serviço de Recepção de NF-e";
             this.btVerificarCon.Click += new EventHandler(this.btVerificarCon_Click);
@@ -179,7 +179,7 @@ namespace QuavoVex
             // btVersaoBib
             // 
             this.btVersaoBib.ID = "btVersaoBib";
-            this.btVersaoBib.SmallImage = (Image)Resources.book_open;
+            this.btVersaoBib.SmallImage = Resources.book_open;
             this.btVersaoBib.Text = "Bibliotecas";
             this.btVersaoBib.ToolTip = "Verificar a Versão da Biblioteca";
             this.btVersaoBib.Click += new EventHandler(this.btVersaoBib_Click);
@@ -241,7 +241,7 @@ namespace QuavoVex
             // btSalvarResumoEmail
             // 
             this.btSalvarResumoEmail.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            this.btSalvarResumoEmail.Image = (Image)Resources.disk;
+            this.btSalvarResumoEmail.Image = Resources.disk;
             this.btSalvarResumoEmail.ImageTransparentColor = Color.Magenta;
             this.btSalvarResumoEmail.Name = "btSalvarResumoEmail";
             this.btSalvarResumoEmail.Size = new System.Drawing.Size(24, 24);
@@ -256,7 +256,7 @@ namespace QuavoVex
             // btFecharResumoEmail
             // 
             this.btFecharResumoEmail.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            this.btFecharResumoEmail.Image = (Image)Resources.cross;
+            this.btFecharResumoEmail.Image = Resources.cross;
             this.btFecharResumoEmail.ImageTransparentColor = Color.Magenta;
             this.btFecharResumoEmail.Name = "btFecharResumoEmail";
             this.btFecharResumoEmail.Size = new System.Drawing.Size(24, 24);
@@ -316,7 +316,7 @@ namespace QuavoVex
             // btImprimir
             // 
             this.btImprimir.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btImprimir.Image = (Image)Resources.printer;
+            this.btImprimir.Image = Resources.printer;
             this.btImprimir.ImageAlign = ContentAlignment.MiddleLeft;
             this.btImprimir.Location = new System.Drawing.Point(7, 20);
             this.btImprimir.Name = "btImprimir";
@@ -329,7 +329,7 @@ namespace QuavoVex
             // btXMLDanfe
             // 
             this.btXMLDanfe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btXMLDanfe.Image = (Image)Resources.script_code;
+            this.btXMLDanfe.Image = Resources.script_code;
             this.btXMLDanfe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btXMLDanfe.Location = new System.Drawing.Point(7, 44);
             this.btXMLDanfe.Name = "btXMLDanfe";
@@ -342,7 +342,7 @@ namespace QuavoVex
             // btGerarPDFlote
             // 
             this.btGerarPDFlote.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btGerarPDFlote.Image = (Image)Resources.pdf;
+            this.btGerarPDFlote.Image = Resources.pdf;
             this.btGerarPDFlote.ImageAlign = ContentAlignment.MiddleLeft;
             this.btGerarPDFlote.Location = new System.Drawing.Point(7, 68);
             this.btGerarPDFlote.Name = "btGerarPDFlote";
@@ -355,7 +355,7 @@ namespace QuavoVex
             // btEnviarEmail
             // 
             this.btEnviarEmail.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btEnviarEmail.Image = (Image)Resources.email;
+            this.btEnviarEmail.Image = Resources.email;
             this.btEnviarEmail.ImageAlign = ContentAlignment.MiddleLeft;
             this.btEnviarEmail.Location = new System.Drawing.Point(7, 92);
             this.btEnviarEmail.Name = "btEnviarEmail";
@@ -369,7 +369,7 @@ namespace QuavoVex
             // 
             this.btGerarXMLCancelamento.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
             this.btGerarXMLCancelamento.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
-            this.btGerarXMLCancelamento.Image = (Image)Resources.xml;
+            this.btGerarXMLCancelamento.Image = Resources.xml;
             this.btGerarXMLCancelamento.ImageAlign = ContentAlignment.MiddleLeft;
             this.btGerarXMLCancelamento.Location = new System.Drawing.Point(7, 164);
             this.btGerarXMLCancelamento.Name = "btGerarXMLCancelamento";
@@ -383,7 +383,7 @@ namespace QuavoVex
             // btBuscarNFautorizadas
             // 
             this.btBuscarNFautorizadas.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btBuscarNFautorizadas.Image = (Image)Resources.page_find;
+            this.btBuscarNFautorizadas.Image = Resources.page_find;
             this.btBuscarNFautorizadas.ImageAlign = ContentAlignment.MiddleLeft;
             this.btBuscarNFautorizadas.Location = new System.Drawing.Point(7, 116);
             this.btBuscarNFautorizadas.Name = "btBuscarNFautorizadas";
@@ -397,7 +397,7 @@ namespace QuavoVex
             // btCancelarNFe
             // 
             this.btCancelarNFe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-            this.btCancelarNFe.Image = (Image)Resources.page_delete;
+            this.btCancelarNFe.Image = Resources.page_delete;
             this.btCancelarNFe.ImageAlign = ContentAlignment.MiddleLeft;
             this.btCancelarNFe.Location = new System.Drawing.Point(7, 140);
             this.btCancelarNFe.Name = "btCancelarNFe";
@@ -422,7 +422,7 @@ namespace QuavoVex
             // 
             // btNovoLote
             // 
-            this.btNovoLote.Image = (Image)Resources.novolote;
+            this.btNovoLote.Image = Resources.novolote;
             this.btNovoLote.ImageAlign = ContentAlignment.MiddleLeft;
             this.btNovoLote.Location = new System.Drawing.Point(446, 71);
             this.btNovoLote.Name = "btNovoLote";
