@@ -64,7 +64,8 @@ namespace QuavoVex
 			{
 				con.Open();
 
-				OracleDataReader dr = comando.ExecuteReader();
+				OracleDataReader dr = Classe.DBReader();
+				dr = comando.ExecuteReader();
 				dr.Read();
 
 				if (dr["nota_min"].ToString() == String.Empty)

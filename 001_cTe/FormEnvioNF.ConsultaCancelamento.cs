@@ -60,7 +60,8 @@ namespace QuavoVex
 			try
 			{
 				conexaoOra.Open();
-				OracleDataReader reader = cmd.ExecuteReader();
+				OracleDataReader reader = Classe.DBReader();
+				reader = cmd.ExecuteReader();
                 while (reader.Read()) //retorno
 				{
 					recibo      = reader["recibo"].ToString();
@@ -570,7 +571,8 @@ namespace QuavoVex
 			try
 			{
 				conexaoOra.Open();
-				OracleDataReader maReader = cmdVerifica.ExecuteReader();
+				OracleDataReader maReader = Classe.DBReader();
+				maReader = cmdVerifica.ExecuteReader();
 				while (maReader.Read())
 				{
 					xml_cancelamento         = "";

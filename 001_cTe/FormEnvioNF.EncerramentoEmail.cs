@@ -78,7 +78,8 @@ namespace QuavoVex {
             cmd.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = sSerieNota;          
             try {
                 conn.Open();
-                var reader = cmd.ExecuteReader();
+                var reader = Classe.DBReader();
+                reader = cmd.ExecuteReader();
 
                 while(reader.Read()) {
                     sChaveNFe = reader["chavecte"].ToString();

@@ -51,7 +51,8 @@ namespace QuavoVex
             {
                 conex.Open();
 
-                OracleDataReader dr = cmd_cte.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd_cte.ExecuteReader();
                 while (dr.Read())
                 {
                     var cUFChave = dr["cUF"].ToString();
@@ -114,7 +115,8 @@ namespace QuavoVex
 
                 conex.Open();
 
-                OracleDataReader dr = cmd_cte.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd_cte.ExecuteReader();
                 while (dr.Read())
                 {
                 etapa = 1;
@@ -217,7 +219,8 @@ namespace QuavoVex
                     {
                         con2.Open();
 
-                        OracleDataReader drTomador = cmd_cpl.ExecuteReader();
+                        OracleDataReader drTomador = Classe.DBReader();
+                        drTomador = cmd_cpl.ExecuteReader();
                         while (drTomador.Read())
                         {
                             var tDoc_CNPJ = drTomador["CNPJ"].ToString();
@@ -350,7 +353,8 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader drPercurso = cmd_cpl.ExecuteReader();
+                    OracleDataReader drPercurso = Classe.DBReader();
+                    drPercurso = cmd_cpl.ExecuteReader();
                     while (drPercurso.Read())
                     {
                         var ufpercurso = drPercurso["UFPer"].ToString();
@@ -572,7 +576,8 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader drNotas = cmd_cpl.ExecuteReader();
+                    OracleDataReader drNotas = Classe.DBReader();
+                    drNotas = cmd_cpl.ExecuteReader();
                     while (drNotas.Read())
                     {
                         var chaveNFe = drNotas["chave"].ToString();
@@ -664,7 +669,8 @@ namespace QuavoVex
                 {
                     con2.Open();
 
-                    OracleDataReader drDuplicatas = cmd_cpl.ExecuteReader();
+                    OracleDataReader drDuplicatas = Classe.DBReader();
+                    drDuplicatas = cmd_cpl.ExecuteReader();
                     while (drDuplicatas.Read())
                     {
                         var dupNumero = drDuplicatas["numero"].ToString();

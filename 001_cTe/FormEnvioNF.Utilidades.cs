@@ -445,7 +445,8 @@ namespace QuavoVex
                 try
                 {
                     Conn.Open();
-                    var Retorno = Cmd.ExecuteReader();
+                    var Retorno = Classe.DBReader();
+                    Retorno = Cmd.ExecuteReader();
                     int linha = 1;
                     while (Retorno.Read())
                     {

@@ -257,7 +257,8 @@ namespace QuavoVex
                 try
                 {
                     ctnPesquisa.Open();
-                    OracleDataReader rsNFe = cmd.ExecuteReader();
+                    OracleDataReader rsNFe = Classe.DBReader();
+                    rsNFe = cmd.ExecuteReader();
                     while (rsNFe.Read() == true)
                     {
                         _tipoAmbiente = Convert.ToInt32(rsNFe["cte_tipo_ambiente"].ToString());

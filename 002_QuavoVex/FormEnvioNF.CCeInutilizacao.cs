@@ -65,7 +65,8 @@ namespace QuavoVex
                 {
                     System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                     Connection.Open();
-                    System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
+                    System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
+                    dbReadercCCe = oraCommCCe.ExecuteReader();
                     dbReadercCCe.Read();
                     chave = dbReadercCCe["chave_nfe"].ToString();
                     string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -166,7 +167,8 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
+                dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -290,7 +292,8 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReadercCCe = oraCommCCe.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReadercCCe = Classe.DBReader();
+                dbReadercCCe = oraCommCCe.ExecuteReader();
                 dbReadercCCe.Read();
                 chave = dbReadercCCe["chave_nfe"].ToString();
                 string descricaoCCe = dbReadercCCe["descricao"].ToString();
@@ -417,7 +420,8 @@ namespace QuavoVex
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = oraCommDest.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReaderDestCanc = Classe.DBReader();
+                dbReaderDestCanc = oraCommDest.ExecuteReader();
                 dbReaderDestCanc.Read();
 
                 _motivoCancelamento = "ERRO DE DIGITACAO DA SEQUENCIA DAS NOTAS NO SISTEMA";
@@ -535,7 +539,8 @@ namespace QuavoVex
             try
             {
                 Connection.Open();
-                System.Data.OracleClient.OracleDataReader dbReader = oraCommTotal.ExecuteReader();
+                System.Data.OracleClient.OracleDataReader dbReader = Classe.DBReader();
+                dbReader = oraCommTotal.ExecuteReader();
                 while (dbReader.Read())
                 {
                     protocoloLote = dbReader["protocolo"].ToString();

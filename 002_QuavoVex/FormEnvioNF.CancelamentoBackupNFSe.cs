@@ -79,7 +79,8 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = Classe.DBReader();
+                readerCidade = queryCidade.ExecuteReader();
                 readerCidade.Read();
 
                 nota_validada = readerCidade["nota_validada"].ToString();
@@ -336,7 +337,8 @@ namespace QuavoVex
             try
             {
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = Classe.DBReader();
+                readerCidade = queryCidade.ExecuteReader();
 
 
                 while (readerCidade.Read())
@@ -500,7 +502,8 @@ namespace QuavoVex
             try
             {
                 conexaoOracleCidade.Open();
-                OracleDataReader readerCidade = queryCidade.ExecuteReader();
+                OracleDataReader readerCidade = Classe.DBReader();
+                readerCidade = queryCidade.ExecuteReader();
 
 
                 while (readerCidade.Read())
@@ -700,7 +703,8 @@ namespace QuavoVex
             try
             {
                 conexaoOracleEmpresa.Open();
-                OracleDataReader readerEmpresa = queryEmpresa.ExecuteReader();
+                OracleDataReader readerEmpresa = Classe.DBReader();
+                readerEmpresa = queryEmpresa.ExecuteReader();
 
                 // CA43070 - parametros
 

@@ -89,7 +89,8 @@ namespace QuavoVex
 
 				#region Confirmando consulta no banco e verificando se a mesma realmente existe.
 
-				OracleDataReader lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Classe.DBReader();
+				lerResultado = Comm.ExecuteReader();
 
 				lerResultado.Read();
 
@@ -419,7 +420,8 @@ namespace QuavoVex
 			try
 			{
 				Conn.Open();
-				OracleDataReader lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Classe.DBReader();
+				lerResultado = Comm.ExecuteReader();
 				int linha = 1;
 
 				while (lerResultado.Read())
@@ -514,7 +516,8 @@ namespace QuavoVex
 			try
 			{
 				Conn.Open();
-				OracleDataReader lerResultado = Comm.ExecuteReader();
+				OracleDataReader lerResultado = Classe.DBReader();
+				lerResultado = Comm.ExecuteReader();
 				int linha = 1;
 
 				while (lerResultado.Read())

@@ -51,7 +51,8 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = cm.ExecuteReader();
+                OracleDataReader drt = Classe.DBReader();
+                drt = cm.ExecuteReader();
 
                 while (drt.Read())
                 {
@@ -362,7 +363,8 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = cm.ExecuteReader();
+                OracleDataReader drt = Classe.DBReader();
+                drt = cm.ExecuteReader();
 
                 int count = 1;
 
@@ -453,7 +455,8 @@ namespace QuavoVex
             {
                 cn.Open();
 
-                OracleDataReader drt = cm.ExecuteReader();
+                OracleDataReader drt = Classe.DBReader();
+                drt = cm.ExecuteReader();
 
                 int count = 1;
 

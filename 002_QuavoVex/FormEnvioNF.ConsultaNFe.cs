@@ -34,7 +34,8 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conn.Open();
-                OracleDataReader reader = oCMD.ExecuteReader();
+                OracleDataReader reader = Classe.DBReader();
+                reader = oCMD.ExecuteReader();
                 reader.Read();
                 string pRetornoMonitoramento = string.Empty;
                 string pRetorno = string.Empty;

@@ -110,7 +110,8 @@ namespace QuavoVex
             {
 
                 conn.Open(); // abre conexao
-                OracleDataReader rd = cmd.ExecuteReader();
+                OracleDataReader rd = Classe.DBReader();
+                rd = cmd.ExecuteReader();
                 while (rd.Read())
                 {
                     empresaSalva = Convert.ToInt32(rd["empresa"].ToString());

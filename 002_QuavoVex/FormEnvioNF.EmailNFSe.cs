@@ -222,7 +222,8 @@ namespace QuavoVex
             try
             {
                 connection.Open();
-                OracleDataReader reader = cmd.ExecuteReader();
+                OracleDataReader reader = Classe.DBReader();
+                reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
                     numeroNfse = reader["nfse_numero"].ToString();
@@ -291,7 +292,8 @@ namespace QuavoVex
                 try
                 {
                     connection.Open();
-                    OracleDataReader readerArquivos = cmd.ExecuteReader();
+                    OracleDataReader readerArquivos = Classe.DBReader();
+                    readerArquivos = cmd.ExecuteReader();
                     while (readerArquivos.Read())
                     {
                         if (File.Exists(readerArquivos["arquivo"].ToString()) && (readerArquivos["competencia"].ToString() == competencia))
@@ -468,7 +470,8 @@ namespace QuavoVex
                 {
                     Cursor.Current = Cursors.WaitCursor;
                     connection.Open();
-                    OracleDataReader reader = cmd.ExecuteReader();
+                    OracleDataReader reader = Classe.DBReader();
+                    reader = cmd.ExecuteReader();
                     reader.Read();
                     string chaveNFe = reader["chave_nfe"].ToString(); //chave_nfe
                     string xMotivo = reader["descricao"].ToString();

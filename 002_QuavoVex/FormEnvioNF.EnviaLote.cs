@@ -111,7 +111,8 @@ namespace QuavoVex
             {
                 conPEDV.Open();
 
-                OracleDataReader dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = Classe.DBReader();
+                dados = comPEDV.ExecuteReader();
                 dados.Read();
 
                 if (Convert.ToInt32(dados["retorno"].ToString()) == -1)
@@ -152,7 +153,8 @@ namespace QuavoVex
                 conPEDV.Open();
 
 
-                OracleDataReader dados = comPEDV.ExecuteReader();
+                OracleDataReader dados = Classe.DBReader();
+                dados = comPEDV.ExecuteReader();
                 while (dados.Read())
                 {
                     string chavenfe = dados["chave_nfe"].ToString();
@@ -308,7 +310,8 @@ namespace QuavoVex
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = Classe.DBReader();
+                            dadosNFREF = comNFREF.ExecuteReader();
                             dadosNFREF.Read();
                             etapaComplementar = 3;
                             string dEmiNFref = dadosNFREF["emissao"].ToString();
@@ -379,7 +382,8 @@ namespace QuavoVex
                         {
                             conNFREF.Open();
 
-                            OracleDataReader dadosNFREF = comNFREF.ExecuteReader();
+                            OracleDataReader dadosNFREF = Classe.DBReader();
+                            dadosNFREF = comNFREF.ExecuteReader();
                             while (dadosNFREF.Read())
                             {
                                 etapaDevolucao = 2;
@@ -834,7 +838,8 @@ namespace QuavoVex
             ocNFeItens.Parameters.Add("cur_itens_venda", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader dadosItens = ocNFeItens.ExecuteReader();
+                OracleDataReader dadosItens = Classe.DBReader();
+                dadosItens = ocNFeItens.ExecuteReader();
                 while (dadosItens.Read())
                 {
                     notaItem++;
@@ -906,6 +911,7 @@ namespace QuavoVex
                     string ufEncomendante = string.Empty;
                     string drawbackAdicao = string.Empty;
 
+                    OracleDataReader dadosDI = Classe.DBReader();
                     OracleCommand comDI = Classe.ConexaoComando("pkgnfe.nfe_di");
                     comDI.Connection = conPEDV;
                     comDI.CommandType = CommandType.StoredProcedure;
@@ -915,7 +921,7 @@ namespace QuavoVex
                     comDI.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comDI.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comDI.Parameters.Add("cur_nfe_DI", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    OracleDataReader dadosDI = comDI.ExecuteReader();
+                    dadosDI = comDI.ExecuteReader();
                     while (dadosDI.Read())
                     {
                         etapaItem = 5;
@@ -967,6 +973,7 @@ namespace QuavoVex
                         string codigoFabricante = string.Empty;
                         double valorDescontoDI = 0;
                         etapaItem = 51;
+                        OracleDataReader dadosAdicao = Classe.DBReader();
                         OracleCommand comAdicao = Classe.ConexaoComando("pkgnfe.nfe_di_adicao");
                         comAdicao.Connection = conPEDV;
                         comAdicao.CommandType = CommandType.StoredProcedure;
@@ -977,7 +984,7 @@ namespace QuavoVex
                         comAdicao.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                         comAdicao.Parameters.Add("p_numero_di", OracleType.VarChar, 10).Value = numeroDI;
                         comAdicao.Parameters.Add("cur_nfe_di_adicao", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        OracleDataReader dadosAdicao = comAdicao.ExecuteReader();
+                        dadosAdicao = comAdicao.ExecuteReader();
                         while (dadosAdicao.Read())
                         {
                             etapaItem = 6;
@@ -1016,6 +1023,7 @@ namespace QuavoVex
                     //produto anp
                     etapaItem = 7;
                     string tagComb = string.Empty;
+                    OracleDataReader dadosComb = Classe.DBReader();
                     OracleCommand comComb = Classe.ConexaoComando("pkgnfe.nfe_Comb");
                     comComb.Connection = conPEDV;
                     comComb.CommandType = CommandType.StoredProcedure;
@@ -1025,7 +1033,7 @@ namespace QuavoVex
                     comComb.Parameters.Add("p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
                     comComb.Parameters.Add("p_produto", OracleType.VarChar, 20).Value = codigoItem;
                     comComb.Parameters.Add("cur_nfe_Comb", OracleType.Cursor).Direction = ParameterDirection.Output;
-                    OracleDataReader dadosComb = comComb.ExecuteReader();
+                    dadosComb = comComb.ExecuteReader();
                     while (dadosComb.Read())
                     {
                         if (dadosComb["prod_anp"].ToString().Length > 0)
@@ -1702,7 +1710,8 @@ namespace QuavoVex
                         try
                         {
                             conCustoCompra.Open();
-                            OracleDataReader dadosCustoCompra = comCustoCompra.ExecuteReader();
+                            OracleDataReader dadosCustoCompra = Classe.DBReader();
+                            dadosCustoCompra = comCustoCompra.ExecuteReader();
 
                             while (dadosCustoCompra.Read())
                             {
@@ -2136,7 +2145,8 @@ namespace QuavoVex
             ocTitulo.Parameters.Add("cur_titulos", OracleType.Cursor).Direction = ParameterDirection.Output;
             try
             {
-                OracleDataReader Titulo = ocTitulo.ExecuteReader();
+                OracleDataReader Titulo = Classe.DBReader();
+                Titulo = ocTitulo.ExecuteReader();
                 while (Titulo.Read())
                 {
                     etapaTitulo = 1;

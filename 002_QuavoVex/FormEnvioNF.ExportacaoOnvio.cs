@@ -54,7 +54,8 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = cmd.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     xml = dr["nota_fiscal"].ToString();
@@ -170,7 +171,8 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = cmd.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     id_onvio = dr["id_onvio"].ToString();
@@ -363,7 +365,8 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
                 try
                 {
                     conn_arq.Open();
-                    OracleDataReader dr = cmd_arq.ExecuteReader();
+                    OracleDataReader dr = Classe.DBReader();
+                    dr = cmd_arq.ExecuteReader();
                     while (dr.Read())
                     {
                         nEmpresa = Convert.ToInt32(dr["empresa"].ToString());
@@ -603,7 +606,8 @@ WHERE trunc(a.emissao) between :p_data_inicial and :p_data_final" +
             try
             {
                 conn.Open();
-                OracleDataReader dr = cmd.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     string url_xml = dr["url_xml"].ToString();

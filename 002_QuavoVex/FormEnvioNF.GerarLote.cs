@@ -103,7 +103,8 @@ namespace QuavoVex
 			try {
 				Cursor.Current = Cursors.WaitCursor;
 				conexao.Open();
-				OracleDataReader GerarResultSet_NFE = cmd_XML.ExecuteReader();
+				OracleDataReader GerarResultSet_NFE = Classe.DBReader();
+				GerarResultSet_NFE = cmd_XML.ExecuteReader();
 
 				while (GerarResultSet_NFE.Read()) {
 					_nota = Convert.ToInt32(GerarResultSet_NFE["nota_fiscal"].ToString());
@@ -338,7 +339,8 @@ namespace QuavoVex
 			try {
 				Cursor.Current = Cursors.WaitCursor;
 				conexao.Open();
-				OracleDataReader GerarResultSet_NFE = cmd_XML.ExecuteReader();
+				OracleDataReader GerarResultSet_NFE = Classe.DBReader();
+				GerarResultSet_NFE = cmd_XML.ExecuteReader();
 
 				while (GerarResultSet_NFE.Read()) {
 					string _serie = GerarResultSet_NFE["serie"].ToString();
@@ -412,7 +414,8 @@ namespace QuavoVex
 				command.Parameters.AddWithValue(":p_nota_fiscal", _notaCanc);
 				command.Parameters.AddWithValue(":p_serie", _serieCanc);
 				conexao.Open();
-				OracleDataReader dr = command.ExecuteReader();
+				OracleDataReader dr = Classe.DBReader();
+				dr = command.ExecuteReader();
 
 				if (dr.Read()) {
 					// ************************************************************
@@ -503,7 +506,8 @@ namespace QuavoVex
 				command.Parameters.AddWithValue(":p_nota_fiscal", _notaCanc);
 				command.Parameters.AddWithValue(":p_serie", _serieCanc);
 				conexao.Open();
-				OracleDataReader dr = command.ExecuteReader();
+				OracleDataReader dr = Classe.DBReader();
+				dr = command.ExecuteReader();
 
 				if (dr.Read()) {
 					// ************************************************************

@@ -169,7 +169,8 @@ namespace QuavoVex
             {
                 myConnection.Open();
 
-                OracleDataReader dr = Consulta.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = Consulta.ExecuteReader();
 
                 adapter = new OracleDataAdapter(Consulta);
                 adapter.Fill(dsServico, "nota_servico");
@@ -318,7 +319,8 @@ namespace QuavoVex
             {
                 myConnection.Open();
 
-                var dr = Consulta.ExecuteReader();
+                var dr = Classe.DBReader();
+                dr = Consulta.ExecuteReader();
 
                 adapter = new OracleDataAdapter(Consulta);
                 adapter.Fill(dsServico, "nota_servico");

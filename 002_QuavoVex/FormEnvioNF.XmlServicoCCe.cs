@@ -289,7 +289,8 @@ namespace QuavoVex
             try
             {
                 conn.Open();
-                OracleDataReader dr = cmd.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
                     NFSCInicial = dr["nota_inicial"].ToString();
@@ -358,7 +359,8 @@ namespace QuavoVex
             {
                 Cursor.Current = Cursors.WaitCursor;
                 conn.Open();
-                OracleDataReader dr = cmd.ExecuteReader();
+                OracleDataReader dr = Classe.DBReader();
+                dr = cmd.ExecuteReader();
                 dr.Read();
 
                 Chave = dr["chave_nfe"].ToString();

@@ -430,7 +430,8 @@ namespace QuavoVex
                 try
                 {
                     odbConn.Open();
-                    var _rtReader = cmd.ExecuteReader();
+                    var _rtReader = Classe.DBReader();
+                    _rtReader = cmd.ExecuteReader();
                     while (_rtReader.Read())
                     {
                         _tipoAmbiente = Convert.ToInt32(_rtReader["nfe_tipo_ambiente"].ToString());
