@@ -292,7 +292,7 @@ namespace QuavoVex
 
                     }
 
-                    int etapaComplementar = 1;
+                    int tempx = 1;
                     if (finalidade == 2 | finalidade == 3)
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -305,7 +305,7 @@ namespace QuavoVex
                         comNFREF.Parameters.Add("p_serie", OracleType.VarChar, 5).Value = _numeroSerie;
 
                         comNFREF.Parameters.Add("cur_nfe_complemetar", OracleType.Cursor).Direction = ParameterDirection.Output;
-                        etapaComplementar = 2;
+                        tempx = 2;
                         try
                         {
                             conNFREF.Open();
@@ -313,18 +313,18 @@ namespace QuavoVex
                             OracleDataReader dadosNFREF = Classe.DBReader();
                             dadosNFREF = comNFREF.ExecuteReader();
                             dadosNFREF.Read();
-                            etapaComplementar = 3;
+                            tempx = 3;
                             string dEmiNFref = dadosNFREF["emissao"].ToString();
-                            etapaComplementar = 4;
+                            tempx = 4;
                             string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
-                            etapaComplementar = 5;
+                            tempx = 5;
                             int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                            etapaComplementar = 6;
+                            tempx = 6;
                             chaveNFEref = dadosNFREF["chave_nfe"].ToString();
-                            etapaComplementar = 7;
+                            tempx = 7;
                             if (ide_verProc == "2.00")
                             {
-                                etapaComplementar = 8;
+                                tempx = 8;
                                 if (chaveNFEref.Length < 1)
                                 {
                                     tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
@@ -336,7 +336,7 @@ namespace QuavoVex
                             }
                             else
                             {
-                                etapaComplementar = 9;
+                                tempx = 9;
                                 if (chaveNFEref.Length < 1)
                                 {
                                     tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(_numeroSerie), nNFref);
@@ -353,7 +353,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + etapaComplementar + " NF" + nNFref + " serie " + serieNFref, ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Falha ao Buscar Dados NF Complementar." + tempx + " NF" + nNFref + " serie " + serieNFref, ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -363,7 +363,7 @@ namespace QuavoVex
                             conNFREF.Dispose();
                         }
                     }
-                    int etapaDevolucao = 0;
+                    int tempDev = 0;
                     if ((ecf.Length == 0) & (finalidade == 4))
                     {
                         OracleConnection conNFREF = Classe.ConexaoBanco();
@@ -377,7 +377,7 @@ namespace QuavoVex
 
                         comNFREF.Parameters.Add("cur_nfe_devolucao", OracleType.Cursor).Direction = ParameterDirection.Output;
 
-                        etapaDevolucao = 1;
+                        tempDev = 1;
                         try
                         {
                             conNFREF.Open();
@@ -386,13 +386,13 @@ namespace QuavoVex
                             dadosNFREF = comNFREF.ExecuteReader();
                             while (dadosNFREF.Read())
                             {
-                                etapaDevolucao = 2;
+                                tempDev = 2;
                                 string dEmiNFref = dadosNFREF["emissao"].ToString();
-                                etapaDevolucao = 3;
+                                tempDev = 3;
                                 string cpfCnpjNFref = dadosNFREF["cpf_cnpj"].ToString();
-                                etapaDevolucao = 4;
+                                tempDev = 4;
                                 int modNFref = Convert.ToInt32(dadosNFREF["modelo"].ToString());
-                                etapaDevolucao = 5;
+                                tempDev = 5;
                                 try
                                 {
                                     chaveNFEref = dadosNFREF["chave_nfe_devolucao"].ToString();
@@ -401,17 +401,17 @@ namespace QuavoVex
                                 {
                                     chaveNFEref = "";
                                 }
-                                etapaDevolucao = 6;
+                                tempDev = 6;
                                 if (ide_verProc == "2.00")
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        etapaDevolucao = 7;
+                                        tempDev = 7;
                                         tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        etapaDevolucao = 8;
+                                        tempDev = 8;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
 
@@ -421,12 +421,12 @@ namespace QuavoVex
                                 {
                                     if (chaveNFEref.Length == 0)
                                     {
-                                        etapaDevolucao = 9;
+                                        tempDev = 9;
                                         tagNFrefs += util2G.NFRef(ide_cUF, dEmiNFref, cpfCnpjNFref, modNFref, Convert.ToInt32(serieNFref), nNFref);
                                     }
                                     else
                                     {
-                                        etapaDevolucao = 10;
+                                        tempDev = 10;
                                         tagNFrefs += util2G.NFeRef(chaveNFEref);
                                     }
                                 }
@@ -438,7 +438,7 @@ namespace QuavoVex
                             conNFREF.Close();
                             comNFREF.Dispose();
                             _flagErroNota = true;
-                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, etapaDevolucao.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
+                            _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, tempDev.ToString() + " Falha ao Buscar Dados NF Devolução.", ex.Message, string.Empty);
                             return enviaLote;
                         }
                         finally
@@ -825,7 +825,7 @@ namespace QuavoVex
             double vFCPUFDest = 0;
             double vICMSUFDest = 0;
             double vICMSUFRemet = 0;
-            int etapaItem = 1;
+            int tempFor = 1;
 
             OracleCommand ocNFeItens = Classe.ConexaoComando("pkgNFE.NFE_ITENS_VENDA");
             ocNFeItens.Connection = conPEDV;
@@ -843,7 +843,7 @@ namespace QuavoVex
                 while (dadosItens.Read())
                 {
                     notaItem++;
-                    etapaItem = 2;
+                    tempFor = 2;
                     string ServicoItem = dadosItens["tipo_produto"].ToString().ToUpper();
                     string codigoItem = dadosItens["produto"].ToString();
                     string barraItem = dadosItens["codigo_barra"].ToString();
@@ -872,7 +872,7 @@ namespace QuavoVex
                         valorUnitCom = "0";
                         valorItem = 0;
                     }
-                    etapaItem = 3;
+                    tempFor = 3;
                     if (cfopItem == 0)
                     {
                         if (ServicoItem == "S")
@@ -894,7 +894,7 @@ namespace QuavoVex
                         baseCalcItem = 0;
                     }
                     double baseCalcICMS = baseCalcItem;
-                    etapaItem = 4;
+                    tempFor = 4;
 
                     // Declaracao de importacao
                     string numeroDI = string.Empty;
@@ -924,7 +924,7 @@ namespace QuavoVex
                     dadosDI = comDI.ExecuteReader();
                     while (dadosDI.Read())
                     {
-                        etapaItem = 5;
+                        tempFor = 5;
                         numeroDI = dadosDI["numero_di"].ToString();
                         DateTime dataRegistro = Convert.ToDateTime(dadosDI["data_registro"].ToString());
                         localDesembaraco = dadosDI["local_desembaraco"].ToString();
@@ -972,7 +972,7 @@ namespace QuavoVex
                         int sequenciaAdicao = 0;
                         string codigoFabricante = string.Empty;
                         double valorDescontoDI = 0;
-                        etapaItem = 51;
+                        tempFor = 51;
                         OracleDataReader dadosAdicao = Classe.DBReader();
                         OracleCommand comAdicao = Classe.ConexaoComando("pkgnfe.nfe_di_adicao");
                         comAdicao.Connection = conPEDV;
@@ -987,7 +987,7 @@ namespace QuavoVex
                         dadosAdicao = comAdicao.ExecuteReader();
                         while (dadosAdicao.Read())
                         {
-                            etapaItem = 6;
+                            tempFor = 6;
                             numeroAdicao = Convert.ToInt32(dadosAdicao["numero_adicao"].ToString());
                             sequenciaAdicao = Convert.ToInt32(dadosAdicao["sequencia"].ToString());
                             codigoFabricante = dadosAdicao["codigo_fabricante"].ToString();
@@ -1021,7 +1021,7 @@ namespace QuavoVex
                     }
 
                     //produto anp
-                    etapaItem = 7;
+                    tempFor = 7;
                     string tagComb = string.Empty;
                     OracleDataReader dadosComb = Classe.DBReader();
                     OracleCommand comComb = Classe.ConexaoComando("pkgnfe.nfe_Comb");
@@ -1038,7 +1038,7 @@ namespace QuavoVex
                     {
                         if (dadosComb["prod_anp"].ToString().Length > 0)
                         {
-                            etapaItem = 8;
+                            tempFor = 8;
                             string cProdANP = dadosComb["prod_anp"].ToString();
                             string CODIF_nota = dadosComb["reg_codif"].ToString();
                             double qTemp_nota = Convert.ToDouble(dadosComb["qtde_temp"].ToString());
@@ -1071,7 +1071,7 @@ namespace QuavoVex
                             }
                         }
                     }
-                    etapaItem = 9;
+                    tempFor = 9;
                     string barraTrib = barraItem;
                     string unidadeTrib = dadosItens["unidade"].ToString();
                     qtdeTrib = dadosItens["qtde_2"].ToString().Trim();
@@ -1084,7 +1084,7 @@ namespace QuavoVex
                     string tagDIProduto = tagDI;
                     string tagEspecifico = "";
                     double valorAcessorias = Convert.ToDouble(dadosItens["valor_outras_despesas"].ToString());
-                    etapaItem = 10;
+                    tempFor = 10;
                     int indTot = 1;
                     string xPed = dadosItens["ordem_compra"].ToString();
                     string nItemPed = dadosItens["item_ordem_compra"].ToString();
@@ -1104,7 +1104,7 @@ namespace QuavoVex
                         tagExportaItem = util2G.detExport(drawback, regExportacao, chaveExportacao, qtdeExportacao);
                     }
                     CEST_Opc = dadosItens["CEST_Opc"].ToString();
-                    etapaItem = 11;
+                    tempFor = 11;
 
                     int tpOp = 0;
                     string chassi = "";
@@ -1268,42 +1268,42 @@ namespace QuavoVex
                     }
                     else
                     {
-                        etapaItem = 12;
+                        tempFor = 12;
                         try
                         {
                             med_nLote = dadosItens["lote_estoque"].ToString();
-                            etapaItem = 13;
+                            tempFor = 13;
                             if (med_nLote.Length > 0)
                             {
-                                etapaItem = 14;
+                                tempFor = 14;
                                 med_nLote = dadosItens["lote_estoque"].ToString();
-                                etapaItem = 15;
+                                tempFor = 15;
                                 DateTime med_dVal310 = Convert.ToDateTime(dadosItens["lote_validade"].ToString());
-                                etapaItem = 16;
+                                tempFor = 16;
                                 DateTime med_fab310;
 
                                 try
                                 {
-                                    etapaItem = 17;
+                                    tempFor = 17;
                                     med_fab310 = Convert.ToDateTime(dadosItens["lote_fabricacao"].ToString());
                                 }
                                 catch
                                 {
-                                    etapaItem = 18;
+                                    tempFor = 18;
                                     med_fab310 = DateTime.Now;
                                 }
-                                etapaItem = 19;
+                                tempFor = 19;
                                 med_vPMC = Convert.ToDouble(dadosItens["preco_unitario"].ToString());
-                                etapaItem = 20;
+                                tempFor = 20;
                                 med_qLote = qtdeItemValor / 10000;
-                                etapaItem = 16;
+                                tempFor = 16;
                                 if (ide_verProc == "3.10")
                                 {
                                     tagprodMed = util2G.med(med_nLote, med_qLote, med_fab310, med_dVal310, med_vPMC);
                                     tagEspecifico = tagprodMed;
                                 }
 
-                                etapaItem = 17;
+                                tempFor = 17;
                                 if (ide_verProc == "4.00")
                                 {
                                     tagrastro = util2G.rastro(med_nLote, med_qLote, med_fab310, med_dVal310, cAgreg);
@@ -1320,7 +1320,7 @@ namespace QuavoVex
                             tagprodMed = "";
                         }
                     }
-                    etapaItem = 12;
+                    tempFor = 12;
 
                     string indEscala = "";
                     string cnpjFabricante = "";
@@ -1450,7 +1450,7 @@ namespace QuavoVex
                     }
 
                     // mudanca situacao tributaria
-                    etapaItem = 13;
+                    tempFor = 13;
                     sitTribAux = dadosItens["SITUACAO_TRIBUTARIA"].ToString();
                     string itemOrigem = sitTribAux.Substring(0, 1);
                     string itemCST = sitTribAux.Substring(1, 2);
@@ -1501,7 +1501,7 @@ namespace QuavoVex
                             baseCalcICMS = valorItem + valorFrete - ((Math.Round((((valorItem + valorFrete) * pRedBC) / 100), 2)));
                         }
                     }
-                    etapaItem = 14;
+                    tempFor = 14;
                     double vBCSTRet = 0;
                     double vICMSSTRet = 0;
                     double vBCSTDest = 0;
@@ -1525,7 +1525,7 @@ namespace QuavoVex
                     vFCPUFDest = Convert.ToDouble(dadosItens["vFCPUFDest"].ToString());
                     vICMSUFDest = Convert.ToDouble(dadosItens["vICMSUFDest"].ToString());
                     vICMSUFRemet = Convert.ToDouble(dadosItens["vICMSUFRemet"].ToString());
-                    etapaItem = 15;
+                    tempFor = 15;
 
                     if (ide_verProc == "2.00")
                     {
@@ -1554,7 +1554,7 @@ namespace QuavoVex
                             vICMSSTRet = vICMSST;
                         }
                     }
-                    etapaItem = 16;
+                    tempFor = 16;
 
                     if (ide_verProc == "3.10")
                     {
@@ -1618,7 +1618,7 @@ namespace QuavoVex
                     {
                         baseCalcICMS = 0;
                     }
-                    etapaItem = 17;
+                    tempFor = 17;
 
                     // ICMS de partilha para a UF de destino
                     string tagICMSUFDest = "";
@@ -1638,7 +1638,7 @@ namespace QuavoVex
                             tagICMSUFDest = util2G.ICMSUFDest400(vBCUFDest, vBCFCPUFDest, pFCPUFDest, pICMSUFDest, pICMSInter, pICMSInterPart, vFCPUFDest, vICMSUFDest, vICMSUFRemet);
                         }
                     }
-                    etapaItem = 1701;
+                    tempFor = 1701;
 
                     double vBCFCP = 0;
                     double pFCP = 0;
@@ -1763,7 +1763,7 @@ namespace QuavoVex
 
                         txtICMS = util2G.icmsEfetNT201805(itemOrigem, itemCST, vbcSTRet211, pST211, vICMSSubstituto211, vICMSSTRet211, pRedBCEfet211, pICMSEfet211, vBCFCPSTRet211, pFCPSTRetOp211, vFCPOp211, vFCPDif211, vFCPEfet211, vFCPSTRet211, pFCPSTRet211);
                     }
-                    etapaItem = 18;
+                    tempFor = 18;
 
                     string cstPIS = dadosItens["COD_ST_PIS"].ToString();
                     double vbcPIS = Convert.ToDouble(dadosItens["BASE_PIS"].ToString());
@@ -1793,7 +1793,7 @@ namespace QuavoVex
                     string cnpjProd = "";
                     string cSelo = "";
                     double qSelo = 0;
-                    etapaItem = 19;
+                    tempFor = 19;
 
                     // IPI
                     string enquadramentoipi = dadosItens["ENQUAD_IPI"].ToString();
@@ -1808,7 +1808,7 @@ namespace QuavoVex
                     string retorno_cfop = dadosItens["retorno_cfop"].ToString();
 
                     string txtIPI = string.Empty;
-                    etapaItem = 20;
+                    tempFor = 20;
 
                     if (retorno_cfop != "S")
                     {
@@ -1860,7 +1860,7 @@ namespace QuavoVex
                             }
                         }
                     }
-                    etapaItem = 21;
+                    tempFor = 21;
 
                     // ISSQN
                     double valorServico = Convert.ToDouble(dadosItens["valor_item"].ToString());
@@ -1892,7 +1892,7 @@ namespace QuavoVex
                     string cPais = "";
                     string nProcesso = "";
                     string indIncentivo = "2";
-                    etapaItem = 22;
+                    tempFor = 22;
                     if (ServicoItem == "S")
                     {
                         total_vServ += valorServico;
@@ -1942,7 +1942,7 @@ namespace QuavoVex
                     {
                         txtISSQN = "";
                     }
-                    etapaItem = 23;
+                    tempFor = 23;
 
                     // II
                     double baseii = Convert.ToDouble(dadosItens["BASE_CALCULO_II"].ToString());
@@ -1974,7 +1974,7 @@ namespace QuavoVex
                     {
                         txtII = "";
                     }
-                    etapaItem = 24;
+                    tempFor = 24;
                     string impostoTag = "";
                     if (txtICMS == "")
                     {
@@ -1984,7 +1984,7 @@ namespace QuavoVex
                     {
                         impostoTag = util2G.impostoNT2015003(valorTotalTributos, txtICMS, txtIPI, txtII, txtPIS, "", txtCOFINS, txtCOFINSST, txtISSQN, tagICMSUFDest);
                     }
-                    etapaItem = 25;
+                    tempFor = 25;
                     string infAdProd = "";
                     string infAdProdutoTags = util2G.infAdProd(infAdProd);
                     if (ServicoItem != "S")
@@ -2016,7 +2016,7 @@ namespace QuavoVex
                     total_desconto += valorDesconto;
 
                     tagDetAux += util2G.detalhe(notaItem, txtProduto, impostoTag, infAdProdutoTags);
-                    etapaItem = 26;
+                    tempFor = 26;
                 }
             }
             catch (Exception ex)
@@ -2025,7 +2025,7 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + etapaItem + " - ", ex.Message, string.Empty);
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Dados do emitente: " + tempFor + " - ", ex.Message, string.Empty);
                 return enviaLote;
             }
             finally
@@ -2131,7 +2131,7 @@ namespace QuavoVex
             double vOrig = 0;
             double vDesc = 0;
             double vLiq = 0;
-            int etapaTitulo = 0;
+            int tempTitulo = 0;
             int notaItemDup = 1;
             string nsequencia = "";
             OracleCommand ocTitulo = Classe.ConexaoComando("pkgNFE.NFE_TITULOS");
@@ -2149,12 +2149,12 @@ namespace QuavoVex
                 Titulo = ocTitulo.ExecuteReader();
                 while (Titulo.Read())
                 {
-                    etapaTitulo = 1;
+                    tempTitulo = 1;
                     string valor_titulo = Titulo["valor_titulo"].ToString().Replace(",", "");
                     valor_titulo = valor_titulo.Replace(",", "");
                     double valorDup = Convert.ToDouble(valor_titulo);
                     valorDup /= 100;
-                    etapaTitulo = 4;
+                    tempTitulo = 4;
                     if (notaItemDup < 10)
                     {
                         nsequencia = "00" + notaItemDup;
@@ -2164,9 +2164,9 @@ namespace QuavoVex
                         nsequencia = "0" + notaItemDup;
                     }
                     tagDuplicatas += util2G.dup(nsequencia, Convert.ToDateTime(Titulo["vencimento"].ToString()), valorDup);
-                    etapaTitulo = 5;
+                    tempTitulo = 5;
                     vOrig += valorDup;
-                    etapaTitulo = 6;
+                    tempTitulo = 6;
                     vLiq += valorDup;
                     notaItemDup++;
                 }
@@ -2177,7 +2177,7 @@ namespace QuavoVex
                 conPEDV.Close();
                 conPEDV.Dispose();
                 _flagErroNota = true;
-                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + etapaTitulo +
+                _formErroNF.dadosGradeResumo(pNotaFiscal, _numeroSerie, "Cobrança e fatura: Não foi possível gerar informações dos títulos da Nota Fiscal. Erro: " + tempTitulo +
                     " Duplicata: " + tagDuplicatas +
                     " Valor Cobrança: " + vOrig +
                     " Valor Liquido: " + vLiq, ex.Message, string.Empty);
