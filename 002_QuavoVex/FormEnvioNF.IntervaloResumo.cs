@@ -363,14 +363,14 @@ namespace QuavoVex
 
             if (_gridResumo.MouseRow == 0 && (_gridResumo.MouseCol == 9))
             {
-                if (_flagSelecao2)
+                if (_flagSelecaoBoleto)
                 {
                     for (int i = 1; i < _gridResumo.Rows.Count; i++)
                     {
                         _gridResumo.SetCellCheck(i, 9, C1.Win.C1FlexGrid.CheckEnum.Checked);
                     }
 
-                    _flagSelecao2 = false;
+                    _flagSelecaoBoleto = false;
                 }
                 else
                 {
@@ -379,20 +379,20 @@ namespace QuavoVex
                         _gridResumo.SetCellCheck(i, 9, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                     }
 
-                    _flagSelecao2 = true;
+                    _flagSelecaoBoleto = true;
                 }
             }
             
             if (_gridResumo.MouseRow == 0 && (_gridResumo.MouseCol == 10))
             {
-                if (_flagSelecao3)
+                if (_flagSelecaoRepres)
                 {
                     for (int i = 1; i < _gridResumo.Rows.Count; i++)
                     {
                         _gridResumo.SetCellCheck(i, 10, C1.Win.C1FlexGrid.CheckEnum.Checked);
                     }
 
-                    _flagSelecao3 = false;
+                    _flagSelecaoRepres = false;
                 }
                 else
                 {
@@ -401,20 +401,20 @@ namespace QuavoVex
                         _gridResumo.SetCellCheck(i, 10, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                     }
 
-                    _flagSelecao3 = true;
+                    _flagSelecaoRepres = true;
                 }
             }
 
             if (_gridResumo.MouseRow == 0 && (_gridResumo.MouseCol == 11))
             {
-                if (_flagSelecao4)
+                if (_flagSelecaoTransp)
                 {
                     for (int i = 1; i < _gridResumo.Rows.Count; i++)
                     {
                         _gridResumo.SetCellCheck(i, 11, C1.Win.C1FlexGrid.CheckEnum.Checked);
                     }
 
-                    _flagSelecao4 = false;
+                    _flagSelecaoTransp = false;
                 }
                 else
                 {
@@ -423,7 +423,7 @@ namespace QuavoVex
                         _gridResumo.SetCellCheck(i, 11, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
                     }
 
-                    _flagSelecao4 = true;
+                    _flagSelecaoTransp = true;
                 }
             }
         }

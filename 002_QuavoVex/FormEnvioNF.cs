@@ -205,9 +205,9 @@ namespace QuavoVex
         private string _empresaAmbiente = "";
         private string _filialAmbiente = "";
         private bool _flagSelecao = true;
-        private bool _flagSelecao2 = true;
-        private bool _flagSelecao3 = true;
-        private bool _flagSelecao4 = true;
+        private bool _flagSelecaoBoleto = true;
+        private bool _flagSelecaoRepres = true;
+        private bool _flagSelecaoTransp = true;
         private string _inscricaoMunicipal = "";
         private string _licenca_bibl_servico = "";
         private string _licenca_biblioteca = "";
