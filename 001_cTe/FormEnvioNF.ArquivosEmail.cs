@@ -76,7 +76,7 @@ namespace QuavoVex
 				}
 				else
 				{
-					_notaIncial = Convert.ToInt32(dr["nota_min"].ToString());
+					_notaInicial = Convert.ToInt32(dr["nota_min"].ToString());
 					_notaFinal = Convert.ToInt32(dr["nota_max"].ToString());
 					notaMaxTeorica = Convert.ToInt32(dr["nota_media"].ToString());
 					_idLote = Convert.ToInt32(dr["lote"].ToString());
@@ -88,7 +88,7 @@ namespace QuavoVex
 				if (_notaFinal > notaMaxTeorica)
 					_notaFinal = notaMaxTeorica;
 
-				txtNFinicial.Text = _notaIncial.ToString();
+				txtNFinicial.Text = _notaInicial.ToString();
 				txtNFfinal.Text = _notaFinal.ToString();
 				gbNFeLote.Text = " Lote " + _idLote.ToString() + " ";
 			}

@@ -96,7 +96,7 @@ namespace QuavoVex
         string _selecionarconta = "N";
         int _idLote;
         int _notaFinal;
-        int _notaIncial;
+        int _notaInicial;
         System.Net.Mail.MailMessage email;
         C1FlexGrid gridEmail;
          

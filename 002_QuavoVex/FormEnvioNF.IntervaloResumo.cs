@@ -85,14 +85,14 @@ namespace QuavoVex
                 if (oReader["nota_min"].ToString() == "")
                 {
                     MessageBox.Show("Não existem Notas Fiscais a serem enviadas para a Receita Federal.", "NFe Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    _notaIncial = 0;
+                    _notaInicial = 0;
                     _notaFinal = 0;
                     txtNFfinal.Enabled = false;
                     btGerarNFeLote.Enabled = false;
                 }
                 else
                 {
-                    _notaIncial = Convert.ToInt32(oReader["nota_min"].ToString());
+                    _notaInicial = Convert.ToInt32(oReader["nota_min"].ToString());
                     _notaFinal = Convert.ToInt32(oReader["nota_max"].ToString());
                     vIntermediaria = Convert.ToInt32(oReader["nota_media"].ToString());
                     _idLote = Convert.ToInt32(oReader["lote"].ToString());
@@ -106,7 +106,7 @@ namespace QuavoVex
                     _notaFinal = vIntermediaria;
                 }
 
-                txtNFinicial.Text = _notaIncial.ToString();
+                txtNFinicial.Text = _notaInicial.ToString();
                 txtNFfinal.Text = _notaFinal.ToString();
                 gbNFeLote.Text = " Lote " + _idLote.ToString() + " ";
             }

@@ -37,7 +37,7 @@ namespace QuavoVex
         private C1FlexGrid _gridResumo;
         private int _idLote;
         private int _notaFinal;
-        private int _notaIncial;
+        private int _notaInicial;
 
         private OracleDataAdapter adapter;
         private MailMessage email;
