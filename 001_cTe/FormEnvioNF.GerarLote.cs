@@ -100,6 +100,7 @@ namespace QuavoVex
                 Cursor.Current = Cursors.WaitCursor;
                 Conexao_retorno.Open();
 
+                dr_retorno = Classe.DBReader();
                 dr_retorno = Comando_retorno.ExecuteReader();
 
                 while (dr_retorno.Read())

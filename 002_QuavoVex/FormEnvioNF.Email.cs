@@ -415,7 +415,7 @@ namespace QuavoVex
                 }
 
                 email.Headers.Add("Disposition-Notification-To", emailRemetente);
-                ServicePointManager.ServerCertificateValidationCallback = (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificado, System.Security.Cryptography.X509Certificates.X509Chain cadeia, SslPolicyErrors errosSsl) => errosSsl == SslPolicyErrors.None;
+                ServicePointManager.ServerCertificateValidationCallback = (object remetente, System.Security.Cryptography.X509Certificates.X509Certificate certificado, System.Security.Cryptography.X509Certificates.X509Chain cadeia, SslPolicyErrors errosPolitica) => errosPolitica == SslPolicyErrors.None;
                 smtp.Send(email);
                 return true;
             }

@@ -78,6 +78,7 @@ namespace QuavoVex
             {
                 // Abro a conexão com o SGBD
                 conn.Open();
+                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 oReader.Read();
@@ -155,6 +156,7 @@ namespace QuavoVex
             {
                 // Abro a conexão com o SGBD
                 conn.Open();
+                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
                 string lote_numero = string.Empty;
 
@@ -206,6 +208,7 @@ namespace QuavoVex
                 cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = (object)_numeroSerie ?? DBNull.Value;
 
                 conn.Open();
+                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
@@ -250,6 +253,7 @@ namespace QuavoVex
                 cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = (object)_numeroSerie ?? DBNull.Value;
 
                 conn.Open();
+                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
@@ -306,6 +310,7 @@ namespace QuavoVex
                                 + "   and f.situacao   <> 0 "
                                 + "   and f.emissao > '30/01/2017'";
                 conn.Open();
+                oReader = Classe.DBReader();
                 oReader = cmd.ExecuteReader();
 
                 while (oReader.Read())
