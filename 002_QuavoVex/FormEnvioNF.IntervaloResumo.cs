@@ -438,10 +438,10 @@ namespace QuavoVex
             string mensagemCert = string.Empty;
             string titularCert = string.Empty;
             string cnpjCert = string.Empty;
-            string validadeCert = string.Empty;
-            string numSerieCert = string.Empty;
-            string emitidoPor = string.Empty;
-            string senhaCert = string.Empty;
+            string numeroSerieCertificado = string.Empty;
+            string nomeca = string.Empty;
+            string validadeInicio = string.Empty;
+            string validadeFim = string.Empty;
             bool certificadoValido = true;
             DialogResult resposta;
 
@@ -450,7 +450,7 @@ namespace QuavoVex
             {
                 resposta = DialogResult.No;
 
-                int retornoCert = util2G.PegaDadosCertificado(ref pNome, ref mensagemCert, ref titularCert, ref cnpjCert, ref validadeCert, ref numSerieCert, ref emitidoPor, ref senhaCert);
+                int retornoCert = util2G.PegaDadosCertificado(ref pNome, ref mensagemCert, ref titularCert, ref cnpjCert, ref numeroSerieCertificado, ref nomeca, ref validadeInicio, ref validadeFim);
                 if (retornoCert >= 6004)
                 {
                     resposta = MessageBox.Show(mensagemCert + "\nDeseja selecionar um novo Certificado?", "NFe Belvebex", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);

@@ -58,9 +58,9 @@ namespace QuavoVex
             }
         }
 
-        private void ImprimirBoleto(string _tituloPadrao, string nota_fiscal, string serie)
+        private void ImprimirBoleto(string tituloPadrao, string nota_fiscal, string serie)
         {
-            if (_tituloPadrao.Length > 0 && nota_fiscal.Length > 0)
+            if (tituloPadrao.Length > 0 && nota_fiscal.Length > 0)
             {
 
                 if (_selecionarconta == "S")
